@@ -1,0 +1,43 @@
+using Prireto.Common.Core.Extensions;
+using Prireto.Integration.MQTT.Domain.Cpu;
+using Prireto.Integration.MQTT.Domain.Mcu;
+using Prireto.Evnolia.Domain.Config;
+
+namespace Prireto.Evnolia.Services.API.Services.Extensions;
+
+internal static class EquipmentConfigurationExtensions
+{
+    public static void UpdateFrom(this EquipmentConfiguration thisItem, McuSystemSettings source)
+    {
+        thisItem.DpmSerialNo = source.DpmSerial;
+        thisItem.McuFWVwersion = source.McuFWVwersion;
+        thisItem.CpuSWversion = source.CpuSWversion;
+        thisItem.FpgaFWversion = source.FpgaFWversion;
+        thisItem.WebserverVersion = source.WebserverVersion;
+        thisItem.CompanyId = source.CompanyId;
+        thisItem.LocationId = source.LocationId;
+        thisItem.PositionId = source.PositionId;
+    }
+
+    public static void UpdateFrom(this EquipmentConfiguration thisItem, CpuApplicationInfo source)
+    {
+        foreach (var application in source.Applications)
+        {
+            var latestVersion = application.Versions.MaxBy(v => v);
+
+
+            var interfaceCode = new InstalledSoftware
+            {
+                DeployedName = application.Name,
+                DeployedVersion = latestVersion ?? string.Empty,
+                DeployedVersions = application.Versions.OrderBy(v => v).ToList().ToCsvString(),
+                DeployedLocation = application.Location
+            };
+            thisItem.InstalledSoftware.Add(interfaceCode);
+        }
+    }
+
+    public static void UpdateFrom(this EquipmentConfiguration thisItem, IList<SoftwareProduct> source)
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using Prireto.Common.DataAccess.PostgreSQL.Utils;
+using Prireto.Integration.Odoo.API.Domain.Vehicle;
+
+namespace Prireto.Evnolia.Services.API.Services.AppCode.Extensions;
+internal static class VehicleExtensions
+{
+    public static string GetVehicleKey(this Vehicle vehicle, string vehicleType)
+    {
+        string vehicleNo = vehicle.VehicleNo;
+        return VehicleIdBuilder.BuildVehicleName(vehicle.OperatorKey, vehicleNo, vehicleType);
+    }
+}

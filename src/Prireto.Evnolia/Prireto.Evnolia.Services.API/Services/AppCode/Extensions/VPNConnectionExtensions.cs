@@ -1,0 +1,40 @@
+using Prireto.Common.Core.Extensions;
+using Prireto.Common.DataAccess.PostgreSQL.Utils;
+using Prireto.Integration.Fortigate.Domain;
+using Prireto.Integration.MQTT.Domain;
+
+namespace Prireto.Evnolia.Services.API.Services.AppCode.Extensions;
+
+internal static  class VPNConnectionExtensions
+{
+    public static DeviceItem BuildDeviceItem(this VPNConnection thisItem, string operatorKey)
+    {
+        var pieces = thisItem.NormalizedUser.SplitByDelimiter("-");
+        var operatorShortName = pieces[0];
+        var vehicleNo = pieces[1];
+        var deviceNo = pieces[2];
+
+        var vehicleId = vehicleNo;
+
+        var deviceItem = new DeviceItem
+        {
+            OperatorKey = operatorKey,
+            VehicleId = vehicleId,
+            VehicleNo = vehicleNo,
+            DeviceId = "mon-" + deviceNo,
+            Position = deviceNo.ToInteger()
+        };
+
+        return deviceItem;
+    }
+
+    public static string GetVehicleName(this VPNConnection thisItem, string operatorKey, string vehicleType)
+    {
+        var pieces = thisItem.NormalizedUser.SplitByDelimiter("-");
+        var vehicleNo = pieces[1];
+
+        var vehicleId = vehicleNo;
+        return VehicleIdBuilder.BuildVehicleName(operatorKey, vehicleId, vehicleType);
+
+    }
+}
