@@ -60,7 +60,7 @@ namespace Prireto.Evnolia.Services.API.Services
         private static readonly ConcurrentDictionary<string, DateTime> _pulses = new();
 
         /// <summary>Registers a job that will subsequently be monitored for liveness.</summary>
-        public static void Register(string name) => _pulses.TryAdd(name, DateTime.MinValue);
+        public static void Register(string name) => _pulses.TryAdd(name, DateTime.UtcNow);
 
         /// <summary>Records the current UTC time as the last pulse of a job.</summary>
         public static void Pulse(string name) => _pulses[name] = DateTime.UtcNow;

@@ -1,0 +1,6 @@
+namespace Prireto.Evnolia.Services.API.Domain;
+
+public class DeviceFilterSetting
+{
+    public string VehicleNumber { get; set; } = string.Empty;
+}

@@ -1,0 +1,40 @@
+#!/usr/bin/env bash
+# Installs when missing and starts what the host and the tests talk to, all on 127.0.0.1:
+# PostgreSQL (role and database of the host), the mosquitto MQTT broker, and the file server that stands in for
+# the outside HTTP servers (stubs/www). Safe to run twice.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+
+need=()
+command -v pg_ctlcluster >/dev/null || need+=(postgresql)
+command -v mosquitto >/dev/null || [ -x /usr/sbin/mosquitto ] || need+=(mosquitto)
+if [ ${#need[@]} -gt 0 ]; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+
+# PostgreSQL
+version=$(ls /usr/lib/postgresql | sort -n | tail -1)
+pg_lsclusters -h | grep -q "^$version main" || pg_createcluster "$version" main >/dev/null
+pg_ctlcluster "$version" main status >/dev/null 2>&1 || pg_ctlcluster "$version" main start
+for _ in $(seq 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
+su postgres -c "psql -qtAc \"SELECT 1 FROM pg_roles WHERE rolname='evnolia'\"" | grep -q 1 ||
+    su postgres -c "psql -qc \"CREATE ROLE evnolia LOGIN PASSWORD 'evnolia'\""
+su postgres -c "psql -qtAc \"SELECT 1 FROM pg_database WHERE datname='evnolia'\"" | grep -q 1 ||
+    su postgres -c "psql -qc \"CREATE DATABASE evnolia OWNER evnolia\""
+
+# MQTT broker
+if ! (exec 3<>/dev/tcp/127.0.0.1/1883) 2>/dev/null; then
+    mosquitto_bin=$(command -v mosquitto || echo /usr/sbin/mosquitto)
+    printf 'listener 1883 127.0.0.1\nallow_anonymous true\n' > /tmp/evnolia-mosquitto.conf
+    "$mosquitto_bin" -d -c /tmp/evnolia-mosquitto.conf
+fi
+
+# Stand-in for the outside HTTP servers: a file server over stubs/www
+if ! (exec 3<>/dev/tcp/127.0.0.1/8089) 2>/dev/null; then
+    nohup python3 -m http.server 8089 --bind 127.0.0.1 --directory "$here/www" >/tmp/evnolia-www.log 2>&1 &
+fi
+for port in 1883 8089; do
+    for _ in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 1; done
+done
+echo "services up: PostgreSQL 127.0.0.1:5432, MQTT 127.0.0.1:1883, files 127.0.0.1:8089"
