@@ -1,11 +1,12 @@
 using Prireto.Evnolia.Services.API.Domain.Asset;
 using System.Collections.Generic;
+using Prireto.Evnolia.Services.API.Services.Utils;
 
 namespace Prireto.Evnolia.Services.API.Services
 {
     public static class MonitorInfoGenerator
     {
-        public static IList<MonitorInfo> GenerateMonitorInfoList(VehicleOnlineStatus status, IDictionary<string, string> demIpAddressDict = null)
+        public static IList<MonitorInfo> GenerateMonitorInfoList(this VehicleOnlineStatus status, IDictionary<string, string> demIpAddressDict = null)
         {
             var monitorsAvailability = new List<MonitorInfo>(status.Monitors.Count);
             foreach (var monitor in status.Monitors)

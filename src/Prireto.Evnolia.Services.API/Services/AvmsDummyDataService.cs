@@ -62,7 +62,7 @@ namespace Prireto.Evnolia.Services.API.Services
                                var generateAvmsDataAndPushToDeviceTask = new GenerateAvmsDataAndPushToDeviceTask(_avmsGeneratorServices, _networkCommandFactory, _mqttCommandRequestFactory, item, _loggerFactory);
                                generateAvmsDataAndPushToDeviceTask.PushAvmsDummy();
 
-                               await Task.Delay(settings.WaitingSecond ?? 60000);
+                               await Task.Delay(TimeSpan.FromSeconds(settings.WaitingSecond ?? 60));
                            }
                            catch (Exception ex)
                            {

@@ -14,6 +14,7 @@ using Prireto.Evnolia.Services.API.Interfaces;
 using Prireto.Evnolia.Services.API.Services.Builder;
 using Prireto.Evnolia.Services.API.Services.Extensions;
 using Microsoft.Extensions.Logging;
+using Prireto.Evnolia.Services.API.Services.Devices;
 
 namespace Prireto.Evnolia.Services.API.Services;
 

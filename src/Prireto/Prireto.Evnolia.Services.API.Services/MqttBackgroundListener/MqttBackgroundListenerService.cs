@@ -15,7 +15,6 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using MQTTnet;
-using MQTTnet.Extensions.ManagedClient;
 using Npgsql;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Prireto.Evnolia.DataAccess.Interfaces;
 using Prireto.Evnolia.Domain.Settings;
 using Microsoft.Extensions.Logging;
+using Prireto.Evnolia.Services.API.Services.Utils;
 using OnlineCheckMatch = Prireto.Evnolia.Domain.Enumerations.OnlineCheckMatch;
 using OnlineCheckMechanism = Prireto.Evnolia.Domain.Enumerations.OnlineCheckMechanism;
 

@@ -74,7 +74,7 @@ public class OdooCqrsBackgroundWorkerService : IHostedService
     private static DateTime GetNext3AM()
     {
         DateTime now = DateTime.Now;
-        DateTime next3AM = new(now.Year, now.Month, now.Day, 2, 0, 0);
+        DateTime next3AM = new(now.Year, now.Month, now.Day, 3, 0, 0);
 
         if (now > next3AM)
             next3AM = next3AM.AddDays(1);

@@ -5,6 +5,7 @@ using Prireto.Integration.GTFS.DataAccess.Interfaces;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions;
 using Prireto.Evnolia.Services.API.Domain;
 using Prireto.Evnolia.Services.API.Services.Extensions;
+using Prireto.Evnolia.Services.API.Services.Devices;
 
 namespace Prireto.Evnolia.Services.API.Services.Builder;
 
