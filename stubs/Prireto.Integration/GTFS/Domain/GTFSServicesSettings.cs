@@ -1,0 +1,11 @@
+// Stand-in for the maker's library Prireto.Integration.GTFS (not served by any registry): the settings of the GTFS import jobs.
+namespace Prireto.Integration.GTFS.Domain;
+
+public class GTFSServicesSettings
+{
+    public bool DisableImportStaticJob { get; set; }
+    public int RepeatRealtimeDownloadIntervalSec { get; set; }
+    public int RepeatAlertDownloadIntervalMin { get; set; }
+    public int RepeatOldRealtimeCleanupIntervalMin { get; set; }
+    public bool SendAvmsPayload { get; set; }
+}
