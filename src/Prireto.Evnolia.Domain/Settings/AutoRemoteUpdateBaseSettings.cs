@@ -43,4 +43,5 @@ public class AutomationCommand
     public string Command { get; set; } = string.Empty;
     public string? ExpectedResult { get; set; }
     public string? AdditionalCommand { get; set; }
+    public string? SuccessCommand { get; set; }
 }

@@ -1,0 +1,21 @@
+namespace Prireto.Evnolia.Domain.AVMS;
+
+public class VarA4196
+{
+    public string RouteShortName { get; set; } = string.Empty;
+    public string RouteColor { get; set; } = string.Empty;
+    public string CurrentStopName { get; set; } = string.Empty;
+    public Arrival Arrival { get; set; } = null!;
+    public List<VarA4196StopData> StopPoints { get; set; } = [];
+}
+
+public class Arrival
+{
+    public string StopPointName { get; set; } = string.Empty;
+}
+
+public class VarA4196StopData
+{
+    public string StopPointName { get; set; } = string.Empty;
+    public int ArrivalTime { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Prireto.Evnolia.Domain.Enumerations;
+
+public enum AvmsPayloadCategory
+{
+    PlannedPatternDelivery,
+    VehicleMonitoringDelivery,
+    RealtimeAvmsOutputFile
+}

@@ -1,0 +1,8 @@
+namespace Prireto.Evnolia.Domain.Enumerations;
+
+public enum MediaType
+{
+    Icon,
+    Picture,
+    Video
+}

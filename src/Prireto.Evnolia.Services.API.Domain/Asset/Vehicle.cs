@@ -1,0 +1,21 @@
+namespace Prireto.Evnolia.Services.API.Domain.Asset;
+
+public class Vehicle
+{
+    public string VehicleNo { get; set; } = string.Empty;
+    public string FleetId { get; set; } = string.Empty;
+    public string? LicensePlate { get; set; }
+    public int AssetTypeId { get; set; }
+    public string? Concession { get; set; }
+    public string? Type { get; set; }
+    public int? ConfigId { get; set; }
+    public string R5IPAddress { get; set; } = string.Empty;
+    public string R1IPAddress { get; set; } = string.Empty;
+    public DateTime? LastVcg1Online { get; set; }
+    public DateTime? LastVcg2Online { get; set; }
+    public DateTime? LastVcg1Offline { get; set; }
+    public DateTime? LastVcg2Offline { get; set; }
+    public string GtfsStatus { get; set; } = string.Empty;
+    public IDictionary<string, object> AdditionalInfos { get; set; } = new Dictionary<string, object>();
+    public IList<MonitorInfo> MonitorInfos { get; set; } = [];
+}

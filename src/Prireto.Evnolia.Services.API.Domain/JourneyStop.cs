@@ -1,0 +1,12 @@
+using Prireto.Common.DataAccess.Domain;
+
+namespace Prireto.Evnolia.Services.API.Domain;
+
+public class JourneyStop
+{
+    public MTGeoCoordinate Stop { get; set; } = null!;
+    public JourneyStopKind Kind { get; set; }
+    public int? TravelTimeToStop { get; set; }
+    public int? ReferenceStopSequence { get; set; }
+    public int PropagatedDelay { get; set; }
+}
