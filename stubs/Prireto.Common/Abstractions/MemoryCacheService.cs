@@ -18,4 +18,18 @@ public class MemoryCacheService : ICacheService
         Set(key, value);
         return Task.CompletedTask;
     }
+
+    public IList<T>? GetList<T>(string key) => _items.TryGetValue(key, out var value) switch
+    {
+        false => null,
+        true when value is IList<T> list => list,
+        true when value is IEnumerable<T> items => items.ToList(),
+        _ => null
+    };
+
+    // In memory the value is kept as it is: there is no process boundary to cross, so no binary form is needed.
+    public Task<T?> GetMemoryPackAsync<T>(string key, CancellationToken cancellationToken = default) => GetAsync<T>(key, cancellationToken);
+
+    public Task SetMemoryPackAsync<T>(string key, T value, CancellationToken cancellationToken = default) =>
+        SetAsync(key, value, cancellationToken);
 }

@@ -1,14 +1,7 @@
 // Stand-in for the maker's library Prireto.Common.Core (not served by any registry): the service result type.
-namespace Prireto.Common.Core;
+using Prireto.Common.Core.Enums;
 
-public enum ResponseLevel
-{
-    Success,
-    Ok = Success,
-    Info,
-    Warning,
-    Error
-}
+namespace Prireto.Common.Core;
 
 public class Response<T>
 {

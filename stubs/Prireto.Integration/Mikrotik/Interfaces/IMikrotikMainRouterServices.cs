@@ -1,0 +1,6 @@
+// Stand-in for the maker's library Prireto.Integration.Mikrotik (not served by any registry).
+namespace Prireto.Integration.Mikrotik.Interfaces;
+
+public interface IMikrotikMainRouterServices
+{
+}
