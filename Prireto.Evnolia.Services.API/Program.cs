@@ -1,4 +1,6 @@
 using Prireto.Common.Abstractions.Caching;
+using Prireto.Common.Scheduler;
+using Prireto.Common.Scheduler.Interfaces;
 using Prireto.Evnolia.Services.API.Interfaces;
 using Prireto.Evnolia.Services.API.Interfaces.Vehicle;
 using Prireto.Evnolia.Services.API.Services;
@@ -41,6 +43,7 @@ public class Program
 
         services.AddQuartz();
         services.AddQuartzHostedService(options => options.WaitForJobsToComplete = true);
+        services.AddSingleton<ISchedulerProviderService, SchedulerProviderService>();
 
         // Settings providers
         services.AddTransient<IOperatorInfoSettingsProvider, OperatorInfoSettingsProvider>();
