@@ -1,0 +1,6 @@
+namespace Prireto.Evnolia.DataAccess.Domain.Asset;
+
+/// <summary>An entry of the asset enumerations, by category.</summary>
+public class AssetEnumDto
+{
+}

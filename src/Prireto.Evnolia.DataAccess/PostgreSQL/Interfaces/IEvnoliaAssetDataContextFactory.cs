@@ -1,0 +1,8 @@
+namespace Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
+
+/// <summary>Creates the data context of the asset schema (vehicles, products, product and asset types).</summary>
+public interface IEvnoliaAssetDataContextFactory
+{
+    /// <param name="caller">The name of the calling method, for the connection's logs; optional.</param>
+    IEvnoliaAssetDataContext Create(string? caller = null);
+}
