@@ -1,5 +1,6 @@
 using Prireto.Evnolia.DataAccess.Interfaces;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Npgsql;
@@ -26,7 +27,7 @@ namespace Prireto.Evnolia.Services.API.Services
         {
             await using (var tpdc = _dataContextFactory.Create())
             {
-                NpgsqlConnection connection = (NpgsqlConnection)tpdc.Connection;
+                NpgsqlConnection connection = (NpgsqlConnection)tpdc.Database.GetDbConnection();
 
                 if (connection.State != System.Data.ConnectionState.Open)
                 {
@@ -37,7 +38,7 @@ namespace Prireto.Evnolia.Services.API.Services
                 {
                     var payload = e.Payload; // Contains data from the notification
                     _logger.LogInformation("Database change detected: {data}",payload);
-                    _assetTypeProvider.SetConfiguration();
+                    _assetTypeProvider.RefreshAsync();
                 };
 
                 // Create and execute LISTEN command

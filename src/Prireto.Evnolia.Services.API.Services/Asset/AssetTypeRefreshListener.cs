@@ -24,7 +24,7 @@ public class AssetTypeRefreshListener : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        await using var context = _dataContextFactory.CreateContext();
+        await using var context = _dataContextFactory.Create();
 
         var npgsqlConnection =
             (NpgsqlConnection)context.Database.GetDbConnection();
@@ -36,7 +36,7 @@ public class AssetTypeRefreshListener : BackgroundService
 
         npgsqlConnection.Notification += (_, _) =>
         {
-            _assetTypeProvider.Reload();
+            _assetTypeProvider.RefreshAsync();
         };
 
         while (!stoppingToken.IsCancellationRequested)
