@@ -1,0 +1,8 @@
+using System.Data;
+
+namespace Prireto.Evnolia.Services.API.Interfaces;
+
+public interface IEquipmentStatusServices
+{
+    Task<DataSet> LoadReportByOperatorAsync(string operatorKey);
+}

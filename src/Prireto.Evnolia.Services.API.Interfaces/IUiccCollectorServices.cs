@@ -1,0 +1,6 @@
+namespace Prireto.Evnolia.Services.API.Interfaces;
+
+public interface IUiccCollectorServices
+{
+    Task CollectAsync();
+}

@@ -1,0 +1,6 @@
+namespace Prireto.Evnolia.Services.API.Interfaces.Vehicle;
+
+public interface IVehicleStatusSimpleInfoFactory
+{
+    IVehicleStatusSimpleInfoBuildSession CreateSession();
+}
