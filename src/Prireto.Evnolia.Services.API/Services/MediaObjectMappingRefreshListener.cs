@@ -29,7 +29,7 @@ namespace Prireto.Evnolia.Services.API.Services
                 if (e.Channel == "media_object_mapping_update")
                 {
                     _logger.LogInformation($"Media Proeprty Mapping Id:{e.Payload}");
-                    await _stopPropertyProvider.ReloadAsync();
+                    await _stopPropertyProvider.RefreshAsync();
                 }
             };
             await using var cmd = new NpgsqlCommand("LISTEN media_object_mapping_update", connection);

@@ -58,7 +58,7 @@ public class SyncVehicleTask
                     Name = odooVehicle.Name
                 };
 
-                await _vehicleOnboardingServices.SyncVehicleAsync(assetVehicle, updateProduct: !_vehicleInfoSettings.DoesUpdateProducts);
+                await _vehicleOnboardingServices.SyncVehicleAsync(assetVehicle, skipProducts: !_vehicleInfoSettings.DoesUpdateProducts);
 
                 odooVehicle.AssetId = assetVehicle.AssetTypeId;
 

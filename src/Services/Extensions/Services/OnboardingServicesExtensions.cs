@@ -20,7 +20,7 @@ namespace Prireto.Evnolia.Services.API.Services.Extensions.Services
         {
             services.AddTransient<IOnboardingDataContextFactory, OnboardingDataContextFactory>();
             services.AddTransient<IVehicleGroupDataAccessServices, VehicleGroupDataAccessServices>();
-            services.AddTransient<IVehicleGroupServices, Onboarding.VehicleGroupServices>();
+            services.AddTransient<IVehicleGroupServices, Prireto.Evnolia.Services.API.Services.Onboarding.VehicleGroupServices>();
             services.AddTransient<IAssetTypeDataAccessServices, AssetTypeDataAccessServices>();
             services.AddTransient<IAssetTypeServices, AssetTypeServices>();
         }
