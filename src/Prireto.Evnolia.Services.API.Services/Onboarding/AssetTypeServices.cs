@@ -95,7 +95,7 @@ public class AssetTypeServices : IAssetTypeServices
             var request = row.ToRequest();
             var validationErrors = FindInvalidatedFields(request, uniqueFields);
 
-            rows.Add(row.ToImportResult(request, row.RowNumber(), validationErrors));
+            rows.Add(request.ToImportResult(row.RowNumber(), validationErrors));
 
             if (validationErrors.Count > 0) return (default, validationErrors)!;
 

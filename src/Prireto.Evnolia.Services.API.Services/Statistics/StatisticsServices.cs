@@ -128,8 +128,8 @@ public class StatisticsServices : IStatisticsServices
             _operatorInfoSettings.OnlineCheck, mqttHeartbeats,
             connectionInfoResponse?.Value,
             openWispDevices.Devices, openWispDevices.IsStale,
-            LastUpdatedUtc: openWispDevices.LastCheckedUtc,
-            MonitorOnlineChecks: _monitorOnlineCheckResolver.Build());
+            openWispLastCheckedUtc: openWispDevices.LastCheckedUtc,
+            monitorOnlineChecks: _monitorOnlineCheckResolver.Build());
 
         var statistics = BuildOperatingStatistics(vehiclesResponse.Value, onlineStatusSources, vehiclePositions);
 

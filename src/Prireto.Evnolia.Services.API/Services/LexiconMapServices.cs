@@ -37,7 +37,7 @@ namespace Prireto.Evnolia.Services.API.Services
         }
         public async Task<Response<IList<RowError>>> ImportAsync(LexiconMapType type, Stream stream, string lang = "en")
         {
-            var resultData = Utils.ExcelHelper.Transform(stream, row =>
+            var resultData = ExcelHelper.Transform(stream, row =>
                 MapLexiconRow(row, type.ToString()) // 返回类型为 (LexiconMap Result, IList<string> Errors)
             );
 
@@ -64,7 +64,7 @@ namespace Prireto.Evnolia.Services.API.Services
                 {
                     return Response<IList<RowError>>.Error(_localizationService.Translate("file_is_empty_or_invalid", lang) ?? "File is empty or invalid");
                 }
-                var result = Utils.ExcelHelper.Transform(stream, row => MapLexiconRow(row,lang), continueOnError: true);
+                var result = ExcelHelper.Transform(stream, row => MapLexiconRow(row,lang), continueOnError: true);
 
                 if (result.Data == null)
                 {
@@ -154,7 +154,7 @@ namespace Prireto.Evnolia.Services.API.Services
                     { nameof(LexiconMap.NewChars), "Replaced" }
                 };
 
-                var stream = Utils.ExcelHelper.ExportStream(dataItems, columnMap);
+                var stream = ExcelHelper.ExportStream(dataItems, columnMap);
 
                 return Response<Stream>.Success(stream);
             }
@@ -187,7 +187,7 @@ namespace Prireto.Evnolia.Services.API.Services
                             { nameof(LexiconMap.IsActive), "Is Active" }
                 };
 
-                var stream = Utils.ExcelHelper.ExportStream(dataItems, columnMap);
+                var stream = ExcelHelper.ExportStream(dataItems, columnMap);
 
                 return Response<Stream>.Success(stream);
             }
@@ -265,7 +265,7 @@ namespace Prireto.Evnolia.Services.API.Services
                     { "Error", "Error" }
                 };
 
-                var stream = Utils.ExcelHelper.ExportStream(dataItems!, columnMap);
+                var stream = ExcelHelper.ExportStream(dataItems!, columnMap);
 
                 return Response<Stream>.Success(stream);
             }
@@ -295,7 +295,7 @@ namespace Prireto.Evnolia.Services.API.Services
                     { "StopName", _localizationService.Translate("replaced", lang) ?? "Replaced" }
                 };
 
-                var stream = Utils.ExcelHelper.ExportStream(dataItems, columnMap);
+                var stream = ExcelHelper.ExportStream(dataItems, columnMap);
 
                 return Response<Stream>.Success(stream);
             }

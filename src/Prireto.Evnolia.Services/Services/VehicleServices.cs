@@ -474,18 +474,16 @@ public class VehicleServices : IVehicleServices
     {
         var snapshot = await OpenWispSnapshotLoader.LoadAsync(openWispApiServices, _logger);
         return new OnlineStatusSources(
-            OperatorSiteKey: _operatorInfoSettings.Key,
-            OnlineIndicatorSecond: _mqttClientSettings.OnlineIndicatorSecond,
-            R5Slot: _vehicleInfoSettings.R5Slot,
-            OnlineCheck: _operatorInfoSettings.OnlineCheck,
-            MqttHeartbeats: mqttHeartbeats,
-            FortigateConnections: fortigateConnections,
-            OpenWispDevices: snapshot.Devices,
-            IsOpenWispStale: snapshot.IsStale,
-            OpenWispLastCheckedUtc: snapshot.LastCheckedUtc,
-            OpenWispLastCheckedByVehicle: null,
-            IncludeEmptyOpenWispTimestamp: true,
-            MonitorOnlineChecks: monitorOnlineCheckResolver.Build());
+            operatorKey: _operatorInfoSettings.Key,
+            onlineIndicatorSecond: _mqttClientSettings.OnlineIndicatorSecond,
+            r5Slot: _vehicleInfoSettings.R5Slot,
+            onlineCheck: _operatorInfoSettings.OnlineCheck,
+            mqttHeartbeats: mqttHeartbeats,
+            vpnConnections: fortigateConnections,
+            openWispDevices: snapshot.Devices,
+            openWispIsStale: snapshot.IsStale,
+            openWispLastCheckedUtc: snapshot.LastCheckedUtc,
+            monitorOnlineChecks: monitorOnlineCheckResolver.Build());
     }
 
     private async Task<(IList<VPNConnection> FortigateConnections, IDictionary<string, string> DemIpAddressDict)>

@@ -119,15 +119,15 @@ public class VehicleStatusSimpleInfoBuildSession : IVehicleStatusSimpleInfoBuild
             operatorKey: _operatorInfoSettings.Key,
             onlineIndicatorSecond: _mqttClientSettings.OnlineIndicatorSecond,
             r5Slot: _vehicleInfoSettings.R5Slot,
-            source: _operatorInfoSettings.OnlineCheck,
+            onlineCheck: _operatorInfoSettings.OnlineCheck,
             mqttHeartbeats: _mqttHeartbeats,
             vpnConnections: _vpnConnections,
             openWispDevices: _openWispDevices,
             openWispIsStale: _openWispIsStale,
             openWispLastCheckedUtc: _openWispLastCheckedUtc,
-            routerOnlineStatuses: _routerOnlineStatuses,
-            isRouterOnline: isEnabled,
-            resolvedChecks: _monitorOnlineCheckResolver.Build());
+            routerStatuses: _routerOnlineStatuses,
+            useRouterStatus: isEnabled,
+            monitorOnlineChecks: _monitorOnlineCheckResolver.Build());
         var vehicleStatusTable = new Dictionary<string, VehicleStatusInformationSimple>(_vehicles.Count);
         foreach (var item in _vehicles) AddFromVehicle(vehicleStatusTable, sources, demIpAddressDict, item);
         

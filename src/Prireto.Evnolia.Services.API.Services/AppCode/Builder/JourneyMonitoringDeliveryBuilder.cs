@@ -56,7 +56,7 @@ public class JourneyMonitoringDeliveryBuilder
                     })
             };
             
-            monitoredJourney.Extensions = new Extensions
+            monitoredJourney.Extensions = new Prireto.Evnolia.Domain.AVMS.Extensions
             {
                 Items = skippedStopsData.ToXmlElements()
             };

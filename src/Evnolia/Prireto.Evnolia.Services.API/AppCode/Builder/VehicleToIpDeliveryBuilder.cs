@@ -15,7 +15,7 @@ public class VehicleToIpDeliveryBuilder
         if (dto == null) return null;
 
         var vehicleToIpMessage = VehicleToIpBuilder.BuildVehicleToIpUsingGtfs(dto).InternalSignMessage;
-        var messageToSend = new Message
+        var messageToSend = new Prireto.Evnolia.Domain.AVMS.Message
         {
             Text = vehicleToIpMessage.Text,
             Mode = vehicleToIpMessage.Mode,
@@ -40,7 +40,7 @@ public class VehicleToIpDeliveryBuilder
 
         if (messageToSend.Text.Length > 0)
         {
-            vehicleToIpDelivery.Extensions = new Extensions { Items = MTXmlConvert.ToXmlElements(new InternalSign { Message = messageToSend }) };
+            vehicleToIpDelivery.Extensions = new Prireto.Evnolia.Domain.AVMS.Extensions { Items = MTXmlConvert.ToXmlElements(new InternalSign { Message = messageToSend }) };
         }
 
         return vehicleToIpDelivery;
@@ -51,7 +51,7 @@ public class VehicleToIpDeliveryBuilder
         if (dto == null) return null;
 
         var vehicleToIpMessage = VehicleToIpBuilder.BuildVehicleToIpUsingNdov(dto).InternalSignMessage;
-        var messageToSend = new Message
+        var messageToSend = new Prireto.Evnolia.Domain.AVMS.Message
         {
             Text = vehicleToIpMessage.Text,
             Mode = vehicleToIpMessage.Mode,
@@ -76,7 +76,7 @@ public class VehicleToIpDeliveryBuilder
 
         if (messageToSend.Text.Length > 0)
         {
-            vehicleToIpDelivery.Extensions = new Extensions { Items = MTXmlConvert.ToXmlElements(new InternalSign { Message = messageToSend }) };
+            vehicleToIpDelivery.Extensions = new Prireto.Evnolia.Domain.AVMS.Extensions { Items = MTXmlConvert.ToXmlElements(new InternalSign { Message = messageToSend }) };
         }
 
         return vehicleToIpDelivery;
