@@ -19,6 +19,10 @@ public static class CollectionExtensions
         }
     }
 
+    /// <summary>The items joined with commas ("a,b,c"); empty for none.</summary>
+    public static string ToCsvString(this IEnumerable<string>? items) =>
+        items is null ? string.Empty : string.Join(",", items);
+
     /// <summary>Orders by a text key, numeric keys first in numeric order, then the others in ordinal order.</summary>
     public static IOrderedEnumerable<T> OrderByNumberFirst<T>(this IEnumerable<T> items, Func<T, string?> keySelector) =>
         items.OrderBy(x => IsNumber(keySelector(x), out _) ? 0 : 1)

@@ -42,8 +42,18 @@ public static class StringExtensions
 
     public static string EnsureTrailingDelimiter(this string path) => Utils.FileHelper.EnsureTrailingDelimiter(path);
 
+    /// <summary>The value parsed as a whole number (invariant culture); <paramref name="defaultValue"/> when it does not parse.</summary>
+    public static long ToLong(this string? value, long defaultValue = 0) =>
+        long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : defaultValue;
+
     public static string[] SplitByDelimiter(this string value, string delimiter) =>
         string.IsNullOrEmpty(value) ? [] : value.Split(delimiter);
+
+    /// <summary>The parts of the value between <paramref name="delimiter"/>s, trimmed, without empty ones.</summary>
+    public static IList<string> SplitAndTrimByDelimiter(this string? value, string delimiter) =>
+        string.IsNullOrEmpty(value)
+            ? []
+            : value.Split(delimiter, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 
     /// <summary>The lines of the value (split on "\r\n", "\n" or "\r"), without empty ones.</summary>
     public static IList<string> SplitOnCarriageReturn(this string? value) =>
@@ -61,6 +71,18 @@ public static class StringExtensions
 
         var index = value.IndexOf(separator, StringComparison.Ordinal);
         return index < 0 ? value : value[..index];
+    }
+
+    /// <summary>The part of the value after the first <paramref name="separator"/>; empty when it has none.</summary>
+    public static string StringAfter(this string? value, string separator)
+    {
+        if (string.IsNullOrEmpty(value))
+        {
+            return string.Empty;
+        }
+
+        var index = value.IndexOf(separator, StringComparison.Ordinal);
+        return index < 0 ? string.Empty : value[(index + separator.Length)..];
     }
 
     /// <summary>Whether the value is an IPv4 address in dotted form (four numbers 0-255) or an IPv6 address.</summary>

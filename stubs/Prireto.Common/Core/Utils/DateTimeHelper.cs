@@ -36,6 +36,6 @@ public static class DateTimeHelper
         return new DateTimeOffset(local, timeZone.GetUtcOffset(local));
     }
 
-    private static TimeZoneInfo FindTimeZone(string timeZone) =>
+    internal static TimeZoneInfo FindTimeZone(string timeZone) =>
         string.IsNullOrWhiteSpace(timeZone) ? TimeZoneInfo.Utc : TimeZoneInfo.FindSystemTimeZoneById(timeZone);
 }

@@ -10,8 +10,8 @@ public class ObjectProperty
     public string? PropertyType { get; set; }
     public string? IconUrl { get; set; }
     public string? ImageUrl { get; set; }
-    public double? Longitude { get; set; }
-    public double? Latitude { get; set; }
-    public int Sequence { get; set; }
-    public bool IsVisible { get; set; }
+    public string? Longitude { get; set; }
+    public string? Latitude { get; set; }
+    public int? Sequence { get; set; }
+    public bool? IsVisible { get; set; }
 }

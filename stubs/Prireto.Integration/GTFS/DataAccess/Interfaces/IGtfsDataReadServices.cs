@@ -1,4 +1,6 @@
 // Stand-in for the maker's library Prireto.Integration.GTFS (not served by any registry): reading the stored static feed.
+using Prireto.Common.Core;
+using Prireto.Common.Core.Model.Pagination;
 using Prireto.Integration.GTFS.Domain;
 using Prireto.Integration.GTFS.Domain.API;
 using Prireto.Integration.GTFS.Entities.Enumerations;
@@ -20,6 +22,8 @@ public interface IGtfsDataReadServices
     Task<Stop?> LoadStopByIdAsync(IReadOnlyList<LexiconRule> rules, string stopId);
 
     Task<IList<Stop>> LoadStopsAsync(IReadOnlyList<LexiconRule> rules);
+
+    Task<PagedResult<Stop>> LoadStopsAsync(IReadOnlyList<LexiconRule> rules, DynamicFilterParams filterParams);
 
     Task<List<Stop>> LoadStopByTypeAsync(IReadOnlyList<LexiconRule> rules, StopType type);
 

@@ -1,5 +1,6 @@
 // Stand-in for the maker's library Prireto.Integration.GTFS (not served by any registry): the shape and stops of a vehicle's journey.
 using Prireto.Common.DataAccess.Domain;
+using Prireto.Common.DataAccess.Interfaces;
 using Prireto.Integration.GTFS.DataAccess.Domain;
 
 namespace Prireto.Integration.GTFS.Domain.API;
@@ -19,7 +20,7 @@ public class ShapeJourneyStop
     public IReadOnlyList<MTGeoCoordinate>? ModifiedStops { get; set; }
 }
 
-public class ShapeJourneyStopStop
+public class ShapeJourneyStopStop : IStopWithProperties
 {
     public string StopId { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
@@ -30,4 +31,6 @@ public class ShapeJourneyStopStop
 
     /// <summary>The stop is not in the static schedule of the trip (a replacement stop).</summary>
     public bool IsAdded { get; set; }
+
+    public IList<ObjectProperty> Properties { get; set; } = [];
 }

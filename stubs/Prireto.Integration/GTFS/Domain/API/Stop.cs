@@ -7,6 +7,10 @@ public class Stop
     public string StopId { get; set; } = string.Empty;
     public string StopCode { get; set; } = string.Empty;
     public string StopName { get; set; } = string.Empty;
+
+    /// <summary>The name as the feed gives it, before the lexicon rules replaced parts of it (StopName is the replaced one).</summary>
+    public string OriginalStopName { get; set; } = string.Empty;
+
     public string StopDesc { get; set; } = string.Empty;
     public double StopLat { get; set; }
     public double StopLon { get; set; }

@@ -1,5 +1,8 @@
 // Stand-in for the maker's library Prireto.Integration.NDOV (not served by any registry): the stop and route lists of the read services.
 // The services layer reads no member of RouteDestination and ConnectionRoute.
+using Prireto.Common.DataAccess.Domain;
+using Prireto.Common.DataAccess.Interfaces;
+
 namespace Prireto.Integration.NDOV.Domain.API;
 
 public class RouteDestination
@@ -10,14 +13,16 @@ public class ConnectionRoute
 {
 }
 
-public class TripStopInfo
+public class TripStopInfo : IStopWithProperties
 {
     public string StopId { get; set; } = string.Empty;
+    public IList<ObjectProperty> Properties { get; set; } = [];
 }
 
-public class StopByRoute
+public class StopByRoute : IStopWithProperties
 {
     public string StopId { get; set; } = string.Empty;
+    public IList<ObjectProperty> Properties { get; set; } = [];
 }
 
 public class ShapeJourneyStop
@@ -25,7 +30,8 @@ public class ShapeJourneyStop
     public IList<ShapeJourneyStopStop> Stops { get; set; } = [];
 }
 
-public class ShapeJourneyStopStop
+public class ShapeJourneyStopStop : IStopWithProperties
 {
     public string StopId { get; set; } = string.Empty;
+    public IList<ObjectProperty> Properties { get; set; } = [];
 }
