@@ -9,6 +9,7 @@ using Prireto.Integration.Odoo.API.Domain.Vehicle;
 using Prireto.Evnolia.Domain.Campaign;
 using Prireto.Evnolia.Services.API.Domain;
 using System.Collections.Frozen;
+using Prireto.Common.DataAccess.Domain;
 
 namespace Prireto.Evnolia.Services.API.Services.AppCode.Extensions;
 
