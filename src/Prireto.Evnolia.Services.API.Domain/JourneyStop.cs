@@ -1,4 +1,5 @@
 using Prireto.Common.DataAccess.Domain;
+using TransitRealtime;
 
 namespace Prireto.Evnolia.Services.API.Domain;
 
@@ -9,4 +10,5 @@ public class JourneyStop
     public int? TravelTimeToStop { get; set; }
     public int? ReferenceStopSequence { get; set; }
     public int PropagatedDelay { get; set; }
+    public IList<Modification> Modifications { get; set; } = [];
 }

@@ -16,6 +16,8 @@ public class SystemConfigurationColumn
 public class SystemConfigurationSubColumn
 {
     public int Id { get; set; }
+    public string Alias { get; set; } = string.Empty;
+    public string Code { get; set; } = string.Empty;
 }
 
 /// <summary>A configuration: its quantities by product type id.</summary>

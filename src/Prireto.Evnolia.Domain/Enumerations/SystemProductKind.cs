@@ -3,6 +3,7 @@ namespace Prireto.Evnolia.Domain.Enumerations;
 /// <summary>The kind of product a product type of a system configuration stands for.</summary>
 public enum SystemProductKind
 {
+    Unknown,
     Cam,
     Fvc,
     Camera,

@@ -1,3 +1,4 @@
+using Prireto.Common.Core.Utils;
 using Prireto.Evnolia.DataAccess.Domain.Public;
 
 namespace Prireto.Evnolia.Domain.Portal;
@@ -6,4 +7,5 @@ namespace Prireto.Evnolia.Domain.Portal;
 public class LexiconValidationResult
 {
     public List<LexiconMap>? Data { get; set; }
+    public List<RowError> Error { get; set; } = [];
 }

@@ -10,9 +10,15 @@ public class TftContainer
 public class DemProduct
 {
     public string Name { get; set; } = string.Empty;
+    public int ProductId { get; set; }
+    public int ProductTypeId { get; set; }
+    public IList<ProductProperty> Properties { get; set; } = [];
 }
 
 public class DpmProduct
 {
     public string Name { get; set; } = string.Empty;
+    public int ProductId { get; set; }
+    public int ProductTypeId { get; set; }
+    public IList<ProductProperty> Properties { get; set; } = [];
 }
