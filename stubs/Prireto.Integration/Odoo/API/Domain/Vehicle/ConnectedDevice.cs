@@ -3,7 +3,7 @@ namespace Prireto.Integration.Odoo.API.Domain.Vehicle;
 
 public class ConnectedDevice
 {
-    public int Id { get; set; }
+    public string Id { get; set; } = string.Empty;
     public string ProductName { get; set; } = string.Empty;
     public bool IsMonitor { get; set; }
     public string DeviceType { get; set; } = string.Empty;

@@ -5,12 +5,13 @@ namespace Prireto.Integration.Odoo.API.Domain.Vehicle;
 
 public class Vehicle
 {
-    public int Id { get; set; }
+    public string Id { get; set; } = string.Empty;
     public string VehicleNo { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public int OperatorId { get; set; }
     public string OperatorKey { get; set; } = string.Empty;
     public string VehicleType { get; set; } = string.Empty;
+    public string VehicleStatus { get; set; } = string.Empty;
     public DateTime? CommissionDate { get; set; }
     public int? AssetId { get; set; }
     public IList<ConnectedDevice> ConnectedDevices { get; set; } = [];
