@@ -2,7 +2,13 @@ using Prireto.Common.Abstractions.Caching;
 using Prireto.Common.Scheduler;
 using Prireto.Common.Scheduler.Interfaces;
 using Prireto.Evnolia.Services.API.Interfaces;
+using Prireto.Evnolia.Services.API.Interfaces.Onboarding;
+using Prireto.Evnolia.Services.API.Interfaces.Statistics;
 using Prireto.Evnolia.Services.API.Interfaces.Vehicle;
+using Prireto.Evnolia.Services.API.Services.AppCode;
+using Prireto.Evnolia.Services.API.Services.Asset;
+using Prireto.Evnolia.Services.API.Services.Statistics;
+using Prireto.Integration.OpenWisp.Services.Interfaces;
 using Prireto.Evnolia.Services.API.Services;
 using Prireto.Evnolia.Services.API.Services.Filter;
 using Prireto.Evnolia.Services.API.Services.Provider;
@@ -65,13 +71,48 @@ public class Program
         services.AddSingleton(new System.Text.Json.JsonSerializerOptions());
         services.AddSingleton<ResponseCache>();
 
-        // Services
+        // Services (as AddEvnoliaServices, AddMqttServices and AddOnboardingServices register them, until those compile)
         services.AddSingleton<IDeviceFilterService, DeviceFilterService>();
         services.AddTransient<IDepotInformationServices, DepotInformationServices>();
         services.AddTransient<ILRVManagerServices, LRVManagerServices>();
+        services.AddTransient<ISyncVehicleServices, SyncVehicleServices>();
+        services.AddTransient<IOpenWispDeviceRefreshedHandler, OpenWispVehicleSyncHandler>();
+        services.AddTransient<ILexiconMapServices, LexiconMapServices>();
+        services.AddTransient<IDisplayConfigurationServices, DisplayConfigurationServices>();
+        services.AddTransient<IMediaServices, MediaServices>();
+        services.AddTransient<IMediaPropertyServices, MediaPropertyServices>();
+        services.AddTransient<IMediaObjectMappingServices, MediaObjectMappingServices>();
+        services.AddTransient<IUiccCollectorServices, UiccCollectorServices>();
+        services.AddSingleton<IStopPropertyProvider, StopPropertyProvider>();
+        services.AddSingleton<MonitorOnlineCheckResolver>();
+        services.AddTransient<IMqttMessageProcessingServices, MqttMessageProcessingServices>();
+        services.AddTransient<Prireto.Evnolia.Services.API.Interfaces.Onboarding.IAssetTypeServices, Prireto.Evnolia.Services.API.Services.Onboarding.AssetTypeServices>();
+        services.AddTransient<IVehicleGroupServices, Prireto.Evnolia.Services.API.Services.Onboarding.VehicleGroupServices>();
+        services.AddTransient<Prireto.Evnolia.Services.API.Interfaces.IAssetTypeServices, Prireto.Evnolia.Services.API.Services.Asset.AssetTypeServices>();
+        services.AddTransient<IVehicleServices, VehicleServices>();
+        services.AddTransient<IVehicleStatusServices, VehicleStatusServices>();
+        services.AddTransient<IVehicleStatusInfoFactory, VehicleStatusInfoFactory>();
+        services.AddTransient<IVehicleStatusSimpleInfoFactory, VehicleStatusSimpleInfoFactory>();
+        services.AddTransient<IVehicleOnlineServices, VehicleOnlineServices>();
+        services.AddTransient<IVehicleOnboardingServices, VehicleOnboardingServices>();
+        services.AddTransient<IVehicleNdovStatusServices, VehicleNdovStatusServices>();
+        services.AddTransient<IOdooVehicleServices, OdooVehicleServices>();
+        services.AddTransient<IStatisticsServices, StatisticsServices>();
+        services.AddTransient<IEquipmentConfigurationServices, EquipmentConfigurationServices>();
+        services.AddTransient<IAssetEnumServices, AssetEnumServices>();
+        services.AddTransient<IProductTypeServices, ProductTypeServices>();
+        services.AddTransient<ISystemConfigurationServices, SystemConfigurationServices>();
+        services.AddTransient<ICampaignServices, CampaignServices>();
+        services.AddTransient<ICampaignProofOfPlayService, CampaignProofOfPlayService>();
+        services.AddTransient<IGtfsStateApiServices, GtfsStateApiServices>();
+        services.AddSingleton<IGtfsApiStore, GtfsApiStore>();
+        services.AddSingleton<IModifiedJourneyStore, ModifiedJourneyStore>();
+        services.AddTransient<IAvmsDummyDataService, AvmsDummyDataService>();
 
         // Background services
         services.AddHostedService<WatchdogBackgroundService>();
         services.AddHostedService<LRVManagerBackgroundWorkerService>();
+        services.AddHostedService<OnboardingVehiclesBackgroundWorkerService>();
+        services.AddHostedService<UiccCollectorBackgroundWorkerService>();
     }
 }

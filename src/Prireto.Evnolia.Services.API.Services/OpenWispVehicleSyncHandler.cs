@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Prireto.Common.Core.Localization;
 using Prireto.Integration.MQTT.Domain;
 using Prireto.Integration.OpenWisp.Services.Domain;
 using Prireto.Integration.OpenWisp.Services.Interfaces;

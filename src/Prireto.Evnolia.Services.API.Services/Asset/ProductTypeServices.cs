@@ -5,7 +5,6 @@ using Prireto.Evnolia.Services.API.Domain.Asset;
 using Prireto.Evnolia.Services.API.Interfaces;
 using Microsoft.AspNetCore.Http;
 using Prireto.Evnolia.Services.API.Services.Extensions;
-using Prireto.Common.Core.Interfaces;
 using Prireto.Common.Core.Utils;
 using Prireto.Common.Core.Configuration;
 using Prireto.Common.Core.Extensions;

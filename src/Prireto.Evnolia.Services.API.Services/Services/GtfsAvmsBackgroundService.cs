@@ -6,7 +6,6 @@ using Prireto.Integration.GTFS.DataAccess.Provider;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Evnolia.DataAccess.Interfaces;
 using Prireto.Evnolia.Domain;
-using Prireto.Evnolia.Services.API.Extensions;
 using Prireto.Evnolia.Services.API.Interfaces;
 using Prireto.Evnolia.Services.API.Services.Extensions;
 using Microsoft.Extensions.Hosting;
@@ -17,22 +16,16 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Prireto.Evnolia.Services.API.Domain;
-using Prireto.Evnolia.DataAccess.Enum;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Extensions;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
-using Prireto.Evnolia.Services.API.AppCode.Extensions;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.AppCode;
-using Prireto.Integration.GTFS.DataAccess.PostgreSQL.AppCode.Extensions;
 using System.Collections.Concurrent;
-using Prireto.Common.Configuration;
 using Microsoft.Extensions.Configuration;
 using Prireto.Common.Core.Configuration;
-using Prireto.Evnolia.Services.API.AppCode.Services;
 using Prireto.Evnolia.Domain.Settings;
 using Prireto.Integration.GTFS.Domain;
 using Prireto.Integration.GTFS.Interfaces;
 using Prireto.Evnolia.DataAccess.Domain.Asset;
-using Prireto.Evnolia.DataAccess.PostgreSQL.Extensions.DeviceProfile;
 
 namespace Prireto.Evnolia.Services.API.Services
 {

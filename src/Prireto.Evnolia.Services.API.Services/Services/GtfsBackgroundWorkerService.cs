@@ -11,7 +11,6 @@ using Quartz;
 using T = System.Threading.Tasks;
 using System;
 using System.Threading;
-using Prireto.Common.Configuration;
 using Prireto.Integration.GTFS.Domain;
 using Prireto.Integration.GTFS.Hosting;
 using Prireto.Evnolia.Domain.Settings;

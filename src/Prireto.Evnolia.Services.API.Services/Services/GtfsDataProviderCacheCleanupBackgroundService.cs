@@ -1,4 +1,3 @@
-using Prireto.Common.Configuration;
 using Prireto.Evnolia.DataAccess.Interfaces;
 using Prireto.Evnolia.Domain.Settings;
 using Microsoft.Extensions.Hosting;

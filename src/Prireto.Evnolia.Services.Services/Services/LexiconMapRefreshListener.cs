@@ -1,10 +1,7 @@
-using Prireto.Common.Configuration;
 using Prireto.Infrastructure.SignalR.Server;
 using Prireto.Evnolia.DataAccess;
-using Prireto.Evnolia.DataAccess.Enum;
 using Prireto.Evnolia.DataAccess.Interfaces;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
-using Prireto.Evnolia.Domain.Api.Signalr.SignalrConnection;
 using Prireto.Evnolia.Domain.Settings;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;

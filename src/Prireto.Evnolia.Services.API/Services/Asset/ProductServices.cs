@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Prireto.Common.Core;
 using Prireto.Common.Core.Extensions;
-using Prireto.Common.DataAccess.Base;
 using Prireto.Common.Network.Domain;
 using Prireto.Common.Network.Interfaces;
 using Prireto.Integration.MQTT.Domain;
