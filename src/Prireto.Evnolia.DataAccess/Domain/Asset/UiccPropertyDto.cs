@@ -4,6 +4,7 @@ namespace Prireto.Evnolia.DataAccess.Domain.Asset;
 public class UiccPropertyDto
 {
     public int Id { get; set; }
+    public string VehicleId { get; set; } = string.Empty;
     public string DeviceType { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public string? Label { get; set; }

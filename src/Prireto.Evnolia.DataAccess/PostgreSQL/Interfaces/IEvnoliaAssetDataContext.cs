@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Prireto.Evnolia.DataAccess.Domain.Asset;
 
@@ -8,8 +9,25 @@ namespace Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
 public interface IEvnoliaAssetDataContext : IDisposable, IAsyncDisposable
 {
     DatabaseFacade Database { get; }
+    ChangeTracker ChangeTracker { get; }
+    DbSet<VehicleDto> Vehicles { get; }
+    DbSet<AssetTypeDto> AssetTypes { get; }
+    DbSet<AssetEnumDto> AssetEnums { get; }
     DbSet<ProductDto> Products { get; }
+    DbSet<CpuPropertyDto> CpuProperties { get; }
+    DbSet<PoePropertyDto> PoeProperties { get; }
+    DbSet<SysPropertyDto> SysProperties { get; }
+    DbSet<VcgPropertyDto> VcgProperties { get; }
+    DbSet<CamPropertyDto> CamProperties { get; }
+    DbSet<DemPropertyDto> DemProperties { get; }
+    DbSet<DpmPropertyDto> DpmProperties { get; }
     DbSet<ProductTypeDto> ProductTypes { get; }
     DbSet<ProductTypePropertyDto> ProductTypeProperties { get; }
+    DbSet<ProductCategoryDto> ProductCategories { get; }
+    DbSet<SystemConfigurationDto> SystemConfigurations { get; }
+    DbSet<DisplayConfigurationDto> DisplayConfigurations { get; }
+    DbSet<UiccPropertyDto> UiccProperties { get; }
+    EntityEntry<TEntity> Entry<TEntity>(TEntity entity) where TEntity : class;
+    int SaveChanges();
     Task<int> SaveChangesAsync(CancellationToken cancellationToken = default);
 }

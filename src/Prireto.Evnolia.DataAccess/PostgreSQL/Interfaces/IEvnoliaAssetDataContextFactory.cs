@@ -3,6 +3,7 @@ namespace Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
 /// <summary>Creates the data context of the asset schema (vehicles, products, product and asset types).</summary>
 public interface IEvnoliaAssetDataContextFactory
 {
-    /// <param name="caller">The name of the calling method, for the connection's logs; optional.</param>
+    /// <summary>A new context on its own connection; the caller disposes it.</summary>
+    /// <param name="caller">The name of the calling method, for the connection's logs (its application name); optional.</param>
     IEvnoliaAssetDataContext Create(string? caller = null);
 }

@@ -1,10 +1,10 @@
-using Microsoft.EntityFrameworkCore;
-
 namespace Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
 
 /// <summary>Creates the data context of the public schema (media, media properties and mappings, lexicon maps).</summary>
 public interface IEvnoliaPublicDataContextFactory
 {
     string ConnectionString { get; }
-    DbContext Create();
+
+    /// <summary>A new context on its own connection; the caller disposes it.</summary>
+    EvnoliaPublicDataContext Create();
 }

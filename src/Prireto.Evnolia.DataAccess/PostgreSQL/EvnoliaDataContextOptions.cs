@@ -1,0 +1,46 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Npgsql;
+
+namespace Prireto.Evnolia.DataAccess.PostgreSQL;
+
+/// <summary>The connection string of the Evnolia database and the options of its data contexts.</summary>
+public static class EvnoliaDataContextOptions
+{
+    /// <summary>The name of the connection string in the configuration (<c>ConnectionStrings:Evnolia</c>).</summary>
+    public const string ConnectionStringName = "Evnolia";
+
+    public static string GetConnectionString(IConfiguration configuration)
+    {
+        var connectionString = configuration.GetConnectionString(ConnectionStringName);
+        if (string.IsNullOrWhiteSpace(connectionString))
+        {
+            throw new InvalidOperationException(
+                $"The connection string 'ConnectionStrings:{ConnectionStringName}' is not configured.");
+        }
+
+        return connectionString;
+    }
+
+    /// <summary>The connection string with the application name the server logs for its connections.</summary>
+    public static string WithApplicationName(string connectionString, string? caller)
+    {
+        if (string.IsNullOrWhiteSpace(caller))
+        {
+            return connectionString;
+        }
+
+        var builder = new NpgsqlConnectionStringBuilder(connectionString);
+        var name = $"{builder.ApplicationName ?? "evnolia"}:{caller}";
+        // PostgreSQL keeps the first 63 bytes of an application name.
+        builder.ApplicationName = name.Length > 63 ? name[..63] : name;
+        return builder.ConnectionString;
+    }
+
+    public static DbContextOptions<TContext> Build<TContext>(string connectionString) where TContext : DbContext
+    {
+        return new DbContextOptionsBuilder<TContext>()
+            .UseNpgsql(connectionString)
+            .Options;
+    }
+}
