@@ -1,6 +1,9 @@
 using Prireto.Common.Abstractions.Caching;
 using Prireto.Common.Scheduler;
 using Prireto.Common.Scheduler.Interfaces;
+using Prireto.Evnolia.DataAccess.PostgreSQL;
+using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
+using Prireto.Evnolia.DataAccess.PostgreSQL.Services;
 using Prireto.Evnolia.Services.API.Interfaces;
 using Prireto.Evnolia.Services.API.Interfaces.Onboarding;
 using Prireto.Evnolia.Services.API.Interfaces.Statistics;
@@ -40,6 +43,9 @@ public class Program
 
     public static void ConfigureServices(IServiceCollection services)
     {
+        // The schema first, before any service that reads the database starts
+        services.AddHostedService<EvnoliaSchemaInitializer>();
+
         services.AddControllers();
         services.AddTransient<IApplicationModelProvider, ConfigToggleControllerFilter>();
         services.AddTransient<IApplicationModelProvider, OperatorControllerFilter>();
@@ -50,6 +56,15 @@ public class Program
         services.AddQuartz();
         services.AddQuartzHostedService(options => options.WaitForJobsToComplete = true);
         services.AddSingleton<ISchedulerProviderService, SchedulerProviderService>();
+
+        // Data contexts (as AddEvnoliaServices registers them, until it compiles)
+        services.AddTransient<IEvnoliaDataContextFactory, EvnoliaDataContextFactory>();
+        services.AddTransient<IEvnoliaPortalDataContextFactory, EvnoliaPortalDataContextFactory>();
+        services.AddTransient<IEvnoliaConfigDataContextFactory, EvnoliaConfigDataContextFactory>();
+        services.AddTransient<IEvnoliaAssetDataContextFactory, EvnoliaAssetDataContextFactory>();
+        services.AddTransient<IEvnoliaPublicDataContextFactory, EvnoliaPublicDataContextFactory>();
+        services.AddTransient<IDeviceConfigDataContextFactory, DeviceConfigDataContextFactory>();
+        services.AddTransient<ICctvUploadRequestDataContextFactory, CctvUploadRequestDataContextFactory>();
 
         // Settings providers
         services.AddTransient<IOperatorInfoSettingsProvider, OperatorInfoSettingsProvider>();
@@ -101,6 +116,7 @@ public class Program
         services.AddTransient<IEquipmentConfigurationServices, EquipmentConfigurationServices>();
         services.AddTransient<IAssetEnumServices, AssetEnumServices>();
         services.AddTransient<IProductTypeServices, ProductTypeServices>();
+        services.AddTransient<IProductServices, ProductServices>();
         services.AddTransient<ISystemConfigurationServices, SystemConfigurationServices>();
         services.AddTransient<ICampaignServices, CampaignServices>();
         services.AddTransient<ICampaignProofOfPlayService, CampaignProofOfPlayService>();
