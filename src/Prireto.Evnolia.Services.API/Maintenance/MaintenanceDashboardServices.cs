@@ -107,6 +107,8 @@ namespace Prireto.Evnolia.Services.API.Services
         {
             _serviceProvider = serviceProvider;
             _settingsProvider = settingsProvider;
+            WAITING_THRESHOLD = settingsProvider.Get().SSHWaitingThreshold;
+            _backupFilePath = Path.Combine(ConfigurationHelper.GetStringValue("Application", "WorkingDirectory"), "maintenance-dashboard.json");
             _vehicleServices = vehicleServices;
             _openWRTSSHServiceClient = openWRTSSHServiceClient;
             _mqttClientSettingsProvider = mqttClientSettingsProvider;
