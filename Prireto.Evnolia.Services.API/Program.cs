@@ -66,6 +66,10 @@ public class Program
         services.AddTransient<IDeviceConfigDataContextFactory, DeviceConfigDataContextFactory>();
         services.AddTransient<ICctvUploadRequestDataContextFactory, CctvUploadRequestDataContextFactory>();
 
+        // Asset data services and cached providers (as AddEvnoliaServices registers them, until it compiles)
+
+        // Portal and public data services and cached providers (as AddEvnoliaServices registers them, until it compiles)
+
         // Settings providers
         services.AddTransient<IOperatorInfoSettingsProvider, OperatorInfoSettingsProvider>();
         services.AddTransient<IVehicleInfoSettingsProvider, VehicleInfoSettingsProvider>();
