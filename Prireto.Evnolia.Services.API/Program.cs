@@ -69,6 +69,17 @@ public class Program
         // Asset data services and cached providers (as AddEvnoliaServices registers them, until it compiles)
 
         // Portal and public data services and cached providers (as AddEvnoliaServices registers them, until it compiles)
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IEvnoliaPortalDataServices, EvnoliaPortalDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IDeviceConfigDataServices, DeviceConfigDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.ICctvUploadRequestDataServices, CctvUploadRequestDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IMediaDataServices, MediaDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IMediaPropertyDataServices, MediaPropertyDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IMediaObjectMappingDataServices, MediaObjectMappingDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.ILexiconMapDataServices, LexiconMapDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IProofOfPlayDataServices, ProofOfPlayDataServices>();
+        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.ILexiconMapProvider>(sp =>
+            new Prireto.Evnolia.DataAccess.PostgreSQL.Providers.LexiconMapProvider(sp.GetRequiredService<IServiceScopeFactory>()));
+        services.AddSingleton<Prireto.Common.Localization.Interfaces.ILocalizationService, Prireto.Common.Localization.LocalizationService>();
 
         // Settings providers
         services.AddTransient<IOperatorInfoSettingsProvider, OperatorInfoSettingsProvider>();
@@ -131,6 +142,8 @@ public class Program
 
         // Background services
         services.AddHostedService<WatchdogBackgroundService>();
+        services.AddHostedService<MediaObjectMappingRefreshListener>();
+        services.AddHostedService<LexiconMapRefreshListener>();
         services.AddHostedService<LRVManagerBackgroundWorkerService>();
         services.AddHostedService<OnboardingVehiclesBackgroundWorkerService>();
         services.AddHostedService<UiccCollectorBackgroundWorkerService>();

@@ -38,7 +38,7 @@ namespace Prireto.Evnolia.Services.API.Services
         public async Task<Response<IList<RowError>>> ImportAsync(LexiconMapType type, Stream stream, string lang = "en")
         {
             var resultData = ExcelHelper.Transform(stream, row =>
-                MapLexiconRow(row, type.ToString()) // 返回类型为 (LexiconMap Result, IList<string> Errors)
+                MapLexiconRow(row, type: type.ToString()) // 返回类型为 (LexiconMap Result, IList<string> Errors)
             );
 
             if (resultData.Data == null)

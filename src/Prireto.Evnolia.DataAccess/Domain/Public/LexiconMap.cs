@@ -19,17 +19,29 @@ public class LexiconMap
     public bool IsActive { get; set; }
 }
 
-/// <summary>The types of lexicon rules.</summary>
+/// <summary>The types of lexicon rules: the names they apply to.</summary>
 public enum LexiconMapType
 {
+    /// <summary>Stop names.</summary>
+    Stop,
+    /// <summary>Route (long) names.</summary>
+    Route,
+    /// <summary>Trip headsigns (destinations).</summary>
+    Headsign
 }
 
-/// <summary>The filter of a lexicon rule export.</summary>
+/// <summary>The filter of a lexicon rule export; an empty field does not filter.</summary>
 public class LexiconMapFilter
 {
+    public string? Type { get; set; }
+    public bool? IsActive { get; set; }
 }
 
-/// <summary>The changes to a lexicon rule.</summary>
+/// <summary>The changes to a lexicon rule; an empty field leaves its value as it is.</summary>
 public class LexiconMapUpdate
 {
+    public string? OldChars { get; set; }
+    public string? NewChars { get; set; }
+    public string? Type { get; set; }
+    public bool? IsActive { get; set; }
 }
