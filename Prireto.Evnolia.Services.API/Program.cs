@@ -134,7 +134,7 @@ public class Program
         services.AddTransient<IProductServices, ProductServices>();
         services.AddTransient<ISystemConfigurationServices, SystemConfigurationServices>();
         services.AddTransient<ICampaignServices, CampaignServices>();
-        services.AddTransient<ICampaignProofOfPlayService, CampaignProofOfPlayService>();
+        services.AddSingleton<ICampaignProofOfPlayService, CampaignProofOfPlayService>();
         services.AddTransient<IGtfsStateApiServices, GtfsStateApiServices>();
         services.AddSingleton<IGtfsApiStore, GtfsApiStore>();
         services.AddSingleton<IModifiedJourneyStore, ModifiedJourneyStore>();
