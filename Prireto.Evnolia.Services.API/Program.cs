@@ -67,6 +67,21 @@ public class Program
         services.AddTransient<ICctvUploadRequestDataContextFactory, CctvUploadRequestDataContextFactory>();
 
         // Asset data services and cached providers (as AddEvnoliaServices registers them, until it compiles)
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IAssetTypeDataServices, AssetTypeDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IAssetEnumDataServices, AssetEnumDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.ISystemConfigurationDataServices, SystemConfigurationDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IProductTypeDataServices, ProductTypeDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IProductCategoryDataServices, ProductCategoryDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IVehicleDataServices, VehicleDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IUiccPropertyDataServices, UiccPropertyDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IDisplayConfigurationDataServices, DisplayConfigurationDataServices>();
+        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IEvnoliaConfigDataServices, EvnoliaConfigDataServices>();
+        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IAssetTypeProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.AssetTypeProvider>();
+        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IProductTypeProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.CachedProductTypeProvider>();
+        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IDemIpAddressProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.CachedDemIpAddressProvider>();
+        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IDisplayConfigurationProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.DisplayConfigurationProvider>();
+        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IVehicleProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.VehicleProvider>();
+        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.ISystemConfigurationProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.SystemConfigurationProvider>();
 
         // Portal and public data services and cached providers (as AddEvnoliaServices registers them, until it compiles)
 
@@ -134,5 +149,9 @@ public class Program
         services.AddHostedService<LRVManagerBackgroundWorkerService>();
         services.AddHostedService<OnboardingVehiclesBackgroundWorkerService>();
         services.AddHostedService<UiccCollectorBackgroundWorkerService>();
+        services.AddHostedService<AssetTypeRefreshListener>();
+        services.AddHostedService<VehicleRefreshListener>();
+        services.AddHostedService<SystemConfigurationRefreshListener>();
+        services.AddHostedService<DisplayConfigurationRefreshListener>();
     }
 }
