@@ -57,14 +57,6 @@ public class AssetServicesTests(HostFixture host)
     public async Task Product_type_is_created_updated_and_deleted_with_its_image()
     {
         await using var context = NewContext();
-        // The services file a product type of no listed display category under the category "Unknown".
-        var addedCategory = !await context.ProductCategories.AnyAsync(x => x.Name.ToLower() == "unknown");
-        if (addedCategory)
-        {
-            context.ProductCategories.Add(new ProductCategoryDto { Name = "Unknown" });
-            await context.SaveChangesAsync();
-        }
-
         var configuration = host.Get<IConfiguration>();
         var imagesDirectory = Path.Combine(configuration["Application:WorkingDirectory"]!, configuration["Application:ImagesPath"]!);
         var services = host.Get<IProductTypeServices>();
@@ -88,10 +80,6 @@ public class AssetServicesTests(HostFixture host)
         finally
         {
             await context.ProductTypes.Where(x => x.Id == id).ExecuteDeleteAsync();
-            if (addedCategory)
-            {
-                await context.ProductCategories.Where(x => x.Name == "Unknown").ExecuteDeleteAsync();
-            }
         }
     }
 
