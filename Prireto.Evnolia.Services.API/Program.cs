@@ -96,6 +96,12 @@ public class Program
             new Prireto.Evnolia.DataAccess.PostgreSQL.Providers.LexiconMapProvider(sp.GetRequiredService<IServiceScopeFactory>()));
         services.AddSingleton<Prireto.Common.Localization.Interfaces.ILocalizationService, Prireto.Common.Localization.LocalizationService>();
 
+        // MQTT library: broker settings, clients and the stored messages (as AddMqttServices registers them, until it compiles)
+        services.AddTransient<Prireto.Integration.MQTT.Interfaces.IMqttClientSettingsProvider, Prireto.Integration.MQTT.AppCode.MqttClientSettingsProvider>();
+        services.AddTransient<Prireto.Integration.MQTT.Interfaces.IMqttClientProvider, Prireto.Integration.MQTT.Services.MqttClientProvider>();
+        services.AddTransient<Prireto.Integration.MQTT.DataAccess.PostgreSQL.Interfaces.IMqttDataContextFactory, Prireto.Integration.MQTT.DataAccess.PostgreSQL.Services.MqttDataContextFactory>();
+        services.AddTransient<Prireto.Integration.MQTT.DataAccess.Interfaces.IMqttDataAccessServices, Prireto.Integration.MQTT.DataAccess.PostgreSQL.Services.MqttDataAccessServices>();
+
         // Settings providers
         services.AddTransient<IOperatorInfoSettingsProvider, OperatorInfoSettingsProvider>();
         services.AddTransient<IVehicleInfoSettingsProvider, VehicleInfoSettingsProvider>();

@@ -8,7 +8,7 @@ public interface IMqttDataContextFactory
     IMqttDataContext Create();
 }
 
-public interface IMqttDataContext
+public interface IMqttDataContext : IDisposable
 {
     IQueryable<MqttMessageDto> MqttMessages { get; }
 
