@@ -17,6 +17,9 @@ using Prireto.Evnolia.Services.API.Services.Filter;
 using Prireto.Evnolia.Services.API.Services.Provider;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Quartz;
+using SlimMessageBus.Host;
+using SlimMessageBus.Host.Memory;
+using SlimMessageBus.Host.Serialization.Json;
 
 namespace Prireto.Evnolia.Services.API;
 
@@ -101,6 +104,17 @@ public class Program
         services.AddTransient<Prireto.Integration.MQTT.Interfaces.IMqttClientProvider, Prireto.Integration.MQTT.Services.MqttClientProvider>();
         services.AddTransient<Prireto.Integration.MQTT.DataAccess.PostgreSQL.Interfaces.IMqttDataContextFactory, Prireto.Integration.MQTT.DataAccess.PostgreSQL.Services.MqttDataContextFactory>();
         services.AddTransient<Prireto.Integration.MQTT.DataAccess.Interfaces.IMqttDataAccessServices, Prireto.Integration.MQTT.DataAccess.PostgreSQL.Services.MqttDataAccessServices>();
+        services.AddSingleton<ChannelProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>();
+        services.AddSingleton<IProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>(sp => sp.GetRequiredService<ChannelProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>());
+
+        // Message bus (as AddMessageBusServices registers it, until it compiles; CctvUploadProgressMessageHandler
+        // does not exist yet, so the CCTV upload progress events have no consumer)
+        services.AddSlimMessageBus(mbb =>
+        {
+            mbb.WithProviderMemory(cfg => { cfg.EnableMessageSerialization = true; });
+            mbb.AddJsonSerializer();
+            mbb.Produce<Prireto.Integration.MQTT.Messages.MqttStatusCctvUploadProgressEvent>(x => x.DefaultTopic("cctv_upload_progress"));
+        });
 
         // Settings providers
         services.AddTransient<IOperatorInfoSettingsProvider, OperatorInfoSettingsProvider>();

@@ -4,6 +4,13 @@ using Prireto.Integration.MQTT.DataAccess.Interfaces;
 using Prireto.Integration.MQTT.DataAccess.PostgreSQL;
 using Prireto.Integration.MQTT.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Integration.MQTT.Domain;
+using Prireto.Common.Scheduler.Interfaces;
+using Prireto.Integration.MQTT.Extensions;
+using Prireto.Integration.MQTT.Interfaces;
+using Prireto.Integration.MQTT.Services.Scheduler;
+using Prireto.Integration.MQTT.Utils;
+using MQTTnet;
+using Quartz;
 
 namespace Prireto.Evnolia.Tests;
 
@@ -65,6 +72,74 @@ public class MqttTests(HostFixture host)
                 x => x.VehicleId == vehicleId && x.XtrTopicPart2 == "loader_json", x => x.Topic);
 
             Assert.Equal(newer.PayloadJson, Assert.Single(latest).PayloadJson);
+        }
+        finally
+        {
+            await RemoveVehicleAsync(vehicleId);
+        }
+    }
+
+    [Fact]
+    public async Task Heartbeat_published_on_the_broker_is_parsed_and_stored()
+    {
+        var vehicleId = NewVehicleId();
+        var topic = $"mt/via/{vehicleId}/{Guid.NewGuid()}/cpu/heartbeat";
+        var settings = host.Get<IMqttClientSettingsProvider>().Get();
+        MqttClientOptions Options(string role) => new MqttClientOptionsBuilder()
+            .WithTcpServer(settings.Host, settings.Port).WithClientId($"{settings.ClientId}-{role}-{vehicleId}").Build();
+        using var subscriber = host.Get<IMqttClientProvider>().CreateClient();
+        using var publisher = host.Get<IMqttClientProvider>().CreateClient();
+        var received = new TaskCompletionSource<MTMqttMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        subscriber.ApplicationMessageReceivedAsync += args =>
+        {
+            var message = MqttMessageBuilder.BuildFromRaw(MqttMessageParser.ToRawMqttMessage(args));
+            if (message is not null) received.TrySetResult(message);
+            return Task.CompletedTask;
+        };
+        try
+        {
+            await subscriber.ConnectAsync(Options("subscriber"));
+            await subscriber.SubscribeAsync(topic);
+            await publisher.ConnectAsync(Options("publisher"));
+            await publisher.PublishStringAsync(topic, """{"uptime": 30}""");
+
+            var message = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.True(message.IsHeartbeat());
+            var dataAccess = host.Get<IMqttDataAccessServices>();
+            await dataAccess.UpsertLatestHeartbeatMessageAsync(new MTMqttHeartbeat(message));
+
+            Assert.Equal(30, Assert.Single(await dataAccess.LoadLatestHeartbeatsByVehicleAsync("VIA", vehicleId)).Uptime);
+        }
+        finally
+        {
+            await RemoveVehicleAsync(vehicleId);
+        }
+    }
+
+    [Fact]
+    public async Task Cleanup_job_removes_messages_older_than_the_retention()
+    {
+        var vehicleId = NewVehicleId();
+        var old = Build($"mt/via/{vehicleId}/{Guid.NewGuid()}/cpu/status", """{"state": "old"}""");
+        old.CreateDate = DateTime.UtcNow.AddDays(-30);
+        var recent = Build($"mt/via/{vehicleId}/{Guid.NewGuid()}/cpu/status", """{"state": "recent"}""");
+        try
+        {
+            await host.Get<IMqttDataAccessServices>().SaveMessagesBatchAsync([old, recent]);
+
+            var scheduler = host.Get<ISchedulerProviderService>().GetScheduler("MqttTests");
+            var job = JobBuilder.Create<CleanupOldMqttMessagesJob>().WithIdentity($"cleanup-{vehicleId}", "mqtt-test").Build();
+            await scheduler.ScheduleJob(job, TriggerBuilder.Create().StartNow().Build());
+
+            using var context = (MqttDataContext)host.Get<IMqttDataContextFactory>().Create();
+            var left = 2;
+            for (var attempt = 0; attempt < 40 && left != 1; attempt++)
+            {
+                await Task.Delay(250);
+                left = await context.Messages.CountAsync(x => x.VehicleId == vehicleId);
+            }
+
+            Assert.Equal(recent.PayloadJson, (await context.Messages.SingleAsync(x => x.VehicleId == vehicleId)).PayloadJson);
         }
         finally
         {
