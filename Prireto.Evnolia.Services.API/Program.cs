@@ -55,6 +55,7 @@ public class Program
         services.AddEndpointsApiExplorer();
         services.AddSwaggerGen(options => options.DocumentFilter<OperatorSwaggerFilter>());
         services.AddHttpClient();
+        services.AddSignalR();
 
         services.AddQuartz();
         services.AddQuartzHostedService(options => options.WaitForJobsToComplete = true);
