@@ -117,6 +117,9 @@ public class Program
             mbb.Produce<Prireto.Integration.MQTT.Messages.MqttStatusCctvUploadProgressEvent>(x => x.DefaultTopic("cctv_upload_progress"));
         });
 
+        // Network library: SSH/SCP/SFTP commands to the devices (the maker registers it outside the first commit)
+        services.AddTransient<Prireto.Common.Network.Interfaces.INetworkCommandFactory, Prireto.Common.Network.NetworkCommandFactory>();
+
         // Settings providers
         services.AddTransient<IOperatorInfoSettingsProvider, OperatorInfoSettingsProvider>();
         services.AddTransient<IVehicleInfoSettingsProvider, VehicleInfoSettingsProvider>();
@@ -149,6 +152,7 @@ public class Program
         services.AddTransient<IMediaPropertyServices, MediaPropertyServices>();
         services.AddTransient<IMediaObjectMappingServices, MediaObjectMappingServices>();
         services.AddTransient<IUiccCollectorServices, UiccCollectorServices>();
+        services.AddTransient<IUiccSshCommandService, UiccSshCommandService>();
         services.AddSingleton<IStopPropertyProvider, StopPropertyProvider>();
         services.AddSingleton<MonitorOnlineCheckResolver>();
         services.AddTransient<IMqttMessageProcessingServices, MqttMessageProcessingServices>();
