@@ -179,6 +179,8 @@ public class Program
         services.AddSingleton<IGtfsApiStore, GtfsApiStore>();
         services.AddSingleton<IModifiedJourneyStore, ModifiedJourneyStore>();
         services.AddTransient<IAvmsDummyDataService, AvmsDummyDataService>();
+        services.AddTransient<IVehicleDeviceServices, VehicleDeviceServices>();
+        services.AddTransient<IRecordingServices, RecordingServices>();
 
         // Background services
         services.AddHostedService<WatchdogBackgroundService>();
@@ -187,6 +189,7 @@ public class Program
         services.AddHostedService<LRVManagerBackgroundWorkerService>();
         services.AddHostedService<OnboardingVehiclesBackgroundWorkerService>();
         services.AddHostedService<UiccCollectorBackgroundWorkerService>();
+        services.AddHostedService<ProcessQueueWorker>();
         services.AddHostedService<AssetTypeRefreshListener>();
         services.AddHostedService<VehicleRefreshListener>();
         services.AddHostedService<SystemConfigurationRefreshListener>();

@@ -68,6 +68,10 @@ CONFIG
 if ! (exec 3<>/dev/tcp/127.0.0.1/2222) 2>/dev/null; then
     /usr/sbin/sshd -t -f /tmp/evnolia-sshd/sshd_config
     /usr/sbin/sshd -f /tmp/evnolia-sshd/sshd_config -E /tmp/evnolia-sshd/sshd.log
+else
+    # already running (maybe for another checkout): reread the config written above
+    kill -HUP "$(cat /tmp/evnolia-sshd/sshd.pid)"
+    sleep 1
 fi
 
 for port in 1883 8089 2222; do

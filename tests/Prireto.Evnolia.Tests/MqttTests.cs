@@ -10,6 +10,8 @@ using Prireto.Integration.MQTT.Interfaces;
 using Prireto.Integration.MQTT.Services.Scheduler;
 using Prireto.Integration.MQTT.Utils;
 using MQTTnet;
+using Prireto.Evnolia.Services.API.Domain;
+using Prireto.Evnolia.Services.API.Interfaces;
 using Quartz;
 
 namespace Prireto.Evnolia.Tests;
@@ -48,6 +50,31 @@ public class MqttTests(HostFixture host)
             Assert.Equal(120, stored.Uptime);
             Assert.Equal(1, stored.WarningCount);
             Assert.Contains(await dataAccess.LoadLatestHeartbeatsByOperatorAsync("VIA"), x => x.VehicleId == vehicleId);
+        }
+        finally
+        {
+            await RemoveVehicleAsync(vehicleId);
+        }
+    }
+
+    [Fact]
+    public async Task Queue_worker_stores_the_queued_heartbeats_in_batches()
+    {
+        var vehicleId = NewVehicleId();
+        var heartbeat = new MTMqttHeartbeat(Build($"mt/via/{vehicleId}/{Guid.NewGuid()}/cpu/heartbeat", """{"uptime": 45}"""));
+        try
+        {
+            host.Get<IProcessQueue<MqttWorkItem>>().Enqueue(new HeartbeatWorkItem(heartbeat));
+
+            var dataAccess = host.Get<IMqttDataAccessServices>();
+            IList<MTMqttHeartbeat> stored = [];
+            for (var i = 0; i < 60 && stored.Count == 0; i++)
+            {
+                await Task.Delay(500);
+                stored = await dataAccess.LoadLatestHeartbeatsByVehicleAsync("VIA", vehicleId);
+            }
+
+            Assert.Equal(45, Assert.Single(stored).Uptime);
         }
         finally
         {
