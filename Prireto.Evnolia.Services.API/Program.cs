@@ -13,6 +13,7 @@ using Prireto.Evnolia.Services.API.Services.Asset;
 using Prireto.Evnolia.Services.API.Services.Statistics;
 using Prireto.Integration.OpenWisp.Services.Interfaces;
 using Prireto.Evnolia.Services.API.Services;
+using Prireto.Evnolia.Services.API.Services.Extensions.Services;
 using Prireto.Evnolia.Services.API.Services.Filter;
 using Prireto.Evnolia.Services.API.Services.Provider;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
@@ -119,6 +120,8 @@ public class Program
 
         // Network library: SSH/SCP/SFTP commands to the devices (the maker registers it outside the first commit)
         services.AddTransient<Prireto.Common.Network.Interfaces.INetworkCommandFactory, Prireto.Common.Network.NetworkCommandFactory>();
+
+        services.AddFortigateServices();
 
         // Settings providers
         services.AddTransient<IOperatorInfoSettingsProvider, OperatorInfoSettingsProvider>();
