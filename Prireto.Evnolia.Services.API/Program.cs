@@ -108,6 +108,10 @@ public class Program
         services.AddSingleton<ChannelProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>();
         services.AddSingleton<IProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>(sp => sp.GetRequiredService<ChannelProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>());
 
+        // Odoo library: the CQRS read store (as AddOdooServices registers it, until it compiles)
+        services.AddTransient<Prireto.Integration.Odoo.DataAccess.PostgreSQL.Interfaces.IOdooCqrsDataContextFactory, Prireto.Integration.Odoo.DataAccess.PostgreSQL.Services.OdooCqrsDataContextFactory>();
+        services.AddTransient<Prireto.Integration.Odoo.DataAccess.Interfaces.IOdooCqrsDataAccessServices, Prireto.Integration.Odoo.DataAccess.PostgreSQL.Services.OdooCqrsDataAccessServices>();
+
         // Message bus (as AddMessageBusServices registers it, until it compiles; CctvUploadProgressMessageHandler
         // does not exist yet, so the CCTV upload progress events have no consumer)
         services.AddSlimMessageBus(mbb =>
