@@ -108,6 +108,13 @@ public class Program
         services.AddSingleton<ChannelProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>();
         services.AddSingleton<IProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>(sp => sp.GetRequiredService<ChannelProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>());
 
+        // GTFS library: the static feed store and the realtime state
+        services.AddTransient<Prireto.Integration.GTFS.DataAccess.PostgreSQL.Interfaces.IGTFSDataReadContextFactory, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GTFSDataReadContextFactory>();
+        services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsStaticStore, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GtfsStaticStore>();
+        services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>();
+        services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsRealtimeStateReader>(sp => sp.GetRequiredService<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>());
+        services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsRealtimeStateWriter>(sp => sp.GetRequiredService<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>());
+
         // Message bus (as AddMessageBusServices registers it, until it compiles; CctvUploadProgressMessageHandler
         // does not exist yet, so the CCTV upload progress events have no consumer)
         services.AddSlimMessageBus(mbb =>

@@ -3,4 +3,5 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Interfaces;
 
 public interface IGTFSDataReadContextFactory
 {
+    Task<GTFSDataReadContext> CreateAsync();
 }
