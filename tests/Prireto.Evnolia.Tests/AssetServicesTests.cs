@@ -10,6 +10,9 @@ using Prireto.Evnolia.Domain.Enumerations;
 using Prireto.Evnolia.Services.API.Domain.Asset;
 using Prireto.Evnolia.Services.API.Interfaces;
 using Prireto.Evnolia.Services.API.Services.Asset;
+using Prireto.Integration.Odoo.DataAccess.Interfaces;
+using Prireto.Integration.Odoo.DataAccess.PostgreSQL.Interfaces;
+using OdooVehicle = Prireto.Integration.Odoo.API.Domain.Vehicle.Vehicle;
 
 namespace Prireto.Evnolia.Tests;
 
@@ -179,7 +182,7 @@ public class AssetServicesTests(HostFixture host)
     [Fact]
     public async Task Display_configurations_are_saved_listed_by_vehicle_and_deleted()
     {
-        var services = DisplayConfigurationServices();
+        var services = host.Get<IDisplayConfigurationServices>();
         var vehicleId = $"dc-{_unique}";
 
         var saved = await services.SaveMultipleAsync(
@@ -199,9 +202,49 @@ public class AssetServicesTests(HostFixture host)
     }
 
     [Fact]
+    public async Task Display_configurations_are_generated_in_the_operators_form_for_each_vehicle()
+    {
+        var vehicleId = $"G{_unique}";
+        await using var context = NewContext();
+        var assetType = new AssetTypeDto { Class = "Bus", Type = $"BUS-{_unique}", ConfigId = 1, FleetIds = vehicleId };
+        context.AssetTypes.Add(assetType);
+        await context.SaveChangesAsync();
+        context.Vehicles.Add(new VehicleDto { Id = vehicleId, Name = vehicleId, AssetTypeId = assetType.Id });
+        await context.SaveChangesAsync();
+        var services = host.Get<IDisplayConfigurationServices>();
+        try
+        {
+            await services.SaveMultipleAsync([new DisplayConfiguration { VehicleId = vehicleId, DisplayName = $"BUS-{vehicleId}-2" }]);
+            await WaitForAsync(() => Task.FromResult(services.GetMonitorsByVehicleId(vehicleId)), x => x.Count == 1);
+
+            await services.GenerateDisplayConfigurationAsync();
+
+            var generated = await WaitForAsync(() => Task.FromResult(services.GetAllGrouped().SingleOrDefault(x => x.VehicleId == vehicleId)),
+                x => x?.Data.Count == 1 && x.Data[0].DisplayName.StartsWith("VIA-"));
+            Assert.Equal($"VIA-{vehicleId}-2", generated!.Data[0].DisplayName);
+
+            // Only the vehicles Odoo knows for the operator count as onboarded
+            Assert.DoesNotContain(await services.GetAllOnboardedVehicleAsync(), x => x.VehicleId == vehicleId);
+            await host.Get<IOdooCqrsDataAccessServices>().AddOrUpdateVehicleAsync(
+                new OdooVehicle { Id = $"odoo-{vehicleId}", VehicleNo = vehicleId, Name = vehicleId, OperatorKey = "VIA" });
+            Assert.Contains(await services.GetAllOnboardedVehicleAsync(), x => x.VehicleId == vehicleId);
+        }
+        finally
+        {
+            await using (var odoo = host.Get<IOdooCqrsDataContextFactory>().Create())
+            {
+                await odoo.Vehicles.Where(x => x.Id == $"odoo-{vehicleId}").ExecuteDeleteAsync();
+            }
+            await services.DeleteByVehicleIdAsync(vehicleId);
+            await context.Vehicles.Where(x => x.Id == vehicleId).ExecuteDeleteAsync();
+            await context.AssetTypes.Where(x => x.Id == assetType.Id).ExecuteDeleteAsync();
+        }
+    }
+
+    [Fact]
     public async Task Display_configuration_needs_a_display_name()
     {
-        var services = DisplayConfigurationServices();
+        var services = host.Get<IDisplayConfigurationServices>();
 
         await Assert.ThrowsAsync<Exception>(() => services.SaveMultipleAsync(
             [new DisplayConfiguration { VehicleId = $"dc-{_unique}", DisplayName = "" }]));
@@ -247,15 +290,6 @@ public class AssetServicesTests(HostFixture host)
             Image = new FormFile(new MemoryStream(bytes), 0, bytes.Length, "Image", imageName)
         };
     }
-
-    // The vehicle and Odoo services it also takes cannot be resolved yet (their MQTT, Fortigate and Odoo parts are
-    // not in the host); the calls tested here do not use them.
-    private DisplayConfigurationServices DisplayConfigurationServices() => new(
-        null!,
-        host.Get<IOperatorInfoSettingsProvider>(),
-        host.Get<IDisplayConfigurationDataServices>(),
-        host.Get<IDisplayConfigurationProvider>(),
-        null!);
 
     private static async Task<T> WaitForAsync<T>(Func<Task<T>> read, Func<T, bool> done)
     {
