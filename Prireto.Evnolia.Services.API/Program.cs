@@ -5,7 +5,6 @@ using Prireto.Evnolia.DataAccess.PostgreSQL;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Services;
 using Prireto.Evnolia.Services.API.Interfaces;
-using Prireto.Evnolia.Services.API.Interfaces.Onboarding;
 using Prireto.Evnolia.Services.API.Interfaces.Statistics;
 using Prireto.Evnolia.Services.API.Interfaces.Vehicle;
 using Prireto.Evnolia.Services.API.Services.AppCode;
@@ -133,6 +132,7 @@ public class Program
         services.AddTransient<Prireto.Common.Network.Interfaces.INetworkCommandFactory, Prireto.Common.Network.NetworkCommandFactory>();
 
         services.AddFortigateServices();
+        services.AddOnboardingServices();
 
         // Settings providers
         services.AddTransient<IOperatorInfoSettingsProvider, OperatorInfoSettingsProvider>();
@@ -154,7 +154,7 @@ public class Program
         services.AddSingleton(new System.Text.Json.JsonSerializerOptions());
         services.AddSingleton<ResponseCache>();
 
-        // Services (as AddEvnoliaServices, AddMqttServices and AddOnboardingServices register them, until those compile)
+        // Services (as AddEvnoliaServices and AddMqttServices register them, until those compile)
         services.AddSingleton<IDeviceFilterService, DeviceFilterService>();
         services.AddTransient<IDepotInformationServices, DepotInformationServices>();
         services.AddTransient<ILRVManagerServices, LRVManagerServices>();
@@ -170,8 +170,6 @@ public class Program
         services.AddSingleton<IStopPropertyProvider, StopPropertyProvider>();
         services.AddSingleton<MonitorOnlineCheckResolver>();
         services.AddTransient<IMqttMessageProcessingServices, MqttMessageProcessingServices>();
-        services.AddTransient<Prireto.Evnolia.Services.API.Interfaces.Onboarding.IAssetTypeServices, Prireto.Evnolia.Services.API.Services.Onboarding.AssetTypeServices>();
-        services.AddTransient<IVehicleGroupServices, Prireto.Evnolia.Services.API.Services.Onboarding.VehicleGroupServices>();
         services.AddTransient<Prireto.Evnolia.Services.API.Interfaces.IAssetTypeServices, Prireto.Evnolia.Services.API.Services.Asset.AssetTypeServices>();
         services.AddTransient<IVehicleServices, VehicleServices>();
         services.AddTransient<IVehicleStatusServices, VehicleStatusServices>();
