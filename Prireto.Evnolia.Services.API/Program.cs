@@ -101,13 +101,8 @@ public class Program
             new Prireto.Evnolia.DataAccess.PostgreSQL.Providers.LexiconMapProvider(sp.GetRequiredService<IServiceScopeFactory>()));
         services.AddSingleton<Prireto.Common.Localization.Interfaces.ILocalizationService, Prireto.Common.Localization.LocalizationService>();
 
-        // MQTT library: broker settings, clients and the stored messages (as AddMqttServices registers them, until it compiles)
-        services.AddTransient<Prireto.Integration.MQTT.Interfaces.IMqttClientSettingsProvider, Prireto.Integration.MQTT.AppCode.MqttClientSettingsProvider>();
-        services.AddTransient<Prireto.Integration.MQTT.Interfaces.IMqttClientProvider, Prireto.Integration.MQTT.Services.MqttClientProvider>();
-        services.AddTransient<Prireto.Integration.MQTT.DataAccess.PostgreSQL.Interfaces.IMqttDataContextFactory, Prireto.Integration.MQTT.DataAccess.PostgreSQL.Services.MqttDataContextFactory>();
-        services.AddTransient<Prireto.Integration.MQTT.DataAccess.Interfaces.IMqttDataAccessServices, Prireto.Integration.MQTT.DataAccess.PostgreSQL.Services.MqttDataAccessServices>();
-        services.AddSingleton<ChannelProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>();
-        services.AddSingleton<IProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>(sp => sp.GetRequiredService<ChannelProcessQueue<Prireto.Evnolia.Services.API.Domain.MqttWorkItem>>());
+        // MQTT library: broker settings, clients, the stored messages, requests to the devices and the message queue
+        services.AddMqttServices();
 
         // Odoo library: the CQRS read store (as AddOdooServices registers it, until it compiles)
         services.AddTransient<Prireto.Integration.Odoo.DataAccess.PostgreSQL.Interfaces.IOdooCqrsDataContextFactory, Prireto.Integration.Odoo.DataAccess.PostgreSQL.Services.OdooCqrsDataContextFactory>();
@@ -154,7 +149,7 @@ public class Program
         services.AddSingleton(new System.Text.Json.JsonSerializerOptions());
         services.AddSingleton<ResponseCache>();
 
-        // Services (as AddEvnoliaServices, AddMqttServices and AddOnboardingServices register them, until those compile)
+        // Services (as AddEvnoliaServices and AddOnboardingServices register them, until those compile)
         services.AddSingleton<IDeviceFilterService, DeviceFilterService>();
         services.AddTransient<IDepotInformationServices, DepotInformationServices>();
         services.AddTransient<ILRVManagerServices, LRVManagerServices>();
@@ -169,7 +164,6 @@ public class Program
         services.AddTransient<IUiccSshCommandService, UiccSshCommandService>();
         services.AddSingleton<IStopPropertyProvider, StopPropertyProvider>();
         services.AddSingleton<MonitorOnlineCheckResolver>();
-        services.AddTransient<IMqttMessageProcessingServices, MqttMessageProcessingServices>();
         services.AddTransient<Prireto.Evnolia.Services.API.Interfaces.Onboarding.IAssetTypeServices, Prireto.Evnolia.Services.API.Services.Onboarding.AssetTypeServices>();
         services.AddTransient<IVehicleGroupServices, Prireto.Evnolia.Services.API.Services.Onboarding.VehicleGroupServices>();
         services.AddTransient<Prireto.Evnolia.Services.API.Interfaces.IAssetTypeServices, Prireto.Evnolia.Services.API.Services.Asset.AssetTypeServices>();

@@ -1,9 +1,7 @@
 // Stand-in for the maker's library Prireto.Integration.MQTT (not served by any registry): removes old stored MQTT messages.
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Prireto.Integration.MQTT.DataAccess.PostgreSQL;
-using Prireto.Integration.MQTT.DataAccess.PostgreSQL.Interfaces;
+using Prireto.Integration.MQTT.DataAccess.Interfaces;
 using Quartz;
 
 namespace Prireto.Integration.MQTT.Services.Scheduler;
@@ -17,14 +15,14 @@ public class CleanupOldMqttMessagesJob : IJob
 {
     public const int DefaultRetentionDays = 7;
 
-    private readonly IMqttDataContextFactory _contextFactory;
+    private readonly IMqttDataManagementServices _dataManagementServices;
     private readonly IConfiguration _configuration;
     private readonly ILogger<CleanupOldMqttMessagesJob> _logger;
 
-    public CleanupOldMqttMessagesJob(IMqttDataContextFactory contextFactory, IConfiguration configuration,
+    public CleanupOldMqttMessagesJob(IMqttDataManagementServices dataManagementServices, IConfiguration configuration,
         ILogger<CleanupOldMqttMessagesJob> logger)
     {
-        _contextFactory = contextFactory;
+        _dataManagementServices = dataManagementServices;
         _configuration = configuration;
         _logger = logger;
     }
@@ -36,13 +34,7 @@ public class CleanupOldMqttMessagesJob : IJob
 
         try
         {
-            await using var dataContext = (MqttDataContext)_contextFactory.Create();
-            var messages = await dataContext.Messages
-                .Where(x => x.CreateDate < cutoff)
-                .ExecuteDeleteAsync(context.CancellationToken);
-            var periods = await dataContext.OnlinePeriods
-                .Where(x => x.EndTime < cutoff)
-                .ExecuteDeleteAsync(context.CancellationToken);
+            var (messages, periods) = await _dataManagementServices.DeleteOlderThanAsync(cutoff, context.CancellationToken);
 
             _logger.LogInformation(
                 "CleanupOldMqttMessagesJob removed {messages} messages and {periods} online periods older than {cutoff:O}",
