@@ -113,8 +113,10 @@ public class Program
         services.AddTransient<Prireto.Integration.Odoo.DataAccess.PostgreSQL.Interfaces.IOdooCqrsDataContextFactory, Prireto.Integration.Odoo.DataAccess.PostgreSQL.Services.OdooCqrsDataContextFactory>();
         services.AddTransient<Prireto.Integration.Odoo.DataAccess.Interfaces.IOdooCqrsDataAccessServices, Prireto.Integration.Odoo.DataAccess.PostgreSQL.Services.OdooCqrsDataAccessServices>();
 
-        // GTFS library: the static feed store and the realtime state
+        // GTFS library: the static feed store and its read services, the realtime state and the vehicles' state in it
         services.AddTransient<Prireto.Integration.GTFS.DataAccess.PostgreSQL.Interfaces.IGTFSDataReadContextFactory, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GTFSDataReadContextFactory>();
+        services.AddTransient<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsDataReadServices, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GtfsDataReadServices>();
+        services.AddTransient<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsDataStateServices, Prireto.Integration.GTFS.DataAccess.Services.GtfsDataStateServices>();
         services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsStaticStore, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GtfsStaticStore>();
         services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>();
         services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsRealtimeStateReader>(sp => sp.GetRequiredService<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>());
@@ -133,6 +135,9 @@ public class Program
         services.AddTransient<Prireto.Common.Network.Interfaces.INetworkCommandFactory, Prireto.Common.Network.NetworkCommandFactory>();
 
         services.AddFortigateServices();
+
+        // Router library: the online status of the R1 routers (the maker registers it outside the first commit)
+        services.AddTransient<Prireto.Integration.Router.Interfaces.IRouterServices, Prireto.Integration.Router.Services.RouterServices>();
 
         // Settings providers
         services.AddTransient<IOperatorInfoSettingsProvider, OperatorInfoSettingsProvider>();

@@ -13,10 +13,16 @@ public sealed class GTFSDataReadContext : IAsyncDisposable
         _connection = connection;
     }
 
-    /// <summary>The rows of <paramref name="sql"/>, each mapped by <paramref name="map"/>.</summary>
-    public async Task<List<T>> ReadAsync<T>(string sql, Func<NpgsqlDataReader, T> map)
+    /// <summary>The rows of <paramref name="sql"/>, each mapped by <paramref name="map"/>; the
+    /// <paramref name="parameters"/> are $1, $2, ... in order.</summary>
+    public async Task<List<T>> ReadAsync<T>(string sql, Func<NpgsqlDataReader, T> map, params object[] parameters)
     {
         await using var command = new NpgsqlCommand(sql, _connection);
+        foreach (var parameter in parameters)
+        {
+            command.Parameters.Add(new NpgsqlParameter { Value = parameter });
+        }
+
         await using var reader = await command.ExecuteReaderAsync();
         var rows = new List<T>();
         while (await reader.ReadAsync())

@@ -313,7 +313,7 @@ public class GtfsStaticStore : IGtfsStaticStore
             .ToFrozenDictionary(g => g.Key, g => g.Select(x => x.Departure).OrderBy(x => x.DepartureSeconds).ToArray());
     }
 
-    private static string ApplyRules(IReadOnlyList<LexiconRule> rules, string type, string text) =>
+    internal static string ApplyRules(IReadOnlyList<LexiconRule> rules, string type, string text) =>
         rules.Where(x => x.Type.Equals(type, StringComparison.OrdinalIgnoreCase))
             .Aggregate(text, (current, rule) => current.Replace(rule.OldChars, rule.NewChars, StringComparison.OrdinalIgnoreCase));
 
