@@ -192,6 +192,12 @@ public class Program
         services.AddTransient<IAvmsDummyDataService, AvmsDummyDataService>();
         services.AddTransient<IVehicleDeviceServices, VehicleDeviceServices>();
         services.AddTransient<IRecordingServices, RecordingServices>();
+        services.AddTransient<Prireto.Evnolia.Domain.Interfaces.IDeviceUpdatePlanExecutor, Prireto.Evnolia.Services.API.Services.Devices.DeviceUpdatePlanExecutor>();
+
+        // The update plan scheduler: device config update and device info request jobs on a scheduler of its own
+        services.AddTransient<Prireto.Evnolia.Services.API.Services.Scheduler.DeviceUpdatePlanJobFactory>();
+        services.AddSingleton<Prireto.Evnolia.UpdatePlanScheduler.DeviceUpdatePlanScheduler>();
+        services.AddHostedService(sp => sp.GetRequiredService<Prireto.Evnolia.UpdatePlanScheduler.DeviceUpdatePlanScheduler>());
 
         // Background services
         services.AddHostedService<WatchdogBackgroundService>();

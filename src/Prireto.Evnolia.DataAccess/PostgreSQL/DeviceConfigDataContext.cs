@@ -3,14 +3,12 @@ using Prireto.Evnolia.Domain.Config;
 
 namespace Prireto.Evnolia.DataAccess.PostgreSQL;
 
-/// <summary>The device_config schema: the device update plans.</summary>
+/// <summary>The device_config schema: the device update plans, how they went on each device, and the devices' information.</summary>
 public class DeviceConfigDataContext : EvnoliaDbContextBase
 {
     public const string Schema = "device_config";
 
-    /// <summary>The shadow columns of a device update plan.</summary>
-    public const string PlanId = "Id";
-    public const string PlanName = "Name";
+    /// <summary>The shadow column of a device update plan.</summary>
     public const string PlanCreatedAt = "CreatedAt";
 
     public DeviceConfigDataContext(DbContextOptions<DeviceConfigDataContext> options) : base(options)
@@ -18,6 +16,8 @@ public class DeviceConfigDataContext : EvnoliaDbContextBase
     }
 
     public DbSet<DeviceUpdatePlan> DeviceUpdatePlans => Set<DeviceUpdatePlan>();
+    public DbSet<DeviceUpdateResult> DeviceUpdateResults => Set<DeviceUpdateResult>();
+    public DbSet<DeviceInfo> DeviceInfos => Set<DeviceInfo>();
 
     protected override string SchemaName => Schema;
 
@@ -26,10 +26,21 @@ public class DeviceConfigDataContext : EvnoliaDbContextBase
         modelBuilder.Entity<DeviceUpdatePlan>(entity =>
         {
             entity.ToTable("device_update_plans");
-            entity.Property<long>(PlanId);
-            entity.HasKey(PlanId);
-            entity.Property<string?>(PlanName);
+            entity.HasKey(x => x.Id);
             entity.Property<DateTime>(PlanCreatedAt).HasDefaultValueSql("now()");
+        });
+
+        modelBuilder.Entity<DeviceUpdateResult>(entity =>
+        {
+            entity.ToTable("device_update_results");
+            entity.HasKey(x => x.Id);
+            entity.HasIndex(x => x.DeviceId);
+        });
+
+        modelBuilder.Entity<DeviceInfo>(entity =>
+        {
+            entity.ToTable("device_infos");
+            entity.HasKey(x => x.DeviceId);
         });
     }
 }

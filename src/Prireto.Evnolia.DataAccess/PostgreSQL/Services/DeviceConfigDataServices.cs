@@ -1,5 +1,6 @@
 using Prireto.Evnolia.DataAccess.Interfaces;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
+using Prireto.Evnolia.Domain.Config;
 
 namespace Prireto.Evnolia.DataAccess.PostgreSQL.Services;
 
@@ -14,5 +15,28 @@ public class DeviceConfigDataServices : IDeviceConfigDataServices
     public DeviceConfigDataServices(IDeviceConfigDataContextFactory dataContextFactory)
     {
         _dataContextFactory = dataContextFactory;
+    }
+
+    public void SaveDeviceUpdateResult(DeviceUpdateResult result)
+    {
+        using var context = _dataContextFactory.Create();
+        result.ExecutedAt = DateTime.UtcNow;
+        context.DeviceUpdateResults.Add(result);
+        context.SaveChanges();
+    }
+
+    public void SaveDeviceInfo(string deviceId, string info)
+    {
+        using var context = _dataContextFactory.Create();
+        var entity = context.DeviceInfos.Find(deviceId);
+        if (entity == null)
+        {
+            entity = new DeviceInfo { DeviceId = deviceId };
+            context.DeviceInfos.Add(entity);
+        }
+
+        entity.Info = info;
+        entity.RequestedAt = DateTime.UtcNow;
+        context.SaveChanges();
     }
 }
