@@ -190,6 +190,8 @@ public class Program
         services.AddSingleton<IGtfsApiStore, GtfsApiStore>();
         services.AddSingleton<IModifiedJourneyStore, ModifiedJourneyStore>();
         services.AddTransient<IAvmsDummyDataService, AvmsDummyDataService>();
+        services.AddTransient<IAvmsGeneratorServices, AvmsGeneratorServices>();
+        services.AddTransient<IAvmsFeederServices, AvmsFeederServices>();
         services.AddTransient<IVehicleDeviceServices, VehicleDeviceServices>();
         services.AddTransient<IRecordingServices, RecordingServices>();
         services.AddTransient<Prireto.Evnolia.Domain.Interfaces.IDeviceUpdatePlanExecutor, Prireto.Evnolia.Services.API.Services.Devices.DeviceUpdatePlanExecutor>();
@@ -211,5 +213,6 @@ public class Program
         services.AddHostedService<VehicleRefreshListener>();
         services.AddHostedService<SystemConfigurationRefreshListener>();
         services.AddHostedService<DisplayConfigurationRefreshListener>();
+        services.AddHostedService<AvmsDummyDataBackgroundWorkerService>();
     }
 }
