@@ -128,6 +128,9 @@ public class Program
         // Network library: SSH/SCP/SFTP commands to the devices (the maker registers it outside the first commit)
         services.AddTransient<Prireto.Common.Network.Interfaces.INetworkCommandFactory, Prireto.Common.Network.NetworkCommandFactory>();
 
+        // NDOV library: the timetable and the vehicles' messages, their import, state and cleanup
+        services.AddNdovServices();
+
         services.AddFortigateServices();
         services.AddOnboardingServices();
 
@@ -205,5 +208,6 @@ public class Program
         services.AddHostedService<VehicleRefreshListener>();
         services.AddHostedService<SystemConfigurationRefreshListener>();
         services.AddHostedService<DisplayConfigurationRefreshListener>();
+        services.AddHostedService<NdovSchedulerBackgroundWorkerService>();
     }
 }

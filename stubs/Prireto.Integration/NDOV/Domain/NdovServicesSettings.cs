@@ -3,8 +3,11 @@ namespace Prireto.Integration.NDOV.Domain;
 
 public class NdovServicesSettings
 {
-    /// <summary>The time zone the timetable import runs in (IANA or Windows id).</summary>
+    /// <summary>The Dutch time zone (IANA or Windows id) of the timetable import and of the operating days.</summary>
     public string TimeZoneInfo { get; set; } = string.Empty;
+
+    /// <summary>The address of the timetable feed (a zip of KV1 tables).</summary>
+    public string TimetableUrl { get; set; } = string.Empty;
 
     public bool SendAvmsPayload { get; set; }
     public int RepeatCleanupOldDataMin { get; set; }

@@ -3,9 +3,10 @@ using Prireto.Integration.NDOV.Domain;
 
 namespace Prireto.Integration.NDOV.Interfaces;
 
-/// <summary>Downloads the NDOV feeds; the services layer hands it to the import task and calls none of its members.</summary>
 public interface INdovServices
 {
+    /// <summary>The timetable feed as served at <see cref="NdovServicesSettings.TimetableUrl"/>.</summary>
+    Task<byte[]> DownloadTimetableAsync();
 }
 
 public interface INdovServicesSettingsProvider

@@ -1,7 +1,7 @@
 // Stand-in for the maker's library Prireto.Integration.NDOV (not served by any registry): the factory of the NDOV data context.
-// Registered by AddNdovServices; the services layer calls none of its members.
 namespace Prireto.Integration.NDOV.DataAccess.PostgreSQL.Interfaces;
 
 public interface INdovDataContextFactory
 {
+    Task<NdovDataContext> CreateAsync();
 }
