@@ -86,6 +86,7 @@ public class Program
         services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IDisplayConfigurationProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.DisplayConfigurationProvider>();
         services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IVehicleProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.VehicleProvider>();
         services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.ISystemConfigurationProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.SystemConfigurationProvider>();
+        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IGtfsDataProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.GtfsDataProvider>();
 
         // Portal and public data services and cached providers (as AddEvnoliaServices registers them, until it compiles)
         services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IEvnoliaPortalDataServices, EvnoliaPortalDataServices>();
@@ -107,14 +108,26 @@ public class Program
         services.AddTransient<Prireto.Integration.Odoo.DataAccess.PostgreSQL.Interfaces.IOdooCqrsDataContextFactory, Prireto.Integration.Odoo.DataAccess.PostgreSQL.Services.OdooCqrsDataContextFactory>();
         services.AddTransient<Prireto.Integration.Odoo.DataAccess.Interfaces.IOdooCqrsDataAccessServices, Prireto.Integration.Odoo.DataAccess.PostgreSQL.Services.OdooCqrsDataAccessServices>();
 
-        // GTFS library: the static feed store and its read services, the realtime state and the vehicles' state in it
+        // GTFS library: the feeds and their settings, the static feed store, the realtime state and the vehicles' state
+        // in it, the import and cleanup services; its read services are the product's GtfsDataProvider, which keeps the
+        // reads of the library's GtfsDataReadServices
+        services.AddTransient<Prireto.Integration.GTFS.Interfaces.IGTFSServicesSettingsProvider, Prireto.Integration.GTFS.Hosting.GTFSServicesSettingsProvider>();
+        services.AddTransient<Prireto.Integration.GTFS.DataAccess.Provider.IGTFSOperatorSettingsProvider, Prireto.Integration.GTFS.Hosting.GTFSOperatorSettingsProvider>();
+        services.AddTransient<Prireto.Integration.GTFS.Interfaces.IGTFSServices, Prireto.Integration.GTFS.Services.GTFSServices>();
         services.AddTransient<Prireto.Integration.GTFS.DataAccess.PostgreSQL.Interfaces.IGTFSDataReadContextFactory, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GTFSDataReadContextFactory>();
-        services.AddTransient<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsDataReadServices, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GtfsDataReadServices>();
         services.AddTransient<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsDataStateServices, Prireto.Integration.GTFS.DataAccess.Services.GtfsDataStateServices>();
+        services.AddTransient<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsStaticImporter, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GtfsStaticImporter>();
+        services.AddTransient<Prireto.Integration.GTFS.DataAccess.Interfaces.IGTFSRealTimeDataWriteServices, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GTFSRealTimeDataServices>();
+        services.AddTransient<Prireto.Integration.GTFS.DataAccess.Interfaces.IGTFSDataCleanupServices, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GTFSRealTimeDataServices>();
+        services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsDataReadServices>(sp =>
+            (Prireto.Evnolia.DataAccess.PostgreSQL.Providers.GtfsDataProvider)sp.GetRequiredService<Prireto.Evnolia.DataAccess.Interfaces.IGtfsDataProvider>());
         services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsStaticStore, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GtfsStaticStore>();
         services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>();
         services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsRealtimeStateReader>(sp => sp.GetRequiredService<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>());
         services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsRealtimeStateWriter>(sp => sp.GetRequiredService<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>());
+
+        // VDV library: the stops of the VDV service (the maker registers it outside the first commit)
+        services.AddTransient<Prireto.Integration.VDV.Services.API.Interfaces.IVdvApiServices, Prireto.Integration.VDV.Services.API.Services.VdvApiServices>();
 
         // Message bus (as AddMessageBusServices registers it, until it compiles; CctvUploadProgressMessageHandler
         // does not exist yet, so the CCTV upload progress events have no consumer)
@@ -187,6 +200,8 @@ public class Program
         services.AddTransient<ICampaignServices, CampaignServices>();
         services.AddSingleton<ICampaignProofOfPlayService, CampaignProofOfPlayService>();
         services.AddTransient<IGtfsStateApiServices, GtfsStateApiServices>();
+        services.AddTransient<IGtfsApiServices, GtfsApiServices>();
+        services.AddTransient<IStopServices, StopServices>();
         services.AddSingleton<IGtfsApiStore, GtfsApiStore>();
         services.AddSingleton<IModifiedJourneyStore, ModifiedJourneyStore>();
         services.AddTransient<IAvmsDummyDataService, AvmsDummyDataService>();
@@ -205,5 +220,7 @@ public class Program
         services.AddHostedService<VehicleRefreshListener>();
         services.AddHostedService<SystemConfigurationRefreshListener>();
         services.AddHostedService<DisplayConfigurationRefreshListener>();
+        services.AddHostedService<GtfsBackgroundWorkerService>();
+        services.AddHostedService<GtfsDataProviderCacheCleanupBackgroundService>();
     }
 }

@@ -8,7 +8,6 @@ using Prireto.Evnolia.Domain.Portal;
 using Prireto.Evnolia.Domain.Public;
 using Prireto.Evnolia.Services.API.Domain.Campaign;
 using Prireto.Evnolia.Services.API.Interfaces;
-using Prireto.Evnolia.Services.API.Services;
 
 namespace Prireto.Evnolia.Tests;
 
@@ -298,11 +297,7 @@ public class PublicServicesTests(HostFixture host)
         Assert.Equal("Lexicon rule -1 not found", response.Message);
     }
 
-    /// <summary>The lexicon service on the host's services; the GTFS service it takes (for the stop name export only)
-    /// is not in the host yet.</summary>
-    private LexiconMapServices CreateLexiconMapServices() =>
-        new(host.Get<ILexiconMapDataServices>(), null!, host.Get<IEvnoliaPortalDataServices>(),
-            host.Get<Prireto.Common.Localization.Interfaces.ILocalizationService>(), host.Get<Microsoft.Extensions.Logging.ILoggerFactory>());
+    private ILexiconMapServices CreateLexiconMapServices() => host.Get<ILexiconMapServices>();
 
     [Fact]
     public async Task Campaign_types_are_translated_and_campaigns_loaded()

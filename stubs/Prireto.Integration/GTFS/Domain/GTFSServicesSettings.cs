@@ -8,4 +8,13 @@ public class GTFSServicesSettings
     public int RepeatAlertDownloadIntervalMin { get; set; }
     public int RepeatOldRealtimeCleanupIntervalMin { get; set; }
     public bool SendAvmsPayload { get; set; }
+
+    /// <summary>The static feed (GTFS zip).</summary>
+    public string StaticFeedUrl { get; set; } = string.Empty;
+
+    /// <summary>The GTFS-realtime feed of vehicle positions and trip updates (protobuf).</summary>
+    public string RealtimeFeedUrl { get; set; } = string.Empty;
+
+    /// <summary>The GTFS-realtime feed of service alerts (protobuf).</summary>
+    public string AlertFeedUrl { get; set; } = string.Empty;
 }

@@ -3,7 +3,7 @@ using Npgsql;
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL;
 
-/// <summary>An open connection to the database of the static feed (schema <c>gtfs</c>, Schema/gtfs.sql).</summary>
+/// <summary>An open connection to the database of the GTFS feeds (schema <c>gtfs</c>, Schema/gtfs.sql).</summary>
 public sealed class GTFSDataReadContext : IAsyncDisposable
 {
     private readonly NpgsqlConnection _connection;
@@ -13,16 +13,14 @@ public sealed class GTFSDataReadContext : IAsyncDisposable
         _connection = connection;
     }
 
+    /// <summary>The open connection, for transactions and bulk copies.</summary>
+    public NpgsqlConnection Connection => _connection;
+
     /// <summary>The rows of <paramref name="sql"/>, each mapped by <paramref name="map"/>; the
     /// <paramref name="parameters"/> are $1, $2, ... in order.</summary>
     public async Task<List<T>> ReadAsync<T>(string sql, Func<NpgsqlDataReader, T> map, params object[] parameters)
     {
-        await using var command = new NpgsqlCommand(sql, _connection);
-        foreach (var parameter in parameters)
-        {
-            command.Parameters.Add(new NpgsqlParameter { Value = parameter });
-        }
-
+        await using var command = CreateCommand(sql, parameters);
         await using var reader = await command.ExecuteReaderAsync();
         var rows = new List<T>();
         while (await reader.ReadAsync())
@@ -33,7 +31,21 @@ public sealed class GTFSDataReadContext : IAsyncDisposable
         return rows;
     }
 
+    /// <summary>Runs <paramref name="sql"/> with the <paramref name="parameters"/> $1, $2, ...; returns the rows it changed.</summary>
+    public async Task<int> ExecuteAsync(string sql, params object[] parameters)
+    {
+        await using var command = CreateCommand(sql, parameters);
+        return await command.ExecuteNonQueryAsync();
+    }
+
     public ValueTask DisposeAsync() => _connection.DisposeAsync();
+
+    private NpgsqlCommand CreateCommand(string sql, object[] parameters)
+    {
+        var command = new NpgsqlCommand(sql, _connection);
+        command.Parameters.AddRange(parameters.Select(x => new NpgsqlParameter { Value = x }).ToArray());
+        return command;
+    }
 }
 
 public static class GTFSDataReaderExtensions
