@@ -54,7 +54,9 @@ public class Program
         services.AddTransient<IApplicationModelProvider, OperatorControllerFilter>();
         services.AddEndpointsApiExplorer();
         services.AddSwaggerGen(options => options.DocumentFilter<OperatorSwaggerFilter>());
-        services.AddHttpClient();
+        // The default client's base address: VehicleOnboardingServices reads the onboarding list API by a relative path
+        services.AddHttpClient(Microsoft.Extensions.Options.Options.DefaultName).ConfigureHttpClient((sp, client) =>
+            client.BaseAddress = new Uri(sp.GetRequiredService<IConfiguration>()["DefaultHttpClient:BaseAddress"]!));
         services.AddSignalR();
 
         services.AddQuartz();
@@ -103,9 +105,8 @@ public class Program
         // MQTT library: broker settings, clients, the stored messages, requests to the devices and the message queue
         services.AddMqttServices();
 
-        // Odoo library: the CQRS read store (as AddOdooServices registers it, until it compiles)
-        services.AddTransient<Prireto.Integration.Odoo.DataAccess.PostgreSQL.Interfaces.IOdooCqrsDataContextFactory, Prireto.Integration.Odoo.DataAccess.PostgreSQL.Services.OdooCqrsDataContextFactory>();
-        services.AddTransient<Prireto.Integration.Odoo.DataAccess.Interfaces.IOdooCqrsDataAccessServices, Prireto.Integration.Odoo.DataAccess.PostgreSQL.Services.OdooCqrsDataAccessServices>();
+        // Odoo library: its API and the CQRS read store
+        services.AddOdooServices();
 
         // GTFS library: the static feed store and its read services, the realtime state and the vehicles' state in it
         services.AddTransient<Prireto.Integration.GTFS.DataAccess.PostgreSQL.Interfaces.IGTFSDataReadContextFactory, Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services.GTFSDataReadContextFactory>();
@@ -130,6 +131,11 @@ public class Program
 
         services.AddFortigateServices();
         services.AddOnboardingServices();
+        services.AddAwsChrServices();
+        services.AddMnpcServices();
+
+        // OpenWisp library: its settings (the maker registers it outside the first commit)
+        services.AddTransient<IOpenWispServicesSettingsProvider, Prireto.Integration.OpenWisp.Services.OpenWispServicesSettingsProvider>();
 
         // Router library: the online status of the R1 routers (the maker registers it outside the first commit)
         services.AddTransient<Prireto.Integration.Router.Interfaces.IRouterServices, Prireto.Integration.Router.Services.RouterServices>();
@@ -180,6 +186,7 @@ public class Program
         services.AddTransient<IOdooVehicleServices, OdooVehicleServices>();
         services.AddTransient<IStatisticsServices, StatisticsServices>();
         services.AddTransient<IEquipmentConfigurationServices, EquipmentConfigurationServices>();
+        services.AddTransient<IEquipmentStatusServices, EquipmentStatusServices>();
         services.AddTransient<IAssetEnumServices, AssetEnumServices>();
         services.AddTransient<IProductTypeServices, ProductTypeServices>();
         services.AddTransient<IProductServices, ProductServices>();
@@ -199,6 +206,7 @@ public class Program
         services.AddHostedService<LexiconMapRefreshListener>();
         services.AddHostedService<LRVManagerBackgroundWorkerService>();
         services.AddHostedService<OnboardingVehiclesBackgroundWorkerService>();
+        services.AddHostedService<OdooCqrsBackgroundWorkerService>();
         services.AddHostedService<UiccCollectorBackgroundWorkerService>();
         services.AddHostedService<ProcessQueueWorker>();
         services.AddHostedService<AssetTypeRefreshListener>();

@@ -1,0 +1,8 @@
+// Stand-in for the maker's library Prireto.Integration.Mikrotik (not served by any registry): the Mikrotik routers' configuration; nothing here calls a member of it.
+using Prireto.Integration.Mikrotik.Interfaces;
+
+namespace Prireto.Integration.Mikrotik.Providers;
+
+public class RouterConfigurationInfoProvider : IRouterConfigurationInfoProvider
+{
+}

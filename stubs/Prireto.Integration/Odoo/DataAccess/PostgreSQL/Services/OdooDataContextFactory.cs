@@ -1,0 +1,8 @@
+// Stand-in for the maker's library Prireto.Integration.Odoo (not served by any registry): the data context of Odoo's own database; nothing here calls a member of it.
+using Prireto.Integration.Odoo.DataAccess.PostgreSQL.Interfaces;
+
+namespace Prireto.Integration.Odoo.DataAccess.PostgreSQL.Services;
+
+public class OdooDataContextFactory : IOdooDataContextFactory
+{
+}
