@@ -14,6 +14,7 @@ using Prireto.Integration.OpenWisp.Services.Interfaces;
 using Prireto.Evnolia.Services.API.Services;
 using Prireto.Evnolia.Services.API.Services.Extensions.Services;
 using Prireto.Evnolia.Services.API.Services.Filter;
+using Prireto.Evnolia.Services.API.Services.Message;
 using Prireto.Evnolia.Services.API.Services.Provider;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Quartz;
@@ -41,6 +42,7 @@ public class Program
         var app = builder.Build();
         app.UseSwagger();
         app.MapControllers();
+        app.MapHub<Prireto.Infrastructure.SignalR.Server.Hubs.MqttSignalRHub>("/hubs/mqtt");
         return app;
     }
 
@@ -116,13 +118,15 @@ public class Program
         services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsRealtimeStateReader>(sp => sp.GetRequiredService<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>());
         services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsRealtimeStateWriter>(sp => sp.GetRequiredService<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>());
 
-        // Message bus (as AddMessageBusServices registers it, until it compiles; CctvUploadProgressMessageHandler
-        // does not exist yet, so the CCTV upload progress events have no consumer)
+        // Message bus (as AddMessageBusServices registers it, until it compiles)
+        services.AddTransient<CctvUploadProgressMessageHandler>();
         services.AddSlimMessageBus(mbb =>
         {
             mbb.WithProviderMemory(cfg => { cfg.EnableMessageSerialization = true; });
             mbb.AddJsonSerializer();
             mbb.Produce<Prireto.Integration.MQTT.Messages.MqttStatusCctvUploadProgressEvent>(x => x.DefaultTopic("cctv_upload_progress"));
+            mbb.Consume<Prireto.Integration.MQTT.Messages.MqttStatusCctvUploadProgressEvent>(consumer => consumer.Topic("cctv_upload_progress")
+                .WithConsumer<CctvUploadProgressMessageHandler>());
         });
 
         // Network library: SSH/SCP/SFTP commands to the devices (the maker registers it outside the first commit)
@@ -130,6 +134,11 @@ public class Program
 
         services.AddFortigateServices();
         services.AddOnboardingServices();
+        services.AddOpenWrtServices();
+
+        // SignalR library: pushes to the clients of a hub (the maker registers it outside the first commit)
+        services.AddSingleton(typeof(Prireto.Infrastructure.SignalR.Server.Interface.IEventPublishingServices<>),
+            typeof(Prireto.Infrastructure.SignalR.Server.Services.EventPublishingServices<>));
 
         // Router library: the online status of the R1 routers (the maker registers it outside the first commit)
         services.AddTransient<Prireto.Integration.Router.Interfaces.IRouterServices, Prireto.Integration.Router.Services.RouterServices>();

@@ -1,5 +1,10 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using Prireto.Common.Core;
 using Prireto.Evnolia.DataAccess.Interfaces;
+using Prireto.Evnolia.DataAccess.PostgreSQL.AppCode;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
+using Prireto.Evnolia.Domain.Cctv;
 
 namespace Prireto.Evnolia.DataAccess.PostgreSQL.Services;
 
@@ -7,9 +12,21 @@ namespace Prireto.Evnolia.DataAccess.PostgreSQL.Services;
 public class CctvUploadRequestDataServices : ICctvUploadRequestDataServices
 {
     private readonly ICctvUploadRequestDataContextFactory _dataContextFactory;
+    private readonly ILogger<CctvUploadRequestDataServices> _logger;
 
-    public CctvUploadRequestDataServices(ICctvUploadRequestDataContextFactory dataContextFactory)
+    public CctvUploadRequestDataServices(ICctvUploadRequestDataContextFactory dataContextFactory, ILoggerFactory loggerFactory)
     {
         _dataContextFactory = dataContextFactory;
+        _logger = loggerFactory.CreateLogger<CctvUploadRequestDataServices>();
+    }
+
+    public Task<Response<CctvUploadRequest?>> GetByRequestIdAsync(string requestId)
+    {
+        return DataServiceCall.RunAsync(_logger, nameof(GetByRequestIdAsync), async () =>
+        {
+            await using var context = _dataContextFactory.Create();
+            var request = await context.CctvUploadRequests.AsNoTracking().FirstOrDefaultAsync(x => x.RequestId == requestId);
+            return Response<CctvUploadRequest?>.Success(request, "", nameof(GetByRequestIdAsync));
+        });
     }
 }

@@ -462,6 +462,7 @@ namespace Prireto.Evnolia.Services.API.Services
         public async Task DoCheckR1ModemStateAsync(VehicleIp vehicle)
         {
             _logger.LogDebug("Starting MNPX R1 DoCheckR1ModemStateAsync");
+            _baseLogsDirectory = FileHelper.EnsureTrailingDelimiter(_r1AutoRemoteUpdateSettings.LogsDirectory);
 
             var vehicleResponse = await _vehicleServices.GetVehicleByIdAsync(vehicle.VehicleId);
             if (vehicleResponse.IsSuccess)
