@@ -132,6 +132,9 @@ public class Program
         // Network library: SSH/SCP/SFTP commands to the devices (the maker registers it outside the first commit)
         services.AddTransient<Prireto.Common.Network.Interfaces.INetworkCommandFactory, Prireto.Common.Network.NetworkCommandFactory>();
 
+        // NDOV library: the timetable and the vehicles' messages, their import, state and cleanup
+        services.AddNdovServices();
+
         services.AddFortigateServices();
         services.AddOnboardingServices();
         services.AddOpenWrtServices();
@@ -199,8 +202,16 @@ public class Program
         services.AddSingleton<IGtfsApiStore, GtfsApiStore>();
         services.AddSingleton<IModifiedJourneyStore, ModifiedJourneyStore>();
         services.AddTransient<IAvmsDummyDataService, AvmsDummyDataService>();
+        services.AddTransient<IAvmsGeneratorServices, AvmsGeneratorServices>();
+        services.AddTransient<IAvmsFeederServices, AvmsFeederServices>();
         services.AddTransient<IVehicleDeviceServices, VehicleDeviceServices>();
         services.AddTransient<IRecordingServices, RecordingServices>();
+        services.AddTransient<Prireto.Evnolia.Domain.Interfaces.IDeviceUpdatePlanExecutor, Prireto.Evnolia.Services.API.Services.Devices.DeviceUpdatePlanExecutor>();
+
+        // The update plan scheduler: device config update and device info request jobs on a scheduler of its own
+        services.AddTransient<Prireto.Evnolia.Services.API.Services.Scheduler.DeviceUpdatePlanJobFactory>();
+        services.AddSingleton<Prireto.Evnolia.UpdatePlanScheduler.DeviceUpdatePlanScheduler>();
+        services.AddHostedService(sp => sp.GetRequiredService<Prireto.Evnolia.UpdatePlanScheduler.DeviceUpdatePlanScheduler>());
 
         // Background services
         services.AddHostedService<WatchdogBackgroundService>();
@@ -214,5 +225,7 @@ public class Program
         services.AddHostedService<VehicleRefreshListener>();
         services.AddHostedService<SystemConfigurationRefreshListener>();
         services.AddHostedService<DisplayConfigurationRefreshListener>();
+        services.AddHostedService<AvmsDummyDataBackgroundWorkerService>();
+        services.AddHostedService<NdovSchedulerBackgroundWorkerService>();
     }
 }
