@@ -206,6 +206,7 @@ public class Program
         services.AddTransient<IAvmsFeederServices, AvmsFeederServices>();
         services.AddTransient<IVehicleDeviceServices, VehicleDeviceServices>();
         services.AddTransient<IRecordingServices, RecordingServices>();
+        services.AddSingleton<IMaintenanceDashboardServices, MaintenanceDashboardServices>();
         services.AddTransient<Prireto.Evnolia.Domain.Interfaces.IDeviceUpdatePlanExecutor, Prireto.Evnolia.Services.API.Services.Devices.DeviceUpdatePlanExecutor>();
 
         // The update plan scheduler: device config update and device info request jobs on a scheduler of its own
@@ -227,5 +228,7 @@ public class Program
         services.AddHostedService<DisplayConfigurationRefreshListener>();
         services.AddHostedService<AvmsDummyDataBackgroundWorkerService>();
         services.AddHostedService<NdovSchedulerBackgroundWorkerService>();
+        services.AddHostedService<MaintenanceBackgroundWorkerService>();
+        services.AddHostedService<MqttBackgroundListenerService>();
     }
 }

@@ -1,15 +1,16 @@
 #!/usr/bin/env bash
 # Installs when missing and starts what the host and the tests talk to, all on 127.0.0.1:
-# PostgreSQL (role and database of the host), the mosquitto MQTT broker, the file server that stands in for
-# the outside HTTP servers (stubs/www), and a second sshd on 127.0.0.1:2222 that stands in for the on-board devices
-# (user device, password device; every command goes to stubs/device/answer.sh, which answers from files and never
-# runs it; SCP stays in /tmp/evnolia-device). Safe to run twice.
+# PostgreSQL (role and database of the host), the mosquitto MQTT broker with a steady "ready" message, the file server
+# that stands in for the outside HTTP servers (stubs/www), and a second sshd on 127.0.0.1:2222 that stands in for the
+# on-board devices (user device, password device; every command goes to stubs/device/answer.sh, which answers from
+# files and never runs it; SCP stays in /tmp/evnolia-device). Safe to run twice.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 
 need=()
 command -v pg_ctlcluster >/dev/null || need+=(postgresql)
 command -v mosquitto >/dev/null || [ -x /usr/sbin/mosquitto ] || need+=(mosquitto)
+command -v mosquitto_pub >/dev/null || need+=(mosquitto-clients)
 [ -x /usr/sbin/sshd ] || need+=(openssh-server)
 if [ ${#need[@]} -gt 0 ]; then
     apt-get update -qq
@@ -31,6 +32,13 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/1883) 2>/dev/null; then
     mosquitto_bin=$(command -v mosquitto || echo /usr/sbin/mosquitto)
     printf 'listener 1883 127.0.0.1\nallow_anonymous true\n' > /tmp/evnolia-mosquitto.conf
     "$mosquitto_bin" -d -c /tmp/evnolia-mosquitto.conf
+fi
+# Stand-in for the fleet's steady traffic, which feeds the host's MQTT watchdog (it ends the host after 2 minutes
+# without a message): a message on the topic "ready" every 30 s, which the host's listener counts and ignores
+if ! { [ -f /tmp/evnolia-ready.pid ] && kill -0 "$(cat /tmp/evnolia-ready.pid)" 2>/dev/null; }; then
+    for _ in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/1883) 2>/dev/null && break; sleep 1; done
+    nohup bash -c 'while mosquitto_pub -h 127.0.0.1 -t ready/evnolia -m ready; do sleep 30; done' >/dev/null 2>&1 &
+    echo $! > /tmp/evnolia-ready.pid
 fi
 
 # Stand-in for the outside HTTP servers: a file server over stubs/www

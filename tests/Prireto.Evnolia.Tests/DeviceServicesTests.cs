@@ -14,7 +14,6 @@ using Prireto.Integration.MQTT.DataAccess.PostgreSQL;
 using Prireto.Integration.MQTT.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Integration.MQTT.Domain;
 using Prireto.Integration.MQTT.Messages;
-using Prireto.Integration.MQTT.Utils;
 using Quartz;
 using SlimMessageBus;
 
