@@ -14,6 +14,7 @@ using Prireto.Integration.OpenWisp.Services.Interfaces;
 using Prireto.Evnolia.Services.API.Services;
 using Prireto.Evnolia.Services.API.Services.Extensions.Services;
 using Prireto.Evnolia.Services.API.Services.Filter;
+using Prireto.Evnolia.Services.API.Services.Message;
 using Prireto.Evnolia.Services.API.Services.Provider;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Quartz;
@@ -41,6 +42,7 @@ public class Program
         var app = builder.Build();
         app.UseSwagger();
         app.MapControllers();
+        app.MapHub<Prireto.Infrastructure.SignalR.Server.Hubs.MqttSignalRHub>("/hubs/mqtt");
         return app;
     }
 
@@ -130,13 +132,15 @@ public class Program
         // VDV library: the stops of the VDV service (the maker registers it outside the first commit)
         services.AddTransient<Prireto.Integration.VDV.Services.API.Interfaces.IVdvApiServices, Prireto.Integration.VDV.Services.API.Services.VdvApiServices>();
 
-        // Message bus (as AddMessageBusServices registers it, until it compiles; CctvUploadProgressMessageHandler
-        // does not exist yet, so the CCTV upload progress events have no consumer)
+        // Message bus (as AddMessageBusServices registers it, until it compiles)
+        services.AddTransient<CctvUploadProgressMessageHandler>();
         services.AddSlimMessageBus(mbb =>
         {
             mbb.WithProviderMemory(cfg => { cfg.EnableMessageSerialization = true; });
             mbb.AddJsonSerializer();
             mbb.Produce<Prireto.Integration.MQTT.Messages.MqttStatusCctvUploadProgressEvent>(x => x.DefaultTopic("cctv_upload_progress"));
+            mbb.Consume<Prireto.Integration.MQTT.Messages.MqttStatusCctvUploadProgressEvent>(consumer => consumer.Topic("cctv_upload_progress")
+                .WithConsumer<CctvUploadProgressMessageHandler>());
         });
 
         // Network library: SSH/SCP/SFTP commands to the devices (the maker registers it outside the first commit)
@@ -152,6 +156,11 @@ public class Program
 
         // OpenWisp library: its settings (the maker registers it outside the first commit)
         services.AddTransient<IOpenWispServicesSettingsProvider, Prireto.Integration.OpenWisp.Services.OpenWispServicesSettingsProvider>();
+        services.AddOpenWrtServices();
+
+        // SignalR library: pushes to the clients of a hub (the maker registers it outside the first commit)
+        services.AddSingleton(typeof(Prireto.Infrastructure.SignalR.Server.Interface.IEventPublishingServices<>),
+            typeof(Prireto.Infrastructure.SignalR.Server.Services.EventPublishingServices<>));
 
         // Router library: the online status of the R1 routers (the maker registers it outside the first commit)
         services.AddTransient<Prireto.Integration.Router.Interfaces.IRouterServices, Prireto.Integration.Router.Services.RouterServices>();
@@ -219,6 +228,7 @@ public class Program
         services.AddTransient<IAvmsFeederServices, AvmsFeederServices>();
         services.AddTransient<IVehicleDeviceServices, VehicleDeviceServices>();
         services.AddTransient<IRecordingServices, RecordingServices>();
+        services.AddSingleton<IMaintenanceDashboardServices, MaintenanceDashboardServices>();
         services.AddTransient<Prireto.Evnolia.Domain.Interfaces.IDeviceUpdatePlanExecutor, Prireto.Evnolia.Services.API.Services.Devices.DeviceUpdatePlanExecutor>();
 
         // The update plan scheduler: device config update and device info request jobs on a scheduler of its own
@@ -244,5 +254,7 @@ public class Program
         services.AddHostedService<GtfsBackgroundWorkerService>();
         services.AddHostedService<GtfsDataProviderCacheCleanupBackgroundService>();
         services.AddHostedService<GtfsAvmsBackgroundService>();
+        services.AddHostedService<MaintenanceBackgroundWorkerService>();
+        services.AddHostedService<MqttBackgroundListenerService>();
     }
 }
