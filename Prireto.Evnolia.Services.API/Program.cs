@@ -2,7 +2,6 @@ using Prireto.Common.Abstractions.Caching;
 using Prireto.Common.Scheduler;
 using Prireto.Common.Scheduler.Interfaces;
 using Prireto.Evnolia.DataAccess.PostgreSQL;
-using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Services;
 using Prireto.Evnolia.Services.API.Interfaces;
 using Prireto.Evnolia.Services.API.Interfaces.Statistics;
@@ -14,13 +13,9 @@ using Prireto.Integration.OpenWisp.Services.Interfaces;
 using Prireto.Evnolia.Services.API.Services;
 using Prireto.Evnolia.Services.API.Services.Extensions.Services;
 using Prireto.Evnolia.Services.API.Services.Filter;
-using Prireto.Evnolia.Services.API.Services.Message;
 using Prireto.Evnolia.Services.API.Services.Provider;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Quartz;
-using SlimMessageBus.Host;
-using SlimMessageBus.Host.Memory;
-using SlimMessageBus.Host.Serialization.Json;
 
 namespace Prireto.Evnolia.Services.API;
 
@@ -65,44 +60,13 @@ public class Program
         services.AddQuartzHostedService(options => options.WaitForJobsToComplete = true);
         services.AddSingleton<ISchedulerProviderService, SchedulerProviderService>();
 
-        // Data contexts (as AddEvnoliaServices registers them, until it compiles)
-        services.AddTransient<IEvnoliaDataContextFactory, EvnoliaDataContextFactory>();
-        services.AddTransient<IEvnoliaPortalDataContextFactory, EvnoliaPortalDataContextFactory>();
-        services.AddTransient<IEvnoliaConfigDataContextFactory, EvnoliaConfigDataContextFactory>();
-        services.AddTransient<IEvnoliaAssetDataContextFactory, EvnoliaAssetDataContextFactory>();
-        services.AddTransient<IEvnoliaPublicDataContextFactory, EvnoliaPublicDataContextFactory>();
-        services.AddTransient<IDeviceConfigDataContextFactory, DeviceConfigDataContextFactory>();
-        services.AddTransient<ICctvUploadRequestDataContextFactory, CctvUploadRequestDataContextFactory>();
+        // This product's data access, cached providers and services, and the message bus
+        services.AddEvnoliaServices();
+        services.AddMessageBusServices();
 
-        // Asset data services and cached providers (as AddEvnoliaServices registers them, until it compiles)
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IAssetTypeDataServices, AssetTypeDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IAssetEnumDataServices, AssetEnumDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.ISystemConfigurationDataServices, SystemConfigurationDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IProductTypeDataServices, ProductTypeDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IProductCategoryDataServices, ProductCategoryDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IVehicleDataServices, VehicleDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IUiccPropertyDataServices, UiccPropertyDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IDisplayConfigurationDataServices, DisplayConfigurationDataServices>();
+        // Data services and the localization service that no registration method of the first commit registers
         services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IEvnoliaConfigDataServices, EvnoliaConfigDataServices>();
-        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IAssetTypeProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.AssetTypeProvider>();
-        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IProductTypeProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.CachedProductTypeProvider>();
-        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IDemIpAddressProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.CachedDemIpAddressProvider>();
-        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IDisplayConfigurationProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.DisplayConfigurationProvider>();
-        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IVehicleProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.VehicleProvider>();
-        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.ISystemConfigurationProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.SystemConfigurationProvider>();
-        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.IGtfsDataProvider, Prireto.Evnolia.DataAccess.PostgreSQL.Providers.GtfsDataProvider>();
-
-        // Portal and public data services and cached providers (as AddEvnoliaServices registers them, until it compiles)
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IEvnoliaPortalDataServices, EvnoliaPortalDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IDeviceConfigDataServices, DeviceConfigDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.ICctvUploadRequestDataServices, CctvUploadRequestDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IMediaDataServices, MediaDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IMediaPropertyDataServices, MediaPropertyDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IMediaObjectMappingDataServices, MediaObjectMappingDataServices>();
-        services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.ILexiconMapDataServices, LexiconMapDataServices>();
         services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IProofOfPlayDataServices, ProofOfPlayDataServices>();
-        services.AddSingleton<Prireto.Evnolia.DataAccess.Interfaces.ILexiconMapProvider>(sp =>
-            new Prireto.Evnolia.DataAccess.PostgreSQL.Providers.LexiconMapProvider(sp.GetRequiredService<IServiceScopeFactory>()));
         services.AddSingleton<Prireto.Common.Localization.Interfaces.ILocalizationService, Prireto.Common.Localization.LocalizationService>();
 
         // MQTT library: broker settings, clients, the stored messages, requests to the devices and the message queue
@@ -131,17 +95,6 @@ public class Program
 
         // VDV library: the stops of the VDV service (the maker registers it outside the first commit)
         services.AddTransient<Prireto.Integration.VDV.Services.API.Interfaces.IVdvApiServices, Prireto.Integration.VDV.Services.API.Services.VdvApiServices>();
-
-        // Message bus (as AddMessageBusServices registers it, until it compiles)
-        services.AddTransient<CctvUploadProgressMessageHandler>();
-        services.AddSlimMessageBus(mbb =>
-        {
-            mbb.WithProviderMemory(cfg => { cfg.EnableMessageSerialization = true; });
-            mbb.AddJsonSerializer();
-            mbb.Produce<Prireto.Integration.MQTT.Messages.MqttStatusCctvUploadProgressEvent>(x => x.DefaultTopic("cctv_upload_progress"));
-            mbb.Consume<Prireto.Integration.MQTT.Messages.MqttStatusCctvUploadProgressEvent>(consumer => consumer.Topic("cctv_upload_progress")
-                .WithConsumer<CctvUploadProgressMessageHandler>());
-        });
 
         // Network library: SSH/SCP/SFTP commands to the devices (the maker registers it outside the first commit)
         services.AddTransient<Prireto.Common.Network.Interfaces.INetworkCommandFactory, Prireto.Common.Network.NetworkCommandFactory>();
@@ -175,31 +128,12 @@ public class Program
         services.AddTransient<ISystemConfigInfoSettingsProvider, SystemConfigInfoSettingsProvider>();
         services.AddTransient<IAutoRemoteUpdateBaseSettingsProvider, AutoRemoteUpdateBaseSettingsProvider>();
         services.AddTransient<IR5AutoRemoteUpdateSettingsProvider, R5AutoRemoteUpdateSettingsProvider>();
-        services.AddTransient<ILRVManagerSettingsProvider, LRVManagerSettingsProvider>();
-        services.AddTransient<IAvmsTaskDummyDataSettingsProvider, AvmsTaskDummyDataSettingsProvider>();
-        services.AddTransient<IAvmsConfigSettingsProvider, AvmsConfigSettingsProvider>();
 
-        // Caches and queues
+        // Caches
         services.AddSingleton<ICacheService, MemoryCacheService>();
-        services.AddSingleton<DataCache>();
-        services.AddSingleton(new System.Text.Json.JsonSerializerOptions());
-        services.AddSingleton<ResponseCache>();
 
-        // Services (as AddEvnoliaServices registers them, until it compiles)
-        services.AddSingleton<IDeviceFilterService, DeviceFilterService>();
+        // Services that no registration method of the first commit registers, beside their siblings
         services.AddTransient<IDepotInformationServices, DepotInformationServices>();
-        services.AddTransient<ILRVManagerServices, LRVManagerServices>();
-        services.AddTransient<ISyncVehicleServices, SyncVehicleServices>();
-        services.AddTransient<IOpenWispDeviceRefreshedHandler, OpenWispVehicleSyncHandler>();
-        services.AddTransient<ILexiconMapServices, LexiconMapServices>();
-        services.AddTransient<IDisplayConfigurationServices, DisplayConfigurationServices>();
-        services.AddTransient<IMediaServices, MediaServices>();
-        services.AddTransient<IMediaPropertyServices, MediaPropertyServices>();
-        services.AddTransient<IMediaObjectMappingServices, MediaObjectMappingServices>();
-        services.AddTransient<IUiccCollectorServices, UiccCollectorServices>();
-        services.AddTransient<IUiccSshCommandService, UiccSshCommandService>();
-        services.AddSingleton<IStopPropertyProvider, StopPropertyProvider>();
-        services.AddSingleton<MonitorOnlineCheckResolver>();
         services.AddTransient<Prireto.Evnolia.Services.API.Interfaces.IAssetTypeServices, Prireto.Evnolia.Services.API.Services.Asset.AssetTypeServices>();
         services.AddTransient<IVehicleServices, VehicleServices>();
         services.AddTransient<IVehicleStatusServices, VehicleStatusServices>();
@@ -220,15 +154,11 @@ public class Program
         services.AddSingleton<ICampaignProofOfPlayService, CampaignProofOfPlayService>();
         services.AddTransient<IGtfsStateApiServices, GtfsStateApiServices>();
         services.AddTransient<IGtfsApiServices, GtfsApiServices>();
-        services.AddTransient<IStopServices, StopServices>();
         services.AddSingleton<IGtfsApiStore, GtfsApiStore>();
         services.AddSingleton<IModifiedJourneyStore, ModifiedJourneyStore>();
         services.AddTransient<IAvmsDummyDataService, AvmsDummyDataService>();
-        services.AddTransient<IAvmsGeneratorServices, AvmsGeneratorServices>();
-        services.AddTransient<IAvmsFeederServices, AvmsFeederServices>();
         services.AddTransient<IVehicleDeviceServices, VehicleDeviceServices>();
         services.AddTransient<IRecordingServices, RecordingServices>();
-        services.AddSingleton<IMaintenanceDashboardServices, MaintenanceDashboardServices>();
         services.AddTransient<Prireto.Evnolia.Domain.Interfaces.IDeviceUpdatePlanExecutor, Prireto.Evnolia.Services.API.Services.Devices.DeviceUpdatePlanExecutor>();
 
         // The update plan scheduler: device config update and device info request jobs on a scheduler of its own

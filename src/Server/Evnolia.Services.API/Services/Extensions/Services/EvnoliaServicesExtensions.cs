@@ -5,7 +5,6 @@ using Prireto.Evnolia.DataAccess.Interfaces;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Providers;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Services;
-using Prireto.Evnolia.Services.API.Domain.Asset.Media;
 using Prireto.Evnolia.Services.API.Interfaces;
 using Prireto.Evnolia.Services.API.Interfaces.Vehicle;
 using Prireto.Evnolia.Services.API.Services.Asset;
