@@ -41,9 +41,15 @@ if ! { [ -f /tmp/evnolia-ready.pid ] && kill -0 "$(cat /tmp/evnolia-ready.pid)" 
     echo $! > /tmp/evnolia-ready.pid
 fi
 
-# Stand-in for the outside HTTP servers: a file server over stubs/www
+# Stand-in for the outside HTTP servers: a file server over stubs/www (of this checkout: one serving another
+# checkout's folder is replaced, as the tests write the files it serves)
+if [ "$(cat /tmp/evnolia-www.dir 2>/dev/null)" != "$here/www" ]; then
+    pkill -f "http.server 8089 --bind 127.0.0.1" || true
+    for _ in $(seq 10); do (exec 3<>/dev/tcp/127.0.0.1/8089) 2>/dev/null || break; sleep 0.5; done
+fi
 if ! (exec 3<>/dev/tcp/127.0.0.1/8089) 2>/dev/null; then
     nohup python3 -m http.server 8089 --bind 127.0.0.1 --directory "$here/www" >/tmp/evnolia-www.log 2>&1 &
+    echo "$here/www" > /tmp/evnolia-www.dir
 fi
 # Stand-in for the on-board devices: sshd on 127.0.0.1:2222 with its own config, keys and pid file in /tmp
 if ! id device >/dev/null 2>&1; then
