@@ -225,6 +225,20 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Upload_of_files_the_vehicle_does_not_hold_fails()
+    {
+        await AddVehicleAsync("127.0.0.1", "");
+        var request = new CctvUploadRequest
+        {
+            RequestId = _vehicleId, VehicleId = _vehicleId, PrimaryVcg = "vcg-1-5", FileList = { ["via_1001_cam1_20261210070000.mp4"] = 10 }
+        };
+
+        var response = await host.Get<IRecordingServices>().UploadRecordingsAsync(request, new Progress<int>());
+
+        Assert.Equal((ResponseLevel.Error, "All files not found"), (response.ResponseLevel, response.Message));
+    }
+
+    [Fact]
     public async Task Upload_progress_of_a_request_that_is_not_stored_copies_nothing()
     {
         await AddVehicleAsync("127.0.0.1", "");

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using Prireto.Common.Core.Enums;
 using Prireto.Common.Scheduler.Interfaces;
 using Prireto.Evnolia.DataAccess.Domain.Asset;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
@@ -32,7 +33,7 @@ public class NdovTests(HostFixture host) : IAsyncLifetime
     private ImportTimeTableTask ImportTask =>
         new(host.Get<INdovServices>(), host.Get<INdovDataWriteServices>(), host.Get<ILoggerFactory>());
 
-    public async Task InitializeAsync() => Assert.True((await ImportTask.ExecuteAsync(false)).IsSuccess);
+    public async Task InitializeAsync() => Assert.NotEqual(ResponseLevel.Error, (await ImportTask.ExecuteAsync(false)).ResponseLevel);
 
     public Task DisposeAsync() => ExecuteAsync("DELETE FROM ndov.vehicle_messages WHERE vehicle_number = $1", _vehicle);
 
@@ -96,7 +97,7 @@ public class NdovTests(HostFixture host) : IAsyncLifetime
     {
         var response = await ImportTask.ExecuteAsync(false);
 
-        Assert.True(response.IsSuccess);
+        Assert.Equal(ResponseLevel.Info, response.ResponseLevel);
         Assert.False(response.Value);
     }
 

@@ -9,7 +9,7 @@ public class Response<T>
     public string Message { get; set; } = string.Empty;
     public string Method { get; set; } = string.Empty;
     public ResponseLevel ResponseLevel { get; set; }
-    public bool IsSuccess => ResponseLevel != ResponseLevel.Error;
+    public bool IsSuccess => ResponseLevel == ResponseLevel.Success;
 
     private static Response<T> Create(ResponseLevel level, T value, string? message, string? method) =>
         new() { ResponseLevel = level, Value = value, Message = message ?? string.Empty, Method = method ?? string.Empty };

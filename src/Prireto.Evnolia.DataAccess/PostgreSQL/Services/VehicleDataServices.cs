@@ -345,7 +345,7 @@ public class VehicleDataServices : IVehicleDataServices
 
     private static Response<VehicleDto> NotThere(string id, string method)
     {
-        return Response<VehicleDto>.Info(new VehicleDto(), $"Vehicle [{id}] not found", method);
+        return Response<VehicleDto>.Success(new VehicleDto(), $"Vehicle [{id}] not found", method);
     }
 
     private static async Task UpsertAsync(IEvnoliaAssetDataContext context, IList<VehicleDto> dtos,
