@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Reflection;
 using Prireto.Evnolia.Services.API.Services;
 
 namespace Prireto.Evnolia.Tests;
@@ -9,13 +11,23 @@ public class WatchdogTests
     {
         var before = DateTime.UtcNow;
         WatchdogPulseRegistry.Register("test-job");
-        var registered = WatchdogPulseRegistry.GetAll().Single(x => x.Name == "test-job").LastPulse;
-        Assert.InRange(registered, before, DateTime.UtcNow);
+        try
+        {
+            var registered = WatchdogPulseRegistry.GetAll().Single(x => x.Name == "test-job").LastPulse;
+            Assert.InRange(registered, before, DateTime.UtcNow);
 
-        WatchdogPulseRegistry.Register("test-job");
-        Assert.Equal(registered, WatchdogPulseRegistry.GetAll().Single(x => x.Name == "test-job").LastPulse);
+            WatchdogPulseRegistry.Register("test-job");
+            Assert.Equal(registered, WatchdogPulseRegistry.GetAll().Single(x => x.Name == "test-job").LastPulse);
 
-        WatchdogPulseRegistry.Pulse("test-job");
-        Assert.True(WatchdogPulseRegistry.GetAll().Single(x => x.Name == "test-job").LastPulse >= registered);
+            WatchdogPulseRegistry.Pulse("test-job");
+            Assert.True(WatchdogPulseRegistry.GetAll().Single(x => x.Name == "test-job").LastPulse >= registered);
+        }
+        finally
+        {
+            // The registry has no removal; left in it, the job would make the host's watchdog end the test run
+            var pulses = (ConcurrentDictionary<string, DateTime>)typeof(WatchdogPulseRegistry)
+                .GetField("_pulses", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+            pulses.TryRemove("test-job", out _);
+        }
     }
 }
