@@ -107,8 +107,13 @@ public class Program
         services.AddAwsChrServices();
         services.AddMnpcServices();
 
-        // OpenWisp library: its settings (the maker registers it outside the first commit)
+        // OpenWisp library: its settings, the snapshot of its devices and the refresh that loads it (the maker registers
+        // it outside the first commit)
         services.AddTransient<IOpenWispServicesSettingsProvider, Prireto.Integration.OpenWisp.Services.OpenWispServicesSettingsProvider>();
+        services.AddSingleton<Prireto.Integration.OpenWisp.Services.API.Services.OpenWispApiServices>();
+        services.AddSingleton<Prireto.Integration.OpenWisp.Services.API.Interfaces.IOpenWispApiServices>(sp =>
+            sp.GetRequiredService<Prireto.Integration.OpenWisp.Services.API.Services.OpenWispApiServices>());
+        services.AddHostedService<Prireto.Integration.OpenWisp.Services.OpenWispRefreshBackgroundService>();
         services.AddOpenWrtServices();
 
         // SignalR library: pushes to the clients of a hub (the maker registers it outside the first commit)

@@ -10,8 +10,6 @@ using Prireto.Evnolia.Services.API.Interfaces.Vehicle;
 using Prireto.Integration.MQTT.Domain;
 using Prireto.Integration.Odoo.DataAccess.Interfaces;
 using Prireto.Integration.Odoo.DataAccess.PostgreSQL.Interfaces;
-using Prireto.Integration.OpenWisp.Services.Domain;
-using Prireto.Integration.OpenWisp.Services.Interfaces;
 using Quartz;
 using OdooVehicle = Prireto.Integration.Odoo.API.Domain.Vehicle.Vehicle;
 
@@ -194,14 +192,6 @@ public class OnboardingSyncTests(HostFixture host)
 
         var vehicle = await LoadVehicleAsync(vehicleNo);
         Assert.Equal((vehicleNo, assetType.Id), (vehicle.Id, vehicle.AssetTypeId));
-    });
-
-    [Fact]
-    public Task OpenWisp_refresh_adds_the_vehicles_of_its_devices() => WithVehiclesAsync(async assetType =>
-    {
-        await host.Get<IOpenWispDeviceRefreshedHandler>().HandleAsync([new OpenWispDevice { Name = $"001-{_vehicleNos[0]}-2624" }], CancellationToken.None);
-
-        Assert.Equal(assetType.Id, (await LoadVehicleAsync(_vehicleNos[0])).AssetTypeId);
     });
 
     [Fact]

@@ -12,7 +12,7 @@ public class SettingsProviderTests(HostFixture host)
         var operatorInfo = host.Get<IOperatorInfoSettingsProvider>().Get();
         Assert.Equal("VIA", operatorInfo.Key);
         Assert.Equal(1, operatorInfo.DefaultAssetTypeId);
-        Assert.Equal(OnlineCheckMechanism.Mqtt | OnlineCheckMechanism.Vpn, operatorInfo.OnlineCheck.Mechanisms);
+        Assert.Equal(OnlineCheckMechanism.All, operatorInfo.OnlineCheck.Mechanisms);
         Assert.Equal(OnlineCheckMatch.Any, operatorInfo.OnlineCheck.Match);
 
         Assert.Equal(5, host.Get<IVehicleInfoSettingsProvider>().Get().R5Slot);

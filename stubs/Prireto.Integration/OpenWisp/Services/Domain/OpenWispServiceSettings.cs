@@ -5,4 +5,6 @@ public class OpenWispServiceSettings
 {
     public bool VehicleSyncEnabled { get; set; }
     public bool VehicleAssetTypeSyncEnabled { get; set; }
+    public string DevicesUrl { get; set; } = string.Empty;
+    public int RefreshIntervalSeconds { get; set; }
 }
