@@ -52,7 +52,8 @@ public class MaintenanceTests(HostFixture host) : IAsyncLifetime
         var pushed = new TaskCompletionSource<MaintenanceDashboard>(TaskCreationOptions.RunContinuationsAsynchronously);
         connection.On<List<MaintenanceDashboard>>("ReceiveMaintenanceDashboardData", dashboards =>
         {
-            if (dashboards.FirstOrDefault(x => x.VehicleId == _vehicleId) is { } line) pushed.TrySetResult(line);
+            // The background worker may push this vehicle's line before the heartbeat below is taken in
+            if (dashboards.FirstOrDefault(x => x.VehicleId == _vehicleId && x.R5_SYS8_G3A?.Status != "NA") is { } line) pushed.TrySetResult(line);
         });
         await connection.StartAsync();
 
