@@ -101,6 +101,8 @@ public class Program
 
         // NDOV library: the timetable and the vehicles' messages, their import, state and cleanup
         services.AddNdovServices();
+        // The KV6 poller it registers: stores the vehicles' messages from the NDOV realtime feed
+        services.AddHostedService(sp => sp.GetRequiredService<Prireto.Integration.NDOV.DataAccess.PollingKv6Task>());
 
         services.AddFortigateServices();
         services.AddOnboardingServices();

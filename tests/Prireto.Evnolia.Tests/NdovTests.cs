@@ -18,6 +18,7 @@ namespace Prireto.Evnolia.Tests;
 /// NDOV over the sample timetable feed (stubs/www/ndov/kv1.zip: line 17001 runs trip ARR:17001:101 to Centrum over
 /// stops 10001, 10002, 10003 at 08:00, 08:05, 08:10; line 17002 runs from 10002 to 10001 at 08:07 and 08:37), imported
 /// before each test when not there yet, and the KV6 messages of a vehicle number of each test's own, removed after it.
+/// The host's KV6 poller reads stubs/www/ndov/kv6.txt every 5 s.
 /// </summary>
 [Collection(HostCollection.Name)]
 public class NdovTests(HostFixture host) : IAsyncLifetime
@@ -99,6 +100,30 @@ public class NdovTests(HostFixture host) : IAsyncLifetime
 
         Assert.Equal(ResponseLevel.Info, response.ResponseLevel);
         Assert.False(response.Value);
+    }
+
+    [Fact]
+    public async Task Kv6_feed_message_reaches_the_vehicle_position_through_the_poller()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(directory.FullName, "stubs", "www")))
+        {
+            directory = directory.Parent!;
+        }
+
+        var feed = Path.Combine(directory.FullName, "stubs", "www", "ndov", "kv6.txt");
+        var header = File.ReadLines(feed).First() + "\n";
+        try
+        {
+            await File.WriteAllTextAsync(feed, $"{header}ONROUTE|ARR|17001|2026-03-02|101|{Vehicle}|10001|0|52.1234|5.11|{DateTimeOffset.UtcNow:O}\n");
+
+            await WaitForAsync(async () => (await Api.LoadVehiclePositionsAsync(Vehicle)).Count > 0);
+            Assert.Equal(52.1234, Assert.Single(await Api.LoadVehiclePositionsAsync(Vehicle)).Location.Latitude);
+        }
+        finally
+        {
+            await File.WriteAllTextAsync(feed, header);
+        }
     }
 
     [Fact]

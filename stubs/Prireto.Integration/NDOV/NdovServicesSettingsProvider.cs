@@ -35,6 +35,8 @@ public class NdovServicesSettingsProvider : SettingsProviderBase, INdovServicesS
             {
                 TimeZoneInfo = section.GetString("TimeZoneInfo"),
                 TimetableUrl = section.GetString("TimetableUrl"),
+                Kv6FeedUrl = section.GetString("Kv6FeedUrl"),
+                Kv6PollingIntervalSeconds = section.GetInteger("Kv6PollingIntervalSeconds"),
                 SendAvmsPayload = section.GetBoolean("SendAvmsPayload"),
                 RepeatCleanupOldDataMin = section.GetInteger("RepeatCleanupOldDataMin")
             };

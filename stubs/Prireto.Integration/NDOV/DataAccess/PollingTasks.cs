@@ -1,12 +1,8 @@
-// Stand-in for the maker's library Prireto.Integration.NDOV (not served by any registry): the pollers of the NDOV realtime feeds.
-// AddNdovServices registers them (KV6 vehicle messages and their health, KV8 pass times, KV15 messages) as singletons;
-// nothing in the services layer resolves or starts them, so they stand here without members. The KV6 poller is what
-// fills ndov.vehicle_messages, which the read and state services read.
+// Stand-in for the maker's library Prireto.Integration.NDOV (not served by any registry): the KV6 poller's health and the
+// KV8 pass times and KV15 messages pollers. AddNdovServices registers them as singletons; nothing in the services layer
+// reads what they would fill, so they stand here without members. The KV6 poller itself, which fills
+// ndov.vehicle_messages, is PollingKv6Task.cs.
 namespace Prireto.Integration.NDOV.DataAccess;
-
-public class PollingKv6Task
-{
-}
 
 public class PollingKv6TaskHealth
 {

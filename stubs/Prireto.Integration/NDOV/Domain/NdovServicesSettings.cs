@@ -9,6 +9,11 @@ public class NdovServicesSettings
     /// <summary>The address of the timetable feed (a zip of KV1 tables).</summary>
     public string TimetableUrl { get; set; } = string.Empty;
 
+    /// <summary>The address of the realtime feed of the vehicles' KV6 messages, read every <see cref="Kv6PollingIntervalSeconds"/>.</summary>
+    public string Kv6FeedUrl { get; set; } = string.Empty;
+
+    public int Kv6PollingIntervalSeconds { get; set; }
+
     public bool SendAvmsPayload { get; set; }
     public int RepeatCleanupOldDataMin { get; set; }
 }

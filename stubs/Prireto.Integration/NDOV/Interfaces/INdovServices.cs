@@ -7,6 +7,9 @@ public interface INdovServices
 {
     /// <summary>The timetable feed as served at <see cref="NdovServicesSettings.TimetableUrl"/>.</summary>
     Task<byte[]> DownloadTimetableAsync();
+
+    /// <summary>The KV6 messages as served at <see cref="NdovServicesSettings.Kv6FeedUrl"/>.</summary>
+    Task<string> DownloadVehicleMessagesAsync();
 }
 
 public interface INdovServicesSettingsProvider

@@ -1,4 +1,4 @@
-// Stand-in for the maker's library Prireto.Integration.NDOV (not served by any registry): downloads the NDOV timetable feed
+// Stand-in for the maker's library Prireto.Integration.NDOV (not served by any registry): downloads the NDOV timetable and KV6 feeds
 // (here from the file server on 127.0.0.1 over stubs/www/ndov).
 using Prireto.Integration.NDOV.Interfaces;
 
@@ -19,5 +19,11 @@ public class NdovServices : INdovServices
     {
         using var client = _httpClientFactory.CreateClient();
         return await client.GetByteArrayAsync(_settingsProvider.Get().TimetableUrl);
+    }
+
+    public async Task<string> DownloadVehicleMessagesAsync()
+    {
+        using var client = _httpClientFactory.CreateClient();
+        return await client.GetStringAsync(_settingsProvider.Get().Kv6FeedUrl);
     }
 }
