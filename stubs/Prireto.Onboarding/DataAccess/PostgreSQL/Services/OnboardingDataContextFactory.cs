@@ -1,7 +1,7 @@
 // Stand-in for the maker's library Prireto.Onboarding (not served by any registry): creates the onboarding data context.
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using Npgsql;
+using Prireto.Common.DataAccess.PostgreSQL;
 using Prireto.Onboarding.DataAccess.PostgreSQL.Interfaces;
 
 namespace Prireto.Onboarding.DataAccess.PostgreSQL.Services;
@@ -16,9 +16,6 @@ public class OnboardingDataContextFactory : IOnboardingDataContextFactory
     private const long AdvisoryLockKey = 0x4F4E424F415244; // "ONBOARD"
     private const string SchemaResourceName = "Prireto.Onboarding.onboarding.sql";
 
-    private static readonly HashSet<string> AppliedConnectionStrings = [];
-    private static readonly object SchemaLock = new();
-
     private readonly string _connectionString;
 
     public OnboardingDataContextFactory(IConfiguration configuration)
@@ -28,29 +25,7 @@ public class OnboardingDataContextFactory : IOnboardingDataContextFactory
 
     public OnboardingDataContext Create()
     {
-        EnsureSchema();
+        EmbeddedSchemaScript.EnsureApplied(_connectionString, typeof(OnboardingDataContextFactory).Assembly, SchemaResourceName, AdvisoryLockKey);
         return new OnboardingDataContext(new DbContextOptionsBuilder<OnboardingDataContext>().UseNpgsql(_connectionString).Options);
-    }
-
-    private void EnsureSchema()
-    {
-        lock (SchemaLock)
-        {
-            if (AppliedConnectionStrings.Contains(_connectionString))
-            {
-                return;
-            }
-
-            using var stream = typeof(OnboardingDataContextFactory).Assembly.GetManifestResourceStream(SchemaResourceName)!;
-            using var reader = new StreamReader(stream);
-            using var connection = new NpgsqlConnection(_connectionString);
-            connection.Open();
-            using var transaction = connection.BeginTransaction();
-            using var command = new NpgsqlCommand(
-                $"SELECT pg_advisory_xact_lock({AdvisoryLockKey});\n{reader.ReadToEnd()}", connection, transaction);
-            command.ExecuteNonQuery();
-            transaction.Commit();
-            AppliedConnectionStrings.Add(_connectionString);
-        }
     }
 }

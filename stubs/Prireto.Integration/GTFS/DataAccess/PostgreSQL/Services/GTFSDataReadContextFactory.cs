@@ -1,6 +1,7 @@
 // Stand-in for the maker's library Prireto.Integration.GTFS (not served by any registry): opens the GTFS read context.
 using Microsoft.Extensions.Configuration;
 using Npgsql;
+using Prireto.Common.DataAccess.PostgreSQL;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Interfaces;
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services;
@@ -14,8 +15,10 @@ public class GTFSDataReadContextFactory : IGTFSDataReadContextFactory
     /// <summary>The name of the connection string in the configuration.</summary>
     public const string ConnectionStringName = "Gtfs";
 
-    private static readonly HashSet<string> AppliedConnectionStrings = [];
-    private static readonly object SchemaLock = new();
+    /// <summary>The key of the advisory lock held while the schema is applied.</summary>
+    public const long AdvisoryLockKey = 0x47544653534348; // "GTFSSCH"
+
+    private const string SchemaResourceName = "Prireto.Integration.GTFS.gtfs.sql";
 
     private readonly string _connectionString;
 
@@ -27,14 +30,8 @@ public class GTFSDataReadContextFactory : IGTFSDataReadContextFactory
 
     public async Task<GTFSDataReadContext> CreateAsync()
     {
-        lock (SchemaLock)
-        {
-            if (!AppliedConnectionStrings.Contains(_connectionString))
-            {
-                GtfsDataSchema.Apply(_connectionString);
-                AppliedConnectionStrings.Add(_connectionString);
-            }
-        }
+        EmbeddedSchemaScript.EnsureApplied(_connectionString, typeof(GTFSDataReadContextFactory).Assembly, SchemaResourceName,
+            AdvisoryLockKey);
 
         var connection = new NpgsqlConnection(_connectionString);
         await connection.OpenAsync();

@@ -1,6 +1,7 @@
 // Stand-in for the maker's library Prireto.Integration.MQTT (not served by any registry): creates the MQTT data context.
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using Prireto.Common.DataAccess.PostgreSQL;
 using Prireto.Integration.MQTT.DataAccess.PostgreSQL.Interfaces;
 
 namespace Prireto.Integration.MQTT.DataAccess.PostgreSQL.Services;
@@ -14,8 +15,10 @@ public class MqttDataContextFactory : IMqttDataContextFactory
     /// <summary>The name of the connection string in the configuration.</summary>
     public const string ConnectionStringName = "Mqtt";
 
-    private static readonly HashSet<string> AppliedConnectionStrings = [];
-    private static readonly object SchemaLock = new();
+    /// <summary>The key of the advisory lock held while the schema is applied.</summary>
+    public const long AdvisoryLockKey = 0x4D515454534348; // "MQTTSCH"
+
+    private const string SchemaResourceName = "Prireto.Integration.MQTT.mqtt.sql";
 
     private readonly string _connectionString;
 
@@ -36,22 +39,9 @@ public class MqttDataContextFactory : IMqttDataContextFactory
     /// <summary>The context itself, with its tables as DbSets.</summary>
     public MqttDataContext CreateContext()
     {
-        EnsureSchema();
+        EmbeddedSchemaScript.EnsureApplied(_connectionString, typeof(MqttDataContextFactory).Assembly, SchemaResourceName,
+            AdvisoryLockKey, commandTimeoutSeconds: 120);
         var options = new DbContextOptionsBuilder<MqttDataContext>().UseNpgsql(_connectionString).Options;
         return new MqttDataContext(options);
-    }
-
-    private void EnsureSchema()
-    {
-        lock (SchemaLock)
-        {
-            if (AppliedConnectionStrings.Contains(_connectionString))
-            {
-                return;
-            }
-
-            MqttDataSchema.Apply(_connectionString);
-            AppliedConnectionStrings.Add(_connectionString);
-        }
     }
 }

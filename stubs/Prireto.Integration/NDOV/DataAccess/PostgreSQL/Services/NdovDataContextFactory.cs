@@ -1,6 +1,7 @@
 // Stand-in for the maker's library Prireto.Integration.NDOV (not served by any registry): opens the NDOV data context.
 using Microsoft.Extensions.Configuration;
 using Npgsql;
+using Prireto.Common.DataAccess.PostgreSQL;
 using Prireto.Integration.NDOV.DataAccess.PostgreSQL.Interfaces;
 
 namespace Prireto.Integration.NDOV.DataAccess.PostgreSQL.Services;
@@ -19,9 +20,6 @@ public class NdovDataContextFactory : INdovDataContextFactory
 
     private const string ResourceName = "Prireto.Integration.NDOV.ndov.sql";
 
-    private static readonly HashSet<string> AppliedConnectionStrings = [];
-    private static readonly SemaphoreSlim SchemaLock = new(1, 1);
-
     private readonly string _connectionString;
 
     public NdovDataContextFactory(IConfiguration configuration)
@@ -32,33 +30,9 @@ public class NdovDataContextFactory : INdovDataContextFactory
 
     public async Task<NdovDataContext> CreateAsync()
     {
+        EmbeddedSchemaScript.EnsureApplied(_connectionString, typeof(NdovDataContextFactory).Assembly, ResourceName, AdvisoryLockKey);
         var context = new NdovDataContext(new NpgsqlConnection(_connectionString));
         await context.Connection.OpenAsync();
-        await SchemaLock.WaitAsync();
-        try
-        {
-            if (!AppliedConnectionStrings.Contains(_connectionString))
-            {
-                await ApplySchemaAsync(context);
-                AppliedConnectionStrings.Add(_connectionString);
-            }
-        }
-        finally
-        {
-            SchemaLock.Release();
-        }
-
         return context;
-    }
-
-    private static async Task ApplySchemaAsync(NdovDataContext context)
-    {
-        await using var stream = typeof(NdovDataContextFactory).Assembly.GetManifestResourceStream(ResourceName) ??
-                                 throw new InvalidOperationException($"The embedded schema script '{ResourceName}' is missing.");
-        using var reader = new StreamReader(stream);
-        await using var transaction = await context.Connection.BeginTransactionAsync();
-        await context.ExecuteAsync("SELECT pg_advisory_xact_lock($1)", AdvisoryLockKey);
-        await context.ExecuteAsync(await reader.ReadToEndAsync());
-        await transaction.CommitAsync();
     }
 }

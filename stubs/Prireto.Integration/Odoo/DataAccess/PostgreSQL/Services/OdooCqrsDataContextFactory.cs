@@ -1,7 +1,7 @@
 // Stand-in for the maker's library Prireto.Integration.Odoo (not served by any registry): creates the Odoo CQRS data context.
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using Npgsql;
+using Prireto.Common.DataAccess.PostgreSQL;
 using Prireto.Integration.Odoo.DataAccess.PostgreSQL.Interfaces;
 
 namespace Prireto.Integration.Odoo.DataAccess.PostgreSQL.Services;
@@ -16,9 +16,6 @@ public class OdooCqrsDataContextFactory : IOdooCqrsDataContextFactory
     private const long AdvisoryLockKey = 0x4F444F4F435152; // "ODOOCQR"
     private const string SchemaResourceName = "Prireto.Integration.Odoo.odoo_cqrs.sql";
 
-    private static readonly HashSet<string> AppliedConnectionStrings = [];
-    private static readonly object SchemaLock = new();
-
     private readonly string _connectionString;
 
     public OdooCqrsDataContextFactory(IConfiguration configuration)
@@ -28,29 +25,7 @@ public class OdooCqrsDataContextFactory : IOdooCqrsDataContextFactory
 
     public OdooCqrsDataContext Create()
     {
-        EnsureSchema();
+        EmbeddedSchemaScript.EnsureApplied(_connectionString, typeof(OdooCqrsDataContextFactory).Assembly, SchemaResourceName, AdvisoryLockKey);
         return new OdooCqrsDataContext(new DbContextOptionsBuilder<OdooCqrsDataContext>().UseNpgsql(_connectionString).Options);
-    }
-
-    private void EnsureSchema()
-    {
-        lock (SchemaLock)
-        {
-            if (AppliedConnectionStrings.Contains(_connectionString))
-            {
-                return;
-            }
-
-            using var stream = typeof(OdooCqrsDataContextFactory).Assembly.GetManifestResourceStream(SchemaResourceName)!;
-            using var reader = new StreamReader(stream);
-            using var connection = new NpgsqlConnection(_connectionString);
-            connection.Open();
-            using var transaction = connection.BeginTransaction();
-            using var command = new NpgsqlCommand(
-                $"SELECT pg_advisory_xact_lock({AdvisoryLockKey});\n{reader.ReadToEnd()}", connection, transaction);
-            command.ExecuteNonQuery();
-            transaction.Commit();
-            AppliedConnectionStrings.Add(_connectionString);
-        }
     }
 }
