@@ -66,10 +66,15 @@ public class AssetServicesTests(HostFixture host)
         int? id = null;
         try
         {
-            var created = await services.CreateProductTypeAsync(Model($"DEM-{_unique}", $"first-{_unique}.png"));
+            var model = Model($"DEM-{_unique}", $"first-{_unique}.png");
+            model.DisplayCategory = ProductDisplayCategory.Dpm;
+            var created = await services.CreateProductTypeAsync(model);
             Assert.True(created.IsSuccess, created.Message);
             id = created.Value.Id;
             Assert.True(File.Exists(Path.Combine(imagesDirectory, $"first-{_unique}.png")));
+            Assert.Equal(("DPM", $"/images/first-{_unique}.png"), (created.Value.DisplayCategory, created.Value.ImageUrl));
+            var stored = await context.ProductTypes.SingleAsync(x => x.Id == id);
+            Assert.Equal("Monitors", (await context.ProductCategories.SingleAsync(x => x.Id == stored.CategoryId)).Name);
 
             var updated = await services.UpdateProductTypeAsync(id.Value, Model($"DEM2-{_unique}", $"second-{_unique}.png"));
             Assert.Equal($"DEM2-{_unique}", updated.Value.Alias);

@@ -10,9 +10,7 @@ using Prireto.Evnolia.Services.API.Interfaces;
 using Prireto.Integration.MQTT.DataAccess.Interfaces;
 using Prireto.Integration.MQTT.DataAccess.PostgreSQL;
 using Prireto.Integration.MQTT.DataAccess.PostgreSQL.Interfaces;
-using Prireto.Integration.MQTT.Domain;
 using Prireto.Integration.MQTT.Interfaces;
-using Prireto.Integration.MQTT.DataAccess.AppCode;
 
 namespace Prireto.Evnolia.Tests;
 
@@ -58,15 +56,20 @@ public class MaintenanceTests(HostFixture host) : IAsyncLifetime
         await connection.StartAsync();
 
         await maintenance.RefetchConfigDataIntervalAsync();
-        await maintenance.UpdateDashboardAsync(MqttMessageBuilder.BuildFromRaw(new RawMqttMessage
+        // A unit's heartbeat published on the broker: the host's MQTT listener hands it to the dashboard
+        var settings = host.Get<IMqttClientSettingsProvider>().Get();
+        using var device = host.Get<IMqttClientProvider>().CreateClient();
+        await device.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer(settings.Host, settings.Port).WithClientId(_vehicleId).Build());
+        await device.PublishStringAsync($"mt/VIA/{_vehicleId}/vcg-1-5/cpu/status/heartbeat",
+            """{"subdevice_heartbeats": [{"name": "sys-1-1- mcu", "xstatus": "0"}]}""");
+        for (var attempt = 0; attempt < 50 && !pushed.Task.IsCompleted; attempt++)
         {
-            Topic = $"mt/VIA/{_vehicleId}/vcg-1-5/cpu/status/heartbeat", ReceivedAt = DateTime.UtcNow,
-            Payload = """{"subdevice_heartbeats": [{"name": "sys-1-1- mcu", "xstatus": "0"}]}"""
-        }));
-        await maintenance.RunSaveCacheAsync();
-        await maintenance.RunBuildDashboardAsync();
+            await maintenance.RunSaveCacheAsync();
+            await maintenance.RunBuildDashboardAsync();
+            await Task.Delay(200);
+        }
 
-        var dashboard = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var dashboard = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(1));
         Assert.Equal(("OK", "NA", "ALERT"), (dashboard.R5_SYS8_G3A!.Status, dashboard.R5_CPU_C9A!.Status, dashboard.SYSTEM_OK!.Status));
         Assert.Contains((await maintenance.GenerateDashboardDataAsync()).Value, x => x.VehicleId == _vehicleId);
     }

@@ -7,7 +7,6 @@ using Prireto.Integration.MQTT.Domain;
 using Prireto.Common.Scheduler.Interfaces;
 using Prireto.Integration.MQTT.Extensions;
 using Prireto.Integration.MQTT.Interfaces;
-using Prireto.Integration.MQTT.Services.Scheduler;
 using Prireto.Integration.MQTT.Utils;
 using MQTTnet;
 using Prireto.Evnolia.Services.API.Domain;
@@ -154,9 +153,8 @@ public class MqttTests(HostFixture host)
         {
             await host.Get<IMqttDataAccessServices>().SaveMessagesBatchAsync([old, recent]);
 
-            var scheduler = host.Get<ISchedulerProviderService>().GetScheduler("MqttTests");
-            var job = JobBuilder.Create<CleanupOldMqttMessagesJob>().WithIdentity($"cleanup-{vehicleId}", "mqtt-test").Build();
-            await scheduler.ScheduleJob(job, TriggerBuilder.Create().StartNow().Build());
+            // The job the MQTT listener schedules at its start
+            await host.Get<ISchedulerProviderService>().GetScheduler("MqttTests").TriggerJob(new JobKey("cleanupoldmqttmessages", "mqtt"));
 
             using var context = (MqttDataContext)host.Get<IMqttDataContextFactory>().Create();
             var left = 2;

@@ -27,7 +27,7 @@ public class OnboardingSyncTests(HostFixture host)
 
     private static readonly string Www = FindWww();
 
-    private readonly string[] _vehicleNos = Enumerable.Range(0, 2).Select(_ => Random.Shared.Next(900_000_000, 1_000_000_000).ToString()).ToArray();
+    private readonly string[] _vehicleNos = Enumerable.Range(0, 3).Select(_ => Random.Shared.Next(900_000_000, 1_000_000_000).ToString()).ToArray();
 
     private IVehicleOnboardingServices Onboarding => host.Get<IVehicleOnboardingServices>();
 
@@ -78,12 +78,12 @@ public class OnboardingSyncTests(HostFixture host)
     private async Task<VehicleDto> LoadVehicleAsync(string vehicleNo) =>
         (await host.Get<IVehicleDataServices>().GetVehicleByIdAsync(vehicleNo, false)).Value;
 
-    /// <summary>Adds an asset type that takes the test's vehicle numbers (and <paramref name="vehicleNo"/> as a stored
+    /// <summary>Adds an asset type that takes the test's first two vehicle numbers (and <paramref name="vehicleNo"/> as a stored
     /// vehicle), runs the test, then removes them (with their products) and the onboarding list.</summary>
     private async Task WithVehiclesAsync(Func<AssetTypeDto, Task> test, string? vehicleNo = null)
     {
         await using var context = host.Get<IEvnoliaAssetDataContextFactory>().Create();
-        var assetType = new AssetTypeDto { Class = "Bus", Type = $"BUS-{_vehicleNos[0]}", ConfigId = 1, FleetIds = string.Join(",", _vehicleNos) };
+        var assetType = new AssetTypeDto { Class = "Bus", Type = $"BUS-{_vehicleNos[0]}", ConfigId = 1, FleetIds = string.Join(",", _vehicleNos[..2]) };
         context.AssetTypes.Add(assetType);
         await context.SaveChangesAsync();
         try
@@ -192,6 +192,10 @@ public class OnboardingSyncTests(HostFixture host)
 
         var vehicle = await LoadVehicleAsync(vehicleNo);
         Assert.Equal((vehicleNo, assetType.Id), (vehicle.Id, vehicle.AssetTypeId));
+
+        // One that no asset type takes gets the default asset type the schema ships (OperatorInfoSettings:DefaultAssetId)
+        await host.Get<ISyncVehicleServices>().SyncVehicleAsync(new MTMqttHeartbeat { VehicleId = _vehicleNos[2], OperatorId = "VIA" });
+        Assert.Equal(1, (await LoadVehicleAsync(_vehicleNos[2])).AssetTypeId);
     });
 
     [Fact]

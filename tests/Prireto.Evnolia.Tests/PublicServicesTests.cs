@@ -334,32 +334,40 @@ public class PublicServicesTests(HostFixture host)
         var service = host.Get<ICampaignProofOfPlayService>();
         var campaignId = NewId("campaign");
         var now = DateTime.UtcNow;
-        CampaignProofOfPlay Play(DateTime start) => new()
+        CampaignProofOfPlay Play(DateTime start, string vehicleId = "4101") => new()
         {
-            Id = NewId("play"), VehicleId = "4101", CampaignId = campaignId, CampaignName = "Summer fares",
+            Id = NewId("play"), VehicleId = vehicleId, CampaignId = campaignId, CampaignName = "Summer fares",
             CampaignType = "commercial", WindowPlayed = "Front", ContentSource = "slide-1", RouteLine = "100",
             StartTime = start, StopTime = start.AddSeconds(30)
         };
         try
         {
-            var created = await service.CreateAsync([Play(now), Play(now.AddDays(-7))]);
+            var created = await service.CreateAsync([Play(now), Play(now.AddDays(-7)), Play(now, "4102")]);
             Assert.True(created.IsSuccess, created.Message);
-            Assert.Equal(2, created.Value.SuccessIds.Count);
+            Assert.Equal(3, created.Value.SuccessIds.Count);
 
             var filters = new ProofOfPlayDashboardFilterParams { Campaign = campaignId, StartDate = now.AddDays(-8), EndDate = now.Date };
             var plays = (await service.GetProofOfPlayDataAsync(filters)).Value;
-            Assert.Equal(2, plays.TotalCount);
+            Assert.Equal(3, plays.TotalCount);
             Assert.All(plays.Items, x => Assert.Equal(30, x.TotalSeconds));
-            var group = Assert.Single((await service.GetProofOfPlayGroupedDataAsync(filters)).Value.Items);
+            var group = Assert.Single((await service.GetProofOfPlayGroupedDataAsync(filters)).Value.Items, x => x.VehicleId == "4101");
             Assert.Equal((2L, 60.0, "100"), (group.TotalPlayed, group.TotalSeconds, group.RouteLines));
 
             var week = Assert.Single((await service.GetWeeklyPlayCountsAsync()).Value, x => x.CampaignId == campaignId);
-            Assert.Equal((1, 1), (week.CurrentWeek, week.LastWeek));
+            Assert.Equal((2, 1), (week.CurrentWeek, week.LastWeek));
 
             var export = await service.ExportAsync(filters);
             Assert.True(export.IsSuccess, export.Message);
             using var workbook = new XLWorkbook(export.Value);
-            Assert.Equal(3, workbook.Worksheet(1).LastRowUsed()!.RowNumber());
+            Assert.Equal(4, workbook.Worksheet(1).LastRowUsed()!.RowNumber());
+
+            // The second page of one group: the grouped export's totals count the plays of every group
+            filters.PageSize = 1;
+            filters.PageNumber = 2;
+            using var grouped = new XLWorkbook((await service.ExportGroupedAsync(filters)).Value);
+            var sheet = grouped.Worksheet(1);
+            Assert.Equal((12, "4102"), (sheet.LastRowUsed()!.RowNumber(), sheet.Cell(12, 1).GetString()));
+            Assert.Equal((3, 2, 90 / 3600.0), (sheet.Cell(7, 2).GetValue<int>(), sheet.Cell(8, 2).GetValue<int>(), sheet.Cell(9, 2).GetValue<double>()));
         }
         finally
         {

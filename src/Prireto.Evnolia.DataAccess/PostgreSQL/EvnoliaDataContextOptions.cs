@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using Npgsql;
 
 namespace Prireto.Evnolia.DataAccess.PostgreSQL;
 
@@ -20,21 +19,6 @@ public static class EvnoliaDataContextOptions
         }
 
         return connectionString;
-    }
-
-    /// <summary>The connection string with the application name the server logs for its connections.</summary>
-    public static string WithApplicationName(string connectionString, string? caller)
-    {
-        if (string.IsNullOrWhiteSpace(caller))
-        {
-            return connectionString;
-        }
-
-        var builder = new NpgsqlConnectionStringBuilder(connectionString);
-        var name = $"{builder.ApplicationName ?? "evnolia"}:{caller}";
-        // PostgreSQL keeps the first 63 bytes of an application name.
-        builder.ApplicationName = name.Length > 63 ? name[..63] : name;
-        return builder.ConnectionString;
     }
 
     public static DbContextOptions<TContext> Build<TContext>(string connectionString) where TContext : DbContext

@@ -1,6 +1,9 @@
+using Prireto.Common.Core.Model.Pagination;
+
 namespace Prireto.Evnolia.Domain.Portal;
 
-public class ProofOfPlayDashboardFilterParams
+/// <summary>The proofs of play a dashboard asks for, and the page of them.</summary>
+public class ProofOfPlayDashboardFilterParams : PaginationParams
 {
     public string? Campaign { get; set; }
     public string? VehicleId { get; set; }

@@ -310,11 +310,11 @@ public class CampaignProofOfPlayService : ICampaignProofOfPlayService
                 worksheet.Cell(6, 1).Value = "";
                 worksheet.Cell(6, 2).Value = "";
                 worksheet.Cell(7, 1).Value = "Total Played";
-                worksheet.Cell(7, 2).Value = data.Value.Items.Sum(x => x.TotalPlayed);
+                worksheet.Cell(7, 2).Value = data.Value.TotalPlayed;
                 worksheet.Cell(8, 1).Value = "Total Vehicles";
-                worksheet.Cell(8, 2).Value = data.Value.Items.Select(x => x.VehicleId).Distinct().Count();
+                worksheet.Cell(8, 2).Value = data.Value.TotalVehicles;
                 worksheet.Cell(9, 1).Value = "Total Hours";
-                worksheet.Cell(9, 2).Value = Math.Round(data.Value.Items.Sum(x => x.TotalSeconds) / 3600, 2);
+                worksheet.Cell(9, 2).Value = data.Value.TotalHours;
 
                 worksheet.Range(1, 1, 9, 1).Style.Font.Bold = true;
 

@@ -7,4 +7,9 @@ public class PagedResult<T>
     public int TotalCount { get; set; }
     public int PageNumber { get; set; }
     public int PageSize { get; set; }
+
+    // The totals of a proof-of-play query over every row that matches it, not over this page only
+    public long TotalPlayed { get; set; }
+    public int TotalVehicles { get; set; }
+    public double TotalHours { get; set; }
 }

@@ -4,6 +4,6 @@ namespace Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
 public interface IEvnoliaAssetDataContextFactory
 {
     /// <summary>A new context on its own connection; the caller disposes it.</summary>
-    /// <param name="caller">The name of the calling method, for the connection's logs (its application name); optional.</param>
+    /// <param name="caller">The name of the calling method; optional. Every context shares the one pool of the configured connection string.</param>
     IEvnoliaAssetDataContext Create(string? caller = null);
 }

@@ -15,7 +15,6 @@ public class EvnoliaAssetDataContextFactory : IEvnoliaAssetDataContextFactory
 
     public IEvnoliaAssetDataContext Create(string? caller = null)
     {
-        var connectionString = EvnoliaDataContextOptions.WithApplicationName(_connectionString, caller);
-        return new EvnoliaAssetDataContext(EvnoliaDataContextOptions.Build<EvnoliaAssetDataContext>(connectionString));
+        return new EvnoliaAssetDataContext(EvnoliaDataContextOptions.Build<EvnoliaAssetDataContext>(_connectionString));
     }
 }

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Prireto.Common.Core;
+using Prireto.Common.Core.Model.Pagination;
 using Prireto.Evnolia.DataAccess.Domain.Analytic;
 using Prireto.Evnolia.DataAccess.Interfaces;
 using Prireto.Evnolia.DataAccess.PostgreSQL.AppCode;
@@ -25,7 +26,7 @@ public class ProofOfPlayDataServices : IProofOfPlayDataServices
         _logger = logger;
     }
 
-    /// <summary>The plays that match the filters, newest first, on one page.</summary>
+    /// <summary>The page of the plays that match the filters, newest first.</summary>
     public async Task<PagedResult<ProofOfPlayDashboardData>> GetProofOfPlayDataAsync(ProofOfPlayDashboardFilterParams filters)
     {
         await using var context = _dataContextFactory.Create();
@@ -54,11 +55,11 @@ public class ProofOfPlayDataServices : IProofOfPlayDataServices
             RouteColor = x.RouteColor
         }).ToList();
 
-        return OnePage(items);
+        return Page(items, filters);
     }
 
-    /// <summary>The plays that match the filters grouped by vehicle, campaign, window and content: their first start and
-    /// last stop (Unix seconds), routes, count and played seconds.</summary>
+    /// <summary>The page of the plays that match the filters grouped by vehicle, campaign, window and content: their
+    /// first start and last stop (Unix seconds), routes, count and played seconds; with the totals of every group.</summary>
     public async Task<PagedResult<ProofOfPlayGroupedResultDto>> GetProofOfPlayGroupedAsync(ProofOfPlayDashboardFilterParams filters)
     {
         await using var context = _dataContextFactory.Create();
@@ -97,7 +98,11 @@ public class ProofOfPlayDataServices : IProofOfPlayDataServices
             TotalSeconds = x.TotalSeconds
         }).ToList();
 
-        return OnePage(items);
+        var page = Page(items, filters);
+        page.TotalPlayed = items.Sum(x => x.TotalPlayed);
+        page.TotalVehicles = items.Select(x => x.VehicleId).Distinct().Count();
+        page.TotalHours = items.Sum(x => x.TotalSeconds) / 3600;
+        return page;
     }
 
     /// <summary>Stores the plays that are not stored yet. Every play whose id is stored afterwards (also one sent
@@ -212,8 +217,14 @@ public class ProofOfPlayDataServices : IProofOfPlayDataServices
         return play.StopTime > play.StartTime ? (play.StopTime - play.StartTime).TotalSeconds : 0;
     }
 
-    private static PagedResult<T> OnePage<T>(IList<T> items)
+    private static PagedResult<T> Page<T>(IList<T> items, PaginationParams page)
     {
-        return new PagedResult<T> { Items = items, TotalCount = items.Count, PageNumber = 1, PageSize = items.Count };
+        var pageNumber = Math.Max(1, page.PageNumber);
+        var pageSize = page.PageSize > 0 ? page.PageSize : new PaginationParams().PageSize;
+        return new PagedResult<T>
+        {
+            Items = items.Skip((pageNumber - 1) * pageSize).Take(pageSize).ToList(),
+            TotalCount = items.Count, PageNumber = pageNumber, PageSize = pageSize
+        };
     }
 }

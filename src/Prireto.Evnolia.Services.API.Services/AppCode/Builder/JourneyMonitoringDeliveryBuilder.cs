@@ -188,7 +188,7 @@ public class JourneyMonitoringDeliveryBuilder
             PlannedDepartureTime = dto.AimedDepartureDate,
             ExpectedArrivalTime = dto.ExpectedArrivalDate,
             ExpectedDepartureTime = dto.ExpectedDepartureDate,
-            VehicleAtStop = dto.CurrentStatus.IsVehicleStatusEqualsTo(Prireto.Integration.GTFS.Domain.MTVehicleStopStatus.INCOMING_AT)
+            VehicleAtStop = dto.CurrentStatus.IsVehicleStatusEqualsTo(Prireto.Integration.GTFS.Domain.MTVehicleStopStatus.Atstop)
         };
     }
 

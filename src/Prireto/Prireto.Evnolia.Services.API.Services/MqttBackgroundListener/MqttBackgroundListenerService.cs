@@ -73,6 +73,7 @@ public class MqttBackgroundListenerService : IHostedService
             _mqttClient.DisconnectedAsync += DisconnectedAsync;
             var connectResult = await ConnectAsync(cancellationToken);
             var subscribeResult = await SubscribeAsync(cancellationToken);
+            await ScheduleCleanJobIfNeeded(BuildCleanupOldMqttMessagesJob());
 
             await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
         }
@@ -157,6 +158,10 @@ public class MqttBackgroundListenerService : IHostedService
             else
             {
                 HandleMqttMessage(arg);
+                if (topic.EndsWith("/heartbeat"))
+                {
+                    await HandleMqttMaintenanceHeartbeatMessage(arg);
+                }
             }
         }
     }

@@ -1,4 +1,5 @@
 // Stand-in for the maker's library Prireto.Integration.GTFS (not served by any registry): comparing vehicle stop statuses.
+using Prireto.Common.Core.Extensions;
 using Prireto.Integration.GTFS.Domain;
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions;
@@ -7,7 +8,8 @@ public static class VehicleStopStatusExtensions
 {
     /// <summary>
     /// True when the stored status (<c>INCOMING_AT</c>, <c>IncomingAt</c>, <c>IN_TRANSIT_TO</c>, <c>InTransitTo</c>, ...)
-    /// is the given status, ignoring case and underscores; <c>IN_TRANSIT</c> also covers <c>IN_TRANSIT_TO</c>.
+    /// is the given status (<c>Atstop</c> is <c>STOPPED_AT</c>), ignoring case and underscores; <c>IN_TRANSIT</c> also
+    /// covers <c>IN_TRANSIT_TO</c>.
     /// </summary>
     public static bool IsVehicleStatusEqualsTo(this string? thisItem, MTVehicleStopStatus status)
     {
@@ -17,7 +19,7 @@ public static class VehicleStopStatusExtensions
         }
 
         var actual = Normalize(thisItem);
-        var expected = Normalize(status.ToString());
+        var expected = Normalize(status.ToDescriptionString());
         return actual == expected || actual == expected + "to";
     }
 
