@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
-# Stand-in for the on-board devices (R1/R5 routers and CPUs) reached by SSH: the ForceCommand of the local sshd that
-# stubs/start-services.sh starts on 127.0.0.1:2222. It never runs the command it is sent: it looks $SSH_ORIGINAL_COMMAND
-# up in the answer files under answers/ (first line "command: <exact command>", optional "exit: <status>" and
-# "stderr: <text>" lines, then a line "---", then the standard output to print) and prints the recorded answer.
+# Stand-in for the on-board devices (R1/R5 routers, CPUs and displays) reached by SSH: server.py beside it hands it every
+# command it is sent, as $SSH_ORIGINAL_COMMAND. It never runs the command: it adds it to commands.log in the sandbox and
+# looks it up in the answer files under answers/ (a line "command: <exact command>" for each command the file answers,
+# optional "exit: <status>" and "stderr: <text>" lines, then a line "---", then the standard output to print) and
+# prints the recorded answer.
 # A leading "cd <dir> && " (the working directory the code asks for) is dropped before the look-up.
 # Unknown commands exit with 127 and a message. SCP (scp -t / scp -f) is handed to the real scp, with every path moved
 # under the sandbox /tmp/evnolia-device/ (".." refused), so uploads and downloads never leave that folder.
@@ -50,6 +51,7 @@ if [[ $cmd == "scp "* ]]; then
     exec /usr/bin/scp "${flags[@]}" "$mapped"
 fi
 
+printf '%s\n' "$cmd" >> "$sandbox/commands.log"
 lookup=$cmd
 if [[ $lookup =~ ^cd\ (\'[^\']*\'|[^\ ]+)\ \&\&\ (.*)$ ]]; then
     lookup=${BASH_REMATCH[2]}
@@ -57,8 +59,7 @@ fi
 
 for file in "$here"/answers/*.answer; do
     [ -f "$file" ] || continue
-    IFS= read -r first < "$file"
-    [ "$first" = "command: $lookup" ] || continue
+    sed '/^---$/q' "$file" | grep -qxF -- "command: $lookup" || continue
     status=0
     body=0
     while IFS= read -r line || [ -n "$line" ]; do
@@ -71,7 +72,7 @@ for file in "$here"/answers/*.answer; do
         elif [[ $line == "stderr: "* ]]; then
             printf '%s\n' "${line#stderr: }" >&2
         fi
-    done < <(tail -n +2 "$file")
+    done < "$file"
     exit "$status"
 done
 

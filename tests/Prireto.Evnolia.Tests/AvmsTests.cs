@@ -14,9 +14,9 @@ using Prireto.Integration.MQTT.Interfaces;
 namespace Prireto.Evnolia.Tests;
 
 /// <summary>
-/// AVMS payloads generated into a temporary working directory per test. The push itself goes over SFTP as "root" on port
-/// 22, fixed in GenerateAvmsDataAndPushToDeviceTask, which the device stand-in (user device, port 2222) does not serve:
-/// the tests check the payload files and the next stop announcement, published on the display's broker (here the local one).
+/// AVMS payloads generated into a temporary working directory per test and pushed over SFTP (as "root" on port 22, with
+/// the operator's device password) to the display at the devices' address, where the device stand-in keeps them in its
+/// sandbox; the next stop announcement is published on the display's broker (the local one listens there too).
 /// </summary>
 [Collection(HostCollection.Name)]
 public class AvmsTests(HostFixture host) : IDisposable
@@ -32,11 +32,12 @@ public class AvmsTests(HostFixture host) : IDisposable
         VehicleLabel = vehicleLabel,
         TargetDeviceUserName = $"VIA-{_id}-1",
         WorkingDir = _workingDir,
+        Password = host.Get<IOperatorInfoSettingsProvider>().Get().DefaultDevicePassword,
         PlayNextStopTts = true,
         NextStopTtsData = [new() { PreText = "Next stop", Language = "en" }]
     };
 
-    private VPNConnection Tunnel(string status) => new() { NormalizedUser = $"VIA-{_id}-1", ProxyStatus = status, ProxyDestSubNet = "127.0.0.1" };
+    private VPNConnection Tunnel(string status) => new() { NormalizedUser = $"VIA-{_id}-1", ProxyStatus = status, ProxyDestSubNet = "127.0.0.2" };
 
     private string[] Files(string vehicleLabel) =>
         Directory.Exists(Path.Combine(_workingDir, vehicleLabel))
@@ -119,6 +120,7 @@ public class AvmsTests(HostFixture host) : IDisposable
         Assert.Equal(["GnssLocationDelivery.xml", "JourneyMonitoringDelivery.xml", "PatternMonitoringDelivery.xml", "PlannedPatternDelivery.xml",
             "RunMonitoringDelivery.xml", "VehicleMonitoringDelivery.xml", "VehicleToIpDelivery.xml"], Files(label));
         Assert.Contains($"<StopPointName>Market{_id}</StopPointName>", File.ReadAllText(Path.Combine(_workingDir, label, "PlannedPatternDelivery.xml")));
+        Assert.Contains($"<StopPointName>Market{_id}</StopPointName>", File.ReadAllText("/tmp/evnolia-device/opt/mnp/swf/PlannedPatternDelivery.xml"));
         await Task.Delay(500);
         lock (announcements) Assert.Contains(announcements, x => x.Contains($"\"txt\": \"Next stop Main{_id}.\""));
         await broker.DisconnectAsync();

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Prireto.Common.Core.Configuration;
 using Prireto.Common.Core.Enums;
 using Prireto.Common.Scheduler.Interfaces;
 using Prireto.Evnolia.DataAccess.Domain.Asset;
@@ -20,7 +21,7 @@ using SlimMessageBus;
 namespace Prireto.Evnolia.Tests;
 
 /// <summary>
-/// The on-board device services against the device stand-in (sshd on 127.0.0.1:2222 answering from stubs/device/answers,
+/// The on-board device services against the device stand-in (stubs/device/server.py on 127.0.0.2 answering from stubs/device/answers,
 /// SCP in /tmp/evnolia-device), each test on a vehicle id of its own; its logs, files and rows are removed afterwards.
 /// </summary>
 [Collection(HostCollection.Name)]
@@ -31,7 +32,7 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
     private const string IpPlan = WorkingDirectory + "device_ip_plan.csv";
     private readonly string _vehicleId = "D" + Guid.NewGuid().ToString("N")[..8];
 
-    private VehicleIp Device => new() { VehicleId = _vehicleId, IpAddress = "127.0.0.1" };
+    private VehicleIp Device => new() { VehicleId = _vehicleId, IpAddress = "127.0.0.2" };
 
     private IVehicleDeviceServices Devices => host.Get<IVehicleDeviceServices>();
 
@@ -58,11 +59,11 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
         await mqtt.LatestHeartbeatRecords.Where(x => x.VehicleId == _vehicleId).ExecuteDeleteAsync();
     }
 
-    /// <summary>Stores the vehicle with the addresses of its R5 and R1 routers.</summary>
+    /// <summary>Stores the vehicle, of an asset type of its own, with the addresses of its R5 and R1 routers.</summary>
     private async Task AddVehicleAsync(string r5IpAddress, string r1IpAddress)
     {
         await using var context = host.Get<IEvnoliaAssetDataContextFactory>().Create();
-        var assetType = new AssetTypeDto { Class = "Bus", Type = _vehicleId, ConfigId = 1 };
+        var assetType = new AssetTypeDto { Class = "Bus", Type = _vehicleId, ConfigId = 1, FleetIds = _vehicleId };
         context.AssetTypes.Add(assetType);
         await context.SaveChangesAsync();
         context.Vehicles.Add(new VehicleDto { Id = _vehicleId, Name = _vehicleId, AssetTypeId = assetType.Id, R5IpAddress = r5IpAddress, R1IpAddress = r1IpAddress });
@@ -160,9 +161,45 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task R5_update_taking_awake_vehicles_checks_the_router_installs_and_checks_again()
+    {
+        await AddVehicleAsync("127.0.0.2", "");
+        File.WriteAllText(IpPlan, "Type,Module,Name,IpAddress\nR5,Router,R5 LAN,192.168.1.102\n");
+        // The stand-in never sleeps: the update takes awake vehicles for the test
+        const string onlySleepVehicle = "R5AutoRemoteUpdateSettings:OnlySleepVehicle";
+        var settings = ConfigurationHelper.Get();
+        var setting = settings[onlySleepVehicle];
+        settings[onlySleepVehicle] = "false";
+        try
+        {
+            Devices.AutomaticMnpxR5RemoteUpdateVehicles([Device]);
+        }
+        finally
+        {
+            settings[onlySleepVehicle] = setting;
+        }
+
+        var log = File.ReadAllText(Log("r5", "execute.log"));
+        Assert.Contains("Finish install TWS R5 5.0.0", log);
+        Assert.Contains("/dev/sda1", File.ReadAllText(Log("r5", "post_execute.log")));
+    }
+
+    [Fact]
+    public void Remote_wakeup_runs_the_keep_wakeup_script_and_turns_the_ignition_on()
+    {
+        const string ignition = "curl 10.13.201.60:54321/?cmd=AA && curl 10.13.201.60:54321/?cmd=SU";
+        var sent = File.ReadAllLines(DeviceSandbox + "/commands.log").Length;
+
+        Assert.True(Devices.RunRemoteWakeupVehicles([Device]).Value);
+
+        // The wakeup went through at its first attempt: a failed one is tried again
+        Assert.Single(File.ReadAllLines(DeviceSandbox + "/commands.log").Skip(sent), x => x.EndsWith(ignition));
+    }
+
+    [Fact]
     public async Task Device_whose_address_is_not_the_vehicle_router_is_not_checked()
     {
-        await AddVehicleAsync("127.0.0.1", "127.0.0.9");
+        await AddVehicleAsync("127.0.0.2", "127.0.0.9");
 
         Devices.CheckR1StateVehicles([Device]);
 
@@ -172,7 +209,7 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
     [Fact]
     public async Task Recordings_are_listed_counted_by_camera_and_taken_from_a_period()
     {
-        await AddVehicleAsync("127.0.0.1", "");
+        await AddVehicleAsync("127.0.0.2", "");
         var recordings = host.Get<IRecordingServices>();
 
         Assert.Equal(3, (await recordings.GetRecordingsByVehicleIdAsync(_vehicleId)).Value.List.Count);
@@ -195,7 +232,7 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
     [Fact]
     public async Task Upload_progress_listing_the_files_copies_them_from_the_vehicle()
     {
-        await AddVehicleAsync("127.0.0.1", "");
+        await AddVehicleAsync("127.0.0.2", "");
         await using (var context = host.Get<ICctvUploadRequestDataContextFactory>().Create())
         {
             context.CctvUploadRequests.Add(new CctvUploadRequest { RequestId = _vehicleId, VehicleId = _vehicleId, PrimaryVcg = "vcg-1-5" });
@@ -227,7 +264,7 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
     [Fact]
     public async Task Upload_of_files_the_vehicle_does_not_hold_fails()
     {
-        await AddVehicleAsync("127.0.0.1", "");
+        await AddVehicleAsync("127.0.0.2", "");
         var request = new CctvUploadRequest
         {
             RequestId = _vehicleId, VehicleId = _vehicleId, PrimaryVcg = "vcg-1-5", FileList = { ["via_1001_cam1_20261210070000.mp4"] = 10 }
@@ -241,7 +278,7 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
     [Fact]
     public async Task Upload_progress_of_a_request_that_is_not_stored_copies_nothing()
     {
-        await AddVehicleAsync("127.0.0.1", "");
+        await AddVehicleAsync("127.0.0.2", "");
 
         await host.Get<IMessageBus>().Publish(new MqttStatusCctvUploadProgressEvent
         {
@@ -254,7 +291,7 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
     [Fact]
     public async Task Uicc_collection_job_stores_the_SIM_of_an_online_vehicle()
     {
-        await AddVehicleAsync("127.0.0.1", "");
+        await AddVehicleAsync("127.0.0.2", "");
         var heartbeat = MqttMessageBuilder.BuildFromRaw(new RawMqttMessage
         {
             Topic = $"mt/VIA/{_vehicleId}/mon-1/1/heartbeat", Payload = """{"uptime": 60}""", ReceivedAt = DateTime.UtcNow

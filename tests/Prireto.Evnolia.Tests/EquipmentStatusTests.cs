@@ -10,8 +10,8 @@ namespace Prireto.Evnolia.Tests;
 
 /// <summary>
 /// The equipment status report of VIA on an Odoo vehicle 4101 of the test (removed after it): the FortiGate (stubs/www/fortigate)
-/// has tunnel and account VIA-4101-1 at 127.0.0.1, the AWS CHR (stubs/device/answers/mikrotik-*) connection and account
-/// mnpx4101_1, and the screen at 127.0.0.1 lists its modules (stubs/device/answers/mcu-modules.answer).
+/// has tunnel and account VIA-4101-1 at 127.0.0.2, the AWS CHR (stubs/device/answers/mikrotik-*) connection and account
+/// mnpx4101_1, and the screen at 127.0.0.2 lists its modules (stubs/device/answers/mcu-modules.answer).
 /// </summary>
 [Collection(HostCollection.Name)]
 public class EquipmentStatusTests(HostFixture host)
@@ -34,7 +34,7 @@ public class EquipmentStatusTests(HostFixture host)
             var report = await host.Get<IEquipmentStatusServices>().LoadReportByOperatorAsync("VIA");
 
             var line = Row(report, "Vehicles", "VIA-4101");
-            Assert.Equal(("127.0.0.1", "mcu-2.4.1, tft-1.8.0", ""), (line["Scr_1_Address"], line["Scr_1_Modules"], line["Scr_2_Address"]));
+            Assert.Equal(("127.0.0.2", "mcu-2.4.1, tft-1.8.0", ""), (line["Scr_1_Address"], line["Scr_1_Modules"], line["Scr_2_Address"]));
             var status = Row(report, "Vehicle Status", "VIA-4101");
             Assert.Equal(("Online", "Online", "NOT ONLINE", "NOT ONLINE"),
                 (status["Scr_1_VPN_A_Connected"], status["Scr_1_VPN_B_Connected"], status["Scr_2_VPN_A_Connected"], status["Scr_2_VPN_B_Connected"]));
@@ -55,8 +55,8 @@ public class EquipmentStatusTests(HostFixture host)
     {
         ModulesDeliveryGetter.Reset();
 
-        Assert.Equal("", await ModulesDeliveryGetter.GetAsync("127.0.0.2", "device", "device"));
+        Assert.Equal("", await ModulesDeliveryGetter.GetAsync("127.0.0.3", "device", "device"));
 
-        Assert.Equal(["127.0.0.2"], ModulesDeliveryGetter.GetFailedAddresses());
+        Assert.Equal(["127.0.0.3"], ModulesDeliveryGetter.GetFailedAddresses());
     }
 }

@@ -75,6 +75,45 @@ public class MaintenanceTests(HostFixture host) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Dashboard_checks_the_gateway_wifi_disk_and_cameras_of_the_vehicle_routers()
+    {
+        await using (var context = host.Get<IEvnoliaAssetDataContextFactory>().Create())
+        {
+            await context.Vehicles.Where(x => x.Id == _vehicleId)
+                .ExecuteUpdateAsync(x => x.SetProperty(v => v.R5IpAddress, "127.0.0.2").SetProperty(v => v.R1IpAddress, "127.0.0.2"));
+        }
+
+        var maintenance = host.Get<IMaintenanceDashboardServices>();
+        await maintenance.RefetchConfigDataIntervalAsync();
+
+        // Each check waits SSHInterval after its device, so they are started, not awaited; the disk and cameras need the gateway
+        _ = maintenance.RunCheckGatewayAsync();
+        await DashboardLineAsync(x => x.GATEWAY!.Status == "OK");
+        _ = maintenance.RunCheckWiFiAsync();
+        _ = maintenance.RunCheckSSHAsync();
+        var line = await DashboardLineAsync(x => x.WIFI!.Status == "OK" && x.R5_SSD_256G!.Status == "OK");
+        Assert.Equal(("OK", "OK", "NA"), (line.CAMERA_1!.Status, line.CAMERA_2!.Status, line.CAMERA_3!.Status));
+    }
+
+    private async Task<MaintenanceDashboard> DashboardLineAsync(Func<MaintenanceDashboard, bool> done)
+    {
+        var maintenance = host.Get<IMaintenanceDashboardServices>();
+        for (var attempt = 0; ; attempt++)
+        {
+            await maintenance.RunSaveCacheAsync();
+            await maintenance.RunBuildDashboardAsync();
+            var line = (await maintenance.GenerateDashboardDataAsync()).Value.FirstOrDefault(x => x.VehicleId == _vehicleId);
+            if (line is not null && done(line) || attempt == 100)
+            {
+                Assert.True(line is not null && done(line), System.Text.Json.JsonSerializer.Serialize(line));
+                return line!;
+            }
+
+            await Task.Delay(200);
+        }
+    }
+
+    [Fact]
     public async Task Heartbeat_published_on_the_broker_is_stored_by_the_listener()
     {
         var settings = host.Get<IMqttClientSettingsProvider>().Get();

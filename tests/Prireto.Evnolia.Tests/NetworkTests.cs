@@ -18,7 +18,7 @@ public class NetworkTests(HostFixture host)
     private static NetworkClientCredentials Device() => new()
     {
         Name = "Connect to the device stand-in",
-        Host = "127.0.0.1",
+        Host = "127.0.0.2",
         Port = 2222,
         UserName = "device",
         Password = "device",

@@ -106,7 +106,7 @@ public class OnboardingSyncTests(HostFixture host)
 
     private void WriteOnboardingList(string vehicleNo) => WriteFile(OnboardingListFile, $$"""
         { "{{vehicleNo}}": { "Vehicle": "{{vehicleNo}}", "Date": "2026-12-01", "Depot": "North", "Validator OK": "nan",
-          "Validator NOK": "V2", "R5 Package": "5.1", "R5 IP": "127.0.0.1", "R1 Package": "", "R1 IP": "NA", "Status": "Onboarded" } }
+          "Validator NOK": "V2", "R5 Package": "5.1", "R5 IP": "127.0.0.2", "R1 Package": "", "R1 IP": "NA", "Status": "Onboarded" } }
         """);
 
     [Fact]
@@ -121,8 +121,8 @@ public class OnboardingSyncTests(HostFixture host)
             sheet.Cell(1, 1).InsertData(new[]
             {
                 new[] { "Vehicle", "Date", "Depot", "Status", "R5 IP", "R1 IP" },
-                [vehicleNo, "2026-11-01", "South", "Old", "127.0.0.2", "127.0.0.3"],
-                [vehicleNo, "2026-12-01", "North", "Onboarded", "127.0.0.1", "NA"]
+                [vehicleNo, "2026-11-01", "South", "Old", "127.0.0.3", "127.0.0.4"],
+                [vehicleNo, "2026-12-01", "North", "Onboarded", "127.0.0.2", "NA"]
             });
             workbook.SaveAs(file);
         }
@@ -133,7 +133,7 @@ public class OnboardingSyncTests(HostFixture host)
 
             Assert.True(result.IsSuccess, result.Message);
             var vehicle = await LoadVehicleAsync(vehicleNo);
-            Assert.Equal(("North", "Onboarded", "127.0.0.1", null), (vehicle.Depo, vehicle.Status, vehicle.R5IpAddress, vehicle.R1IpAddress));
+            Assert.Equal(("North", "Onboarded", "127.0.0.2", null), (vehicle.Depo, vehicle.Status, vehicle.R5IpAddress, vehicle.R1IpAddress));
         }
         finally
         {
@@ -151,7 +151,7 @@ public class OnboardingSyncTests(HostFixture host)
 
         Assert.True(result.IsSuccess, result.Message);
         var vehicle = await LoadVehicleAsync(vehicleNo);
-        Assert.Equal(("North", "Onboarded", null, "V2", "5.1", "127.0.0.1", null),
+        Assert.Equal(("North", "Onboarded", null, "V2", "5.1", "127.0.0.2", null),
             (vehicle.Depo, vehicle.Status, vehicle.ValidatorOk, vehicle.ValidatorNok, vehicle.R5PackageVersion, vehicle.R5IpAddress, vehicle.R1IpAddress));
     }, _vehicleNos[0]);
 
@@ -180,7 +180,7 @@ public class OnboardingSyncTests(HostFixture host)
 
         Assert.True(result.IsSuccess, result.Message);
         var vehicle = await LoadVehicleAsync(vehicleNo);
-        Assert.Equal(($"VIA-{vehicleNo}", assetType.Id, "North", "127.0.0.1"), (vehicle.Name, vehicle.AssetTypeId, vehicle.Depo, vehicle.R5IpAddress));
+        Assert.Equal(($"VIA-{vehicleNo}", assetType.Id, "North", "127.0.0.2"), (vehicle.Name, vehicle.AssetTypeId, vehicle.Depo, vehicle.R5IpAddress));
     });
 
     [Fact]

@@ -102,6 +102,10 @@ public class OnboardingTests(HostFixture host) : IAsyncLifetime
         Assert.Contains("Type cannot be empty", imported.Value.Rows[2].Errors);
         Assert.Contains("Fleet IDs cannot be provided together with Min Vehicle No or Max Vehicle No", imported.Value.Rows[2].Errors);
         Assert.Empty((await AssetTypes.LoadAssetTypesAsync(new AssetTypeFilterRequest { Name = _unique })).Value.Items);
+
+        // A file that is no workbook at all is refused the same way
+        var notExcel = await AssetTypes.ImportAssetTypesAsync(new MemoryStream("Class,Type\nBus,Citaro\n"u8.ToArray()));
+        Assert.Equal((ResponseLevel.Warning, 0), (notExcel.ResponseLevel, notExcel.Value.Rows.Count));
     }
 
     [Fact]

@@ -33,8 +33,8 @@ public class ProductServicesTests(HostFixture host)
         {
             var services = host.Get<IProductServices>();
 
-            var products = await services.GetProductsAsync(_vehicleId, "127.0.0.1");
-            var fromCameraConfiguration = await services.GetProductsFromIpCamConfigAsync(_vehicleId, "127.0.0.1");
+            var products = await services.GetProductsAsync(_vehicleId, "127.0.0.2");
+            var fromCameraConfiguration = await services.GetProductsFromIpCamConfigAsync(_vehicleId, "127.0.0.2");
             var withoutAddress = await services.GetProductsAsync(_vehicleId, "no address");
 
             Assert.True(products.IsSuccess, products.Message);

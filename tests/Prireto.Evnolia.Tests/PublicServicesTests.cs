@@ -1,4 +1,5 @@
 using ClosedXML.Excel;
+using Prireto.Common.Core.Enums;
 using Microsoft.EntityFrameworkCore;
 using Prireto.Evnolia.DataAccess.Domain.Campaign;
 using Prireto.Evnolia.DataAccess.Domain.Public;
@@ -281,6 +282,17 @@ public class PublicServicesTests(HostFixture host)
             Assert.Equal("Stop", Assert.Single(await lexicon.LoadAllAsync(), x => x.OldChars == oldChars).Type);
             using var lastResult = new XLWorkbook((await lexicon.DownloadLastResultAsync()).Value);
             Assert.Contains(lastResult.Worksheet(1).RowsUsed(), x => x.Cell(1).GetString() == oldChars && x.Cell(4).GetString() == "TRUE");
+
+            // A row that cannot be read is reported under its number among the rows and kept in the downloadable result
+            var rejected = await lexicon.ImportAsync(Sheet(["Original", "Replaced", "Type", "Is Active"],
+                [oldChars, "Avenue", "stop", "yes"], [oldChars + "-2", "Road", "stop", "maybe"]));
+            Assert.Equal(ResponseLevel.Warning, rejected.ResponseLevel);
+            Assert.Contains("(found: 'maybe')", Assert.Single(Assert.Single(rejected.Value).Messages));
+            Assert.Equal(2, rejected.Value[0].RowNumber);
+            using var rejectedResult = new XLWorkbook((await lexicon.DownloadLastResultAsync()).Value);
+            var row = Assert.Single(rejectedResult.Worksheet(1).RowsUsed(), x => x.Cell(1).GetString() == oldChars + "-2");
+            Assert.Equal("maybe", row.Cell(4).GetString());
+            Assert.Contains("(found: 'maybe')", row.Cell(5).GetString());
         }
         finally
         {

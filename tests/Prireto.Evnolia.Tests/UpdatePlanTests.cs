@@ -20,7 +20,7 @@ public class UpdatePlanTests(HostFixture host) : IAsyncLifetime
 {
     private readonly string _deviceId = $"update-plan-{Guid.NewGuid():N}";
 
-    private DeviceCommandRequestTarget Target => new() { DeviceId = _deviceId, IpAddress = "127.0.0.1", UserName = "device", Password = "device" };
+    private DeviceCommandRequestTarget Target => new() { DeviceId = _deviceId, IpAddress = "127.0.0.2", UserName = "device", Password = "device" };
 
     private static DeviceUpdatePlan Plan(params string[] commands) => new() { Id = 7, Name = "NTP on", Commands = [.. commands] };
 

@@ -592,7 +592,7 @@ namespace Prireto.Evnolia.Services.API.Services
             int ExecuteThreshold = settings.ExecuteThreshold;
 
             var semaphore = new SemaphoreSlim(ExecuteThreshold);
-            var queue = new Queue<string>(ipAddresses);
+            var queue = new Queue<string>(ipAddresses.Distinct());
             var tasks = new List<Task>();
 
             while (queue.Count > 0)

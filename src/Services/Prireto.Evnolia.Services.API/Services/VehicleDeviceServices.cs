@@ -243,7 +243,7 @@ namespace Prireto.Evnolia.Services.API.Services
             var parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = 10 };
             Parallel.ForEach(vehicles, parallelOptions, vehicle =>
             {
-                Task.Run(async () => await RunRemoteWakeupAsync(vehicle, null, null)).ConfigureAwait(false).GetAwaiter().GetResult();
+                Task.Run(async () => await RunRemoteWakeupAsync(vehicle, _r5AutoRemoteUpdateSettings.BaseSourceUrl, _r5AutoRemoteUpdateSettings.CommandTimeoutSeconds)).ConfigureAwait(false).GetAwaiter().GetResult();
             });
 
             return Response<bool>.Success(true);

@@ -32,8 +32,10 @@ public static class ExcelHelper
     }
 
     /// <summary>Maps each data row of the first sheet (the rows under the header row) with <paramref name="map"/>.
-    /// Rows that map with errors are left out of <see cref="ExcelResult{T}.Data"/> and reported in
-    /// <see cref="ExcelResult{T}.Errors"/>; without <paramref name="continueOnError"/> any such row leaves Data null.</summary>
+    /// The errors of a row are reported in <see cref="ExcelResult{T}.Errors"/> under its number among the data rows (the
+    /// first row under the header is 1); with <paramref name="continueOnError"/> a row mapped with errors stays in
+    /// <see cref="ExcelResult{T}.Data"/>, without it any such row leaves Data null. A file that is no workbook gives an
+    /// error of row 0.</summary>
     public static ExcelResult<T> Transform<T>(Stream stream, Func<IXLRow, (T? Result, IList<string> Errors)> map,
         bool continueOnError = false)
     {
@@ -50,13 +52,14 @@ public static class ExcelHelper
                 return result;
             }
 
+            var position = 0;
             foreach (var row in sheet.RowsUsed().Where(x => x.RowNumber() > headerRow.RowNumber()))
             {
+                position++;
                 var (item, errors) = map(row);
                 if (errors is { Count: > 0 })
                 {
-                    result.Errors.Add(new RowError { RowNumber = row.RowNumber(), Messages = errors.ToList() });
-                    continue;
+                    result.Errors.Add(new RowError { RowNumber = position, Messages = errors.ToList() });
                 }
 
                 if (item is not null)
@@ -65,7 +68,7 @@ public static class ExcelHelper
                 }
             }
         }
-        catch (Exception ex) when (ex is InvalidDataException or IOException or ArgumentException or InvalidOperationException)
+        catch (Exception ex) when (ex is InvalidDataException or IOException or FormatException or ArgumentException or InvalidOperationException)
         {
             result.Errors.Add(new RowError { RowNumber = 0, Messages = [ex.Message] });
             return result;
