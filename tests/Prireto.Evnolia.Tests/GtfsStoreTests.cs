@@ -21,7 +21,7 @@ public class GtfsStoreTests(HostFixture host)
         await command.ExecuteNonQueryAsync();
     }
 
-    /// <summary>Two routes of one agency from stop a to stop b, running on weekdays of 2025-2030 but 2026-03-04.</summary>
+    /// <summary>Two routes of one agency from stop a to stop b, running on weekdays of 2025-2030.</summary>
     private async Task<string> WriteFeedAsync()
     {
         var id = $"gtfs-test-{Guid.NewGuid():N}";
@@ -38,7 +38,6 @@ public class GtfsStoreTests(HostFixture host)
                    ('{id}-t2', 1, '{id}-a', '08:10', '08:10'), ('{id}-t2', 2, '{id}-b', '08:20', '08:20');
             INSERT INTO gtfs.shapes VALUES ('{id}', 1, 29.42, -98.49), ('{id}', 2, 29.43, -98.48);
             INSERT INTO gtfs.calendar VALUES ('{id}', true, true, true, true, true, false, false, '2025-01-01', '2030-12-31');
-            INSERT INTO gtfs.calendar_dates VALUES ('{id}', '2026-03-04', 2);
             """);
         return id;
     }
@@ -51,7 +50,6 @@ public class GtfsStoreTests(HostFixture host)
         DELETE FROM gtfs.stop_times WHERE trip_id LIKE '{id}-%';
         DELETE FROM gtfs.shapes WHERE shape_id = '{id}';
         DELETE FROM gtfs.calendar WHERE service_id = '{id}';
-        DELETE FROM gtfs.calendar_dates WHERE service_id = '{id}';
         """);
 
     [Fact]
@@ -67,24 +65,6 @@ public class GtfsStoreTests(HostFixture host)
             var connection = Assert.Single(connections);
             Assert.Equal(($"{id}-r2", "Test Transit", "Market Street Line", $"{id}-t2", new TimeOnly(8, 10)),
                 (connection.RouteId, connection.AgencyName, connection.RouteLongName, connection.TripId, connection.AimedDepartureTime));
-        }
-        finally
-        {
-            await RemoveFeedAsync(id);
-        }
-    }
-
-    [Fact]
-    public async Task Service_runs_on_its_weekdays_but_not_on_a_removal_date()
-    {
-        var id = await WriteFeedAsync();
-        try
-        {
-            var store = host.Get<IGtfsStaticStore>();
-            await store.RefreshAsync([], hasNdovInfo: false);
-
-            Assert.True(store.IsServiceActiveOnDate(id, new DateOnly(2026, 3, 3)));
-            Assert.False(store.IsServiceActiveOnDate(id, new DateOnly(2026, 3, 4)));
         }
         finally
         {

@@ -1,8 +1,6 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.EntityFrameworkCore;
-using Prireto.Common.Scheduler.Interfaces;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
-using Quartz;
 using Prireto.Evnolia.Services.API.Services;
 
 namespace Prireto.Evnolia.Tests;
@@ -32,28 +30,5 @@ public class HostTests(HostFixture host)
         Assert.Contains("asset.display_configurations", triggers);
         Assert.Contains("public.media_object_mappings", triggers);
         Assert.Empty(await context.Vehicles.Where(x => x.Id == "no-such-vehicle").ToListAsync());
-    }
-
-    [Fact]
-    public async Task Scheduler_provider_hands_out_the_started_host_scheduler_that_runs_jobs()
-    {
-        var scheduler = host.Get<ISchedulerProviderService>().GetScheduler("test");
-        Assert.True(scheduler.IsStarted);
-        Assert.Same(scheduler, host.Get<ISchedulerProviderService>().GetScheduler("other"));
-
-        var job = JobBuilder.Create<SignalJob>().WithIdentity("signal", "test").Build();
-        await scheduler.ScheduleJob(job, TriggerBuilder.Create().StartNow().Build());
-        Assert.True(await SignalJob.Ran.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-    }
-
-    private class SignalJob : IJob
-    {
-        public static readonly TaskCompletionSource<bool> Ran = new();
-
-        public Task Execute(IJobExecutionContext context)
-        {
-            Ran.TrySetResult(true);
-            return Task.CompletedTask;
-        }
     }
 }

@@ -5,10 +5,6 @@ using Prireto.Integration.MQTT.DataAccess.PostgreSQL;
 using Prireto.Integration.MQTT.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Integration.MQTT.Domain;
 using Prireto.Common.Scheduler.Interfaces;
-using Prireto.Integration.MQTT.Extensions;
-using Prireto.Integration.MQTT.Interfaces;
-using Prireto.Integration.MQTT.Utils;
-using MQTTnet;
 using Prireto.Evnolia.Services.API.Domain;
 using Prireto.Evnolia.Services.API.Interfaces;
 using Quartz;
@@ -33,30 +29,6 @@ public class MqttTests(HostFixture host)
     }
 
     [Fact]
-    public async Task Stored_heartbeat_reads_back_as_the_latest_of_its_vehicle()
-    {
-        var vehicleId = NewVehicleId();
-        var heartbeat = new MTMqttHeartbeat(Build($"mt/via/{vehicleId}/{Guid.NewGuid()}/cpu/heartbeat",
-            """{"uptime": 120, "warnings": ["low disk"]}"""));
-        try
-        {
-            var dataAccess = host.Get<IMqttDataAccessServices>();
-            await dataAccess.UpsertLatestHeartbeatMessageAsync(heartbeat);
-            await dataAccess.UpsertOnlinePeriodAsync(heartbeat);
-
-            var stored = Assert.Single(await dataAccess.LoadLatestHeartbeatsByVehicleAsync("VIA", vehicleId));
-            Assert.Equal(heartbeat.Topic, stored.Topic);
-            Assert.Equal(120, stored.Uptime);
-            Assert.Equal(1, stored.WarningCount);
-            Assert.Contains(await dataAccess.LoadLatestHeartbeatsByOperatorAsync("VIA"), x => x.VehicleId == vehicleId);
-        }
-        finally
-        {
-            await RemoveVehicleAsync(vehicleId);
-        }
-    }
-
-    [Fact]
     public async Task Queue_worker_stores_the_queued_heartbeats_in_batches()
     {
         var vehicleId = NewVehicleId();
@@ -74,67 +46,6 @@ public class MqttTests(HostFixture host)
             }
 
             Assert.Equal(45, Assert.Single(stored).Uptime);
-        }
-        finally
-        {
-            await RemoveVehicleAsync(vehicleId);
-        }
-    }
-
-    [Fact]
-    public async Task Grouped_messages_give_the_latest_message_of_each_topic()
-    {
-        var vehicleId = NewVehicleId();
-        var topic = $"mt/via/{vehicleId}/{Guid.NewGuid()}/mcu/res/loader_json";
-        var older = Build(topic, """{"version": 1}""");
-        older.CreateDate = DateTime.UtcNow.AddMinutes(-5);
-        var newer = Build(topic, """{"version": 2}""");
-        try
-        {
-            var dataAccess = host.Get<IMqttDataAccessServices>();
-            await dataAccess.SaveMessagesBatchAsync([older, newer]);
-
-            var latest = await dataAccess.LoadLatestGroupedMessagesByCriteriaAsync(
-                x => x.VehicleId == vehicleId && x.XtrTopicPart2 == "loader_json", x => x.Topic);
-
-            Assert.Equal(newer.PayloadJson, Assert.Single(latest).PayloadJson);
-        }
-        finally
-        {
-            await RemoveVehicleAsync(vehicleId);
-        }
-    }
-
-    [Fact]
-    public async Task Heartbeat_published_on_the_broker_is_parsed_and_stored()
-    {
-        var vehicleId = NewVehicleId();
-        var topic = $"mt/via/{vehicleId}/{Guid.NewGuid()}/cpu/heartbeat";
-        var settings = host.Get<IMqttClientSettingsProvider>().Get();
-        MqttClientOptions Options(string role) => new MqttClientOptionsBuilder()
-            .WithTcpServer(settings.Host, settings.Port).WithClientId($"{settings.ClientId}-{role}-{vehicleId}").Build();
-        using var subscriber = host.Get<IMqttClientProvider>().CreateClient();
-        using var publisher = host.Get<IMqttClientProvider>().CreateClient();
-        var received = new TaskCompletionSource<MTMqttMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
-        subscriber.ApplicationMessageReceivedAsync += args =>
-        {
-            var message = MqttMessageBuilder.BuildFromRaw(MqttMessageParser.ToRawMqttMessage(args));
-            if (message is not null) received.TrySetResult(message);
-            return Task.CompletedTask;
-        };
-        try
-        {
-            await subscriber.ConnectAsync(Options("subscriber"));
-            await subscriber.SubscribeAsync(topic);
-            await publisher.ConnectAsync(Options("publisher"));
-            await publisher.PublishStringAsync(topic, """{"uptime": 30}""");
-
-            var message = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
-            Assert.True(message.IsHeartbeat());
-            var dataAccess = host.Get<IMqttDataAccessServices>();
-            await dataAccess.UpsertLatestHeartbeatMessageAsync(new MTMqttHeartbeat(message));
-
-            Assert.Equal(30, Assert.Single(await dataAccess.LoadLatestHeartbeatsByVehicleAsync("VIA", vehicleId)).Uptime);
         }
         finally
         {

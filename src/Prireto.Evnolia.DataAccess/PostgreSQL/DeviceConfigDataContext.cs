@@ -15,7 +15,6 @@ public class DeviceConfigDataContext : EvnoliaDbContextBase
     {
     }
 
-    public DbSet<DeviceUpdatePlan> DeviceUpdatePlans => Set<DeviceUpdatePlan>();
     public DbSet<DeviceUpdateResult> DeviceUpdateResults => Set<DeviceUpdateResult>();
     public DbSet<DeviceInfo> DeviceInfos => Set<DeviceInfo>();
 

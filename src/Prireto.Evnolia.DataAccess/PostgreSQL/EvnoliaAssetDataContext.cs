@@ -21,13 +21,7 @@ public class EvnoliaAssetDataContext : EvnoliaDbContextBase, IEvnoliaAssetDataCo
     public DbSet<AssetTypeDto> AssetTypes => Set<AssetTypeDto>();
     public DbSet<AssetEnumDto> AssetEnums => Set<AssetEnumDto>();
     public DbSet<ProductDto> Products => Set<ProductDto>();
-    public DbSet<CpuPropertyDto> CpuProperties => Set<CpuPropertyDto>();
-    public DbSet<PoePropertyDto> PoeProperties => Set<PoePropertyDto>();
-    public DbSet<SysPropertyDto> SysProperties => Set<SysPropertyDto>();
-    public DbSet<VcgPropertyDto> VcgProperties => Set<VcgPropertyDto>();
-    public DbSet<CamPropertyDto> CamProperties => Set<CamPropertyDto>();
     public DbSet<DemPropertyDto> DemProperties => Set<DemPropertyDto>();
-    public DbSet<DpmPropertyDto> DpmProperties => Set<DpmPropertyDto>();
     public DbSet<ProductTypeDto> ProductTypes => Set<ProductTypeDto>();
     public DbSet<ProductTypePropertyDto> ProductTypeProperties => Set<ProductTypePropertyDto>();
     public DbSet<ProductCategoryDto> ProductCategories => Set<ProductCategoryDto>();

@@ -14,20 +14,13 @@ public interface IEvnoliaAssetDataContext : IDisposable, IAsyncDisposable
     DbSet<AssetTypeDto> AssetTypes { get; }
     DbSet<AssetEnumDto> AssetEnums { get; }
     DbSet<ProductDto> Products { get; }
-    DbSet<CpuPropertyDto> CpuProperties { get; }
-    DbSet<PoePropertyDto> PoeProperties { get; }
-    DbSet<SysPropertyDto> SysProperties { get; }
-    DbSet<VcgPropertyDto> VcgProperties { get; }
-    DbSet<CamPropertyDto> CamProperties { get; }
     DbSet<DemPropertyDto> DemProperties { get; }
-    DbSet<DpmPropertyDto> DpmProperties { get; }
     DbSet<ProductTypeDto> ProductTypes { get; }
     DbSet<ProductTypePropertyDto> ProductTypeProperties { get; }
     DbSet<ProductCategoryDto> ProductCategories { get; }
     DbSet<SystemConfigurationDto> SystemConfigurations { get; }
     DbSet<DisplayConfigurationDto> DisplayConfigurations { get; }
     DbSet<UiccPropertyDto> UiccProperties { get; }
-    EntityEntry<TEntity> Entry<TEntity>(TEntity entity) where TEntity : class;
     int SaveChanges();
     Task<int> SaveChangesAsync(CancellationToken cancellationToken = default);
 }

@@ -2,84 +2,30 @@
 // "SourceDirectory" (its top level) into the remote "TargetDirectory" over SFTP, creating the directory when missing.
 using Microsoft.Extensions.Logging;
 using Prireto.Common.Network.Domain;
-using Prireto.Common.Network.Interfaces;
-using Prireto.Common.Network.Ssh;
 using Renci.SshNet;
 
 namespace Prireto.Common.Network.Sftp;
 
-public class SftpCopyLocalFilesCommand : INetworkCommand
+public class SftpCopyLocalFilesCommand : CopyLocalFilesCommand<SftpClient>
 {
-    private readonly NetworkClientCredentials _credentials;
-    private readonly string _name;
-    private readonly ILogger _logger;
-
     public SftpCopyLocalFilesCommand(NetworkClientCredentials credentials, string name, NetworkCommandParameters parameters, ILogger logger)
+        : base("SFTP", credentials, name, parameters, logger)
     {
-        _credentials = credentials;
-        _name = name;
-        _logger = logger;
-        SourceDirectory = parameters.GetString("SourceDirectory");
-        TargetDirectory = parameters.GetString("TargetDirectory");
     }
 
-    public string SourceDirectory { get; }
-    public string TargetDirectory { get; }
+    protected override SftpClient CreateClient(ConnectionInfo connectionInfo) => new(connectionInfo);
 
-    /// <summary>Success with the uploaded file names (one a line) as Content; an error message when a file fails.</summary>
-    public NetworkCommandResponse Execute()
+    protected override void PrepareTarget(SftpClient client, string target)
     {
-        if (!Directory.Exists(SourceDirectory))
+        if (!client.Exists(target))
         {
-            return new NetworkCommandResponse { Success = false, Message = $"Source directory {SourceDirectory} does not exist" };
+            client.CreateDirectory(target);
         }
+    }
 
-        if (string.IsNullOrWhiteSpace(TargetDirectory))
-        {
-            return new NetworkCommandResponse { Success = false, Message = "No target directory given" };
-        }
-
-        var connectResponse = SshClientConnector.Connect(new SftpClient(SshClientConnector.BuildConnectionInfo(_credentials)), _credentials, _logger);
-        if (!connectResponse.IsSuccess)
-        {
-            return new NetworkCommandResponse { Success = false, Message = connectResponse.Message };
-        }
-
-        using var client = connectResponse.Value;
-        var uploaded = new List<string>();
-        try
-        {
-            var target = TargetDirectory.TrimEnd('/');
-            if (!client.Exists(target))
-            {
-                client.CreateDirectory(target);
-            }
-
-            foreach (var file in new DirectoryInfo(SourceDirectory).GetFiles().OrderBy(x => x.Name, StringComparer.Ordinal))
-            {
-                using var stream = file.OpenRead();
-                client.UploadFile(stream, target + "/" + file.Name, true);
-                uploaded.Add(file.Name);
-            }
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError("[{name}] SFTP upload to [{host}]:[{target}] failed after [{count}] files: [{errorMessage}]",
-                _name, _credentials.Host, TargetDirectory, uploaded.Count, ex.Message);
-            return new NetworkCommandResponse
-            {
-                Success = false,
-                Content = string.Join('\n', uploaded),
-                Message = ex.Message,
-                NeedsReconnect = !client.IsConnected
-            };
-        }
-        finally
-        {
-            client.Disconnect();
-        }
-
-        _logger.LogDebug("[{name}] uploaded [{count}] files to [{host}]:[{target}]", _name, uploaded.Count, _credentials.Host, TargetDirectory);
-        return new NetworkCommandResponse { Success = true, Content = string.Join('\n', uploaded) };
+    protected override void Upload(SftpClient client, FileInfo file, string remotePath)
+    {
+        using var stream = file.OpenRead();
+        client.UploadFile(stream, remotePath, true);
     }
 }

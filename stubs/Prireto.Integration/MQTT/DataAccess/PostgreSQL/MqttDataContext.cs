@@ -55,11 +55,15 @@ public class MqttDataContext : DbContext, IMqttDataContext
         {
             entity.ToTable("latest_heartbeats");
             entity.HasKey(x => x.Topic);
+            entity.Ignore(x => x.Retain);
+            entity.Ignore(x => x.IsValidTopic);
         });
         modelBuilder.Entity<LatestAlertRecord>(entity =>
         {
             entity.ToTable("latest_alerts");
             entity.HasKey(x => x.Topic);
+            entity.Ignore(x => x.Retain);
+            entity.Ignore(x => x.IsValidTopic);
         });
         modelBuilder.Entity<OnlinePeriodRecord>(entity =>
         {

@@ -1,22 +1,14 @@
 // Stand-in for the maker's library Prireto.Integration.MQTT (not served by any registry): the stored rows of the mqtt schema.
+using Prireto.Integration.MQTT.Domain;
+
 namespace Prireto.Integration.MQTT.DataAccess.PostgreSQL;
 
-/// <summary>The columns every stored message row has (topic parts, payload and times).</summary>
-public abstract class MqttStoredMessageRecord
+/// <summary>The columns every stored message row has: those of the message it stores (topic parts, payload and times),
+/// a message whose topic was valid, and when it was stored.</summary>
+public abstract class MqttStoredMessageRecord : MTMqttMessage
 {
-    public string Topic { get; set; } = string.Empty;
-    public string ParentId { get; set; } = string.Empty;
-    public string OperatorId { get; set; } = string.Empty;
-    public string VehicleId { get; set; } = string.Empty;
-    public string UnitTokenId { get; set; } = string.Empty;
-    public string DirectionId { get; set; } = string.Empty;
-    public string XtrTopicPart1 { get; set; } = string.Empty;
-    public string XtrTopicPart2 { get; set; } = string.Empty;
-    public string MessageType { get; set; } = string.Empty;
-    public string PayloadJson { get; set; } = string.Empty;
-    public DateTime TimeStamp { get; set; }
-    public DateTimeOffset TimeStampTz { get; set; }
-    public DateTime CreateDate { get; set; }
+    protected MqttStoredMessageRecord() => IsValidTopic = true;
+
     public DateTime LastUpdate { get; set; }
 }
 

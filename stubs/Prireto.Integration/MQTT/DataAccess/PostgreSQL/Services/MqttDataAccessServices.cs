@@ -302,33 +302,15 @@ public class MqttDataAccessServices : IMqttDataAccessServices
     private static MTMqttHeartbeat ToHeartbeat(LatestHeartbeatRecord x)
     {
         var heartbeat = new MTMqttHeartbeat { LastUpdate = x.LastUpdate, Uptime = x.Uptime, WarningCount = x.WarningCount };
-        CopyTo(x, heartbeat);
+        MTMqttMessageCopier.CopyTo(x, heartbeat);
         return heartbeat;
     }
 
     private static MTMqttAlert ToAlert(LatestAlertRecord x)
     {
         var alert = new MTMqttAlert { LastUpdate = x.LastUpdate };
-        CopyTo(x, alert);
+        MTMqttMessageCopier.CopyTo(x, alert);
         return alert;
-    }
-
-    private static void CopyTo(MqttStoredMessageRecord source, MTMqttMessage target)
-    {
-        target.Topic = source.Topic;
-        target.ParentId = source.ParentId;
-        target.OperatorId = source.OperatorId;
-        target.VehicleId = source.VehicleId;
-        target.UnitTokenId = source.UnitTokenId;
-        target.DirectionId = source.DirectionId;
-        target.XtrTopicPart1 = source.XtrTopicPart1;
-        target.XtrTopicPart2 = source.XtrTopicPart2;
-        target.MessageType = source.MessageType;
-        target.PayloadJson = source.PayloadJson;
-        target.IsValidTopic = true;
-        target.TimeStamp = source.TimeStamp;
-        target.TimeStampTz = source.TimeStampTz;
-        target.CreateDate = source.CreateDate;
     }
 
     private static MqttMessageDto ToDto(MTMqttMessage message)
