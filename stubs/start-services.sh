@@ -13,6 +13,7 @@ command -v mosquitto >/dev/null || [ -x /usr/sbin/mosquitto ] || need+=(mosquitt
 command -v mosquitto_pub >/dev/null || need+=(mosquitto-clients)
 [ -x /usr/bin/scp ] || need+=(openssh-client)
 /usr/bin/python3 -c 'import asyncssh' 2>/dev/null || need+=(python3-asyncssh)
+command -v netcat >/dev/null || need+=(netcat-openbsd)
 if [ ${#need[@]} -gt 0 ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
@@ -47,7 +48,7 @@ fi
 # checkout's folder is replaced, as the tests write the files it serves)
 if [ "$(cat /tmp/evnolia-www.dir 2>/dev/null)" != "$here/www" ] && [ -f /tmp/evnolia-www.pid ]; then
     kill "$(cat /tmp/evnolia-www.pid)" 2>/dev/null || true
-    for _ in $(seq 10); do (exec 3<>/dev/tcp/127.0.0.1/8089) 2>/dev/null || break; sleep 0.5; done
+    for _ in $(seq 20); do kill -0 "$(cat /tmp/evnolia-www.pid)" 2>/dev/null || break; sleep 0.5; done
 fi
 if ! (exec 3<>/dev/tcp/127.0.0.1/8089) 2>/dev/null; then
     nohup python3 -m http.server 8089 --bind 127.0.0.1 --directory "$here/www" >/tmp/evnolia-www.log 2>&1 &
@@ -58,10 +59,11 @@ fi
 # and on the settings' Network:SshPort 2222, TCP on the gateway port 5022, and the accounts the settings give the devices
 # (device; root with OperatorInfoSettings:DefaultDevicePassword). A server of another checkout is replaced.
 mkdir -p /tmp/evnolia-device/opt/mnp/swf
+touch /tmp/evnolia-device/commands.log
 chmod 755 "$here/device/answer.sh"
 if [ "$(cat /tmp/evnolia-device.dir 2>/dev/null)" != "$here/device" ] && [ -f /tmp/evnolia-device.pid ]; then
     kill "$(cat /tmp/evnolia-device.pid)" 2>/dev/null || true
-    for _ in $(seq 10); do (exec 3<>/dev/tcp/127.0.0.2/22) 2>/dev/null || break; sleep 0.5; done
+    for _ in $(seq 20); do kill -0 "$(cat /tmp/evnolia-device.pid)" 2>/dev/null || break; sleep 0.5; done
 fi
 if ! (exec 3<>/dev/tcp/127.0.0.2/22) 2>/dev/null; then
     nohup /usr/bin/python3 "$here/device/server.py" --address 127.0.0.2 --ssh-port 22 --ssh-port 2222 --tcp-port 5022 \

@@ -66,7 +66,8 @@ async def main():
     if not os.path.exists(args.host_key):
         asyncssh.generate_private_key('ssh-ed25519').write_private_key(args.host_key)
     for port in args.ssh_port:
-        await asyncssh.listen(args.address, port, server_factory=lambda: DeviceServer(accounts),
+        # reuse_address: the connections a replaced server closed may still wait on its ports (TIME-WAIT)
+        await asyncssh.listen(args.address, port, reuse_address=True, server_factory=lambda: DeviceServer(accounts),
                               server_host_keys=[args.host_key], process_factory=answer, encoding=None,
                               sftp_factory=lambda chan: asyncssh.SFTPServer(chan, chroot=args.sandbox.encode()))
     for port in args.tcp_port:

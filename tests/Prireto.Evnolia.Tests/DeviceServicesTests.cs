@@ -38,7 +38,7 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
 
     private string Log(string type, string file) => $"{WorkingDirectory}logs/{type}/{_vehicleId}/{file}";
 
-    public Task InitializeAsync() => Task.CompletedTask;
+    public Task InitializeAsync() => Task.FromResult(Directory.CreateDirectory(WorkingDirectory));
 
     public async Task DisposeAsync()
     {
