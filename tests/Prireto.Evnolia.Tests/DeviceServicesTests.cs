@@ -38,7 +38,11 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
 
     private string Log(string type, string file) => $"{WorkingDirectory}logs/{type}/{_vehicleId}/{file}";
 
-    public Task InitializeAsync() => Task.FromResult(Directory.CreateDirectory(WorkingDirectory));
+    public Task InitializeAsync()
+    {
+        Directory.CreateDirectory(WorkingDirectory);
+        return Task.CompletedTask;
+    }
 
     public async Task DisposeAsync()
     {
