@@ -240,7 +240,8 @@ public class UiccCollectorServices : IUiccCollectorServices
         FileHelper.EnsureDirectoryExists(resultDir);
         string filePath = resultDir + $"uicc_{DateTime.UtcNow:yyyyMMdd}.csv";
 
-        string line = $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss},{vehicleId},{vehicleName},{deviceType},{iccid},{imsi},{operatorId},{operatorName}{Environment.NewLine}";
+        static string? Field(string? value) => value?.IndexOfAny([',', '"']) >= 0 ? $"\"{value.Replace("\"", "\"\"")}\"" : value;
+        string line = $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss},{vehicleId},{Field(vehicleName)},{deviceType},{iccid},{imsi},{operatorId},{Field(operatorName)}{Environment.NewLine}";
 
         SemaphoreSlim semaphore = _fileLocks.GetOrAdd(filePath, _ => new SemaphoreSlim(1, 1));
         await semaphore.WaitAsync();

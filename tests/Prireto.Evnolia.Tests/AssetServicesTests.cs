@@ -94,9 +94,36 @@ public class AssetServicesTests(HostFixture host)
     [Fact]
     public async Task Product_type_of_an_unknown_id_is_an_error()
     {
-        var response = await host.Get<IProductTypeServices>().GetProductTypeByIdAsync(-1);
+        var services = host.Get<IProductTypeServices>();
+        var response = await services.GetProductTypeByIdAsync(-1);
 
         Assert.False(response.IsSuccess);
+        Assert.False(services.UpdateProductType(-1, Model($"DEM-{_unique}", $"none-{_unique}.png")).IsSuccess);
+        Assert.False((await services.UpdateProductTypeAsync(-1, Model($"DEM-{_unique}", $"none-{_unique}.png"))).IsSuccess);
+    }
+
+    [Fact]
+    public async Task Product_type_image_sent_with_the_clients_folder_is_stored_in_the_images_folder()
+    {
+        var configuration = host.Get<IConfiguration>();
+        var imagesDirectory = Path.Combine(configuration["Application:WorkingDirectory"]!, configuration["Application:ImagesPath"]!);
+        var services = host.Get<IProductTypeServices>();
+
+        // A browser uploading a folder names each file with its path in that folder
+        var created = services.CreateProductType(Model($"DEM-{_unique}", $"photos/first-{_unique}.png"));
+        Assert.True(created.IsSuccess, created.Message);
+        try
+        {
+            Assert.True(File.Exists(Path.Combine(imagesDirectory, $"first-{_unique}.png")));
+
+            var updated = await services.UpdateProductTypeAsync(created.Value.Id, Model($"DEM-{_unique}", $"photos/second-{_unique}.png"));
+            Assert.Equal($"/images/second-{_unique}.png", updated.Value.ImageUrl);
+            Assert.True(File.Exists(Path.Combine(imagesDirectory, $"second-{_unique}.png")));
+        }
+        finally
+        {
+            await services.DeleteProductTypeAsync(created.Value.Id);
+        }
     }
 
     [Fact]

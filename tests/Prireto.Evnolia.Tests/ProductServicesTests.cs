@@ -50,7 +50,7 @@ public class ProductServicesTests(HostFixture host)
     }
 
     [Fact]
-    public async Task Loader_message_saves_the_mapped_properties_of_a_monitor_once()
+    public async Task Loader_message_saves_the_mapped_properties_of_a_monitor_once_with_the_latest_value()
     {
         await using var context = host.Get<IEvnoliaAssetDataContextFactory>().Create();
         var category = new ProductCategoryDto { Name = $"test-{_vehicleId}" };
@@ -78,6 +78,10 @@ public class ProductServicesTests(HostFixture host)
 
             var saved = Assert.Single(await context.DemProperties.AsNoTracking().Where(x => x.VehicleId == _vehicleId).ToListAsync());
             Assert.Equal(("mon-1", "80"), (saved.Module, saved.Value));
+
+            await services.SaveProductProperty(Message($"mt/via/{_vehicleId}/mon-1/out/status/loader_json", """{"display": {"brightness": "60"}}"""));
+            saved = Assert.Single(await context.DemProperties.AsNoTracking().Where(x => x.VehicleId == _vehicleId).ToListAsync());
+            Assert.Equal("60", saved.Value);
         }
         finally
         {

@@ -372,6 +372,8 @@ public class PublicServicesTests(HostFixture host)
             Assert.True(export.IsSuccess, export.Message);
             using var workbook = new XLWorkbook(export.Value);
             Assert.Equal(4, workbook.Worksheet(1).LastRowUsed()!.RowNumber());
+            Assert.Equal(("Start", "Stop"), (workbook.Worksheet(1).Cell(1, 7).GetString(), workbook.Worksheet(1).Cell(1, 8).GetString()));
+            Assert.Equal(XLDataType.DateTime, workbook.Worksheet(1).Cell(2, 7).DataType);
 
             // The second page of one group: the grouped export's totals count the plays of every group
             filters.PageSize = 1;

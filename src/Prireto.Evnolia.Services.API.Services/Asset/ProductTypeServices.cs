@@ -137,11 +137,11 @@ public class ProductTypeServices : IProductTypeServices
         var response = _productTypeDataServices.GetProductTypeById(id);
         if (!response.IsSuccess)
         {
-            return Response<ProductType>.Success(new ProductType());
+            return Response<ProductType>.Error(response.Message);
         }
         var dto = response.Value;
         
-        DeleteImage(dto.ImageUrl);
+        var oldImageUrl = dto.ImageUrl;
 
         var productType = new ProductType();
         productType.UpdateFrom(model, id);
@@ -151,6 +151,10 @@ public class ProductTypeServices : IProductTypeServices
         if (!updateResponse.IsSuccess)
         {
             return Response<ProductType>.Error(updateResponse.Message);
+        }
+        if (oldImageUrl != productType.ImageUrl)
+        {
+            DeleteImage(oldImageUrl);
         }
 
         var updatedProductType = new ProductType();
@@ -170,11 +174,11 @@ public class ProductTypeServices : IProductTypeServices
         var response = await _productTypeDataServices.GetProductTypeByIdAsync(id);
         if (!response.IsSuccess)
         {
-            return Response<ProductType>.Success(new ProductType());
+            return Response<ProductType>.Error(response.Message);
         }
         var existingDto = response.Value;
         
-        DeleteImage(existingDto.ImageUrl);
+        var oldImageUrl = existingDto.ImageUrl;
 
         var productType = new ProductType();
         productType.UpdateFrom(model, id);
@@ -185,6 +189,10 @@ public class ProductTypeServices : IProductTypeServices
         if (!updateResponse.IsSuccess)
         {
             return Response<ProductType>.Error(updateResponse.Message);
+        }
+        if (oldImageUrl != productType.ImageUrl)
+        {
+            DeleteImage(oldImageUrl);
         }
 
         var updatedProductType = new ProductType();
@@ -229,13 +237,14 @@ public class ProductTypeServices : IProductTypeServices
         }
         
         var imagesDirectory = GetImagesDirectory(out var imagesPath);
+        var fileName = Path.GetFileName(fileImage.FileName);
         
-        var directoryImagesPath = Path.Combine(imagesDirectory, fileImage.FileName);
+        var directoryImagesPath = Path.Combine(imagesDirectory, fileName);
 
         using var stream = new FileStream(directoryImagesPath, FileMode.Create);
         fileImage.CopyTo(stream);
 
-        return @"/api/v1/" + imagesPath.ToLower() + @"/" + fileImage.FileName;
+        return @"/" + imagesPath.ToLower() + @"/" + fileName;
     }
     
     private static async Task<string?> GetImageUrlAsync(IFormFile? fileImage)
@@ -246,13 +255,14 @@ public class ProductTypeServices : IProductTypeServices
         }
 
         var imagesDirectory = GetImagesDirectory(out var imagesPath);
+        var fileName = Path.GetFileName(fileImage.FileName);
         
-        var directoryImagesPath = Path.Combine(imagesDirectory, fileImage.FileName);
+        var directoryImagesPath = Path.Combine(imagesDirectory, fileName);
 
         await using var stream = new FileStream(directoryImagesPath, FileMode.Create);
         await fileImage.CopyToAsync(stream);
 
-        return @"/" + imagesPath.ToLower() + @"/" + fileImage.FileName;
+        return @"/" + imagesPath.ToLower() + @"/" + fileName;
     }
 
     private static void DeleteImage(string? fileName)

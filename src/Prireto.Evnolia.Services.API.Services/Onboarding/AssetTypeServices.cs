@@ -234,7 +234,6 @@ public class AssetTypeServices : IAssetTypeServices
     {
         if (!ValidateIntegerField(fieldName, fieldValue, errors, out var value))
         {
-            errors.Add($"{fieldName} '{fieldValue}' is not a valid integer");
             return;
         }
 

@@ -212,6 +212,8 @@ public class CampaignProofOfPlayService : ICampaignProofOfPlayService
                     x.WindowPlayed,
                     x.ContentSource,
                     TotalSeconds = x.TotalSeconds?.ToString("0.##"),
+                    x.StartTimeUtc,
+                    x.StopTimeUtc,
                     x.StartGps,
                     x.StopGps,
                     x.StopPointStart,

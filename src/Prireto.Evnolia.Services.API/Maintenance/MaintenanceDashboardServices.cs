@@ -697,7 +697,7 @@ namespace Prireto.Evnolia.Services.API.Services
 
             var data = context.MqttMessages
                             .Where(x => x.Topic.Contains("loader_json"))
-                            .OrderByDescending(x => x.CreateDate)
+                            .OrderBy(x => x.CreateDate)
                             .ToList();
 
 

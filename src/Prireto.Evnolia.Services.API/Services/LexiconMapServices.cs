@@ -430,12 +430,12 @@ namespace Prireto.Evnolia.Services.API.Services
 
             if (string.IsNullOrWhiteSpace(originalStopName))
             {
-                errors.Add("Original " + (_localizationService.Translate("lexicon.original_is_required", lang)));
+                errors.Add("Original " + (_localizationService.Translate("lexicon.original_is_required", lang) ?? "is required"));
             }
 
             if (!string.IsNullOrWhiteSpace(isActiveStr) && !(bool.TryParse(isActiveStr, out isActive)))
             {
-                errors.Add("Is Active " + (_localizationService.Translate("lexicon.is_valid_active_column2", lang)));
+                errors.Add("Is Active " + (_localizationService.Translate("lexicon.is_valid_active_column2", lang) ?? "must be true/false"));
             }
 
             var result = errors.Count > 0 ? (null!, errors) :

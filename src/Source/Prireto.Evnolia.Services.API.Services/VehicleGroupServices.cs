@@ -78,6 +78,10 @@ namespace Prireto.Evnolia.Services.API.Services
         {
             // Fetch all existing vehicle groups to check for duplicate names
             var existingGroupsResponse = await _dataAccessServices.LoadVehicleGroupsAsync(null, null);
+            if (!existingGroupsResponse.IsSuccess)
+            {
+                return Response<VehicleGroupImportResult>.Error(existingGroupsResponse.Message, nameof(ImportVehicleGroupsAsync));
+            }
             var existingGroups = existingGroupsResponse.IsSuccess
                 ? existingGroupsResponse.Value.Items
                 : new List<VehicleGroupDto>();

@@ -82,8 +82,18 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
             .Select(x => x.Id));
       }
 
-      if (inserted.Any()) await _displayConfigurationDataServices.SaveMultipleAsync(inserted);
-      if (toDelete.Any()) await _displayConfigurationDataServices.DeleteMultipleAsync(toDelete);
+      if (inserted.Any())
+      {
+        var saved = await _displayConfigurationDataServices.SaveMultipleAsync(inserted);
+        if (!saved.IsSuccess)
+          throw new Exception(saved.Message);
+      }
+      if (toDelete.Any())
+      {
+        var deleted = await _displayConfigurationDataServices.DeleteMultipleAsync(toDelete);
+        if (!deleted.IsSuccess)
+          throw new Exception(deleted.Message);
+      }
     }
 
     public List<DisplayConfigurationGroup> GetAllGrouped()

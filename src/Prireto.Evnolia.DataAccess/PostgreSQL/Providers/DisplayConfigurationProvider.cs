@@ -8,8 +8,8 @@ namespace Prireto.Evnolia.DataAccess.PostgreSQL.Providers;
 
 /// <summary>
 /// The display configurations in memory, loaded at first use after each <see cref="ClearCachedConfigurations"/>
-/// (the change listener clears them on each change of the table). A load that overlaps a clear is served but not
-/// kept.
+/// (the change listener clears them on each change of the table). A clear waits for a load in progress and drops
+/// it, so a load that overlaps a clear is served but not kept.
 /// </summary>
 public class DisplayConfigurationProvider : IDisplayConfigurationProvider
 {
@@ -34,8 +34,11 @@ public class DisplayConfigurationProvider : IDisplayConfigurationProvider
 
     public void ClearCachedConfigurations()
     {
-        Interlocked.Increment(ref _version);
-        _snapshot = null;
+        lock (_loadLock)
+        {
+            Interlocked.Increment(ref _version);
+            _snapshot = null;
+        }
     }
 
     private Snapshot GetSnapshot()

@@ -159,7 +159,8 @@ public class MediaObjectMappingDataServices : IMediaObjectMappingDataServices
             var results = new List<BulkUploadStopUpdateResult>();
             foreach (var (stopId, propertyIds) in parsed)
             {
-                var current = existing.Where(x => x.EntityId == stopId).ToList();
+                var current = context.MediaObjectMappings.Local
+                    .Where(x => x.EntityType == StopEntityType && x.EntityId == stopId).ToList();
                 context.MediaObjectMappings.RemoveRange(current.Where(x => !propertyIds.Contains(x.MediaPropertyId)));
                 for (var sequence = 0; sequence < propertyIds.Count; sequence++)
                 {

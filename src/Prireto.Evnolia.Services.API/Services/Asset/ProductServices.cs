@@ -300,6 +300,11 @@ public class ProductServices : IProductServices
                             products.DemProperties.Add(demProp);
                             repoDirty = true;
                         }
+                        else if (demProp.Value != value)
+                        {
+                            demProp.Value = value;
+                            repoDirty = true;
+                        }
                     }
                     else if (productType.Alias.Contains("DPM", StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -324,6 +329,11 @@ public class ProductServices : IProductServices
 
                             dpmProp.SetKindUtc(false);
                             products.DpmProperties.Add(dpmProp);
+                            repoDirty = true;
+                        }
+                        else if (dpmProp.Value != value)
+                        {
+                            dpmProp.Value = value;
                             repoDirty = true;
                         }
                     }

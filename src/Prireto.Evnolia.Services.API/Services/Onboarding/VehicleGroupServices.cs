@@ -96,6 +96,10 @@ public class VehicleGroupServices : IVehicleGroupServices
     public async Task<Response<VehicleGroupImportResult>> ImportVehicleGroupsAsync(Stream stream)
     {
         var existingResponse = await _vehicleGroupDataAccessServices.LoadVehicleGroupsAsync();
+        if (!existingResponse.IsSuccess)
+        {
+            return Response<VehicleGroupImportResult>.Error(existingResponse.Message, nameof(ImportVehicleGroupsAsync));
+        }
         var existingItems = existingResponse.IsSuccess ? existingResponse.Value.Items : new List<VehicleGroupDto>();
         var existingNames = new HashSet<string>(existingItems.Select(x => x.Name), StringComparer.OrdinalIgnoreCase);
 

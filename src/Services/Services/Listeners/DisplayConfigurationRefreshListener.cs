@@ -61,8 +61,9 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
                 {
+                    _logger.LogError(ex, "Listening to display_configuration_change failed: [{exceptionMessage}]", ex.Message);
                     await Task.Delay(500, stoppingToken);
                 }
             }
