@@ -28,7 +28,7 @@ public sealed class DataCache
                 if (DateTimeOffset.UtcNow - existing.LoadedAt < ttl)
                 {
                     // Safe due to ExecutionAndPublication
-                    return (T)existing.Loader.Value.Result;
+                    return (T)await existing.Loader.Value;
                 }
 
                 Clear(key);
@@ -43,9 +43,7 @@ public sealed class DataCache
 
             if (_cache.TryAdd(key, entry))
             {
-                // Safe due to ExecutionAndPublication
-                var result = await entry.Loader.Value;
-                return (T)result;
+                return await LoadAsync<T>(key, entry);
             }
         }
     }
@@ -61,12 +59,12 @@ public sealed class DataCache
             var age = DateTimeOffset.UtcNow - existing.LoadedAt;
 
             if (age < ttl)
-                return (T)existing.Loader.Value.Result;
+                return (T)await existing.Loader.Value;
 
             if (age < staleTtl)
             {
                 TriggerBackgroundRefresh(key, factory);
-                return (T)existing.Loader.Value.Result;
+                return (T)await existing.Loader.Value;
             }
         }
 
@@ -77,7 +75,7 @@ public sealed class DataCache
                     var age = DateTimeOffset.UtcNow - current.LoadedAt;
 
                     if (age < ttl)
-                        return (T)current.Loader.Value.Result;
+                        return (T)await current.Loader.Value;
 
                     Clear(key);
                 }
@@ -91,10 +89,24 @@ public sealed class DataCache
 
             if (_cache.TryAdd(key, entry))
             {
-                // Safe due to ExecutionAndPublication
-                var result = await entry.Loader.Value;
-                return (T)result;
+                return await LoadAsync<T>(key, entry);
             }
+        }
+    }
+
+    private async Task<T> LoadAsync<T>(string key, CacheEntry entry)
+    {
+        try
+        {
+            // Safe due to ExecutionAndPublication
+            var result = await entry.Loader.Value;
+            return (T)result;
+        }
+        catch
+        {
+            // A failed load is not kept: the next call loads again
+            _cache.TryRemove(new KeyValuePair<string, CacheEntry>(key, entry));
+            throw;
         }
     }
 

@@ -102,7 +102,7 @@ public class LRVManagerServices : ILRVManagerServices
 	{
 		foreach (var lrvId in lrvList)
 		{
-			reversed.Add(lrvId, trainNumber);
+			reversed[lrvId] = trainNumber;
 		}
 	}
 

@@ -75,7 +75,7 @@ public class VehicleNdovStatusServices : IVehicleNdovStatusServices
 
     private int GetState(DateTime lastOnline)
     {
-        var dateNow = DateTime.Now;
+        var dateNow = DateTime.UtcNow;
         return dateNow <= lastOnline.AddSeconds(_mqttClientSettings.OnlineIndicatorSecond) ? 60 : 0;
     }
 

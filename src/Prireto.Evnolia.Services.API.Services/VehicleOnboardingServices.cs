@@ -105,7 +105,7 @@ public class VehicleOnboardingServices : IVehicleOnboardingServices
             return Response<bool>.Error(vehicleResponse.Message, nameof(SaveOnboardingDataByIdAsync));
         }
 
-        var savedResult = await DoSaveOnboardingDataAsync(vehicleResponse.Value, isAllProducts, true);
+        var savedResult = await DoSaveOnboardingDataAsync(vehicleResponse.Value, isAllProducts, true, false);
 
         return savedResult;
     }
@@ -158,7 +158,7 @@ public class VehicleOnboardingServices : IVehicleOnboardingServices
                 nameof(GetOnboardingDataListFromApiAsync));
         }
 
-        var jsonDocument = parseApiResponse.Value;
+        using var jsonDocument = parseApiResponse.Value;
         if (jsonDocument == null)
         {
             return Response<IDictionary<string, VehicleOnboardingData>>.Error("Failed to parse data from API",

@@ -51,4 +51,18 @@ public class CacheTests(HostFixture host)
         await Task.Delay(50);
         Assert.Equal("v2", await cache.GetOrCreateAsync("stale", TimeSpan.FromMinutes(1), () => Task.FromResult("v3")));
     }
+
+    [Fact]
+    public async Task Data_cache_loads_again_after_a_failed_load()
+    {
+        var cache = host.Get<DataCache>();
+        var (key, ttl) = ($"failing-{Guid.NewGuid():N}", TimeSpan.FromMinutes(1));
+        Func<Task<int>> fail = () => throw new TimeoutException();
+
+        await Assert.ThrowsAsync<TimeoutException>(() => cache.GetOrCreateAsync(key, ttl, fail));
+        Assert.Equal(1, await cache.GetOrCreateAsync(key, ttl, () => Task.FromResult(1)));
+
+        await Assert.ThrowsAsync<TimeoutException>(() => cache.GetOrCreateWithStaleAsync($"{key}-stale", ttl, ttl * 2, fail));
+        Assert.Equal(2, await cache.GetOrCreateWithStaleAsync($"{key}-stale", ttl, ttl * 2, () => Task.FromResult(2)));
+    }
 }

@@ -25,6 +25,30 @@ public class LRVManagerTests(HostFixture host)
     }
 
     [Fact]
+    public async Task Vehicle_still_listed_in_the_consist_it_left_maps_to_the_train_it_leads()
+    {
+        var file = Path.Combine(OnboardingSyncTests.Www, "microservices", "lrv-manager", "consists-prireto");
+        var consists = await File.ReadAllTextAsync(file);
+        await File.WriteAllTextAsync(file, """
+            {
+              "4101": { "TripId": "81001", "Category": "LRV", "MasterLRV": "LRV101", "TrainNumber": "007", "OrderedConsist": ["LRV101", "LRV102", "lrv103"] },
+              "4102": { "TripId": "81002", "Category": "LRV", "MasterLRV": "LRV103", "TrainNumber": "012", "OrderedConsist": ["LRV103"] }
+            }
+            """);
+        try
+        {
+            var lrvs = await host.Get<ILRVManagerServices>().GetTrainMappedToLrvAsync();
+
+            Assert.True(lrvs.IsSuccess, lrvs.Message);
+            Assert.Equal(("7", "12"), (lrvs.Value["LRV102"], lrvs.Value["LRV103"]));
+        }
+        finally
+        {
+            await File.WriteAllTextAsync(file, consists);
+        }
+    }
+
+    [Fact]
     public async Task Background_worker_keeps_the_lrv_list_in_the_cache()
     {
         var cache = host.Get<ICacheService>();

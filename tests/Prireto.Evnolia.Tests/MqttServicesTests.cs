@@ -58,7 +58,7 @@ public class MqttServicesTests(HostFixture host)
         using var device = await StartDeviceAsync(new()
         {
             ["system_settings"] = """{"DpmSerial": "DPM-7", "McuFWVwersion": "4.1", "CompanyId": "via"}""",
-            ["application_info"] = """{"Applications": [{"Name": "avms", "Versions": ["1.0", "1.2"], "Location": "/opt/avms"}]}"""
+            ["application_info"] = """{"Applications": [{"Name": "avms", "Versions": ["10.0", "1.2", "9.4"], "Location": "/opt/avms"}]}"""
         });
         try
         {
@@ -71,7 +71,8 @@ public class MqttServicesTests(HostFixture host)
             Assert.Equal("DPM-7", response.Value.DpmSerialNo);
             Assert.Equal("4.1", response.Value.McuFWVwersion);
             var software = Assert.Single(response.Value.InstalledSoftware);
-            Assert.Equal(("avms", "1.2", "/opt/avms"), (software.DeployedName, software.DeployedVersion, software.DeployedLocation));
+            Assert.Equal(("avms", "10.0", "1.2,9.4,10.0", "/opt/avms"),
+                (software.DeployedName, software.DeployedVersion, software.DeployedVersions, software.DeployedLocation));
         }
         finally
         {

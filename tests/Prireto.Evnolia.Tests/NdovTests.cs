@@ -201,6 +201,23 @@ public class NdovTests(HostFixture host) : IAsyncLifetime
             var status = Assert.Single(statuses, x => x.VehicleNo == Vehicle);
             Assert.Equal(("2026-03-02T07:10:00", "2026-03-02T07:15:00"), (status.LastNdovOnline, status.LastNdovOffline));
             Assert.DoesNotContain(statuses, x => x.VehicleNo == otherVehicle);
+
+            // A message of a moment ago makes it online, also on a server whose zone is not UTC
+            await MessageAsync("ONROUTE", "10003", 0, 52.09, DateTime.UtcNow.AddSeconds(-10));
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                statuses = (await host.Get<IVehicleNdovStatusServices>().LoadAllAsync()).Value;
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+
+            Assert.Equal(60, Assert.Single(statuses, x => x.VehicleNo == Vehicle).NdovState);
         }
         finally
         {

@@ -25,7 +25,7 @@ public class OnboardingSyncTests(HostFixture host)
 {
     private const string OnboardingListFile = "api/twh/onboarding-list";
 
-    private static readonly string Www = FindWww();
+    internal static readonly string Www = FindWww();
 
     private readonly string[] _vehicleNos = Enumerable.Range(0, 3).Select(_ => Random.Shared.Next(900_000_000, 1_000_000_000).ToString()).ToArray();
 
@@ -153,6 +153,35 @@ public class OnboardingSyncTests(HostFixture host)
         var vehicle = await LoadVehicleAsync(vehicleNo);
         Assert.Equal(("North", "Onboarded", null, "V2", "5.1", "127.0.0.2", null),
             (vehicle.Depo, vehicle.Status, vehicle.ValidatorOk, vehicle.ValidatorNok, vehicle.R5PackageVersion, vehicle.R5IpAddress, vehicle.R1IpAddress));
+    }, _vehicleNos[0]);
+
+    [Fact]
+    public Task Saving_the_onboarding_data_of_a_vehicle_replaces_its_products_with_those_its_devices_give() => WithVehiclesAsync(async _ =>
+    {
+        var vehicleNo = _vehicleNos[0];
+        await using var context = host.Get<IEvnoliaAssetDataContextFactory>().Create();
+        var category = new ProductCategoryDto { Name = $"test-{vehicleNo}" };
+        context.ProductCategories.Add(category);
+        await context.SaveChangesAsync();
+        var productType = new ProductTypeDto { ProductNo = 987_654, Alias = "TEST", Code = $"test-{vehicleNo}", CategoryId = category.Id };
+        context.ProductTypes.Add(productType);
+        await context.SaveChangesAsync();
+        context.Products.Add(new ProductDto { VehicleId = vehicleNo, ProductTypeId = productType.Id, Module = "cpu-1" });
+        await context.SaveChangesAsync();
+        try
+        {
+            // The vehicle's devices no longer give the product: no loader message, no address to read the cameras from
+            var result = await Onboarding.SaveOnboardingDataByIdAsync(vehicleNo);
+
+            Assert.True(result.IsSuccess, result.Message);
+            Assert.False(await context.Products.AnyAsync(x => x.VehicleId == vehicleNo));
+        }
+        finally
+        {
+            await context.Products.Where(x => x.VehicleId == vehicleNo).ExecuteDeleteAsync();
+            await context.ProductTypes.Where(x => x.Id == productType.Id).ExecuteDeleteAsync();
+            await context.ProductCategories.Where(x => x.Id == category.Id).ExecuteDeleteAsync();
+        }
     }, _vehicleNos[0]);
 
     [Fact]

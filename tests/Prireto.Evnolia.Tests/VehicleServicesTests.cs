@@ -86,20 +86,43 @@ public class VehicleServicesTests(HostFixture host)
         // stubs/www/microservices/lrv-manager/consists-prireto: LRV101 leads LRV101+LRV102 on trip 81001
         await using var context = NewContext();
         var lrv = await AddAssetTypeAsync(context, $"LRV-{_unique}");
-        context.Vehicles.Add(new VehicleDto { Id = "101", Name = "101", AssetTypeId = lrv.Id });
+        context.Vehicles.AddRange(new VehicleDto { Id = "101", Name = "101", AssetTypeId = lrv.Id }, new VehicleDto { Id = "102", Name = "102", AssetTypeId = lrv.Id });
         await context.SaveChangesAsync();
         var services = host.Get<IVehicleServices>();
         try
         {
             var train = Assert.Single((await services.LoadTrainAsync()).Value);
             Assert.Equal("101", train.VehicleNo);
-            Assert.Equal(2, train.Consist.Count);
+            Assert.Equal(["101", "102"], train.Consist.Select(x => x.VehicleNo));
             Assert.Equal("101", (await services.LoadTrainAsync("102")).Value.VehicleNo);
             Assert.False((await services.LoadTrainAsync("999")).IsSuccess);
         }
         finally
         {
+            await context.Vehicles.Where(x => x.Id == "102").ExecuteDeleteAsync();
             await RemoveAsync(context, "101", lrv);
+        }
+    }
+
+    [Fact]
+    public async Task Vehicle_detail_lists_its_R5_address_and_package_under_the_rack()
+    {
+        var vehicleNo = $"r{_unique}";
+        await using var context = NewContext();
+        var bus = await AddAssetTypeAsync(context, $"BUS-{_unique}");
+        context.Vehicles.Add(new VehicleDto { Id = vehicleNo, Name = vehicleNo, AssetTypeId = bus.Id, R5IpAddress = "127.0.0.2", R5PackageVersion = "5.1" });
+        await context.SaveChangesAsync();
+        try
+        {
+            var detail = (await host.Get<IVehicleServices>().GetVehicleWithDetailsByIdAsync(vehicleNo)).Value;
+
+            var r5 = Assert.IsType<RackProduct>(Assert.Single(detail.ProductsbyCategory!["Rack"]["R5"]));
+            Assert.Equal(("127.0.0.2", "5.1"), (r5.IPAddress, r5.PackageVersion));
+            Assert.False(detail.ProductsbyCategory["Rack"].ContainsKey("R1"));
+        }
+        finally
+        {
+            await RemoveAsync(context, vehicleNo, bus);
         }
     }
 

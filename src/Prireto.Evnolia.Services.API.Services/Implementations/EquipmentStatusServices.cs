@@ -132,7 +132,7 @@ namespace Prireto.Evnolia.Services.API.Services
             });
 
             var final = Task.WhenAll(tasks);
-            final.Wait();
+            await final;
 
 
             var failedConnections = ModulesDeliveryGetter.GetFailedAddresses();
@@ -314,7 +314,7 @@ namespace Prireto.Evnolia.Services.API.Services
                         RouteLongName = tripInfoDto.Route.LongName,
                         RouteColor = tripInfoDto.Route.Color,
                         RouteTextColor = tripInfoDto.Route.TextColor,
-                        RouteDescription = tripInfoDto.Route.TextColor,
+                        RouteDescription = tripInfoDto.Route.Description,
                         FirstStopSequence = tripInfoDto.FirstStopSequence,
                         FirstStopId = firstStopDto.Id,
                         FirstDepartureTime = tripInfoDto.FirstDepartureTime.ToString(),

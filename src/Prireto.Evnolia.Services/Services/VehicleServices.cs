@@ -120,7 +120,7 @@ public class VehicleServices : IVehicleServices
     {
         try
         {
-            return await GenerateVehicleAsync(() => vehicleDataServices.GetVehicleByIdAsync(vehicleId, false));
+            return await GenerateVehicleAsync(() => vehicleDataServices.GetVehicleByIdAsync(vehicleId, false), getMonitors: includeDevices);
         }
         catch (Exception ex)
         {
@@ -434,7 +434,7 @@ public class VehicleServices : IVehicleServices
     }
 
     private async Task<Response<Vehicle>> GenerateVehicleAsync(Func<Task<Response<VehicleDto>>> getVehicle,
-        Func<Vehicle, VehicleDto, Task<Response<Vehicle>>>? addConditionalItem = null)
+        Func<Vehicle, VehicleDto, Task<Response<Vehicle>>>? addConditionalItem = null, bool getMonitors = true)
     {
         var vehicleTask = getVehicle();
         var mqttHeartbeatsTask = mqttDataAccessServices.LoadLatestHeartbeatsByOperatorAsync(_operatorInfoSettings.Key);
@@ -455,10 +455,13 @@ public class VehicleServices : IVehicleServices
         var assets = displayConfigurationProvider.GetByVehicleId(dto.Id);
         var monitors = assets.Select(x => x.ToApi()).ToMonitors();
 
-        var sources = await BuildOnlineStatusSourcesAsync(mqttHeartbeats, fortigateConnections);
-        result.MonitorInfos = sources
-            .ResolveOnlineStatus(dto.Id, monitors)
-            .GenerateMonitorInfoList(demIpAddressDict);
+        if (getMonitors)
+        {
+            var sources = await BuildOnlineStatusSourcesAsync(mqttHeartbeats, fortigateConnections);
+            result.MonitorInfos = sources
+                .ResolveOnlineStatus(dto.Id, monitors)
+                .GenerateMonitorInfoList(demIpAddressDict);
+        }
 
         if (addConditionalItem is not null)
         {
@@ -568,7 +571,7 @@ public class VehicleServices : IVehicleServices
             {
                 var vehicleTask = vehicleDataServices.GetVehicleByIdAsync(vehicleNo, true);
                 var mqttHeartbeatsTask =
-                    mqttDataAccessServices.LoadLatestHeartbeatsByVehicleAsync(_operatorInfoSettings.Key, vehicleNo);
+                    mqttDataAccessServices.LoadLatestHeartbeatsByOperatorAsync(_operatorInfoSettings.Key);
                 await Task.WhenAll(vehicleTask, mqttHeartbeatsTask);
                 var vehicleResponse = await vehicleTask;
                 var mqttHeartbeats = await mqttHeartbeatsTask;
@@ -598,13 +601,20 @@ public class VehicleServices : IVehicleServices
                         continue;
                     }
 
+                    var unitResponse = await vehicleDataServices.GetVehicleByIdAsync(unitNo.ToString(), true);
+                    if (!unitResponse.IsSuccess || string.IsNullOrEmpty(unitResponse.Value.Id))
+                    {
+                        continue;
+                    }
+
+                    var unit = unitResponse.Value;
                     var consist = new Vehicle();
-                    consist.UpdateFrom(vehicle);
+                    consist.UpdateFrom(unit);
                     consist.GtfsStatus = result.GtfsStatus;
-                    var assets = displayConfigurationProvider.GetByVehicleId(vehicle.Id);
+                    var assets = displayConfigurationProvider.GetByVehicleId(unit.Id);
                     var monitors = assets.Select(x => x.ToApi()).ToMonitors();
                     consist.MonitorInfos = sources
-                        .ResolveOnlineStatus(vehicle.Id, monitors)
+                        .ResolveOnlineStatus(unit.Id, monitors)
                         .GenerateMonitorInfoList(demIpAddressDict);
 
                     foreach (var monitorInfo in consist.MonitorInfos)

@@ -364,7 +364,7 @@ namespace Prireto.Evnolia.Services.API.Services
 
                 var routerStatuses = routerStatusResponse.IsSuccess ? routerStatusResponse.Value.ToList() : new List<RouterOnlineStatus>();
 
-                if (vehicles.Value.Count == 0)
+                if (!vehicles.IsSuccess || vehicles.Value.Count == 0)
                 {
                     return new List<VehicleStatusCombinedResponse>();
                 }
@@ -433,7 +433,7 @@ namespace Prireto.Evnolia.Services.API.Services
                     assetTypeById.TryGetValue(dto.AssetTypeId, out var assetType);
 
                     var vehicleGtfsStatus = gtfsStatus.TryGetValue(dto.VehicleNo, out var isOnRoute)
-                        ? isOnRoute ? "ONROUTE" : "NOTONROUTE"
+                        ? isOnRoute ? "ONLINE" : "OFFLINE"
                         : "UNKNOWN";
 
                     var vehicleHeartbeats = heartbeatByVehicle.TryGetValue(dto.VehicleNo, out var foundHeartbeats) ? foundHeartbeats : new List<Integration.MQTT.Domain.MTMqttHeartbeat>();

@@ -29,7 +29,7 @@ public class VehicleStatusSimpleInfoBuildSession : IVehicleStatusSimpleInfoBuild
     private readonly VehicleInfoSettings _vehicleInfoSettings;
     private readonly MqttClientSettings _mqttClientSettings;
     private readonly OperatorInfoSettings _operatorInfoSettings;
-    private readonly ILogger<VehicleStatusInfoBuildSession> _logger;
+    private readonly ILogger<VehicleStatusSimpleInfoBuildSession> _logger;
     private readonly IList<Vehicle> _vehicles;
     private readonly IList<MTMqttHeartbeat> _mqttHeartbeats;
     private readonly IList<AssetType> _assetTypes;
@@ -52,7 +52,7 @@ public class VehicleStatusSimpleInfoBuildSession : IVehicleStatusSimpleInfoBuild
         _vehicleInfoSettings = vehicleInfoSettingsProvider.Get();
         _mqttClientSettings = mqttClientSettingsProvider.Get();
         _operatorInfoSettings = operatorInfoSettingsProvider.Get();
-        _logger = loggerFactory.CreateLogger<VehicleStatusInfoBuildSession>();
+        _logger = loggerFactory.CreateLogger<VehicleStatusSimpleInfoBuildSession>();
         _vehicles = new List<Vehicle>();
         _mqttHeartbeats = new List<MTMqttHeartbeat>();
         _assetTypes = new List<AssetType>();

@@ -34,7 +34,7 @@ public static class VehicleExtensions
         thisItem.Concession = dto.AssetType?.Concession;
         thisItem.Type = dto.AssetType?.ShortName;
         thisItem.ConfigId = dto.AssetType?.ConfigId;
-        thisItem.R5IPAddress = dto.R5IpAddress;
+        thisItem.R5IPAddress = dto.R5IpAddress.OrEmpty();
         thisItem.R1IPAddress = dto.R1IpAddress.OrEmpty();
         thisItem.LastVcg1Online = dto.LastVcg1Online;
         thisItem.LastVcg2Online = dto.LastVcg2Online;

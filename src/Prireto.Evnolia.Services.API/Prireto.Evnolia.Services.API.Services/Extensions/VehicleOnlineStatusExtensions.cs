@@ -44,7 +44,6 @@ public static class VehicleOnlineStatusExtensions
             if (deviceType.Equals("mon", StringComparison.InvariantCultureIgnoreCase))
             {
                 isRelevant = true;
-                isOnlineMqttR5 |= isFresh;
                 continue;
             }
 

@@ -23,14 +23,14 @@ internal static class EquipmentConfigurationExtensions
     {
         foreach (var application in source.Applications)
         {
-            var latestVersion = application.Versions.MaxBy(v => v);
+            var latestVersion = application.Versions.MaxBy(VersionKey);
 
 
             var interfaceCode = new InstalledSoftware
             {
                 DeployedName = application.Name,
                 DeployedVersion = latestVersion ?? string.Empty,
-                DeployedVersions = application.Versions.OrderBy(v => v).ToList().ToCsvString(),
+                DeployedVersions = application.Versions.OrderBy(VersionKey).ToList().ToCsvString(),
                 DeployedLocation = application.Location
             };
             thisItem.InstalledSoftware.Add(interfaceCode);
@@ -40,4 +40,8 @@ internal static class EquipmentConfigurationExtensions
     public static void UpdateFrom(this EquipmentConfiguration thisItem, IList<SoftwareProduct> source)
     {
     }
+
+    /// <summary>The version with each dot-separated part padded to a common width, so versions compare part by part as numbers.</summary>
+    private static string VersionKey(string version) =>
+        string.Join('.', version.Split('.').Select(part => part.PadLeft(10, '0')));
 }
