@@ -112,7 +112,9 @@ public class GtfsApiServices : IGtfsApiServices
             Response<Dictionary<string, IList<string>>> consistLrvResponse = await _lrvManagerServices.GetLrvListMappedToTrainAsync(cts.Token);
             if (!consistLrvResponse.IsSuccess)
             {
-                return Response<IReadOnlyList<TrainPosition>>.Success(trainPositions);
+                return string.IsNullOrEmpty(lrv)
+                    ? Response<IReadOnlyList<TrainPosition>>.Success(trainPositions)
+                    : Response<IReadOnlyList<TrainPosition>>.Error(consistLrvResponse.Message);
             }
 
             foreach (KeyValuePair<string, IList<string>> pair in consistLrvResponse.Value!)

@@ -1,11 +1,14 @@
 using System.Collections.Frozen;
+using System.Globalization;
 using System.Text;
 using Microsoft.Extensions.Configuration;
 using MQTTnet;
 using Npgsql;
 using Prireto.Evnolia.Services.API.Domain;
 using Prireto.Evnolia.Services.API.Interfaces;
+using Prireto.Evnolia.Services.API.Services.AppCode.Builder;
 using Prireto.Integration.Fortigate.Domain;
+using Prireto.Integration.GTFS.DataAccess.Domain;
 using Prireto.Integration.GTFS.DataAccess.Interfaces;
 using Prireto.Integration.GTFS.DataAccess.Services;
 using Prireto.Integration.GTFS.Domain;
@@ -53,7 +56,7 @@ public class AvmsTests(HostFixture host) : IDisposable
     }
 
     /// <summary>Vehicle <c>bus-{id}</c> on a trip from stop Main{id} to stop Market{id}, due at both within minutes.</summary>
-    private async Task OnRouteAsync(Func<string, Task> test)
+    private async Task OnRouteAsync(Func<string, Task> test, string status = "InTransitTo")
     {
         var id = $"avms-{_id}";
         var label = $"bus-{_id}";
@@ -72,7 +75,7 @@ public class AvmsTests(HostFixture host) : IDisposable
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         realtime.VehiclePositions = new Dictionary<string, MTVehiclePosition>
         {
-            [label] = new() { LabelDisplay = label, Label = label, TripId = id, TripRouteId = id, Latitude = 29.42, Longitude = -98.49, CurrentStatus = "InTransitTo", Timestamp = now }
+            [label] = new() { LabelDisplay = label, Label = label, TripId = id, TripRouteId = id, Latitude = 29.42, Longitude = -98.49, CurrentStatus = status, Timestamp = now }
         }.ToFrozenDictionary();
         realtime.TripUpdatesByTrip = new Dictionary<string, MTTripUpdate>
         {
@@ -125,6 +128,33 @@ public class AvmsTests(HostFixture host) : IDisposable
         lock (announcements) Assert.Contains(announcements, x => x.Contains($"\"txt\": \"Next stop Main{_id}.\""));
         await broker.DisconnectAsync();
     });
+
+    [Fact]
+    public Task Vehicle_stopped_at_its_stop_is_at_the_stop_in_the_monitoring_payloads() => OnRouteAsync(label =>
+    {
+        Assert.True(host.Get<IAvmsGeneratorServices>().GenerateAvmsXmlFilesByVehicleLabel(label, _workingDir).IsSuccess);
+
+        Assert.Contains("<VehicleAtStop>true</VehicleAtStop>", File.ReadAllText(Path.Combine(_workingDir, label, "VehicleMonitoringDelivery.xml")));
+        Assert.Contains("<VehicleAtStop>true</VehicleAtStop>", File.ReadAllText(Path.Combine(_workingDir, label, "PatternMonitoringDelivery.xml")));
+        return Task.CompletedTask;
+    }, "StoppedAt");
+
+    [Fact]
+    public void Map_data_coordinates_keep_the_decimal_point_under_a_culture_with_a_decimal_comma()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("nl-NL");
+        try
+        {
+            var mapData = MapDataBuilder.BuildUsingGtfs([new StopMonitoringDto { StopLatitude = 29.42, StopLongitude = -98.49, PositionLatitude = 29.425, PositionLongitude = -98.485 }])!;
+
+            Assert.Equal(("29.425,-98.485", "29.42,-98.49"), (mapData.VecCoordinate, Assert.Single(mapData.StopPoint).StopCoordinate));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
 
     [Fact]
     public async Task Push_to_a_vehicle_off_route_writes_the_payloads_without_stops()

@@ -1,9 +1,13 @@
+using System.Collections.Frozen;
 using Microsoft.Extensions.Configuration;
 using Npgsql;
 using Prireto.Evnolia.Services.API.Interfaces;
+using Prireto.Integration.GTFS.DataAccess.Domain;
 using Prireto.Integration.GTFS.DataAccess.Interfaces;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Interfaces;
+using Prireto.Integration.GTFS.DataAccess.Services;
 using Prireto.Integration.GTFS.Domain;
+using TransitRealtime;
 
 namespace Prireto.Evnolia.Tests;
 
@@ -71,4 +75,74 @@ public class GtfsStoreTests(HostFixture host)
             await RemoveFeedAsync(id);
         }
     }
+
+    [Fact]
+    public async Task Connections_of_a_route_the_store_does_not_know_are_none()
+    {
+        Assert.Empty(await host.Get<IGtfsApiStore>().GetConnectionRoutesAsync($"no-route-{Guid.NewGuid():N}", "no-stop", TimeSpan.Zero, false));
+    }
+
+    /// <summary>Runs <paramref name="test"/> on the refreshed feed with the realtime state it sets, which is restored after.</summary>
+    private async Task WithRealtimeAsync(Func<string, GtfsRealtimeState, Task> test)
+    {
+        var id = await WriteFeedAsync();
+        var realtime = host.Get<GtfsRealtimeState>();
+        var (positions, updates, modifications, shapes) = (realtime.VehiclePositions, realtime.TripUpdatesByTrip, realtime.TripModifications, realtime.Shapes);
+        try
+        {
+            await host.Get<IGtfsStaticStore>().RefreshAsync([], hasNdovInfo: false);
+            await test(id, realtime);
+        }
+        finally
+        {
+            (realtime.VehiclePositions, realtime.TripUpdatesByTrip, realtime.TripModifications, realtime.Shapes) = (positions, updates, modifications, shapes);
+            await RemoveFeedAsync(id);
+            await host.Get<IGtfsStaticStore>().RefreshAsync([], hasNdovInfo: false);
+            host.Get<IGtfsApiStore>().Refresh();
+        }
+    }
+
+    [Fact]
+    public Task Stops_after_a_modification_get_its_delay_when_its_replacement_stop_is_unknown() => WithRealtimeAsync((id, realtime) =>
+    {
+        var modification = new Modification
+        {
+            StartStopSelector = new StopSelector { StopSequence = 1 }, PropagatedModificationDelay = 60, ReplacementStops = { new ReplacementStop { StopId = $"{id}-x" } }
+        };
+        realtime.TripModifications = new Dictionary<string, TripModifications>
+        {
+            [id] = new() { SelectedTrips = { new TripModifications.Types.SelectedTrips { TripIds = { $"{id}-t1" }, ShapeId = id } }, Modifications = { modification } }
+        }.ToFrozenDictionary();
+        realtime.Shapes = new Dictionary<string, ShapePoint[]> { [id] = [new(29.42, -98.49)] }.ToFrozenDictionary();
+        realtime.TripUpdatesByTrip = new Dictionary<string, MTTripUpdate>
+        {
+            [$"{id}-t1"] = new() { ModifiedTrip = new() { ModificationsId = id, AffectedTripId = $"{id}-t1" } }
+        }.ToFrozenDictionary();
+        var journeys = host.Get<IModifiedJourneyStore>();
+
+        journeys.Refresh();
+
+        Assert.Equal([0, 60], journeys.JourneysByTripId[$"{id}-t1"].Stops.Select(x => x.PropagatedDelay));
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task Position_far_from_a_glitch_is_taken_once_the_vehicle_could_have_got_there() => WithRealtimeAsync((id, realtime) =>
+    {
+        var store = host.Get<IGtfsApiStore>();
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        double Refreshed(double latitude, long timestamp)
+        {
+            realtime.VehiclePositions = new Dictionary<string, MTVehiclePosition>
+            {
+                [id] = new() { LabelDisplay = id, Label = id, TripId = $"{id}-t1", Latitude = latitude, Longitude = -98.49, Timestamp = timestamp }
+            }.ToFrozenDictionary();
+            store.Refresh();
+            return store.VehiclePositions.Single(x => x.VehicleLabel == id).Location.Latitude;
+        }
+
+        // The glitch lies 30 km south: 75 m/s away 400 s after it, 50 m/s away 600 s after it.
+        Assert.Equal([29.15, 29.15, 29.42], new[] { (29.15, now - 600), (29.42, now - 200), (29.42, now) }.Select(x => Refreshed(x.Item1, x.Item2)).ToArray());
+        return Task.CompletedTask;
+    });
 }

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Prireto.Common.Core.Enums;
 using Prireto.Common.Scheduler.Interfaces;
@@ -6,6 +7,7 @@ using Prireto.Evnolia.DataAccess.Domain.Asset;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Evnolia.Services.API.Interfaces;
 using Prireto.Evnolia.Services.API.Interfaces.Vehicle;
+using Prireto.Evnolia.Services.API.Services;
 using Prireto.Integration.NDOV.DataAccess.Interfaces;
 using Prireto.Integration.NDOV.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Integration.NDOV.DataAccess.Tasks;
@@ -233,5 +235,23 @@ public class NdovTests(HostFixture host) : IAsyncLifetime
 
         await WaitForAsync(async () => await ReadAsync<long>(count) == 1);
         Assert.Equal(1, await ReadAsync<long>(count));
+    }
+
+    [Fact]
+    public async Task Scheduler_start_that_cannot_schedule_its_jobs_fails()
+    {
+        var settings = host.Get<INdovServicesSettingsProvider>().Get();
+        var scheduler = host.Get<IEnumerable<IHostedService>>().OfType<NdovSchedulerBackgroundWorkerService>().Single();
+        var timeZone = settings.TimeZoneInfo;
+        settings.TimeZoneInfo = "Nowhere/Unknown";
+        try
+        {
+            await Assert.ThrowsAsync<TimeZoneNotFoundException>(() => scheduler.StartAsync(default));
+        }
+        finally
+        {
+            settings.TimeZoneInfo = timeZone;
+            await scheduler.StartAsync(default);
+        }
     }
 }

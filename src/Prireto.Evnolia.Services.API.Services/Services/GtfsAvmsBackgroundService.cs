@@ -60,13 +60,13 @@ namespace Prireto.Evnolia.Services.API.Services
             _logger = loggerFactory.CreateLogger<GtfsAvmsBackgroundService>();
         }
 
-        protected override Task ExecuteAsync(CancellationToken stoppingToken)
+        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
-            var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
             
             Task[] tasks = [Task.Factory.StartNew(() => ProcessAsync(linkedCts.Token), linkedCts.Token, TaskCreationOptions.DenyChildAttach, TaskScheduler.Default).Unwrap()];
           
-            return Task.WhenAll(tasks);
+            await Task.WhenAll(tasks);
         }
 
         private async Task ProcessAsync(CancellationToken cancellationToken)

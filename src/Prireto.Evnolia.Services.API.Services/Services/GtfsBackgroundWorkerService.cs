@@ -82,6 +82,7 @@ namespace Prireto.Evnolia.Services.API.Services
             {
                 _logger.LogError(ex, "Unhandled exception in background worker");
                 await T.Task.Delay(TimeSpan.FromSeconds(10), cancellationToken);
+                throw;
             }
         }
 

@@ -207,7 +207,7 @@ public class GenerateAvmsDataAndPushToDeviceTask
             publishText += ".";
         
         payloadBuilder.Append("{ ");
-        payloadBuilder.Append($" \"txt\": \"{publishText}\", ");
+        payloadBuilder.Append($" \"txt\": {Newtonsoft.Json.JsonConvert.ToString(publishText)}, ");
         payloadBuilder.Append($" \"languange\": \"{nextStopTtsConfig.Language}\" ");
         payloadBuilder.Append(" } ");
         return payloadBuilder.ToString();

@@ -61,13 +61,13 @@ namespace Prireto.Evnolia.Services.API.Services
                                item.VehicleLabel = $"DUMMY-{i}";
                                var generateAvmsDataAndPushToDeviceTask = new GenerateAvmsDataAndPushToDeviceTask(_avmsGeneratorServices, _networkCommandFactory, _mqttCommandRequestFactory, item, _loggerFactory);
                                generateAvmsDataAndPushToDeviceTask.PushAvmsDummy();
-
-                               await Task.Delay(TimeSpan.FromSeconds(settings.WaitingSecond ?? 60));
                            }
                            catch (Exception ex)
                            {
                                _logger.LogError(ex, "Error in GenerateAndPushDummyDataAsync: {exceptionMessage}", ex.Message);
                            }
+
+                           await Task.Delay(TimeSpan.FromSeconds(settings.WaitingSecond ?? 60));
                        }
                    });
 

@@ -247,7 +247,12 @@ public class GtfsApiStore : IGtfsApiStore
             }
         }
 
-        var sourceTripInfo = _staticStore.TripInfoByRouteId[resolvedRouteId][0];
+        if (!_staticStore.TripInfoByRouteId.TryGetValue(resolvedRouteId, out var routeTripInfos))
+        {
+            return new List<ConnectionRoute>();
+        }
+
+        var sourceTripInfo = routeTripInfos[0];
         var timezone = _staticStore.TimeZoneInfoByAgencyId[sourceTripInfo.Route.AgencyId];
 
         var result = new Dictionary<(string RouteId, string DestinationStopId), ScheduledDeparture>();
@@ -681,6 +686,7 @@ public class GtfsApiStore : IGtfsApiStore
                 continue;
 
             current.Location = previous.Location;
+            current.Timestamp = previous.Timestamp;
         }
     }
 }

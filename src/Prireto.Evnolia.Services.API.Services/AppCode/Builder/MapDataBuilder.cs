@@ -74,5 +74,5 @@ public static class MapDataBuilder
         return mapData;
     }
 
-    private static string BuildCoordinate(double latitude, double longitude) => $"{latitude},{longitude}";
+    private static string BuildCoordinate(double latitude, double longitude) => FormattableString.Invariant($"{latitude},{longitude}");
 }

@@ -142,6 +142,7 @@ public static class ModifiedJourneyBuilder
     }
   
     var insertIndex = Math.Min(endIndex + 1, stops.Count);
+    var countBeforeInsert = stops.Count;
     
    // insert replacement stops
     if (modification.ReplacementStops.Count > 0)
@@ -159,7 +160,7 @@ public static class ModifiedJourneyBuilder
       stops.InsertRange(insertIndex, replacementStops);
     }
   
-    var afterModificationIndex = insertIndex + modification.ReplacementStops.Count;
+    var afterModificationIndex = insertIndex + stops.Count - countBeforeInsert;
     
     for (var i = afterModificationIndex; i < stops.Count; i++)
     {

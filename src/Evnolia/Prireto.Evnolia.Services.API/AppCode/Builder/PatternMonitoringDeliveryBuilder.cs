@@ -76,6 +76,6 @@ public class PatternMonitoringDeliveryBuilder
     {
         StopPointRef = dto.StopId,
         Order = dto.StopSequence,
-        VehicleAtStop = dto.CurrentStatus.IsVehicleStatusEqualsTo(MTVehicleStopStatus.INCOMING_AT)
+        VehicleAtStop = dto.CurrentStatus.IsVehicleStatusEqualsTo(MTVehicleStopStatus.Atstop)
     };
 }

@@ -90,7 +90,7 @@ public class VehicleMonitoringDeliveryBuilder
         {
             StopPointRef = dto.StopId,
             Order = dto.StopSequence,
-            VehicleAtStop = dto.CurrentStatus.IsVehicleStatusEqualsTo(MTVehicleStopStatus.INCOMING_AT)
+            VehicleAtStop = dto.CurrentStatus.IsVehicleStatusEqualsTo(MTVehicleStopStatus.Atstop)
         };
     }
     

@@ -59,6 +59,7 @@ public class NdovSchedulerBackgroundWorkerService : IHostedService
         {
             _logger.LogError(ex, "Unhandled exception in background worker");
             await Task.Delay(TimeSpan.FromSeconds(10), cancellationToken);
+            throw;
         }
     }
 
