@@ -52,6 +52,7 @@ public class OnboardingVehiclesBackgroundWorkerService : Microsoft.Extensions.Ho
         {
             _logger.LogError(e, "Unhandled exception in background worker");
             await Task.Delay(TimeSpan.FromSeconds(10), cancellationToken);
+            throw;
         }
     }
 

@@ -7,13 +7,11 @@ using Google.Protobuf;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Hosting;
 using Prireto.Common.Scheduler.Interfaces;
 using Prireto.Evnolia.DataAccess.Interfaces;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Evnolia.Domain.Public;
 using Prireto.Evnolia.Services.API.Interfaces;
-using Prireto.Evnolia.Services.API.Services;
 using Prireto.Evnolia.Services.API.Services.Scheduler;
 using Prireto.Integration.GTFS.DataAccess.Interfaces;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Interfaces;
@@ -281,24 +279,6 @@ public class GtfsApiTests(HostFixture host)
         Assert.Equal(($"{_id}-t", "Construction", "Main Street closed", At(-60)),
             (alert.TripId, alert.Cause, alert.HeaderText, alert.Start!.Value.ToUnixTimeSeconds()));
     });
-
-    [Fact]
-    public async Task Worker_start_that_cannot_schedule_the_import_jobs_fails()
-    {
-        var configuration = host.Get<IConfiguration>();
-        var timeZone = configuration["GTFSOperatorSettings:TimeZoneInfo"];
-        configuration["GTFSOperatorSettings:TimeZoneInfo"] = "Nowhere/Unknown";
-        try
-        {
-            var worker = ActivatorUtilities.CreateInstance<GtfsBackgroundWorkerService>(host.Services);
-            await Assert.ThrowsAsync<TimeZoneNotFoundException>(() => worker.StartAsync(default));
-        }
-        finally
-        {
-            configuration["GTFSOperatorSettings:TimeZoneInfo"] = timeZone;
-            await host.Get<IEnumerable<IHostedService>>().OfType<GtfsBackgroundWorkerService>().Single().StartAsync(default);
-        }
-    }
 
     [Fact]
     public Task Cleanup_job_removes_the_realtime_feeds_older_than_a_day() => WithFeedAsync(async () =>

@@ -43,45 +43,41 @@ namespace Prireto.Evnolia.Services.API.Services.Extensions
                     thisItem.ProductsbyCategory.Add("Rack", rackProductsByModule);
                 }
 
-                if (!string.IsNullOrEmpty(dto.R1IpAddress?.Trim()) || !string.IsNullOrEmpty(dto.R1PackageVersion?.Trim()))
-                {
-                    if (!rackProductsByModule.TryGetValue("R1", out var rackProductList))
+                    if (!string.IsNullOrEmpty(dto.R1IpAddress?.Trim()) || !string.IsNullOrEmpty(dto.R1PackageVersion?.Trim()))
                     {
-                        rackProductList = new List<ProductBase>();
-                        rackProductsByModule.Add("R1", rackProductList);
+                        if (rackProductsByModule.TryGetValue("R1", out var rackProductList) || rackProductsByModule.TryAdd("R1", rackProductList = new List<ProductBase>()))
+                        {
+                            var r1 = rackProductList.FirstOrDefault(x => x.ProductName == "R1") as RackProduct;
+                            if (r1 == null)
+                            {
+                                r1 = new RackProduct { ProductName = "R1" };
+
+                                rackProductList.Add(r1);
+                            }
+
+                            r1.IPAddress = dto.R1IpAddress;
+                            r1.PackageVersion = dto.R1PackageVersion;
+                        }
                     }
 
-                    var r1 = rackProductList.FirstOrDefault(x => x.ProductName == "R1") as RackProduct;
-                    if (r1 == null)
+                    if (!string.IsNullOrEmpty(dto.R5IpAddress?.Trim()) || !string.IsNullOrEmpty(dto.R5PackageVersion?.Trim()))
                     {
-                        r1 = new RackProduct { ProductName = "R1" };
+                        if (rackProductsByModule.TryGetValue("R5", out var rackProductList) || rackProductsByModule.TryAdd("R5", rackProductList = new List<ProductBase>()))
+                        {
+                            var r5 = rackProductList.FirstOrDefault(x => x.ProductName == "R5") as RackProduct;
+                            if (r5 == null)
+                            {
+                                r5 = new RackProduct { ProductName = "R5" };
 
-                        rackProductList.Add(r1);
+                                rackProductList.Add(r5);
+                            }
+
+                            r5.IPAddress = dto.R5IpAddress;
+                            r5.PackageVersion = dto.R5PackageVersion;
+                        }
                     }
 
-                    r1.IPAddress = dto.R1IpAddress;
-                    r1.PackageVersion = dto.R1PackageVersion;
-                }
 
-                if (!string.IsNullOrEmpty(dto.R5IpAddress?.Trim()) || !string.IsNullOrEmpty(dto.R5PackageVersion?.Trim()))
-                {
-                    if (!rackProductsByModule.TryGetValue("R5", out var rackProductList))
-                    {
-                        rackProductList = new List<ProductBase>();
-                        rackProductsByModule.Add("R5", rackProductList);
-                    }
-
-                    var r5 = rackProductList.FirstOrDefault(x => x.ProductName == "R5") as RackProduct;
-                    if (r5 == null)
-                    {
-                        r5 = new RackProduct { ProductName = "R5" };
-
-                        rackProductList.Add(r5);
-                    }
-
-                    r5.IPAddress = dto.R5IpAddress;
-                    r5.PackageVersion = dto.R5PackageVersion;
-                }
             }
         }
 
