@@ -54,7 +54,7 @@ public class MaintenanceBackgroundWorkerService : BackgroundService
             _logger.LogWarning("DB connection pool exhausted: {Message}", nex.Message);
             await Task.Delay(TimeSpan.FromSeconds(10), stoppingToken);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError(ex, "Unhandled exception in background worker");
             await Task.Delay(TimeSpan.FromSeconds(10), stoppingToken);
@@ -65,16 +65,18 @@ public class MaintenanceBackgroundWorkerService : BackgroundService
     {
         while (!stoppingToken.IsCancellationRequested)
         {
+            // The interval runs from the start of the action; the next run waits for both
+            var delay = Task.Delay(interval, stoppingToken);
             try
             {
-                Task.Run(action, stoppingToken);
+                await Task.Run(action, stoppingToken);
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error in periodic task: {exceptionMessage}", ex.Message);
             }
 
-            await Task.Delay(interval, stoppingToken);
+            await delay;
         }
     }
 }

@@ -123,7 +123,14 @@ public class ProcessQueueWorker : BackgroundService, IDisposable
                             break;
 
                         case CctvUploadWorkItem cctvUploadItem:
-                            await _messageBus.Publish(cctvUploadItem.CctvUploadProgressEvent, null, null, stoppingToken);
+                            try
+                            {
+                                await _messageBus.Publish(cctvUploadItem.CctvUploadProgressEvent, null, null, stoppingToken);
+                            }
+                            catch (Exception ex) when (ex is not OperationCanceledException)
+                            {
+                                _logger.LogError(ex, "Error publishing the CCTV upload progress of vehicle [{vehicleId}]", cctvUploadItem.CctvUploadProgressEvent.VehicleId);
+                            }
                             break;
                     }
                 }

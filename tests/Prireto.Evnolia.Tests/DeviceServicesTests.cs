@@ -75,14 +75,15 @@ public class DeviceServicesTests(HostFixture host) : IAsyncLifetime
     }
 
     [Fact]
-    public void Ntp_update_uploads_its_script_to_the_device()
+    public void Ntp_update_uploads_its_script_to_the_device_past_one_it_cannot_reach()
     {
         var script = WorkingDirectory + "ntp/ntpupdate.sh";
         Directory.CreateDirectory(WorkingDirectory + "ntp");
         File.WriteAllText(script, $"#!/bin/sh\n# {_vehicleId}\n");
         try
         {
-            Assert.True(Devices.UpdateNtpVehicles([Device]).Value);
+            // No SSH server stands on 127.0.0.3
+            Assert.True(Devices.UpdateNtpVehicles([new() { VehicleId = _vehicleId, IpAddress = "127.0.0.3" }, Device]).Value);
             Assert.Equal(File.ReadAllText(script), File.ReadAllText(DeviceSandbox + "/tmp/ntpupdate.sh"));
         }
         finally

@@ -7,6 +7,7 @@ using Prireto.Evnolia.DataAccess.Domain.Asset;
 using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Evnolia.Services.API.Domain.Maintenance;
 using Prireto.Evnolia.Services.API.Interfaces;
+using Prireto.Evnolia.Services.API.Services;
 using Prireto.Integration.MQTT.DataAccess.Interfaces;
 using Prireto.Integration.MQTT.DataAccess.PostgreSQL;
 using Prireto.Integration.MQTT.DataAccess.PostgreSQL.Interfaces;
@@ -111,6 +112,23 @@ public class MaintenanceTests(HostFixture host) : IAsyncLifetime
 
             await Task.Delay(200);
         }
+    }
+
+    [Fact]
+    public async Task Listener_stopped_with_the_host_does_not_connect_again()
+    {
+        var address = host.App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        await using var connection = new HubConnectionBuilder().WithUrl(address + "/hubs/mqtt").Build();
+        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        connection.On("Connected", () => connected.TrySetResult());
+        await connection.StartAsync();
+
+        // A listener of its own, joined as the host joins its own; after a lost connection it connects again in 5 s
+        var listener = ActivatorUtilities.CreateInstance<MqttBackgroundListenerService>(host.Services);
+        await listener.StartAsync(CancellationToken.None);
+        await listener.StopAsync(CancellationToken.None);
+
+        Assert.NotSame(connected.Task, await Task.WhenAny(connected.Task, Task.Delay(TimeSpan.FromSeconds(8))));
     }
 
     [Fact]

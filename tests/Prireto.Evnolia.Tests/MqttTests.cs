@@ -5,8 +5,12 @@ using Prireto.Integration.MQTT.DataAccess.PostgreSQL;
 using Prireto.Integration.MQTT.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Integration.MQTT.Domain;
 using Prireto.Common.Scheduler.Interfaces;
+using Prireto.Evnolia.DataAccess.PostgreSQL.Interfaces;
+using Prireto.Evnolia.Domain.Cctv;
 using Prireto.Evnolia.Services.API.Domain;
 using Prireto.Evnolia.Services.API.Interfaces;
+using Prireto.Evnolia.Services.API.Services;
+using Prireto.Integration.MQTT.Messages;
 using Quartz;
 
 namespace Prireto.Evnolia.Tests;
@@ -28,6 +32,20 @@ public class MqttTests(HostFixture host)
         await context.Messages.Where(x => x.VehicleId == vehicleId).ExecuteDeleteAsync();
     }
 
+    /// <summary>The vehicle's latest heartbeats once a queue worker has stored any (waiting up to 30 s).</summary>
+    private async Task<IList<MTMqttHeartbeat>> StoredHeartbeatsAsync(string vehicleId)
+    {
+        var dataAccess = host.Get<IMqttDataAccessServices>();
+        IList<MTMqttHeartbeat> stored = [];
+        for (var i = 0; i < 60 && stored.Count == 0; i++)
+        {
+            await Task.Delay(500);
+            stored = await dataAccess.LoadLatestHeartbeatsByVehicleAsync("VIA", vehicleId);
+        }
+
+        return stored;
+    }
+
     [Fact]
     public async Task Queue_worker_stores_the_queued_heartbeats_in_batches()
     {
@@ -37,18 +55,43 @@ public class MqttTests(HostFixture host)
         {
             host.Get<IProcessQueue<MqttWorkItem>>().Enqueue(new HeartbeatWorkItem(heartbeat));
 
-            var dataAccess = host.Get<IMqttDataAccessServices>();
-            IList<MTMqttHeartbeat> stored = [];
-            for (var i = 0; i < 60 && stored.Count == 0; i++)
-            {
-                await Task.Delay(500);
-                stored = await dataAccess.LoadLatestHeartbeatsByVehicleAsync("VIA", vehicleId);
-            }
-
-            Assert.Equal(45, Assert.Single(stored).Uptime);
+            Assert.Equal(45, Assert.Single(await StoredHeartbeatsAsync(vehicleId)).Uptime);
         }
         finally
         {
+            await RemoveVehicleAsync(vehicleId);
+        }
+    }
+
+    [Fact]
+    public async Task Queue_worker_goes_on_after_an_upload_progress_its_consumer_fails_on()
+    {
+        var vehicleId = NewVehicleId();
+        var heartbeat = new MTMqttHeartbeat(Build($"mt/via/{vehicleId}/{Guid.NewGuid()}/cpu/heartbeat", """{"uptime": 46}"""));
+        await using (var context = host.Get<ICctvUploadRequestDataContextFactory>().Create())
+        {
+            context.CctvUploadRequests.Add(new CctvUploadRequest { RequestId = vehicleId, VehicleId = vehicleId, PrimaryVcg = "vcg-1-5" });
+            await context.SaveChangesAsync();
+        }
+
+        // A worker of its own on its own queue, joined as the host joins its own
+        var queue = new ChannelProcessQueue<MqttWorkItem>();
+        using var worker = ActivatorUtilities.CreateInstance<ProcessQueueWorker>(host.Services, queue);
+        await worker.StartAsync(CancellationToken.None);
+        try
+        {
+            // A progress listing a file twice, which its consumer fails on, then a heartbeat
+            const string name = "via_1001_cam1_20261210080000.mp4";
+            queue.Enqueue(new CctvUploadWorkItem(new MqttStatusCctvUploadProgressEvent { VehicleId = vehicleId, RequestId = vehicleId, UploadFiles = [[name, 10], [name, 10]] }));
+            queue.Enqueue(new HeartbeatWorkItem(heartbeat));
+
+            Assert.Equal(46, Assert.Single(await StoredHeartbeatsAsync(vehicleId)).Uptime);
+        }
+        finally
+        {
+            await worker.StopAsync(CancellationToken.None);
+            await using var context = host.Get<ICctvUploadRequestDataContextFactory>().Create();
+            await context.CctvUploadRequests.Where(x => x.VehicleId == vehicleId).ExecuteDeleteAsync();
             await RemoveVehicleAsync(vehicleId);
         }
     }

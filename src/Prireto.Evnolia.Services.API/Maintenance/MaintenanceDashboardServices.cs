@@ -346,7 +346,7 @@ namespace Prireto.Evnolia.Services.API.Services
                         {
                             string status = OK;
                             var messageResult = new List<string>();
-                            bool isAllOffline = true;
+                            bool isAllOffline = totalTFT > 0;
                             for (int i = 1; i <= totalTFT; i++)
                             {
                                 var commonData = BuildMonitorTFTData(i.ToString());
@@ -384,7 +384,7 @@ namespace Prireto.Evnolia.Services.API.Services
                         {
                             string status = OK;
                             var messageResult = new List<string>();
-                            bool isAllOffline = true;
+                            bool isAllOffline = totalCamera > 0;
                             for (int i = 1; i <= totalCamera; i++)
                             {
                                 CommonData? commonData = BuildCommonData($"CAMERA_{i}".ToLower());
@@ -841,7 +841,7 @@ namespace Prireto.Evnolia.Services.API.Services
             }
             catch (Exception ex)
             {
-                // DO NOTHING
+                _logger.LogError(ex, "Error MaintenanceDashboardServices.collectGatewayDataAsync {exceptionMessage}", ex.Message);
             }
         }
 
@@ -891,8 +891,8 @@ namespace Prireto.Evnolia.Services.API.Services
 
                     var checkFileExecutable = await _openWRTSSHServiceClient.ExecuteAsync(client, "[ -x '/opt/mnp/webfas/agree_continue_lp.sh' ] && echo EXECUTABLE || echo NOT_EXECUTABLE");
 
-                    // Run the command first
-                    var webfasCommand = await _openWRTSSHServiceClient.ExecuteAsync(client, "ls -lah /opt/mnp/webfas | awk '{print $5}'");
+                    // Run the command first: the sizes of the folder's files (no directory entries)
+                    var webfasCommand = await _openWRTSSHServiceClient.ExecuteAsync(client, "ls -lah /opt/mnp/webfas | awk '/^-/ {print $5}'");
 
                     // Then split lines
                     var webFASLines = webfasCommand.IsSuccess
@@ -900,7 +900,7 @@ namespace Prireto.Evnolia.Services.API.Services
                         : Array.Empty<string>();
 
                     // Chceck folder's WebFA not be empty
-                    bool isWebFASUpdated = webfasCommand.IsSuccess && webFASLines.Skip(1).Any(size => size != "0");
+                    bool isWebFASUpdated = webfasCommand.IsSuccess && webFASLines.Any(size => size != "0");
 
                     bool isFileExecutable = checkFileExecutable.IsSuccess
                                             && webfasCommand.IsSuccess
@@ -928,7 +928,7 @@ namespace Prireto.Evnolia.Services.API.Services
             }
             catch (Exception ex)
             {
-                // DO NOTHING
+                _logger.LogError(ex, "Error MaintenanceDashboardServices.collectWiFiDataAsync {exceptionMessage}", ex.Message);
             }
         }
         private async Task collectDataFromSSHAsync(string ipAddress)
@@ -1044,6 +1044,7 @@ namespace Prireto.Evnolia.Services.API.Services
                     }
                     catch (Exception ex)
                     {
+                        existingData[name].Status = NA;
                     }
                 }
             }

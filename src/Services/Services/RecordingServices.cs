@@ -362,7 +362,7 @@ public class RecordingServices : IRecordingServices
                     continue;
                 }
 
-                var rawFileName = Path.GetFileName(commandResponse.Content);
+                var rawFileName = Path.GetFileName(commandResponse.Content.Trim());
                 sourceFiles.Add(rawFileName);
             }
             catch (Exception exception)
@@ -495,7 +495,7 @@ public class RecordingServices : IRecordingServices
             sb.Append($"find {sourceDir} -type f \\( ");
             sb.Append($"-name \"*{vehicleId}*\" ");
             sb.Append($"-and -name \"*{date}*\" ");
-            sb.Append($"-and -name \"*cam{camNumber}*\" ");
+            sb.Append($"-and -name \"*cam{camNumber}_*\" ");
             sb.Append($"-and -name \"*{extension}\" ");
             sb.Append(@"\)");
 

@@ -63,8 +63,8 @@ public class UpsertLatestMqttHeartbeatMessageJob : IJob
                 operatorName,
                 _loggerFactory);
 
-            upsertLatestMqttHeartbeatTask.ExecuteAsync();
-            syncVehicleTask.ExecuteAsync();
+            await upsertLatestMqttHeartbeatTask.ExecuteAsync();
+            await syncVehicleTask.ExecuteAsync();
         }
         catch (Exception e)
         {

@@ -110,6 +110,8 @@ public class MqttBackgroundListenerService : IHostedService
             .WithReason(MqttClientDisconnectOptionsReason.NormalDisconnection)
             .Build();
 
+        // The service disconnects on purpose: no reconnect (StartAsync hooks the handler on its new client)
+        _mqttClient.DisconnectedAsync -= DisconnectedAsync;
         try
         {
             await _mqttClient.DisconnectAsync(mqttClientDisconnectOptions, cancellationToken);
@@ -132,7 +134,7 @@ public class MqttBackgroundListenerService : IHostedService
         await Task.Delay(TimeSpan.FromSeconds(5));
         await ConnectAsync();
         await SubscribeAsync();
-        await _hubContext.Clients.All.SendAsync("Connected");
+        if (_mqttClient?.IsConnected == true) await _hubContext.Clients.All.SendAsync("Connected");
     }
 
     private async Task ApplicationMessageReceivedAsync(MqttApplicationMessageReceivedEventArgs arg)

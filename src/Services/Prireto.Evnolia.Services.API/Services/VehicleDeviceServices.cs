@@ -80,14 +80,15 @@ namespace Prireto.Evnolia.Services.API.Services
             if (!pingResponse.IsSuccess)
             {
                 _logger.LogError("[NTP] -> Target Ping failed on [{targetHost}] - [{errorMessage}]", vehicle.IpAddress, pingResponse.Message);
-                state.Break();
+                return;
             }
 
             var clientCredentials = BuildNetworkClientCredentials(vehicle);
             var clientResponse = BuildAndConnectSshClient(clientCredentials);
             if (!clientResponse.IsSuccess)
             {
-                throw new Exception(clientResponse.Message);
+                _logger.LogError("[NTP] -> SSH connection failed on [{targetHost}] - [{errorMessage}]", vehicle.IpAddress, clientResponse.Message);
+                return;
             }
             var sshClient = clientResponse.Value;
 
@@ -95,14 +96,14 @@ namespace Prireto.Evnolia.Services.API.Services
             if (!preparationSteps.IsSuccess)
             {
                 _logger.LogError("[NTP] -> Error on preparation steps - [{errorMessage}]", preparationSteps.Message);
-                state.Break();
+                return;
             }
 
             var commandResult = await ExecuteNtpUpdateAsync(sshClient, vehicle, "/tmp");
             if (!commandResult.IsSuccess)
             {
                 _logger.LogError("[NTP] -> Error on execution step - [{errorMessage}]", commandResult.Message);
-                state.Break();
+                return;
             }
             _logger.LogDebug("[NTP] -> Executed NTP Update successfully - [{result}]", commandResult.Value.Message);
 
@@ -258,10 +259,11 @@ namespace Prireto.Evnolia.Services.API.Services
                 var clientResponse = BuildAndConnectSshClient(clientCredentials);
                 if (!clientResponse.IsSuccess)
                 {
-                    throw new Exception(clientResponse.Message);
+                    _logger.LogError("Stop wakeup for vehicle [{vehicle}] and IP Address [{ipAddress}] is failed. Message: [{message}]", vehicle.VehicleId, vehicle.IpAddress, clientResponse.Message);
+                    return;
                 }
 
-                var sshClient = clientResponse.Value;
+                using var sshClient = clientResponse.Value;
                 Task.Run(async () => await StopRemoteWakeupAsync(sshClient, vehicle, "")).ConfigureAwait(false).GetAwaiter().GetResult();
             });
 
@@ -884,7 +886,8 @@ namespace Prireto.Evnolia.Services.API.Services
                     onRetry: (response, timeSpan, retryCount, _) =>
                     {
                         _logger.LogDebug("Retry number [{retryCount}]. Waiting [{timeSpan}] before next attempt.", retryCount, timeSpan);
-                        if (response.Result.IsSuccess)
+                        // A failed attempt may have reconnected: the retry runs on the client it returns
+                        if (response.Result.Value is not null)
                         {
                             sshClient = response.Result.Value;
                         }
@@ -1124,7 +1127,7 @@ namespace Prireto.Evnolia.Services.API.Services
             {
                 var wakeupCommand = "echo \"Hello\" | netcat -v -u " + vehicle.IpAddress + " 3030";
 
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -1168,7 +1171,7 @@ namespace Prireto.Evnolia.Services.API.Services
                 return Response<bool>.Error(clientResponse.Message);
             }
 
-            var sshClient = clientResponse.Value;
+            using var sshClient = clientResponse.Value;
             const string scriptName = "keep_wakeup.py";
             var commandName = "Download keep wakeup script";
             var downloadCommand = $"wget --no-check-certificate -c -P {"/nc"}/ {baseUrl}/{scriptName}";
