@@ -153,6 +153,7 @@ public class CampaignProofOfPlayService : ICampaignProofOfPlayService
                     executionTimer.ElapsedMilliseconds);
                 return Response<CampaignProofOfPlayResponse>.Success(campaignResponse, "", nameof(SaveProofsAsync));
             }
+            return Response<CampaignProofOfPlayResponse>.Error(dataResponse.Message, nameof(SaveProofsAsync));
         }
         catch (Exception ex)
         {
