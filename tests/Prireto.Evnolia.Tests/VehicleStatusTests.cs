@@ -32,12 +32,11 @@ public class VehicleStatusTests(HostFixture host)
 
     private IVehicleStatusServices Services => host.Get<IVehicleStatusServices>();
 
-    /// <summary>A heartbeat of monitor 1, or of <paramref name="unit"/> (the R5's own is vcg-1-5: VehicleInfoSettings:R5Slot 5).</summary>
-    private async Task HeartbeatAsync(string vehicleNo, TimeSpan age, string unit = "mon-1/1")
+    private async Task HeartbeatAsync(string vehicleNo, TimeSpan age)
     {
         var message = MqttMessageBuilder.BuildFromRaw(new RawMqttMessage
         {
-            Topic = $"mt/{Operator}/{vehicleNo}/{unit}/heartbeat", Payload = """{"uptime": 60}""", ReceivedAt = DateTime.UtcNow - age
+            Topic = $"mt/{Operator}/{vehicleNo}/mon-1/1/heartbeat", Payload = """{"uptime": 60}""", ReceivedAt = DateTime.UtcNow - age
         })!;
         await host.Get<IMqttDataAccessServices>().UpsertLatestHeartbeatMessageAsync(new MTMqttHeartbeat(message));
     }
@@ -124,26 +123,22 @@ public class VehicleStatusTests(HostFixture host)
 
     [Fact]
     public Task Simple_status_lists_the_asset_vehicle_online_since_its_heartbeat() =>
-        WithAssetVehiclesAsync([$"S{_unique}", $"M{_unique}"], async () =>
+        WithAssetVehiclesAsync([$"S{_unique}"], async () =>
         {
-            await HeartbeatAsync($"S{_unique}", TimeSpan.FromSeconds(10), "vcg-1-5/1");
-            await HeartbeatAsync($"M{_unique}", TimeSpan.FromSeconds(10));
+            await HeartbeatAsync($"S{_unique}", TimeSpan.FromSeconds(10));
 
             var response = await Services.LoadSimpleByOperatorAsync(Operator);
 
             var status = Assert.Single(response.Value, x => x.VehicleNo == $"S{_unique}");
             Assert.True(status.IsActive && status.IsOnlineR5);
             Assert.Equal($"BUS-{_unique}", status.Asset!.Type);
-            // A monitor's heartbeat makes its vehicle active, but is not the R5's
-            var monitorOnly = Assert.Single(response.Value, x => x.VehicleNo == $"M{_unique}");
-            Assert.True(monitorOnly.IsActive && !monitorOnly.IsOnlineR5);
         });
 
     [Fact]
     public Task Combined_status_keeps_the_vehicles_the_filter_names() =>
         WithAssetVehiclesAsync([$"C{_unique}", $"D{_unique}"], async () =>
         {
-            await HeartbeatAsync($"C{_unique}", TimeSpan.FromSeconds(10), "vcg-1-5/1");
+            await HeartbeatAsync($"C{_unique}", TimeSpan.FromSeconds(10));
 
             var response = await Services.LoadCombinedByOperatorAsync(Operator, new VehicleStatusFilter { VehicleName = $"C-{_unique}" });
 

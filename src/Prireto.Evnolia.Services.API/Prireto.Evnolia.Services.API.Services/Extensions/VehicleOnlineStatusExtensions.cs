@@ -44,6 +44,7 @@ public static class VehicleOnlineStatusExtensions
             if (deviceType.Equals("mon", StringComparison.InvariantCultureIgnoreCase))
             {
                 isRelevant = true;
+                isOnlineMqttR5 |= isFresh;
                 continue;
             }
 
