@@ -1,28 +1,22 @@
-using Microsoft.Extensions.Logging;
 using Prireto.Common.Network.Interfaces;
-using Prireto.Integration.MQTT.Interfaces;
-using Prireto.Evnolia.DataAccess.Interfaces;
+using Microsoft.Extensions.Logging;
 using Quartz;
 using Quartz.Spi;
 
 namespace Prireto.Evnolia.Services.API.Services.Scheduler;
 
-/// <summary>Builds the device info request and device config update jobs of the update plan scheduler.</summary>
-public partial class DeviceUpdatePlanJobFactory
+public partial class DeviceUpdatePlanJobFactory : IJobFactory
 {
-    private readonly IDeviceConfigDataServices _deviceConfigDataServices;
-    private readonly IMqttCommandRequestFactory _mqttCommandRequestFactory;
+    private readonly INetworkCommandFactory _networkCommandFactory;
+    private readonly ILoggerFactory _loggerFactory;
 
-    public DeviceUpdatePlanJobFactory(IDeviceConfigDataServices deviceConfigDataServices, INetworkCommandFactory networkCommandFactory,
-        IMqttCommandRequestFactory mqttCommandRequestFactory, ILoggerFactory loggerFactory)
-        : this(networkCommandFactory, loggerFactory)
+    public DeviceUpdatePlanJobFactory(INetworkCommandFactory networkCommandFactory, ILoggerFactory loggerFactory)
     {
-        _deviceConfigDataServices = deviceConfigDataServices;
-        _mqttCommandRequestFactory = mqttCommandRequestFactory;
+        _networkCommandFactory = networkCommandFactory;
+        _loggerFactory = loggerFactory;
     }
 
-    public IJob NewJob(TriggerFiredBundle bundle, IScheduler scheduler) =>
-        bundle.JobDetail.JobType == typeof(DeviceInfoRequestJob)
-            ? new DeviceInfoRequestJob(_deviceConfigDataServices, _networkCommandFactory, _mqttCommandRequestFactory, _loggerFactory)
-            : new DeviceConfigUpdateJob(_deviceConfigDataServices, _networkCommandFactory, _loggerFactory);
+    public void ReturnJob(IJob job)
+    {
+    }
 }
