@@ -12,7 +12,7 @@ namespace Prireto.Evnolia.Services.API.Services;
 
 public class LRVManagerServices : ILRVManagerServices
 {
-	private readonly IHttpClientFactory _httpClient;
+	private readonly IHttpClientFactory _httpClientFactory;
 	private readonly Prireto.Evnolia.Domain.Settings.LRVManagerSettings _settings;
 	private readonly ICacheService _cacheService;
 	private readonly ILogger<LRVManagerServices> _logger;
@@ -22,7 +22,7 @@ public class LRVManagerServices : ILRVManagerServices
 		ICacheService cacheService,
 		ILoggerFactory loggerFactory)
 	{
-		_httpClient = httpClientFactory;
+		_httpClientFactory = httpClientFactory;
 		_cacheService = cacheService;
 		_settings = settingsProvider.Get();
 		_logger = loggerFactory.CreateLogger<LRVManagerServices>();
@@ -115,7 +115,7 @@ public class LRVManagerServices : ILRVManagerServices
 
 		var credentials = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{_settings.Username}:{_settings.Password}"));
 		request.Headers.Authorization = new AuthenticationHeaderValue("Basic", credentials);
-		var response = await _httpClient.CreateClient().SendAsync(request, cancellationToken);
+		var response = await _httpClientFactory.CreateClient().SendAsync(request, cancellationToken);
 		response.EnsureSuccessStatusCode();
 		var json = await response.Content.ReadAsStringAsync(cancellationToken);
 		return json;
