@@ -25,9 +25,9 @@ namespace Prireto.Evnolia.Services.API.Services
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
-            await using (var tpdc = _dataContextFactory.Create())
+            await using (var dataContext = _dataContextFactory.Create())
             {
-                NpgsqlConnection connection = (NpgsqlConnection)tpdc.Database.GetDbConnection();
+                NpgsqlConnection connection = (NpgsqlConnection)dataContext.Database.GetDbConnection();
 
                 if (connection.State != System.Data.ConnectionState.Open)
                 {
