@@ -210,20 +210,20 @@ public class ProcessQueueWorker : BackgroundService, IDisposable
             }
 
             // Finally wrapup with forced database flush using independent, bounded timeouts
-            using (var hbTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(ForceFlushTimeoutSecs)))
-                await ForceFlushHeartbeatsAsync(hbTimeout.Token);
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(ForceFlushTimeoutSecs)))
+                await ForceFlushHeartbeatsAsync(timeout.Token);
 
-            using (var hbTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(ForceFlushTimeoutSecs)))
-                await ForceFlushAlertAsync(hbTimeout.Token);
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(ForceFlushTimeoutSecs)))
+                await ForceFlushAlertAsync(timeout.Token);
 
-            using (var hbTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(ForceFlushTimeoutSecs)))
-                await ForceFlushGenericMessageAsync(hbTimeout.Token);
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(ForceFlushTimeoutSecs)))
+                await ForceFlushGenericMessageAsync(timeout.Token);
 
-            using (var hbTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(ForceFlushTimeoutSecs)))
-                await ForceFlushDeviceServiceStatusAsync(hbTimeout.Token);
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(ForceFlushTimeoutSecs)))
+                await ForceFlushDeviceServiceStatusAsync(timeout.Token);
 
-            using (var hbTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(ForceFlushTimeoutSecs)))
-                await ForceFlushDeviceVersionAsync(hbTimeout.Token);
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(ForceFlushTimeoutSecs)))
+                await ForceFlushDeviceVersionAsync(timeout.Token);
         }
     }
 
