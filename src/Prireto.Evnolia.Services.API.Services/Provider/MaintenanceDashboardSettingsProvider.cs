@@ -38,19 +38,19 @@ public class MaintenanceDashboardSettingsProvider : SettingsProviderBase, IMaint
     #region Methods
     protected override void RetrieveSettingsConcrete()
     {
-        var MaintenanceDashboardSettingsSection = GetSectionConcrete("MaintenanceDashboardSettings");
-        var MaintenanceDashboardSettings = new MaintenanceDashboardSettings
+        var maintenanceDashboardSettingsSection = GetSectionConcrete("MaintenanceDashboardSettings");
+        var maintenanceDashboardSettings = new MaintenanceDashboardSettings
         {
-            SSHInterval = MaintenanceDashboardSettingsSection.GetInteger("SSHInterval"),
-            SaveCacheInterval= MaintenanceDashboardSettingsSection.GetInteger("SaveCacheInterval"),
-            NDOVInterval= MaintenanceDashboardSettingsSection.GetInteger("NDOVInterval"),
-            BuildDashboardInterval = MaintenanceDashboardSettingsSection.GetInteger("BuildDashboardInterval"),
-            IsFilterDevice = MaintenanceDashboardSettingsSection.GetBoolean("IsFilterDevice"),
-            ExecuteThreshold= MaintenanceDashboardSettingsSection.GetInteger("ExecuteThreshold"),
-            SSHWaitingThreshold = MaintenanceDashboardSettingsSection.GetInteger("SSHWaitingThreshold"),
-            RefetchConfigDataInterval= MaintenanceDashboardSettingsSection.GetInteger("RefetchConfigDataInterval"),
+            SSHInterval = maintenanceDashboardSettingsSection.GetInteger("SSHInterval"),
+            SaveCacheInterval= maintenanceDashboardSettingsSection.GetInteger("SaveCacheInterval"),
+            NDOVInterval= maintenanceDashboardSettingsSection.GetInteger("NDOVInterval"),
+            BuildDashboardInterval = maintenanceDashboardSettingsSection.GetInteger("BuildDashboardInterval"),
+            IsFilterDevice = maintenanceDashboardSettingsSection.GetBoolean("IsFilterDevice"),
+            ExecuteThreshold= maintenanceDashboardSettingsSection.GetInteger("ExecuteThreshold"),
+            SSHWaitingThreshold = maintenanceDashboardSettingsSection.GetInteger("SSHWaitingThreshold"),
+            RefetchConfigDataInterval= maintenanceDashboardSettingsSection.GetInteger("RefetchConfigDataInterval"),
         };
-        _maintenanceDashboardSettings = MaintenanceDashboardSettings;
+        _maintenanceDashboardSettings = maintenanceDashboardSettings;
     }
 
     protected override bool GetSettingsRetrieved()
