@@ -298,17 +298,17 @@ namespace Prireto.Evnolia.Services.API.Services
             List<TripInfoExt> results = new List<TripInfoExt>();
             foreach (var tripId in tripIds)
             {
-                if (_gtfsStaticStore.TripsById.TryGetValue(tripId, out TripDto dtoOldTripDB) && _gtfsStaticStore.TripInfoByTripPk.TryGetValue(dtoOldTripDB.TripPk, out TripInfo tripInfoDto) &&
+                if (_gtfsStaticStore.TripsById.TryGetValue(tripId, out TripDto tripDto) && _gtfsStaticStore.TripInfoByTripPk.TryGetValue(tripDto.TripPk, out TripInfo tripInfoDto) &&
                     _gtfsStaticStore.StopsByPk.TryGetValue(tripInfoDto.FirstStopPk, out StopDto firstStopDto) && _gtfsStaticStore.StopsByPk.TryGetValue(tripInfoDto.LastStopPk, out StopDto lastStopDto))
                 {
                     var newTripInfo = new TripInfoExt
                     {
                         TripId = tripId,
                         RouteId = tripInfoDto.Route.Id,
-                        TripName = dtoOldTripDB.ShortName,
-                        BikesAllowed = dtoOldTripDB.BikesAllowed,
-                        TripHeadsign = dtoOldTripDB.Headsign,
-                        BlockId = dtoOldTripDB.BlockId ?? 0,
+                        TripName = tripDto.ShortName,
+                        BikesAllowed = tripDto.BikesAllowed,
+                        TripHeadsign = tripDto.Headsign,
+                        BlockId = tripDto.BlockId ?? 0,
                         AgencyId = tripInfoDto.Route.AgencyId,
                         RouteShortName = tripInfoDto.Route.ShortName,
                         RouteLongName = tripInfoDto.Route.LongName,
