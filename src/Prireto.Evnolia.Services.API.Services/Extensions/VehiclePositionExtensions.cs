@@ -30,7 +30,7 @@ public static class VehiclePositionExtensions
         var vehicleDistance = DistanceHelper.GetShapePointDistance(
             new ShapePoint(vehiclePosition.Location.Latitude, vehiclePosition.Location.Longitude), shape);
 
-        var stopsBySequence = modifiedJourney?.Stops
+        var actualStops = modifiedJourney?.Stops
             .Where(x => x.Kind == JourneyStopKind.Actual)
             .ToList() ?? [];
 
@@ -50,7 +50,7 @@ public static class VehiclePositionExtensions
 
             var stopIsSkipped = stu.StopScheduleRelationship
                 .Equals(ScheduleRelationship.Skipped.ToString(), StringComparison.OrdinalIgnoreCase)
-                                || stopsBySequence.Any(x => x.Stop.Id == stu.StopId);
+                                || actualStops.Any(x => x.Stop.Id == stu.StopId);
 
             var isPassed = stopIsSkipped
                            || vehiclePosition.ShouldSkip(
