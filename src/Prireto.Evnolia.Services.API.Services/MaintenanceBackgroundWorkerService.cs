@@ -33,7 +33,7 @@ public class MaintenanceBackgroundWorkerService : BackgroundService
             var saveCacheInterval = TimeSpan.FromSeconds(settings.SaveCacheInterval);
             var ndovInterval = TimeSpan.FromSeconds(settings.NDOVInterval);
             var dashBoardInterval = TimeSpan.FromSeconds(settings.BuildDashboardInterval);
-            var configSeconds = TimeSpan.FromSeconds(settings.RefetchConfigDataInterval);
+            var refetchConfigInterval = TimeSpan.FromSeconds(settings.RefetchConfigDataInterval);
 
             //start immediately
             Task.Run(() => _maintenanceServices.RunCheckGatewayAsync());
@@ -44,7 +44,7 @@ public class MaintenanceBackgroundWorkerService : BackgroundService
             RunPeriodicTaskAsync(saveCacheInterval, _maintenanceServices.RunSaveCacheAsync, stoppingToken);
             RunPeriodicTaskAsync(ndovInterval, _maintenanceServices.RunUpdateNDOVAsync, stoppingToken);
             RunPeriodicTaskAsync(dashBoardInterval, _maintenanceServices.RunBuildDashboardAsync, stoppingToken);
-            RunPeriodicTaskAsync(configSeconds, _maintenanceServices.RefetchConfigDataIntervalAsync, stoppingToken);
+            RunPeriodicTaskAsync(refetchConfigInterval, _maintenanceServices.RefetchConfigDataIntervalAsync, stoppingToken);
 
             // Prevent ExecuteAsync from exiting
             await Task.Delay(Timeout.Infinite, stoppingToken);
