@@ -193,13 +193,13 @@ public class ProductDtoBuilder
 		return $"{rez} {fps} FPS";
 	}
 
-	private ProductTypeDto GetProductType(int productNo, string module)
+	private ProductTypeDto GetProductType(int productNo, string alias)
 	{
 		var productType = productTypes.FirstOrDefault(x => x.ProductNo.Equals(productNo));
 		if (productType is not null) return productType;
 
 		
-		productType = productTypes.FirstOrDefault(x => x.Alias.Contains(module, StringComparison.InvariantCultureIgnoreCase));
+		productType = productTypes.FirstOrDefault(x => x.Alias.Contains(alias, StringComparison.InvariantCultureIgnoreCase));
 		if (productType is not null) return productType;
 
 		var result = new ProductTypeDto()
@@ -271,7 +271,7 @@ public class ProductDtoBuilder
 			var configId = i + 1;
 			var productTypeAlias = (i == count - 1 && count > 1) ? "FVC" : "CAM";
 			var module = $"cam-{configId}";
-			var productType = GetProductType(productNo: 0, module: productTypeAlias);
+			var productType = GetProductType(productNo: 0, alias: productTypeAlias);
 			var product	= GetProduct(productType.Id, module, wrapper.Json);
 
 			UpdateProductProperties(product, productType, source);
