@@ -66,8 +66,6 @@ public static class VehiclePositionBuilder
             if (!string.IsNullOrEmpty(agencyId))
                 agenciesById.TryGetValue(agencyId, out agency);
 
-            var effectiveUpdate = tripUpdate;
-
             var effectiveRouteId = tripInfo?.Route.Id ?? p.TripRouteId;
             var effectiveTripId = tripInfo?.Trip.Id ?? p.TripId;
             var effectiveRouteType = tripInfo?.Route.Type;
@@ -79,7 +77,7 @@ public static class VehiclePositionBuilder
             var tz = agency is null ? null : tzByAgency.GetValueOrDefault(agency.Id);
             DateTimeOffset? localTimestamp = tz is not null
                 ? TimeZoneInfo.ConvertTime(vehicleTime, tz)
-                : (DateTimeOffset?)null;
+                : null;
 
             var dto = new VehiclePosition
             {
@@ -105,7 +103,7 @@ public static class VehiclePositionBuilder
                     Speed = p.Speed
                 },
                 TripInfo = tripInfo,
-                TripUpdate = effectiveUpdate
+                TripUpdate = tripUpdate
             };
 
             result.Add(dto);
