@@ -52,11 +52,9 @@ public class MqttMessageProcessingServices : IMqttMessageProcessingServices
 
         if (!mqttMessage.VehicleId.Equals("0") && !string.IsNullOrEmpty(mqttMessage.PayloadJson))
         {
-            var workMessage = mqttMessage;
-
             if (mqttMessage.IsHeartbeat())
             {
-                var mqttHeartbeat = new MTMqttHeartbeat(workMessage);
+                var mqttHeartbeat = new MTMqttHeartbeat(mqttMessage);
                 await _mqttDataAccessServices.UpsertLatestHeartbeatMessageAsync(mqttHeartbeat);
                 await _mqttDataAccessServices.UpsertOnlinePeriodAsync(mqttHeartbeat);
                 await _syncVehicleServices.SyncVehicleAsync(mqttHeartbeat);
@@ -64,7 +62,7 @@ public class MqttMessageProcessingServices : IMqttMessageProcessingServices
             }
             else if (mqttMessage.IsAlert())
             {
-                await _mqttDataAccessServices.UpsertLatestAlertMessageAsync(new MTMqttAlert(workMessage));
+                await _mqttDataAccessServices.UpsertLatestAlertMessageAsync(new MTMqttAlert(mqttMessage));
             }
             else if (mqttMessage.IsCctvUploadMessage())
             {
@@ -73,7 +71,7 @@ public class MqttMessageProcessingServices : IMqttMessageProcessingServices
             else
             {
                 // all others
-                await _mqttDataAccessServices.SaveMessageAsync(workMessage);
+                await _mqttDataAccessServices.SaveMessageAsync(mqttMessage);
             }
         }
 
