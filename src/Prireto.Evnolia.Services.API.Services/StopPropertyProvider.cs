@@ -39,8 +39,7 @@ public sealed class StopPropertyProvider : IStopPropertyProvider
         {
             if (loadStopsFunc is not null)
             {
-                var loaded = await loadStopsFunc();
-                loadedStops = loaded;
+                loadedStops = await loadStopsFunc();
             }
         }
         else

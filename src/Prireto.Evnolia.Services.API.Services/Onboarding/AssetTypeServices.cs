@@ -130,8 +130,7 @@ public class AssetTypeServices : IAssetTypeServices
         if (!response.IsSuccess) return Response<byte[]>.Error(response.Message, nameof(ExportAssetTypesAsync));
 
         var data = response.Value.Items.Select(x => x.ToExportRow());
-        var resultStream = ExcelHelper.ExportStream(data);
-        await using var stream = resultStream;
+        await using var stream = ExcelHelper.ExportStream(data);
         using var memoryStream = new MemoryStream();
         await stream.CopyToAsync(memoryStream);
 
