@@ -114,7 +114,7 @@ public class OpenWispVehicleSyncHandler : IOpenWispDeviceRefreshedHandler
       {
         await _syncVehicleServices.SyncVehicleAsync(new MTMqttHeartbeat
         {
-          VehicleId = vehicleNo.ToString(),
+          VehicleId = vehicleNo,
           OperatorId = _operatorInfoSettings.Key
         });
       });

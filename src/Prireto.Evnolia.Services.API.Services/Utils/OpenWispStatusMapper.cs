@@ -55,7 +55,7 @@ public static class OpenWispStatusMapper
 
     public static ISet<string> BuildKnownVehicleNos(IList<OpenWispDevice> devices) =>
         devices
-            .Select(d => GetVehicleNo(d.Name).ToString())
+            .Select(d => GetVehicleNo(d.Name))
             .Where(v => !string.IsNullOrEmpty(v))
             .ToHashSet()!;
 
