@@ -1,12 +1,12 @@
 namespace Prireto.Evnolia.Domain.AVMS;
 
-public class VarA4196
+public class AvmsRouteStopInfo
 {
     public string RouteShortName { get; set; } = string.Empty;
     public string RouteColor { get; set; } = string.Empty;
     public string CurrentStopName { get; set; } = string.Empty;
     public Arrival Arrival { get; set; } = null!;
-    public List<VarA4196StopData> StopPoints { get; set; } = [];
+    public List<RouteStopInfo> StopPoints { get; set; } = [];
 }
 
 public class Arrival
@@ -14,7 +14,7 @@ public class Arrival
     public string StopPointName { get; set; } = string.Empty;
 }
 
-public class VarA4196StopData
+public class RouteStopInfo
 {
     public string StopPointName { get; set; } = string.Empty;
     public int ArrivalTime { get; set; }

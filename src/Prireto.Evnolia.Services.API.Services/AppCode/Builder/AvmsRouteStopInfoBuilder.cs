@@ -5,14 +5,14 @@ using Prireto.Evnolia.Domain.AVMS;
 
 namespace Prireto.Evnolia.Services.API.Services.AppCode.Builder;
 
-public class VarA4196Builder(IList<StopMonitoringDto> dtos)
+public class AvmsRouteStopInfoBuilder(IList<StopMonitoringDto> dtos)
 {
-    public VarA4196 Build()
+    public AvmsRouteStopInfo Build()
     {
         if (dtos.Count > 0)
         {
             var firstDto = dtos.First();
-            var list = new VarA4196
+            var routeStopInfo = new AvmsRouteStopInfo
             {
                 RouteShortName = firstDto.RouteShortName,
                 RouteColor = firstDto.RouteColor,
@@ -23,15 +23,15 @@ public class VarA4196Builder(IList<StopMonitoringDto> dtos)
                 }
             };
 
-            var stopPoints = dtos.Except(new[] { firstDto }).Select(dto => new VarA4196StopData
+            var stopPoints = dtos.Except(new[] { firstDto }).Select(dto => new RouteStopInfo
             {
                 StopPointName = dto.StopName,
                 ArrivalTime = dto.ArrivalMin.GetValueOrDefault()
             }).ToList();
 
-            list.StopPoints = stopPoints;
+            routeStopInfo.StopPoints = stopPoints;
 
-            return list;
+            return routeStopInfo;
         }
 
         return null;
