@@ -24,7 +24,7 @@ public class PlannedPatternDeliveryBuilder
             Order = item.StopSequence
         }).ToList();
         
-        string extenalLineRef = useTripHeadsignAsRouteName ? first.TripHeadsign.OrEmpty() :
+        string externalLineRef = useTripHeadsignAsRouteName ? first.TripHeadsign.OrEmpty() :
             string.IsNullOrEmpty(first.RouteLongName) ? first.RouteDescription.OrEmpty() : first.RouteLongName;
 
         string directionRef = TypeConverter
@@ -33,29 +33,29 @@ public class PlannedPatternDeliveryBuilder
 
         string lineRef = first.RouteShortcut.OrEmpty();
 
-        var patternPattern = new PlannedPattern
+        var plannedPattern = new PlannedPattern
         {
             RecordedAtTime = first.RecordedAt,
             PatternRef = first.ShapeId.OrEmpty(),
             VehicleJourneyRef = first.TripId,
             RouteRef = first.RouteId,
             LineRef = lineRef,
-            PublishedLineLabel = extenalLineRef,
-            PublishedTtsLineLabel = extenalLineRef,
+            PublishedLineLabel = externalLineRef,
+            PublishedTtsLineLabel = externalLineRef,
             DirectionRef = directionRef,
-            ExternalLineRef = extenalLineRef,
+            ExternalLineRef = externalLineRef,
             OriginName = first.OriginStopName,
             DestinationName = first.DestinationStopName,
             PatternStops = patternStops
         };
 
-        var patternMonitoringDelivery = new PlannedPatternDelivery
+        var plannedPatternDelivery = new PlannedPatternDelivery
         {
             version = first.Version,
-            PlannedPattern = patternPattern,
+            PlannedPattern = plannedPattern,
         };
 
-        return patternMonitoringDelivery;
+        return plannedPatternDelivery;
     }
     
     public PlannedPatternDelivery BuildUsingNdov(IList<Integration.NDOV.Domain.API.RawStopMonitoring> dtos)
@@ -74,7 +74,7 @@ public class PlannedPatternDeliveryBuilder
         string directionRef = first.Direction;
         string lineRef = first.RouteName;
 
-        var patternPattern = new PlannedPattern
+        var plannedPattern = new PlannedPattern
         {
             RecordedAtTime = first.RecordedAt,
             PatternRef = first.PatternId,
@@ -90,12 +90,12 @@ public class PlannedPatternDeliveryBuilder
             PatternStops = patternStops
         };
 
-        var patternMonitoringDelivery = new PlannedPatternDelivery
+        var plannedPatternDelivery = new PlannedPatternDelivery
         {
             version = first.Version,
-            PlannedPattern = patternPattern,
+            PlannedPattern = plannedPattern,
         };
 
-        return patternMonitoringDelivery;
+        return plannedPatternDelivery;
     }
 }
