@@ -413,10 +413,10 @@ namespace Prireto.Evnolia.Services.API.Services
                 if (_operatorInfoSettings.HasLrvInfo)
                 {
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-                    var cfg = await _lrvManagerServices.GetTrainMappedToLrvAsync(cts.Token);
-                    if (cfg.IsSuccess)
+                    var mappedToLrv = await _lrvManagerServices.GetTrainMappedToLrvAsync(cts.Token);
+                    if (mappedToLrv.IsSuccess)
                     {
-                        trainByLrv = cfg.Value;
+                        trainByLrv = mappedToLrv.Value;
                     }
                 }
 

@@ -11,7 +11,7 @@ internal class DeviceItem
 
     public string BuildDeviceKey()
     {
-        string deviceId2Char = DeviceId.Substring(4);
-        return $"{OperatorKey}-{VehicleNo}-{deviceId2Char}";
+        string monitorSuffix = DeviceId.Substring(4);
+        return $"{OperatorKey}-{VehicleNo}-{monitorSuffix}";
     }
 }

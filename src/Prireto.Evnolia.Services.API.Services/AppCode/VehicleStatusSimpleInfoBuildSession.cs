@@ -168,14 +168,14 @@ public class VehicleStatusSimpleInfoBuildSession : IVehicleStatusSimpleInfoBuild
         vehicleStatusInfo.LastOnline = status.LastOnline;
         if (sources.HasRouterStatuses && !status.HasRouterStatus) vehicleStatusInfo.IsOnlineR1Description = "NA";
 
-        var vehicleName = item.VehicleNo;
-        if (_trainByLrvDict.TryGetValue("LRV" + vehicleName, out var trainId))
+        var gtfsLookupKey = item.VehicleNo;
+        if (_trainByLrvDict.TryGetValue("LRV" + gtfsLookupKey, out var trainId))
         {
             vehicleStatusInfo.AdditionalInfos["trainId"] = trainId;
-            vehicleName = trainId;
+            gtfsLookupKey = trainId;
         }
         
-        vehicleStatusInfo.GtfsStatus = _gtfsApiStore.ActiveVehiclePositions.ContainsKey(vehicleName)
+        vehicleStatusInfo.GtfsStatus = _gtfsApiStore.ActiveVehiclePositions.ContainsKey(gtfsLookupKey)
             ? "ONLINE"
             : "OFFLINE";
 

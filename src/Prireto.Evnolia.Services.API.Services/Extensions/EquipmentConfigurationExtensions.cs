@@ -26,14 +26,14 @@ internal static class EquipmentConfigurationExtensions
             var latestVersion = application.Versions.MaxBy(VersionKey);
 
 
-            var interfaceCode = new InstalledSoftware
+            var installedSoftware = new InstalledSoftware
             {
                 DeployedName = application.Name,
                 DeployedVersion = latestVersion ?? string.Empty,
                 DeployedVersions = application.Versions.OrderBy(VersionKey).ToList().ToCsvString(),
                 DeployedLocation = application.Location
             };
-            thisItem.InstalledSoftware.Add(interfaceCode);
+            thisItem.InstalledSoftware.Add(installedSoftware);
         }
     }
 
