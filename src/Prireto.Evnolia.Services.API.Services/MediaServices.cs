@@ -40,9 +40,7 @@ namespace Prireto.Evnolia.Services.API.Services
 
         public async Task<Response<bool>> DeleteAsync(long id)
         {
-            var response = await _dataService.DeleteAsync(id);
-
-            return response;
+            return await _dataService.DeleteAsync(id);
         }
 
         public async Task<Response<IList<MediaDto>>> GetAllAsync()

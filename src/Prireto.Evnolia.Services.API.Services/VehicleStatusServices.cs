@@ -384,7 +384,7 @@ namespace Prireto.Evnolia.Services.API.Services
                 var alertsByVehicle = alerts
                     .Where(a => !string.IsNullOrWhiteSpace(a.VehicleId))
                     .GroupBy(a => a.VehicleId.Trim())
-                    .ToDictionary(g => g.Key, g => (IList<Integration.MQTT.Domain.MTMqttAlert>)g.Select(x => x).ToList());
+                    .ToDictionary(g => g.Key, g => (IList<Integration.MQTT.Domain.MTMqttAlert>)g.ToList());
 
                 var gtfsStatus = new Dictionary<string, bool>();
                 var positionLookup = new Dictionary<string, (double Latitude, double Longitude)>();
@@ -957,7 +957,7 @@ namespace Prireto.Evnolia.Services.API.Services
                         Status = xstatus,
                         StatusDescription = ParseStatusDescription(xstatus),
                         Hostname = sub["hostname"]?.ToString() ?? string.Empty,
-                        Timestamp = DateTime.TryParse(sub["timestamp"]?.ToString(), out var ts) ? ts : (DateTime?)null,
+                        Timestamp = DateTime.TryParse(sub["timestamp"]?.ToString(), out var ts) ? ts : null,
                         Warnings = sub["warnings"] is not null && sub["warnings"]!.HasValues
                             ? sub["warnings"]!.Select(w => $"{w["name"]}: {w["message"]}").ToArray()
                             : Array.Empty<string>()

@@ -33,14 +33,12 @@ public class UiccSshCommandService : IUiccSshCommandService
 
     public async Task<Response<NetworkCommandResponse>> ExecuteAsync(VehicleIp vehicle, string command)
     {
-        Response<NetworkCommandResponse> response = await ExecuteAsync(vehicle, command, true, true);
-        return response;
+        return await ExecuteAsync(vehicle, command, true, true);
     }
 
     public async Task<Response<NetworkCommandResponse>> ExecuteQuietAsync(VehicleIp vehicle, string command)
     {
-        Response<NetworkCommandResponse> response = await ExecuteAsync(vehicle, command, false, false);
-        return response;
+        return await ExecuteAsync(vehicle, command, false, false);
     }
 
     private async Task<Response<NetworkCommandResponse>> ExecuteAsync(VehicleIp vehicle, string command, bool needRealtimeDisplay, bool writeToFile)
@@ -63,10 +61,8 @@ public class UiccSshCommandService : IUiccSshCommandService
             IList<KeyValuePair<string, string>> remoteCmdParameters = BuildSshRunShellCmdAndWaitCommandParameters(command, logFilePath, true,
                 needRealtimeDisplay, writeToFile);
 
-            Response<NetworkCommandResponse> response = await ExecuteSshCommandAsync(
+            return await ExecuteSshCommandAsync(
                 sshClient, vehicle, "ExecuteRemoteCommand", remoteCmdParameters);
-
-            return response;
         }
         finally
         {

@@ -28,7 +28,7 @@ public static class VehicleToIpBuilder
 
         var vehicletoIp = new VehicletoIp
         {
-            InternalSignMessage = BuildInternalSignMessage(((double)dto.PositionSpeed, dto.StopName)), 
+            InternalSignMessage = BuildInternalSignMessage((dto.PositionSpeed, dto.StopName)), 
             StopRequest = dto.CurrentStatus.IsVehicleStatusEqualsTo(MTVehicleStopStatus.INCOMING_AT) ? 1 : 0
         };
 

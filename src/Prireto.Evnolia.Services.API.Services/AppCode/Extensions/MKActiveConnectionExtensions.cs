@@ -36,8 +36,7 @@ internal static class MKActiveConnectionExtensions
         var originalName = thisItem.Name.ToLowerInvariant().Replace("mnpx", string.Empty);
         var tokenized = originalName.SplitByDelimiter("_");
         var vehicleId = tokenized[0];
-        var vehicleNo = vehicleId;
 
-        return VehicleIdBuilder.BuildVehicleName(operatorKey, vehicleNo, vehicleType);
+        return VehicleIdBuilder.BuildVehicleName(operatorKey, vehicleId, vehicleType);
     }
 }

@@ -31,9 +31,6 @@ internal static class MqttHeartbeatExtensions
 
     public static string GetVehicleName(this MTMqttHeartbeat thisItem, string operatorKey, string vehicleType)
     {
-        var vehicleId = thisItem.VehicleId;
-        var vehicleNo = vehicleId;
-
-        return VehicleIdBuilder.BuildVehicleName(operatorKey, vehicleNo, vehicleType);
+        return VehicleIdBuilder.BuildVehicleName(operatorKey, thisItem.VehicleId, vehicleType);
     }
 }

@@ -6,7 +6,6 @@ internal static class VehicleExtensions
 {
     public static string GetVehicleKey(this Vehicle vehicle, string vehicleType)
     {
-        string vehicleNo = vehicle.VehicleNo;
-        return VehicleIdBuilder.BuildVehicleName(vehicle.OperatorKey, vehicleNo, vehicleType);
+        return VehicleIdBuilder.BuildVehicleName(vehicle.OperatorKey, vehicle.VehicleNo, vehicleType);
     }
 }
