@@ -57,8 +57,8 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
             .Where(m => !string.IsNullOrWhiteSpace(m.Name))
             .Select(m =>
             {
-              var dmName = m.Name!.Split('-').LastOrDefault() ?? "Unknown";
-              return $"{_operatorInfoSettings.Key}-{vehicle.VehicleNo}-{dmName}";
+              var monitorIndex = m.Name!.Split('-').LastOrDefault() ?? "Unknown";
+              return $"{_operatorInfoSettings.Key}-{vehicle.VehicleNo}-{monitorIndex}";
             })
             .ToHashSet();
 
@@ -186,11 +186,11 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
                 .Where(m => !string.IsNullOrWhiteSpace(m.Name))
                 .Select(m =>
                 {
-                  var dmName = m.Name!.Split('-').LastOrDefault() ?? "Unknown";
+                  var monitorIndex = m.Name!.Split('-').LastOrDefault() ?? "Unknown";
                   return new DisplayConfiguration
                   {
                     VehicleId = vehicle.VehicleNo,
-                    DisplayName = $"{_operatorInfoSettings.Key}-{vehicle.VehicleNo}-{dmName}"
+                    DisplayName = $"{_operatorInfoSettings.Key}-{vehicle.VehicleNo}-{monitorIndex}"
                   };
                 })
                 .ToList();
