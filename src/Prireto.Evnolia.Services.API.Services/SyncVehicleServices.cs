@@ -13,9 +13,9 @@ namespace Prireto.Evnolia.Services.API.Services;
 
 public class SyncVehicleServices : ISyncVehicleServices
 {
-    private IVehicleOnboardingServices VehicleOnboardingServices;
-    private IAssetTypeProvider          AssetTypeProvider;
-    private IVehicleProvider            VehicleProvider;
+    private IVehicleOnboardingServices _vehicleOnboardingServices;
+    private IAssetTypeProvider          _assetTypeProvider;
+    private IVehicleProvider            _vehicleProvider;
 
     private readonly OperatorInfoSettings          _operatorInfoSettings;
     private readonly VehicleInfoSettings           _vehicleInfoSettings;
@@ -31,9 +31,9 @@ public class SyncVehicleServices : ISyncVehicleServices
         ILoggerFactory                loggerFactory
     )
     {
-        VehicleOnboardingServices = vehicleOnboardingServices;
-        AssetTypeProvider         = assetTypeProvider;
-        VehicleProvider           = vehicleProvider;
+        _vehicleOnboardingServices = vehicleOnboardingServices;
+        _assetTypeProvider         = assetTypeProvider;
+        _vehicleProvider           = vehicleProvider;
 
         _operatorInfoSettings = operatorInfoSettingsProvider.Get();
         _vehicleInfoSettings  = vehicleInfoSettingsProvider.Get();
@@ -48,15 +48,15 @@ public class SyncVehicleServices : ISyncVehicleServices
 
             if (_operatorInfoSettings.HeartbeatAddOnly)
             {
-                var existingVehicleResponse = await VehicleProvider.GetVehicleByIdAsync(vehicleNo);
+                var existingVehicleResponse = await _vehicleProvider.GetVehicleByIdAsync(vehicleNo);
                 if (existingVehicleResponse.IsSuccess)
                     return;
             }
 
-            var assetTypeName = AssetTypeProvider.GetAssetTypeName(vehicleNo);
+            var assetTypeName = _assetTypeProvider.GetAssetTypeName(vehicleNo);
             var vehicle = heartbeat.ToVehicle(vehicleNo, _operatorInfoSettings.Name, assetTypeName);
             var vehicleDto = new Evnolia.DataAccess.Domain.Asset.VehicleDto { Id = vehicle.VehicleNo, Name = vehicle.Name };
-            var vehicleResponse = await VehicleOnboardingServices.SyncVehicleAsync(vehicleDto, !_vehicleInfoSettings.DoesUpdateProducts);
+            var vehicleResponse = await _vehicleOnboardingServices.SyncVehicleAsync(vehicleDto, !_vehicleInfoSettings.DoesUpdateProducts);
 
             if (!vehicleResponse.IsSuccess)
                 _logger.LogWarning("SyncVehicle failed for [{vehicleId}]: {reason}", heartbeat.VehicleId, vehicleResponse.Message);
