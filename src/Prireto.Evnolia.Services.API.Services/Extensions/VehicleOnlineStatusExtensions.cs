@@ -61,7 +61,7 @@ public static class VehicleOnlineStatusExtensions
             }
         }
 
-        var isOnlineVpnR1 = tunnels.Any(x => IsUp(x.Connection.ProxyStatus));
+        var isOnlineVpnR1 = tunnels.Any(x => IsUp(x.Tunnel.ProxyStatus));
 
         var status = new VehicleOnlineStatus
         {

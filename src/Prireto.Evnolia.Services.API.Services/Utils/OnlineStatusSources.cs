@@ -16,7 +16,7 @@ public sealed class OnlineStatusSources
 {
     private readonly MonitorOnlineChecks _monitorOnlineChecks;
     private readonly IDictionary<string, List<MTMqttHeartbeat>> _heartbeatsByVehicle = new Dictionary<string, List<MTMqttHeartbeat>>();
-    private readonly IDictionary<string, List<(VPNConnection Connection, string Operator)>> _tunnelsByVehicle = new Dictionary<string, List<(VPNConnection Connection, string Operator)>>(System.StringComparer.OrdinalIgnoreCase);
+    private readonly IDictionary<string, List<(VPNConnection Tunnel, string MonitorIndex)>> _tunnelsByVehicle = new Dictionary<string, List<(VPNConnection Tunnel, string MonitorIndex)>>(System.StringComparer.OrdinalIgnoreCase);
     private readonly IDictionary<string, RouterOnlineStatus> _routerByVehicle = new Dictionary<string, RouterOnlineStatus>();
     private readonly IDictionary<string, bool> _openWispR5ByVehicle = new Dictionary<string, bool>();
     private readonly IDictionary<(string VehicleNo, string MonitorName), bool> _openWispByMonitor = new Dictionary<(string VehicleNo, string MonitorName), bool>();
@@ -56,8 +56,8 @@ public sealed class OnlineStatusSources
 
     private static readonly IList<MTMqttHeartbeat> NoHeartbeats = System.Array.Empty<MTMqttHeartbeat>();
 
-    private static readonly IList<(VPNConnection Connection, string Operator)> NoTunnels =
-        System.Array.Empty<(VPNConnection Connection, string Operator)>();
+    private static readonly IList<(VPNConnection Tunnel, string MonitorIndex)> NoTunnels =
+        System.Array.Empty<(VPNConnection Tunnel, string MonitorIndex)>();
 
     private static readonly IList<string> NoMonitors = System.Array.Empty<string>();
 
@@ -85,7 +85,7 @@ public sealed class OnlineStatusSources
     internal IList<MTMqttHeartbeat> GetHeartbeats(string vehicleNo) =>
         _heartbeatsByVehicle.TryGetValue(vehicleNo, out var list) ? list : NoHeartbeats;
 
-    internal IList<(VPNConnection Connection, string Operator)> GetTunnels(string vehicleNo) =>
+    internal IList<(VPNConnection Tunnel, string MonitorIndex)> GetTunnels(string vehicleNo) =>
         _tunnelsByVehicle.TryGetValue(vehicleNo, out var list) ? list : NoTunnels;
 
     internal bool TryGetRouter(string vehicleNo, out RouterOnlineStatus router) =>
@@ -148,15 +148,15 @@ public sealed class OnlineStatusSources
             }
 
             var vehicleNo = segments[1].Trim();
-            var operatorName = segments.Length > 2 ? segments[2].Trim() : string.Empty;
+            var monitorIndex = segments.Length > 2 ? segments[2].Trim() : string.Empty;
 
             if (!_tunnelsByVehicle.TryGetValue(vehicleNo, out var list))
             {
-                list = new List<(VPNConnection Connection, string Operator)>();
+                list = new List<(VPNConnection Tunnel, string MonitorIndex)>();
                 _tunnelsByVehicle.Add(vehicleNo, list);
             }
 
-            list.Add((connection, operatorName));
+            list.Add((connection, monitorIndex));
         }
     }
 
