@@ -554,7 +554,7 @@ public class GtfsApiStore : IGtfsApiStore
         IReadOnlySet<string> activeTripIds)
     {
         var serviceDateCache = new Dictionary<string, DateTimeOffset>();
-        var resolvedByRoute = new Dictionary<(string TripId, string StopId), LastKnownStopEta>();
+        var resolvedByTripAndStop = new Dictionary<(string TripId, string StopId), LastKnownStopEta>();
 
         foreach (var vehicle in vehiclePositions)
         {
@@ -575,7 +575,7 @@ public class GtfsApiStore : IGtfsApiStore
                                 (_lastKnownStopEtaByTripAndStop.TryGetValue(stopKey, out var existing) &&
                                  existing.HasPassed);
 
-                resolvedByRoute[stopKey] = new LastKnownStopEta(
+                resolvedByTripAndStop[stopKey] = new LastKnownStopEta(
                     stop.ExpectedArrivalDate,
                     stop.ExpectedDepartureDate,
                     DateTimeOffset.UtcNow,
@@ -595,11 +595,11 @@ public class GtfsApiStore : IGtfsApiStore
 
             if (stillActive || fresh)
             {
-                resolvedByRoute.TryAdd((tripId, stopId), last);
+                resolvedByTripAndStop.TryAdd((tripId, stopId), last);
             }
         }
 
-        Volatile.Write(ref _lastKnownStopEtaByTripAndStop, resolvedByRoute.ToFrozenDictionary());
+        Volatile.Write(ref _lastKnownStopEtaByTripAndStop, resolvedByTripAndStop.ToFrozenDictionary());
     }
 
     private bool TryBuildRepairedMonitoring(

@@ -138,8 +138,8 @@ namespace Prireto.Evnolia.Services.API.Services
         {
             try
             {
-                var routeResponse = await _vehicleServices.LoadVehiclesAsync(true);
-                _vehicles = routeResponse?.Value?.ToList() ?? new List<Vehicle>();
+                var vehicleResponse = await _vehicleServices.LoadVehiclesAsync(true);
+                _vehicles = vehicleResponse?.Value?.ToList() ?? new List<Vehicle>();
                 var systemConfigResps = await _systemConfigurationServices.LoadSystemConfigurationsTableAsync();
                 _systemConfigurations = systemConfigResps.Value;
             }
@@ -943,11 +943,11 @@ namespace Prireto.Evnolia.Services.API.Services
                     return;
                 }
 
-                var systemOK = dataSnapshot.Where(x => x.Name.Equals(GATEWAY, StringComparison.OrdinalIgnoreCase) && x.VehicleId.Equals(vehicle?.VehicleNo.ToString(), StringComparison.OrdinalIgnoreCase))
+                var gatewayStatus = dataSnapshot.Where(x => x.Name.Equals(GATEWAY, StringComparison.OrdinalIgnoreCase) && x.VehicleId.Equals(vehicle?.VehicleNo.ToString(), StringComparison.OrdinalIgnoreCase))
                                 .FirstOrDefault()
                                 ?.Status;
 
-                if (systemOK != OK)
+                if (gatewayStatus != OK)
                 {
                     return;
                 }

@@ -244,7 +244,7 @@ public class ProductServices : IProductServices
             if (!string.IsNullOrEmpty(prop.MappedPropertyName1))
             {
                 var productType = repo.ProductTypes.FirstOrDefault(p => p.Id == prop.ProductTypeId);
-                var products = repo.Products
+                var product = repo.Products
                 .Include(x => x.Vehicle)
                 .Include(x => x.DemProperties)
                 .Include(x => x.DpmProperties)
@@ -253,7 +253,7 @@ public class ProductServices : IProductServices
                 
                 if (productType != null)
                 {
-                    if (products == null)
+                    if (product == null)
                     {
 	                var systemStatus = jObj["system_status"]?.ToString();
 	                if (string.IsNullOrEmpty(systemStatus))
@@ -261,7 +261,7 @@ public class ProductServices : IProductServices
 	                    systemStatus = "{}";
 	                }
 	                
-                        products = new ProductDto
+                        product = new ProductDto
                         {
                             ProductTypeId = prop.ProductTypeId,
                             VehicleId = VehicleId,
@@ -269,15 +269,15 @@ public class ProductServices : IProductServices
                             Payload = systemStatus,
                             ProductType = productType
                         };
-                        products.SetKindUtc(false);
-                        repo.Products.Add(products);
+                        product.SetKindUtc(false);
+                        repo.Products.Add(product);
                         repoDirty = true;
                     }
 
                     var value = jObj.SelectToken(prop.MappedPropertyName1)?.Value<string>();
                     if (productType.Alias.Contains("DEM", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        var demProp = products.DemProperties.FirstOrDefault(x =>
+                        var demProp = product.DemProperties.FirstOrDefault(x =>
                             x.ProductTypeId == productType.Id &&
                             x.ProductTypePropertyId == prop.Id &&
                             x.Module == message.UnitTokenId &&
@@ -297,7 +297,7 @@ public class ProductServices : IProductServices
                             _logger.LogDebug($"Attempting to add: VehicleId={demProp.VehicleId}, ProductTypeId={demProp.ProductTypeId}, Module={demProp.Module}, ProductTypePropertyId={demProp.ProductTypePropertyId}");
 
                             demProp.SetKindUtc(false);
-                            products.DemProperties.Add(demProp);
+                            product.DemProperties.Add(demProp);
                             repoDirty = true;
                         }
                         else if (demProp.Value != value)
@@ -308,7 +308,7 @@ public class ProductServices : IProductServices
                     }
                     else if (productType.Alias.Contains("DPM", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        var dpmProp = products.DpmProperties.FirstOrDefault(x =>
+                        var dpmProp = product.DpmProperties.FirstOrDefault(x =>
                             x.ProductTypeId == productType.Id &&
                             x.ProductTypePropertyId == prop.Id &&
                             x.Module == message.UnitTokenId &&
@@ -328,7 +328,7 @@ public class ProductServices : IProductServices
                             _logger.LogDebug($"Attempting to add: VehicleId={dpmProp.VehicleId}, ProductTypeId={dpmProp.ProductTypeId}, Module={dpmProp.Module}, ProductTypePropertyId={dpmProp.ProductTypePropertyId}");
 
                             dpmProp.SetKindUtc(false);
-                            products.DpmProperties.Add(dpmProp);
+                            product.DpmProperties.Add(dpmProp);
                             repoDirty = true;
                         }
                         else if (dpmProp.Value != value)

@@ -42,7 +42,7 @@ internal static class VehicleStatusInformationExtensions
             {
                 var description = BuildTicketDescription(ticket.Description);
 
-                var tx = new VehicleTicket()
+                var vehicleTicket = new VehicleTicket()
                 {
                     Id = ticket.Id,
                     CreatedBy = ticket.CreatedByStr,
@@ -57,7 +57,7 @@ internal static class VehicleStatusInformationExtensions
                     DateTimeClosed = ticket.DateTimeClosed
                 };
 
-                thisItem.Tickets.Add(tx);
+                thisItem.Tickets.Add(vehicleTicket);
             }
         }
     }
