@@ -162,7 +162,6 @@ namespace Prireto.Evnolia.Services.API.Services.AppCode
             }
             else
             {
-                string operatorName = _vehicles[0].OperatorKey;
                 Dictionary<string, VehicleStatusInformation> vehicleStatusInformationTable = new(StringComparer.InvariantCultureIgnoreCase);
 
                 foreach (Vehicle vehicle in _vehicles)
@@ -172,22 +171,22 @@ namespace Prireto.Evnolia.Services.API.Services.AppCode
 
                 foreach (VPNConnection vpnConnection in _vpnConnections)
                 {
-                    AddOrUpdateFromItem(vehicleStatusInformationTable, vpnConnection, operatorName);
+                    AddOrUpdateFromItem(vehicleStatusInformationTable, vpnConnection, operatorKey);
                 }
 
                 foreach (VehiclePosition vehiclePosition in _gtfsApiStore.VehiclePositions)
                 {
-                    AddOrUpdateFromItem(vehicleStatusInformationTable, vehiclePosition, operatorName);
+                    AddOrUpdateFromItem(vehicleStatusInformationTable, vehiclePosition, operatorKey);
                 }
 
                 foreach (MTMqttHeartbeat mqttHeartbeat in _mqttHeartbeats)
                 {
-                    AddOrUpdateFromItem(vehicleStatusInformationTable, mqttHeartbeat, operatorName);
+                    AddOrUpdateFromItem(vehicleStatusInformationTable, mqttHeartbeat, operatorKey);
                 }
 
                 foreach (DeviceCampaignInfo deviceCampaignInfo in _deviceCampaigns)
                 {
-                    AddOrUpdateFromItem(vehicleStatusInformationTable, deviceCampaignInfo, operatorName);
+                    AddOrUpdateFromItem(vehicleStatusInformationTable, deviceCampaignInfo, operatorKey);
                 }
 
                 foreach (KeyValuePair<string, VehicleStatusInformation> vehicleStatusInformationPair in vehicleStatusInformationTable)

@@ -14,12 +14,10 @@ internal static  class VPNConnectionExtensions
         var vehicleNo = pieces[1];
         var deviceNo = pieces[2];
 
-        var vehicleId = vehicleNo;
-
         var deviceItem = new DeviceItem
         {
             OperatorKey = operatorKey,
-            VehicleId = vehicleId,
+            VehicleId = vehicleNo,
             VehicleNo = vehicleNo,
             DeviceId = "mon-" + deviceNo,
             Position = deviceNo.ToInteger()
@@ -33,8 +31,7 @@ internal static  class VPNConnectionExtensions
         var pieces = thisItem.NormalizedUser.SplitByDelimiter("-");
         var vehicleNo = pieces[1];
 
-        var vehicleId = vehicleNo;
-        return VehicleIdBuilder.BuildVehicleName(operatorKey, vehicleId, vehicleType);
+        return VehicleIdBuilder.BuildVehicleName(operatorKey, vehicleNo, vehicleType);
 
     }
 }
