@@ -205,8 +205,7 @@ namespace Prireto.Evnolia.Services.API.Services
             {
                 var lastLog = await _evnoliaPortalDataServices.GetLastLogByTypeAsync("LEXICON_BULK_UPLOAD");
 
-                var lastResult = new LexiconValidationResult();
-                lastResult = MTJsonConvert.DeserializeObject<LexiconValidationResult>(lastLog.Properties.RootElement.GetRawText());
+                var lastResult = MTJsonConvert.DeserializeObject<LexiconValidationResult>(lastLog.Properties.RootElement.GetRawText());
 
                 string GetErrorMessagesString(int rowNumber)
                 {

@@ -589,9 +589,8 @@ namespace Prireto.Evnolia.Services.API.Services
         private async Task RunDeviceQueueAsync(IEnumerable<string> ipAddresses, Func<string, Task> action, string logContext)
         {
             var settings = _settingsProvider.Get();
-            int ExecuteThreshold = settings.ExecuteThreshold;
 
-            var semaphore = new SemaphoreSlim(ExecuteThreshold);
+            var semaphore = new SemaphoreSlim(settings.ExecuteThreshold);
             var queue = new Queue<string>(ipAddresses.Distinct());
             var tasks = new List<Task>();
 
@@ -875,13 +874,11 @@ namespace Prireto.Evnolia.Services.API.Services
                         return;
                     }
 
-                    var connectionInfo = new SshClient(ipAddress, credentials.Username, credentials.Password)
+                    using var client = new SshClient(ipAddress, credentials.Username, credentials.Password)
                     {
                         ConnectionInfo = { Timeout = TimeSpan.FromSeconds(5) }
                     };
 
-
-                    using var client = connectionInfo;
                     client.Connect();
 
                     var ndsctlStatus = await _openWRTSSHServiceClient.ExecuteAsync(client, "ndsctl status");
@@ -1006,13 +1003,10 @@ namespace Prireto.Evnolia.Services.API.Services
                     return;
                 }
 
-                var connectionInfo = new SshClient(ipAddress, credentials.Username, credentials.Password)
+                using var client = new SshClient(ipAddress, credentials.Username, credentials.Password)
                 {
                     ConnectionInfo = { Timeout = TimeSpan.FromSeconds(5) }
                 };
-
-
-                using var client = connectionInfo;
 
                 client.Connect();
 

@@ -71,8 +71,8 @@ public class MqttBackgroundListenerService : IHostedService
             _mqttClient = _mqttClientProvider.CreateClient();
             _mqttClient.ApplicationMessageReceivedAsync += ApplicationMessageReceivedAsync;
             _mqttClient.DisconnectedAsync += DisconnectedAsync;
-            var connectResult = await ConnectAsync(cancellationToken);
-            var subscribeResult = await SubscribeAsync(cancellationToken);
+            await ConnectAsync(cancellationToken);
+            await SubscribeAsync(cancellationToken);
             await ScheduleCleanJobIfNeeded(BuildCleanupOldMqttMessagesJob());
 
             await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
