@@ -49,7 +49,7 @@ namespace Prireto.Evnolia.Services.API.Services.Scheduler
 		public async Task Execute(IJobExecutionContext context)
 		{
 			// Register pulse - must be first so the watchdog sees the job start time
-			// from boot, even if GTFS init takes longer than SpanMaximumExpectedTimeInterval.
+			// from boot, even if GTFS init takes longer than the watchdog's GracePeriod.
 			WatchdogPulseRegistry.Register("GTFS-RT");
 
 			try
