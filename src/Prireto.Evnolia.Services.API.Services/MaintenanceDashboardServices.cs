@@ -138,8 +138,8 @@ namespace Prireto.Evnolia.Services.API.Services
         {
             try
             {
-                var routeResponse = await _vehicleServices.LoadVehiclesAsync(true);
-                _vehicles = routeResponse?.Value?.ToList() ?? new List<Vehicle>();
+                var vehicleResponse = await _vehicleServices.LoadVehiclesAsync(true);
+                _vehicles = vehicleResponse?.Value?.ToList() ?? new List<Vehicle>();
                 var systemConfigResps = await _systemConfigurationServices.LoadSystemConfigurationsTableAsync();
                 _systemConfigurations = systemConfigResps.Value;
             }
@@ -589,9 +589,8 @@ namespace Prireto.Evnolia.Services.API.Services
         private async Task RunDeviceQueueAsync(IEnumerable<string> ipAddresses, Func<string, Task> action, string logContext)
         {
             var settings = _settingsProvider.Get();
-            int ExecuteThreshold = settings.ExecuteThreshold;
 
-            var semaphore = new SemaphoreSlim(ExecuteThreshold);
+            var semaphore = new SemaphoreSlim(settings.ExecuteThreshold);
             var queue = new Queue<string>(ipAddresses.Distinct());
             var tasks = new List<Task>();
 
@@ -875,13 +874,11 @@ namespace Prireto.Evnolia.Services.API.Services
                         return;
                     }
 
-                    var connectionInfo = new SshClient(ipAddress, credentials.Username, credentials.Password)
+                    using var client = new SshClient(ipAddress, credentials.Username, credentials.Password)
                     {
                         ConnectionInfo = { Timeout = TimeSpan.FromSeconds(5) }
                     };
 
-
-                    using var client = connectionInfo;
                     client.Connect();
 
                     var ndsctlStatus = await _openWRTSSHServiceClient.ExecuteAsync(client, "ndsctl status");
@@ -943,11 +940,11 @@ namespace Prireto.Evnolia.Services.API.Services
                     return;
                 }
 
-                var systemOK = dataSnapshot.Where(x => x.Name.Equals(GATEWAY, StringComparison.OrdinalIgnoreCase) && x.VehicleId.Equals(vehicle?.VehicleNo.ToString(), StringComparison.OrdinalIgnoreCase))
+                var gatewayStatus = dataSnapshot.Where(x => x.Name.Equals(GATEWAY, StringComparison.OrdinalIgnoreCase) && x.VehicleId.Equals(vehicle?.VehicleNo.ToString(), StringComparison.OrdinalIgnoreCase))
                                 .FirstOrDefault()
                                 ?.Status;
 
-                if (systemOK != OK)
+                if (gatewayStatus != OK)
                 {
                     return;
                 }
@@ -1006,13 +1003,10 @@ namespace Prireto.Evnolia.Services.API.Services
                     return;
                 }
 
-                var connectionInfo = new SshClient(ipAddress, credentials.Username, credentials.Password)
+                using var client = new SshClient(ipAddress, credentials.Username, credentials.Password)
                 {
                     ConnectionInfo = { Timeout = TimeSpan.FromSeconds(5) }
                 };
-
-
-                using var client = connectionInfo;
 
                 client.Connect();
 
