@@ -30,7 +30,7 @@ namespace Prireto.Evnolia.Services.API.Services
     {
         private readonly IMediaObjectMappingServices _mediaObjectDataServices;
         private readonly IMediaPropertyServices _mediaPropertyServices;
-        private readonly IGtfsApiServices _gftsApiServices;
+        private readonly IGtfsApiServices _gtfsApiServices;
         private readonly IEvnoliaPortalDataServices _evnoliaPortalDataServices;
         private readonly IGtfsDataReadServices _gtfsDataReadServices;
         private readonly ILexiconMapProvider _lexiconMapProvider;
@@ -54,7 +54,7 @@ namespace Prireto.Evnolia.Services.API.Services
         {
             _mediaObjectDataServices = mediaObjectDataServices;
             _mediaPropertyServices = mediaPropertyServices;
-            _gftsApiServices = gtfsApiServices;
+            _gtfsApiServices = gtfsApiServices;
             _evnoliaPortalDataServices = evnoliaPortalDataServices;
             _gtfsDataReadServices = gtfsDataReadServices;
             _lexiconMapProvider = lexiconMapProvider;
@@ -692,7 +692,7 @@ namespace Prireto.Evnolia.Services.API.Services
             }
             else
             {
-                return await _gftsApiServices.LoadStopsAsync();
+                return await _gtfsApiServices.LoadStopsAsync();
             }
         }
 
