@@ -68,9 +68,9 @@ namespace Prireto.Evnolia.Services.API.Services
         {
             try
             {
-                var pShapes = await _gtfsDataReadServices.LoadStopByTypeAsync(_lexiconMapProvider.Rules, type);
+                var stops = await _gtfsDataReadServices.LoadStopByTypeAsync(_lexiconMapProvider.Rules, type);
 
-                return Response<List<Prireto.Integration.GTFS.Domain.API.Stop>>.Success(pShapes);
+                return Response<List<Prireto.Integration.GTFS.Domain.API.Stop>>.Success(stops);
             }
             catch(Exception ex)
             {
