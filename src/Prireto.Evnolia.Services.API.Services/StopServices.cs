@@ -28,7 +28,7 @@ namespace Prireto.Evnolia.Services.API.Services
 {
     public class StopServices : IStopServices
     {
-        private readonly IMediaObjectMappingServices _mediaObjectDataServices;
+        private readonly IMediaObjectMappingServices _mediaObjectMappingServices;
         private readonly IMediaPropertyServices _mediaPropertyServices;
         private readonly IGtfsApiServices _gtfsApiServices;
         private readonly IEvnoliaPortalDataServices _evnoliaPortalDataServices;
@@ -41,7 +41,7 @@ namespace Prireto.Evnolia.Services.API.Services
         private readonly bool _hasVdvInfo;
         public string MTStopPropertiesSheet = "MT Stop Properties";
 
-        public StopServices(IMediaObjectMappingServices mediaObjectDataServices,
+        public StopServices(IMediaObjectMappingServices mediaObjectMappingServices,
                                  IMediaPropertyServices mediaPropertyServices,
                                  IGtfsApiServices gtfsApiServices,
                                  IEvnoliaPortalDataServices evnoliaPortalDataServices,
@@ -52,7 +52,7 @@ namespace Prireto.Evnolia.Services.API.Services
                                  ILoggerFactory loggerFactory,
                                  IVdvApiServices vdvApiServices = null)
         {
-            _mediaObjectDataServices = mediaObjectDataServices;
+            _mediaObjectMappingServices = mediaObjectMappingServices;
             _mediaPropertyServices = mediaPropertyServices;
             _gtfsApiServices = gtfsApiServices;
             _evnoliaPortalDataServices = evnoliaPortalDataServices;
@@ -82,7 +82,7 @@ namespace Prireto.Evnolia.Services.API.Services
         {
             try
             {
-                var mediaObjectMappingResponse = await _mediaObjectDataServices.GetByEntityId(stopId, "Stop");
+                var mediaObjectMappingResponse = await _mediaObjectMappingServices.GetByEntityId(stopId, "Stop");
                 if (mediaObjectMappingResponse.IsSuccess)
                 {
                     var stopProperties = mediaObjectMappingResponse.Value.Select(x => new StopPropertyDto
@@ -120,7 +120,7 @@ namespace Prireto.Evnolia.Services.API.Services
         {
             try
             {
-                var mediaObjectMappingResponse = await _mediaObjectDataServices.GetAllAsync("Stop");
+                var mediaObjectMappingResponse = await _mediaObjectMappingServices.GetAllAsync("Stop");
                 if (mediaObjectMappingResponse.IsSuccess)
                 {
                     var stopProperties = mediaObjectMappingResponse.Value.Select(x => new StopPropertyDto
@@ -173,7 +173,7 @@ namespace Prireto.Evnolia.Services.API.Services
                     IsVisible = x.IsVisible
                 }).ToList();
 
-                var result = await _mediaObjectDataServices.UpdateAsync(stopId, mediaObjectMappings);
+                var result = await _mediaObjectMappingServices.UpdateAsync(stopId, mediaObjectMappings);
                 if (result.IsSuccess)
                 {
                     return Response<bool>.Success(result.Value);
@@ -321,7 +321,7 @@ namespace Prireto.Evnolia.Services.API.Services
                         );
                     }
 
-                    var updateResult = await _mediaObjectDataServices.ProcessAndUpdateStopsWithTransaction(validationResult.Data);
+                    var updateResult = await _mediaObjectMappingServices.ProcessAndUpdateStopsWithTransaction(validationResult.Data);
 
                     var failedUpdates = updateResult.Value.Where(x => !x.IsSuccess).ToList();                    
                     if (!updateResult.IsSuccess)
@@ -527,7 +527,7 @@ namespace Prireto.Evnolia.Services.API.Services
 
             var stopsTask = LoadStopsAsync();
             var mediaPropertiesTask = _mediaPropertyServices.GetAllAsync();
-            var objectMappingTask = _mediaObjectDataServices.GetAllAsync("Stop");
+            var objectMappingTask = _mediaObjectMappingServices.GetAllAsync("Stop");
             var lastResultTask = new ActivityLog();
             BulkUploadValidationResult lastResult = new BulkUploadValidationResult();
             if (addLastResult)
