@@ -528,13 +528,12 @@ namespace Prireto.Evnolia.Services.API.Services
             var stopsTask = LoadStopsAsync();
             var mediaPropertiesTask = _mediaPropertyServices.GetAllAsync();
             var objectMappingTask = _mediaObjectMappingServices.GetAllAsync("Stop");
-            var lastResultTask = new ActivityLog();
+            var lastResultLog = new ActivityLog();
             BulkUploadValidationResult lastResult = new BulkUploadValidationResult();
             if (addLastResult)
             {
-                var lastResultData = await _evnoliaPortalDataServices.GetLastLogByTypeAsync("STOP_PROPERTIES_BULK_UPLOAD");
-                lastResultTask = lastResultData;
-                lastResult = MTJsonConvert.DeserializeObject<BulkUploadValidationResult>(lastResultTask.Properties.RootElement.GetRawText(), "");
+                lastResultLog = await _evnoliaPortalDataServices.GetLastLogByTypeAsync("STOP_PROPERTIES_BULK_UPLOAD");
+                lastResult = MTJsonConvert.DeserializeObject<BulkUploadValidationResult>(lastResultLog.Properties.RootElement.GetRawText(), "");
             }
            
             await Task.WhenAll(stopsTask, mediaPropertiesTask, objectMappingTask);
