@@ -81,17 +81,17 @@ public class NdovSchedulerBackgroundWorkerService : IHostedService
 
     private IJobDetail BuildTimeTableJob()
     {
-        var messageJob = JobBuilder.Create<NdovTimeTableJob>()
+        var timeTableJob = JobBuilder.Create<NdovTimeTableJob>()
             .WithIdentity("NdovTimetableJob", "main")
             .Build();
 
-        return messageJob;
+        return timeTableJob;
     }
 
-    private async Task ScheduleTimeTableJob(IJobDetail messageJob)
+    private async Task ScheduleTimeTableJob(IJobDetail timeTableJob)
     {
         var scheduler = GetScheduler();
-        var jobKey = messageJob.Key;
+        var jobKey = timeTableJob.Key;
 
         var exists = await scheduler.CheckExists(jobKey);
         if (exists)
@@ -110,22 +110,22 @@ public class NdovSchedulerBackgroundWorkerService : IHostedService
             )
             .Build();
 
-        await scheduler.ScheduleJob(messageJob, trigger);
+        await scheduler.ScheduleJob(timeTableJob, trigger);
     }
 
     private IJobDetail BuildSendAvmsPayloadJob()
     {
-        var messageJob = JobBuilder.Create<SendNdovAvmsPayloadJob>()
+        var sendAvmsPayloadJob = JobBuilder.Create<SendNdovAvmsPayloadJob>()
             .WithIdentity("SendNdovAvmsPayloadJob", "main")
             .Build();
 
-        return messageJob;
+        return sendAvmsPayloadJob;
     }
 
-    private async Task ScheduleSendAvmsPayloadJob(IJobDetail messageJob)
+    private async Task ScheduleSendAvmsPayloadJob(IJobDetail sendAvmsPayloadJob)
     {
         var scheduler = GetScheduler();
-        var jobKey = messageJob.Key;
+        var jobKey = sendAvmsPayloadJob.Key;
 
         var exists = await scheduler.CheckExists(jobKey);
         if (exists)
@@ -144,22 +144,22 @@ public class NdovSchedulerBackgroundWorkerService : IHostedService
                 .WithMisfireHandlingInstructionNextWithRemainingCount()) // If missed, skip to the next interval
             .Build();
 
-        await scheduler.ScheduleJob(messageJob, trigger);
+        await scheduler.ScheduleJob(sendAvmsPayloadJob, trigger);
     }
 
     private IJobDetail BuildCleanupJob()
     {
-        var messageJob = JobBuilder.Create<Prireto.Integration.NDOV.Services.API.Scheduler.NdovCleanupJob>()
+        var cleanupJob = JobBuilder.Create<Prireto.Integration.NDOV.Services.API.Scheduler.NdovCleanupJob>()
             .WithIdentity("NdovCleanupJob", "main")
             .Build();
 
-        return messageJob;
+        return cleanupJob;
     }
 
-    private async Task ScheduleCleanupJob(IJobDetail messageJob)
+    private async Task ScheduleCleanupJob(IJobDetail cleanupJob)
     {
         var scheduler = GetScheduler();
-        var jobKey = messageJob.Key;
+        var jobKey = cleanupJob.Key;
 
         var exists = await scheduler.CheckExists(jobKey);
         if (exists)
@@ -178,7 +178,7 @@ public class NdovSchedulerBackgroundWorkerService : IHostedService
                 .WithMisfireHandlingInstructionNextWithRemainingCount()) // If missed, skip to the next interval
             .Build();
 
-        await scheduler.ScheduleJob(messageJob, trigger);
+        await scheduler.ScheduleJob(cleanupJob, trigger);
     }
     
     private IScheduler GetScheduler() => _scheduler ?? (_scheduler = SchedulerProviderService.GetScheduler(nameof(NdovSchedulerBackgroundWorkerService)));
