@@ -60,13 +60,13 @@ public class DeviceUpdatePlanExecutor : IDeviceUpdatePlanExecutor
         return jobDetail;
     }
 
-    private async Task QueueDeviceConfigUpdateJob(IScheduler scheduler, IJobDetail storeMessageJob, 
+    private async Task QueueDeviceConfigUpdateJob(IScheduler scheduler, IJobDetail deviceConfigUpdateJob, 
         DeviceConfigUpdateTaskData taskData)
     {
-        var jobKey = storeMessageJob.Key;
-        var jobType = storeMessageJob.JobType;
+        var jobKey = deviceConfigUpdateJob.Key;
+        var jobType = deviceConfigUpdateJob.JobType;
         var jobDataContent = JsonConvert.SerializeObject(taskData);
-        _logger.LogDebug($"{nameof(DeviceUpdatePlanExecutor)}.{nameof(QueueDeviceConfigUpdateJob)} -> [{{jobKey}}], {nameof(storeMessageJob.JobType)}=[{{jobType}}]",
+        _logger.LogDebug($"{nameof(DeviceUpdatePlanExecutor)}.{nameof(QueueDeviceConfigUpdateJob)} -> [{{jobKey}}], {nameof(deviceConfigUpdateJob.JobType)}=[{{jobType}}]",
             jobKey, jobType.ToString());
 
         var jobDataMap = new JobDataMap()
@@ -78,6 +78,6 @@ public class DeviceUpdatePlanExecutor : IDeviceUpdatePlanExecutor
             .StartNow()
             .UsingJobData(jobDataMap)
             .Build();
-        await scheduler.ScheduleJob(storeMessageJob, trigger);
+        await scheduler.ScheduleJob(deviceConfigUpdateJob, trigger);
     }
 }
