@@ -1358,10 +1358,10 @@ namespace Prireto.Evnolia.Services.API.Services
                 return true;
             }
 
-            var listOffTft = string.Join(',', missingTft);
-            if (!string.IsNullOrEmpty(listOffTft))
+            var missingTftAddresses = string.Join(',', missingTft);
+            if (!string.IsNullOrEmpty(missingTftAddresses))
             {
-                hasError = await PrintAndSaveWarningAsync($"These IP Addresses [{listOffTft}] can't be found.");
+                hasError = await PrintAndSaveWarningAsync($"These IP Addresses [{missingTftAddresses}] can't be found.");
             }
 
             return !hasError;
