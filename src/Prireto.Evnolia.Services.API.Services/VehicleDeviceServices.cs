@@ -1469,26 +1469,26 @@ namespace Prireto.Evnolia.Services.API.Services
             ThrowIfError(response);
 
             // Parse response
-            var busIdValueResponse = response.Value.Content.SplitOnCarriageReturn()
+            var busIdValues = response.Value.Content.SplitOnCarriageReturn()
                 .Select(line => line.Split(':'))
                 .Where(parts => parts.Length == 2)
                 .ToDictionary(parts => parts[0].Trim(), parts => parts[1].Trim());
 
-            if (!busIdValueResponse.TryGetValue("CompanyID", out var companyId) || companyId != "652166")
+            if (!busIdValues.TryGetValue("CompanyID", out var companyId) || companyId != "652166")
             {
                 var errorMessage = $"CompanyID value of [{systemName}] from vehicle [{vehicle.VehicleId}] is missing or invalid (expected 652166)";
                 await PrintAndSaveWarningToFileAsync(errorMessage, filePath);
                 return Response<bool>.Error(errorMessage);
             }
 
-            if (!busIdValueResponse.TryGetValue("LocationID", out var locationId) || locationId == "0")
+            if (!busIdValues.TryGetValue("LocationID", out var locationId) || locationId == "0")
             {
                 var errorMessage = $"LocationID value of [{systemName}] from vehicle [{vehicle.VehicleId}] is missing or invalid (should not be 0)";
                 await PrintAndSaveWarningToFileAsync(errorMessage, filePath);
                 return Response<bool>.Error(errorMessage);
             }
 
-            if (!busIdValueResponse.TryGetValue("PositionID", out var positionId) || positionId == "0")
+            if (!busIdValues.TryGetValue("PositionID", out var positionId) || positionId == "0")
             {
                 var errorMessage = $"PositionID value of [{systemName}] from vehicle [{vehicle.VehicleId}] is missing or invalid (should not be 0)";
                 await PrintAndSaveWarningToFileAsync(errorMessage, filePath);
