@@ -1174,7 +1174,7 @@ namespace Prireto.Evnolia.Services.API.Services
             using var sshClient = clientResponse.Value;
             const string scriptName = "keep_wakeup.py";
             var commandName = "Download keep wakeup script";
-            var downloadCommand = $"wget --no-check-certificate -c -P {"/nc"}/ {baseUrl}/{scriptName}";
+            var downloadCommand = $"wget --no-check-certificate -c -P /nc/ {baseUrl}/{scriptName}";
 
             _logger.LogDebug("Start [{commandName}] for vehicle [{vehicleId}] with IP [{ipAddress}]",
                 commandName, vehicle.VehicleId, vehicle.IpAddress);
