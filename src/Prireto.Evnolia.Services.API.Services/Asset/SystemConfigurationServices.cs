@@ -77,8 +77,8 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
             var response = await _systemConfigurationDataServices.LoadSystemConfigurationsAsync();
             if (!response.IsSuccess) return Response<SystemConfiguration>.Error(response.Message, "GetSystemConfigurationByUnregisteredVehicleIdAsync");
 
-            var assetType = response.Value.Where(x => x.ConfigId == configId.Value).ToList();
-            var builder = new Services.AppCode.SystemConfigurationBuilder(assetType);
+            var systemConfigurations = response.Value.Where(x => x.ConfigId == configId.Value).ToList();
+            var builder = new Services.AppCode.SystemConfigurationBuilder(systemConfigurations);
             var retVal = builder.Build().FirstOrDefault();
 
             return Response<SystemConfiguration>.Success(retVal ?? new SystemConfiguration());
