@@ -104,8 +104,8 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
                 if (assetType is { MinVehicleNo: not null, MaxVehicleNo: not null })
                 {
-                    var v = vehicleId.ToInteger();
-                    if (!v.IsBetween(assetType.MinVehicleNo.Value, assetType.MaxVehicleNo.Value))
+                    var vehicleNo = vehicleId.ToInteger();
+                    if (!vehicleNo.IsBetween(assetType.MinVehicleNo.Value, assetType.MaxVehicleNo.Value))
                         continue;
                     return assetType.ConfigId;
                 }
