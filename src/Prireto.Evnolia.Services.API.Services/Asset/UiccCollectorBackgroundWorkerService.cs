@@ -58,7 +58,7 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
         private IScheduler GetScheduler()
         {
-            _scheduler ??= _schedulerProviderService.GetScheduler($"{nameof(UiccCollectorBackgroundWorkerService)}");
+            _scheduler ??= _schedulerProviderService.GetScheduler(nameof(UiccCollectorBackgroundWorkerService));
             return _scheduler;
         }
 
