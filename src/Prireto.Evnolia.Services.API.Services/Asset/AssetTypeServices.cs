@@ -231,14 +231,12 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
         public Response<bool> DeleteAssetType(int id)
         {
-            var response = this.assetTypeDataServices.DeleteAssetType(id);
-            return response;
+            return this.assetTypeDataServices.DeleteAssetType(id);
         }
 
         public async Task<Response<bool>> DeleteAssetTypeAsync(int id)
         {
-            var response = await this.assetTypeDataServices.DeleteAssetTypeAsync(id);
-            return response;
+            return await this.assetTypeDataServices.DeleteAssetTypeAsync(id);
         }
 
 

@@ -44,8 +44,7 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
         public async Task<Response<Prireto.Evnolia.Domain.Asset.SystemConfigurationTable>> LoadSystemConfigurationsTableAsync()
         {
-            var response = await _systemConfigurationDataServices.LoadSystemConfigurationsTableAsync();
-            return response;
+            return await _systemConfigurationDataServices.LoadSystemConfigurationsTableAsync();
         }
 
         public async Task<Response<SystemConfiguration>> GetSystemConfigurationByVehicleIdAsync(string vehicleId)
