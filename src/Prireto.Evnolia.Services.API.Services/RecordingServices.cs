@@ -426,8 +426,7 @@ public class RecordingServices : IRecordingServices
             return new NetworkCommandResponse { Success = false, Message = "Network command is null" };
         }
 
-        var value = sshCommand.Execute();
-        return value;
+        return sshCommand.Execute();
     }
 
     private NetworkCommandResponse ExecuteGetRawFileNameCommand(Vehicle vehicle, string fileName, string sourceDir)
@@ -441,8 +440,7 @@ public class RecordingServices : IRecordingServices
             return new NetworkCommandResponse { Success = false, Message = "Network command is null" };
         }
 
-        var value = sshCommand.Execute();
-        return value;
+        return sshCommand.Execute();
     }
 
     private IList<KeyValuePair<string, string>> BuildScpCommandParameters(string vehicleId, CctvUploadRequestType requestType,
