@@ -169,17 +169,17 @@ public class RecordingServices : IRecordingServices
             return Response<IList<string>>.Info(new List<string>(), $"Vehicle {vehicleId} not found", nameof(GetRecordings));
         }
 
-        var value = ExecuteGetRecordingsCommand(vehicle);
-        if (!value.Success)
+        var commandResponse = ExecuteGetRecordingsCommand(vehicle);
+        if (!commandResponse.Success)
         {
-            _logger.LogError("Ssh command execution not success. Message => [{message}]", value.Message);
-            return Response<IList<string>>.Error("Failed to retrieve recordings. " + value.Message, nameof(GetRecordings));
+            _logger.LogError("Ssh command execution not success. Message => [{message}]", commandResponse.Message);
+            return Response<IList<string>>.Error("Failed to retrieve recordings. " + commandResponse.Message, nameof(GetRecordings));
         }
 
-        var recordings = value.Content.SplitOnCarriageReturn()
+        var recordings = commandResponse.Content.SplitOnCarriageReturn()
             .Where(x => x.EndsWith(".mp4", StringComparison.InvariantCultureIgnoreCase)).ToList();
         
-        var list = value.Content.SplitOnCarriageReturn();
+        var list = commandResponse.Content.SplitOnCarriageReturn();
         _logger.LogDebug(list.Count.ToString());
         return Response<IList<string>>.Success(recordings, "", nameof(GetRecordings));
     }
@@ -199,15 +199,15 @@ public class RecordingServices : IRecordingServices
             return Response<bool>.Info(false, $"Vehicle {request.VehicleId} not found", nameof(DoUploadMissingRecordings));
         }
 
-        var value = ExecuteScpCommandWithProgress(vehicle, request, progress);
+        var commandResponse = ExecuteScpCommandWithProgress(vehicle, request, progress);
 
-        if (value.Success)
+        if (commandResponse.Success)
         {
             return Response<bool>.Success(true, "", nameof(DoUploadMissingRecordings));
         }
         
-        _logger.LogError("Scp command execution not success. Message => [{message}]", value.Message);
-        return Response<bool>.Error(value.Message, nameof(DoUploadMissingRecordings));
+        _logger.LogError("Scp command execution not success. Message => [{message}]", commandResponse.Message);
+        return Response<bool>.Error(commandResponse.Message, nameof(DoUploadMissingRecordings));
     }
 
     private IEnumerable<IGrouping<string, VehicleRecording>> GroupRecordingsBasedOnCam(IList<string> recordings,
@@ -310,9 +310,9 @@ public class RecordingServices : IRecordingServices
 
         var credentials = BuildNetworkClientCredentials(vehicle);
         var parameters = BuildScpCommandParameters(vehicle.VehicleNo, request.UploadType, request.PrimaryVcg, lastFileIndex, sourceFiles);
-        var value = (_networkCommandFactory.Build(credentials, "Download", parameters) as ScpCopyRemoteFilesCommand);
+        var scpCommand = _networkCommandFactory.Build(credentials, "Download", parameters) as ScpCopyRemoteFilesCommand;
 
-        return value?.ExecuteWithProgress(progress, FormatToNewName) 
+        return scpCommand?.ExecuteWithProgress(progress, FormatToNewName) 
             ?? new NetworkCommandResponse { Success = false, Message = "Network command is null or incorrect" };
     }
 
