@@ -37,9 +37,9 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
             foreach (var item in response.Value)
             {
-                var envelope = new AssetType();
-                envelope.UpdateFrom(item);
-                result.Add(envelope);
+                var assetType = new AssetType();
+                assetType.UpdateFrom(item);
+                result.Add(assetType);
             }
 
             return Response<IList<AssetType>>.Success(result, string.Empty, "LoadAssetTypes");
@@ -58,9 +58,9 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
             foreach (var item in response.Value)
             {
-                var envelope = new AssetType();
-                envelope.UpdateFrom(item);
-                result.Add(envelope);
+                var assetType = new AssetType();
+                assetType.UpdateFrom(item);
+                result.Add(assetType);
             }
 
             return Response<IList<AssetType>>.Success(result, string.Empty, "LoadAssetTypesAsync");
