@@ -356,7 +356,7 @@ public static class StopMonitoringBuilder
             return;
         }
 
-        replacement.ExpectedArrivalDate = referenceDate.AddSeconds((double)replacement.TravelTimeToStop.Value);
+        replacement.ExpectedArrivalDate = referenceDate.AddSeconds(replacement.TravelTimeToStop.Value);
         replacement.ExpectedDepartureDate = replacement.ExpectedArrivalDate;
         replacement.ArrivalMin = DateTimeHelper.GetCurrentMinuteDifferenceOnTimezone(replacement.ExpectedArrivalDate.Value, timeZone);
     }
