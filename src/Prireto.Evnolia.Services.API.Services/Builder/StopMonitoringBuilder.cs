@@ -321,8 +321,7 @@ public static class StopMonitoringBuilder
     {
         foreach (var stop in monitoring)
         {
-            var isPassed = vehiclePosition.ShouldSkip(stop.StopSequence, stop.ExpectedArrivalDate, stop.ExpectedDepartureDate, now);
-            stop.IsPassed = isPassed;
+            stop.IsPassed = vehiclePosition.ShouldSkip(stop.StopSequence, stop.ExpectedArrivalDate, stop.ExpectedDepartureDate, now);
         }
     }
 
