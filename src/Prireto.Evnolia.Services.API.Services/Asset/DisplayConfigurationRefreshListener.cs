@@ -38,7 +38,7 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
                         using (var command = connection.CreateCommand())
                         {
-                            command.CommandText = $"LISTEN display_configuration_change;";
+                            command.CommandText = "LISTEN display_configuration_change;";
                             await command.ExecuteNonQueryAsync(stoppingToken);
                         }
 
