@@ -37,9 +37,9 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
             foreach (var item in response.Value)
             {
-                var envelope = new AssetType();
-                envelope.UpdateFrom(item);
-                result.Add(envelope);
+                var assetType = new AssetType();
+                assetType.UpdateFrom(item);
+                result.Add(assetType);
             }
 
             return Response<IList<AssetType>>.Success(result, string.Empty, "LoadAssetTypes");
@@ -58,9 +58,9 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
             foreach (var item in response.Value)
             {
-                var envelope = new AssetType();
-                envelope.UpdateFrom(item);
-                result.Add(envelope);
+                var assetType = new AssetType();
+                assetType.UpdateFrom(item);
+                result.Add(assetType);
             }
 
             return Response<IList<AssetType>>.Success(result, string.Empty, "LoadAssetTypesAsync");
@@ -231,14 +231,12 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
         public Response<bool> DeleteAssetType(int id)
         {
-            var response = this.assetTypeDataServices.DeleteAssetType(id);
-            return response;
+            return this.assetTypeDataServices.DeleteAssetType(id);
         }
 
         public async Task<Response<bool>> DeleteAssetTypeAsync(int id)
         {
-            var response = await this.assetTypeDataServices.DeleteAssetTypeAsync(id);
-            return response;
+            return await this.assetTypeDataServices.DeleteAssetTypeAsync(id);
         }
 
 

@@ -321,8 +321,7 @@ public static class StopMonitoringBuilder
     {
         foreach (var stop in monitoring)
         {
-            var isPassed = vehiclePosition.ShouldSkip(stop.StopSequence, stop.ExpectedArrivalDate, stop.ExpectedDepartureDate, now);
-            stop.IsPassed = isPassed;
+            stop.IsPassed = vehiclePosition.ShouldSkip(stop.StopSequence, stop.ExpectedArrivalDate, stop.ExpectedDepartureDate, now);
         }
     }
 
@@ -356,7 +355,7 @@ public static class StopMonitoringBuilder
             return;
         }
 
-        replacement.ExpectedArrivalDate = referenceDate.AddSeconds((double)replacement.TravelTimeToStop.Value);
+        replacement.ExpectedArrivalDate = referenceDate.AddSeconds(replacement.TravelTimeToStop.Value);
         replacement.ExpectedDepartureDate = replacement.ExpectedArrivalDate;
         replacement.ArrivalMin = DateTimeHelper.GetCurrentMinuteDifferenceOnTimezone(replacement.ExpectedArrivalDate.Value, timeZone);
     }

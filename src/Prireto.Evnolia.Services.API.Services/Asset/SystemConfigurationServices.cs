@@ -44,8 +44,7 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
         public async Task<Response<Prireto.Evnolia.Domain.Asset.SystemConfigurationTable>> LoadSystemConfigurationsTableAsync()
         {
-            var response = await _systemConfigurationDataServices.LoadSystemConfigurationsTableAsync();
-            return response;
+            return await _systemConfigurationDataServices.LoadSystemConfigurationsTableAsync();
         }
 
         public async Task<Response<SystemConfiguration>> GetSystemConfigurationByVehicleIdAsync(string vehicleId)
@@ -77,8 +76,8 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
             var response = await _systemConfigurationDataServices.LoadSystemConfigurationsAsync();
             if (!response.IsSuccess) return Response<SystemConfiguration>.Error(response.Message, "GetSystemConfigurationByUnregisteredVehicleIdAsync");
 
-            var assetType = response.Value.Where(x => x.ConfigId == configId.Value).ToList();
-            var builder = new Services.AppCode.SystemConfigurationBuilder(assetType);
+            var systemConfigurations = response.Value.Where(x => x.ConfigId == configId.Value).ToList();
+            var builder = new Services.AppCode.SystemConfigurationBuilder(systemConfigurations);
             var retVal = builder.Build().FirstOrDefault();
 
             return Response<SystemConfiguration>.Success(retVal ?? new SystemConfiguration());
@@ -104,8 +103,8 @@ namespace Prireto.Evnolia.Services.API.Services.Asset
 
                 if (assetType is { MinVehicleNo: not null, MaxVehicleNo: not null })
                 {
-                    var v = vehicleId.ToInteger();
-                    if (!v.IsBetween(assetType.MinVehicleNo.Value, assetType.MaxVehicleNo.Value))
+                    var vehicleNo = vehicleId.ToInteger();
+                    if (!vehicleNo.IsBetween(assetType.MinVehicleNo.Value, assetType.MaxVehicleNo.Value))
                         continue;
                     return assetType.ConfigId;
                 }
