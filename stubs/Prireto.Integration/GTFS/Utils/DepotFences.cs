@@ -3,14 +3,6 @@
 using Prireto.Common.DataAccess.Domain;
 using Prireto.Integration.GTFS.Interfaces;
 
-namespace Prireto.Integration.GTFS.Interfaces
-{
-    public interface IDepotFences
-    {
-        bool IsInDepot(MTGeoCoordinate point);
-    }
-}
-
 namespace Prireto.Integration.GTFS.Utils
 {
     public abstract class DepotFencesBase : IDepotFences
