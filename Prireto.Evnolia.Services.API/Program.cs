@@ -64,7 +64,7 @@ public class Program
         services.AddEvnoliaServices();
         services.AddMessageBusServices();
 
-        // Data services and the localization service that no registration method of the first commit registers
+        // Data services and the localization service that no registration method of the services layer registers
         services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IEvnoliaConfigDataServices, EvnoliaConfigDataServices>();
         services.AddTransient<Prireto.Evnolia.DataAccess.Interfaces.IProofOfPlayDataServices, ProofOfPlayDataServices>();
         services.AddSingleton<Prireto.Common.Localization.Interfaces.ILocalizationService, Prireto.Common.Localization.LocalizationService>();
@@ -93,10 +93,10 @@ public class Program
         services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsRealtimeStateReader>(sp => sp.GetRequiredService<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>());
         services.AddSingleton<Prireto.Integration.GTFS.DataAccess.Interfaces.IGtfsRealtimeStateWriter>(sp => sp.GetRequiredService<Prireto.Integration.GTFS.DataAccess.Services.GtfsRealtimeState>());
 
-        // VDV library: the stops of the VDV service (the maker registers it outside the first commit)
+        // VDV library: the stops of the VDV service (the maker registers it outside the services layer)
         services.AddTransient<Prireto.Integration.VDV.Services.API.Interfaces.IVdvApiServices, Prireto.Integration.VDV.Services.API.Services.VdvApiServices>();
 
-        // Network library: SSH/SCP/SFTP commands to the devices (the maker registers it outside the first commit)
+        // Network library: SSH/SCP/SFTP commands to the devices (the maker registers it outside the services layer)
         services.AddTransient<Prireto.Common.Network.Interfaces.INetworkCommandFactory, Prireto.Common.Network.NetworkCommandFactory>();
 
         // NDOV library: the timetable and the vehicles' messages, their import, state and cleanup
@@ -110,7 +110,7 @@ public class Program
         services.AddMnpcServices();
 
         // OpenWisp library: its settings, the snapshot of its devices and the refresh that loads it (the maker registers
-        // it outside the first commit)
+        // it outside the services layer)
         services.AddTransient<IOpenWispServicesSettingsProvider, Prireto.Integration.OpenWisp.Services.OpenWispServicesSettingsProvider>();
         services.AddSingleton<Prireto.Integration.OpenWisp.Services.API.Services.OpenWispApiServices>();
         services.AddSingleton<Prireto.Integration.OpenWisp.Services.API.Interfaces.IOpenWispApiServices>(sp =>
@@ -118,11 +118,11 @@ public class Program
         services.AddHostedService<Prireto.Integration.OpenWisp.Services.OpenWispRefreshBackgroundService>();
         services.AddOpenWrtServices();
 
-        // SignalR library: pushes to the clients of a hub (the maker registers it outside the first commit)
+        // SignalR library: pushes to the clients of a hub (the maker registers it outside the services layer)
         services.AddSingleton(typeof(Prireto.Infrastructure.SignalR.Server.Interface.IEventPublishingServices<>),
             typeof(Prireto.Infrastructure.SignalR.Server.Services.EventPublishingServices<>));
 
-        // Router library: the online status of the R1 routers (the maker registers it outside the first commit)
+        // Router library: the online status of the R1 routers (the maker registers it outside the services layer)
         services.AddTransient<Prireto.Integration.Router.Interfaces.IRouterServices, Prireto.Integration.Router.Services.RouterServices>();
 
         // Settings providers
@@ -139,7 +139,7 @@ public class Program
         // Caches
         services.AddSingleton<ICacheService, MemoryCacheService>();
 
-        // Services that no registration method of the first commit registers, beside their siblings
+        // Services that no registration method of the services layer registers, beside their siblings
         services.AddTransient<IDepotInformationServices, DepotInformationServices>();
         services.AddTransient<Prireto.Evnolia.Services.API.Interfaces.IAssetTypeServices, Prireto.Evnolia.Services.API.Services.Asset.AssetTypeServices>();
         services.AddTransient<IVehicleServices, VehicleServices>();

@@ -1,5 +1,5 @@
 // Stand-in for the maker's library Prireto.Integration.OpenWRT (not served by any registry): the routers' CGI client, registered by
-// AddOpenWrtServices; the first commit calls none of its members.
+// AddOpenWrtServices; the services layer calls none of its members.
 using Prireto.Integration.OpenWRT.Interfaces;
 
 namespace Prireto.Integration.OpenWRT.Services;
