@@ -5,6 +5,6 @@ namespace Prireto.Common.Scheduler.Interfaces;
 
 public interface ISchedulerProviderService
 {
-    /// <summary>The Quartz scheduler named <paramref name="name"/>, started.</summary>
+    /// <summary>The host's Quartz scheduler, started; <paramref name="name"/> names the caller for the log.</summary>
     IScheduler GetScheduler(string name);
 }

@@ -1,5 +1,5 @@
 // Stand-in for the maker's library Prireto.Integration.Mikrotik (not served by any registry): reads a Mikrotik router
-// (RouterOS) over SSH; here the device stand-in on 127.0.0.1 answers from stubs/device/answers.
+// (RouterOS) over SSH; here the device stand-in on 127.0.0.2 answers from stubs/device/answers.
 using Microsoft.Extensions.Logging;
 using Prireto.Common.Network.Domain;
 using Prireto.Common.Network.Ssh;
