@@ -1,6 +1,7 @@
 // Stand-in for the maker's library Prireto.Integration.MQTT (not served by any registry): reads the broker settings.
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
+using MQTTnet.Protocol;
 using Prireto.Common.Core.Configuration;
 using Prireto.Common.Core.Exceptions;
 using Prireto.Common.Core.Extensions;
@@ -49,7 +50,7 @@ public class MqttClientSettingsProvider : SettingsProviderBase, IMqttClientSetti
             Name = section.GetString("Name"),
             ClientId = section.GetString("ClientId"),
             Host = section.GetString("Host"),
-            Port = section.GetInteger("Port", 1883),
+            Port = section.GetInteger("Port", MqttPorts.Default),
             UserName = section.GetString("UserName"),
             Password = section.GetString("Password"),
             OnlineIndicatorSecond = section.GetInteger("OnlineIndicatorSecond")
