@@ -212,13 +212,13 @@ public class NdovDataReadServices : INdovDataReadServices
             agencyId, tripId, vehicleNumber, _settingsProvider.Get().TimeZoneInfo);
 
         var message = rows.FirstOrDefault();
-        var at = rows.FindIndex(x => x.MessageStop == x.Stop.StopId);
+        var messageStopIndex = rows.FindIndex(x => x.MessageStop == x.Stop.StopId);
         var atStop = AtStopMessages.Contains(message.MessageType);
-        var journey = rows.Select((x, i) => (x.Stop, Passed: message.MessageType == "END" || i < at || (i == at && !atStop))).ToList();
+        var journey = rows.Select((x, i) => (x.Stop, Passed: message.MessageType == "END" || i < messageStopIndex || (i == messageStopIndex && !atStop))).ToList();
         var next = journey.FindIndex(x => !x.Passed);
         if (message.MessageType is not null && next >= 0)
         {
-            journey[next].Stop.CurrentStatus = next == at ? "INCOMING_AT" : "IN_TRANSIT_TO";
+            journey[next].Stop.CurrentStatus = next == messageStopIndex ? "INCOMING_AT" : "IN_TRANSIT_TO";
         }
 
         return journey;
