@@ -111,11 +111,11 @@ namespace Prireto.Evnolia.Services.API.Services
             return job;
         }
 
-        private async T.Task ScheduleRealtimeJob(IJobDetail messageJob)
+        private async T.Task ScheduleRealtimeJob(IJobDetail realtimeJob)
         {
             var scheduler = GetScheduler();
 
-            var jobKey = messageJob.Key;
+            var jobKey = realtimeJob.Key;
             var checkExist = await scheduler.CheckExists(jobKey);
             if (checkExist)
             {
@@ -134,7 +134,7 @@ namespace Prireto.Evnolia.Services.API.Services
                     .WithMisfireHandlingInstructionNextWithRemainingCount())
                 .Build();
 
-            await scheduler.ScheduleJob(messageJob, trigger);
+            await scheduler.ScheduleJob(realtimeJob, trigger);
         }
 
         private IJobDetail BuildAlertJob()
@@ -146,11 +146,11 @@ namespace Prireto.Evnolia.Services.API.Services
             return job;
         }
 
-        private async T.Task ScheduleAlertJob(IJobDetail messageJob)
+        private async T.Task ScheduleAlertJob(IJobDetail alertJob)
         {
             var scheduler = GetScheduler();
 
-            var jobKey = messageJob.Key;
+            var jobKey = alertJob.Key;
             var checkExist = await scheduler.CheckExists(jobKey);
             if (checkExist)
             {
@@ -169,7 +169,7 @@ namespace Prireto.Evnolia.Services.API.Services
                     .WithMisfireHandlingInstructionNextWithRemainingCount())
                 .Build();
 
-            await scheduler.ScheduleJob(messageJob, trigger);
+            await scheduler.ScheduleJob(alertJob, trigger);
         }
 
         private IJobDetail BuildStaticJob()
@@ -181,11 +181,11 @@ namespace Prireto.Evnolia.Services.API.Services
             return job;
         }
 
-        private async T.Task ScheduleStaticJob(IJobDetail messageJob)
+        private async T.Task ScheduleStaticJob(IJobDetail staticJob)
         {
             var scheduler = GetScheduler();
 
-            var jobKey = messageJob.Key;
+            var jobKey = staticJob.Key;
             var checkExist = await scheduler.CheckExists(jobKey);
             if (checkExist)
             {
@@ -201,7 +201,7 @@ namespace Prireto.Evnolia.Services.API.Services
                     .InTimeZone(TimeZoneConverter.TZConvert.GetTimeZoneInfo(_gtfsOperatorSettings.TimeZoneInfo)))
                 .Build();
 
-            await scheduler.ScheduleJob(messageJob, trigger);
+            await scheduler.ScheduleJob(staticJob, trigger);
         }
 
         private IJobDetail BuildCleanupOldRealtimeJob()
@@ -213,11 +213,11 @@ namespace Prireto.Evnolia.Services.API.Services
             return job;
         }
 
-        private async T.Task ScheduleCleanupOldRealtimeJob(IJobDetail messageJob)
+        private async T.Task ScheduleCleanupOldRealtimeJob(IJobDetail cleanupOldRealtimeJob)
         {
             var scheduler = GetScheduler();
 
-            var jobKey = messageJob.Key;
+            var jobKey = cleanupOldRealtimeJob.Key;
             var checkExist = await scheduler.CheckExists(jobKey);
             if (checkExist)
             {
@@ -237,7 +237,7 @@ namespace Prireto.Evnolia.Services.API.Services
                     .WithMisfireHandlingInstructionNextWithRemainingCount())
                 .Build();
 
-            await scheduler.ScheduleJob(messageJob, trigger);
+            await scheduler.ScheduleJob(cleanupOldRealtimeJob, trigger);
         }
 
         private IScheduler GetScheduler()

@@ -80,10 +80,10 @@ public class OnboardingVehiclesBackgroundWorkerService : Microsoft.Extensions.Ho
         return job;
     }
     
-    private async Task ScheduleJob(IJobDetail messageJob)
+    private async Task ScheduleJob(IJobDetail updateOnboardingVehiclesJob)
     {
         var scheduler = GetScheduler();
-        var jobKey = messageJob.Key;
+        var jobKey = updateOnboardingVehiclesJob.Key;
         if (await scheduler.CheckExists(jobKey))
         {
             await scheduler.DeleteJob(jobKey);
@@ -100,7 +100,7 @@ public class OnboardingVehiclesBackgroundWorkerService : Microsoft.Extensions.Ho
             .WithSchedule(SimpleScheduleBuilder.RepeatMinutelyForever(_onboardingInfoSettings.RepeatUpdateIntervalMinute))
             .Build();
         
-        await scheduler.ScheduleJob(messageJob, trigger);
+        await scheduler.ScheduleJob(updateOnboardingVehiclesJob, trigger);
     }
 
     private IScheduler GetScheduler()
