@@ -1024,14 +1024,14 @@ namespace Prireto.Evnolia.Services.API.Services
                         var value = result.Value.Replace("\n", string.Empty);
 
                         // Status 1
-                        bool IsConnected = value.Equals("Connected", StringComparison.OrdinalIgnoreCase);
+                        bool isConnected = value.Equals("Connected", StringComparison.OrdinalIgnoreCase);
 
                         // Status 2
-                        bool IsMounted = value.Contains("on /mnt/cameraRecord", StringComparison.OrdinalIgnoreCase);
+                        bool isMounted = value.Contains("on /mnt/cameraRecord", StringComparison.OrdinalIgnoreCase);
 
-                        existingData[name].Status = (name == R5_SSD_256G ? IsMounted : IsConnected) ? OK : NA;
+                        existingData[name].Status = (name == R5_SSD_256G ? isMounted : isConnected) ? OK : NA;
 
-                        if ((name == R5_SSD_256G && IsMounted) || (name != R5_SSD_256G && IsConnected))
+                        if ((name == R5_SSD_256G && isMounted) || (name != R5_SSD_256G && isConnected))
                         {
                             existingData[name].LastUpdate = DateTime.UtcNow;
                         }

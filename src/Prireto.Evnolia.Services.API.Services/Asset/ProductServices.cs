@@ -235,7 +235,7 @@ public class ProductServices : IProductServices
         var jObj = JObject.Parse(message.PayloadJson);
 
         var productTypeProperties = repo.ProductTypeProperties.ToArray();
-        var VehicleId = message.VehicleId;
+        var vehicleId = message.VehicleId;
 
         bool repoDirty = false;
         foreach (var prop in productTypeProperties)
@@ -249,7 +249,7 @@ public class ProductServices : IProductServices
                 .Include(x => x.DemProperties)
                 .Include(x => x.DpmProperties)
                 .AsSplitQuery()
-                .FirstOrDefault(p => p.VehicleId == VehicleId && p.ProductTypeId == prop.ProductTypeId && p.Module == message.UnitTokenId);
+                .FirstOrDefault(p => p.VehicleId == vehicleId && p.ProductTypeId == prop.ProductTypeId && p.Module == message.UnitTokenId);
                 
                 if (productType != null)
                 {
@@ -264,7 +264,7 @@ public class ProductServices : IProductServices
                         product = new ProductDto
                         {
                             ProductTypeId = prop.ProductTypeId,
-                            VehicleId = VehicleId,
+                            VehicleId = vehicleId,
                             Module = message.UnitTokenId,
                             Payload = systemStatus,
                             ProductType = productType
@@ -281,13 +281,13 @@ public class ProductServices : IProductServices
                             x.ProductTypeId == productType.Id &&
                             x.ProductTypePropertyId == prop.Id &&
                             x.Module == message.UnitTokenId &&
-                            x.VehicleId == VehicleId);
+                            x.VehicleId == vehicleId);
 
                         if (demProp == null)
                         {
                             demProp = new DemPropertyDto
                             {
-                                VehicleId = VehicleId,
+                                VehicleId = vehicleId,
                                 Module = message.UnitTokenId,
                                 ProductTypePropertyId = prop.Id,
                                 ProductTypeId = productType.Id,
@@ -312,13 +312,13 @@ public class ProductServices : IProductServices
                             x.ProductTypeId == productType.Id &&
                             x.ProductTypePropertyId == prop.Id &&
                             x.Module == message.UnitTokenId &&
-                            x.VehicleId == VehicleId);
+                            x.VehicleId == vehicleId);
 
                         if (dpmProp == null)
                         {
                             dpmProp = new DpmPropertyDto
                             {
-                                VehicleId = VehicleId,
+                                VehicleId = vehicleId,
                                 Module = message.UnitTokenId,
                                 ProductTypePropertyId = prop.Id,
                                 ProductTypeId = productType.Id,
